@@ -1,0 +1,367 @@
+using System;
+using System.Web;
+using System.Data;
+using System.Xml;
+using COSystemLib.BPMWorkFlow;
+using COSystemLib.Base;
+
+namespace PrideNex.Process
+{
+    /// <summary>
+    /// 包租合同
+    /// </summary>
+    public class CharterContract:CustomBPMHandler 
+    {
+        #region 方法重载
+        public CharterContract()
+        {
+            this.processName = "包租合同流程审批单";
+        }
+
+        /// <summary>
+        /// 构造
+        /// </summary>
+        /// <param name="taskid"></param>
+        public CharterContract(int taskid)
+            : base(taskid)
+        {
+            this.processName = "包租合同流程审批单"; 
+        }
+
+        public CharterContract(int taskid, string processName)
+            : base(taskid, processName)
+        {
+        }
+
+        /// <summary>
+        /// 流程否决
+        /// </summary>
+        /// <param name="fromBPM">从BPM流程处调用则为真，从其他操作调用则为否</param>
+        /// <returns></returns>
+        public override string Reject(bool fromBPM)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_Reject";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
+        }
+
+        /// <summary>
+        /// 退回后重新送回去。
+        /// </summary>
+        /// <returns>如果通过返回空串,不能通过返回错误（以|分割）</returns>
+                public override string RecedeRestart(bool fromBPM)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_RecedeRestart";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
+        }
+
+        /// <summary>
+        /// 流程运作至各流程点需要执行的内容处理操作
+        /// </summary>
+        /// <param name="TaskID">任务ID</param>
+        /// <param name="StepID">步骤ID</param>
+        /// <param name="Method">方法</param>
+        /// <param name="IsFinished">是否会签</param>
+        /// <param name="doc">具体业务DataSet</param>
+        /// <returns>执行不通过的信息</returns>
+        public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished
+            , XmlDocument doc, string isSaved)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.VarChar, 50, TaskID);
+                parameterList.addParameter("@StepID", SqlDbType.VarChar, 50, StepID);
+                parameterList.addParameter("@IsSaved", SqlDbType.VarChar, 50, isSaved);
+                parameterList.addParameter("@IsFinished", SqlDbType.VarChar, 50, IsFinished);
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_CustomBusiness";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt( strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// 流程运作至各流程点需要执行的内容处理操作
+        /// </summary>
+        /// <param name="isTaskFinish">整个流程是否已经结束</param>
+        /// <param name="stepid">步骤id</param>
+        /// <returns>执行的信息（成功返回空，不成功返回错误原因）</returns>
+        public override string StepBtachApproved(bool isTaskFinish, int stepid)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@StepID", SqlDbType.Int, 0, stepid);
+                parameterList.addParameter("@IsFinished", SqlDbType.Bit, 0, isTaskFinish);
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_StepBtachApproved";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)   
+                return "";
+            else
+                return rc.Summary;
+        }
+
+        /// <summary>
+        /// 流程删除（被删除后不能恢复）前操作
+        /// </summary>
+        /// <returns>true（继续和本流程相关的删除）false（停止和本流程相关的删除）</returns>
+        public override bool BeforeDelete(bool fromBPM)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_BeforeDelete";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return true;
+            }
+            else
+            {
+                throw new NSBPMException(rc.Summary.ToString());
+            }
+        }
+
+        public override bool BeforeRecedeRestart(bool fromBPM)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_BeforeRestart";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return true;
+            }
+            else
+            {
+                throw new NSBPMException(rc.Summary.ToString());
+            }
+        }
+
+        /// <summary>
+        /// 删除流程执行的方法
+        /// </summary>
+        /// <returns></returns>
+        public override string TaskDelete(bool fromBPM)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+
+                string strProName = "Rent_CharterContract_BPM_Delete";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
+        }
+
+        /// <summary>
+        /// 流程退回往前走时的处理程序，一般用于流程初始退回前的清理。（如果不用或空则不执行，返回“”）
+        /// </summary>
+        /// <param name="fromBPM">从BPM流程处调用则为真，从其他操作调用则为否</param>
+        /// <param name="fromStepID">从这步骤id</param>
+        /// <param name="toStepIDs">退回到一系列步骤id</param>
+        /// <returns></returns>
+        public override string RecedeBack(bool fromBPM, int fromStepID, int[] toStepIDs)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = new ReturnCode();
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@TaskID", SqlDbType.Int, 0, Convert.ToInt32(this.TaskID));
+                parameterList.addParameter("@StepID", SqlDbType.Int, 0, toStepIDs[0]);
+
+                string strProName = "Rent_CharterContract_BPM_RecedeBack";
+
+                rc = COSystemLib.DataSource.RunProc(strProName, parameterList, dt);
+                if (dt != null && dt.Rows.Count > 0)
+                {
+                    string strMessage = dt.Rows[0][0].ToString();
+                    if (strMessage.IndexOf("|") > 0)
+                    {
+                        rc.Code = COSystemLib.Base.PublicFuction.CNullToInt(strMessage.Split('|')[0]);
+                        rc.Summary = strMessage.Split('|')[1];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
+                rc.Code = -999;
+            }
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
+        }
+        #endregion
+    }
+}
