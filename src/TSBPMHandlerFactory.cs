@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using WyglClass.StoreHouse.Model;
-using WyglClass.StoreHouse.Common;
-using WyglClass.StoreHouse.BLL;
 using System.Reflection;
 using System.Data;
 using COSystemLib.Base;
@@ -136,6 +134,7 @@ namespace PrideNex
                         par.Add("iProcInstID", requestE.I_REQUEST.MESSAGE.REQ_ITEM.iProcInstID);
                         par.Add("strStepName", requestE.I_REQUEST.MESSAGE.REQ_ITEM.strStepName);
                         par.Add("strApproverId", requestE.I_REQUEST.MESSAGE.REQ_ITEM.strApproverId);
+                        par.Add("eAction", requestE.I_REQUEST.MESSAGE.REQ_ITEM.eAction);
                         par.Add("strComment", requestE.I_REQUEST.MESSAGE.REQ_ITEM.strComment);
                         par.Add("dtTime", requestE.I_REQUEST.MESSAGE.REQ_ITEM.dtTime);
                         if (requestE.I_REQUEST.MESSAGE.REQ_ITEM.eAction == "2")

@@ -118,7 +118,7 @@ namespace PrideNex.Process.OA
                 {
                     throw new Exception("调入部门不能为空!");
                 }
-                DepartmentID = DepartmentID.Substring(11, DepartmentID.Length - 11).Split(new char[] { '-' })[0];
+                DepartmentID = DepartmentID.Replace("ObtelixOU://", "").Split(new char[] { '-' })[0];
 
                 sql = "Begin Transaction \n";
                 sql += "update Assets_AssetsInfo set Place=@Place, ManagerUserID=" + ReceiveUserID + " ,DepartmentID=@DepartmentID where ID=" + AssetID + " \n";

@@ -101,14 +101,14 @@ namespace PrideNex.Process.OA
                     row = dt.Rows[0];
                     department = COSystemLib.Base.PublicFuction.CNullToStr(row["调出部门"]);
                     string outdp = COSystemLib.Base.PublicFuction.CNullToStr(row["调入部门"]);
-                    string indepid = COSystemLib.Base.PublicFuction.CNullToStr(row["调入部门_ID"]);
+                    indepid = COSystemLib.Base.PublicFuction.CNullToStr(row["调入部门_ID"]);
                     NewValue = COSystemLib.Base.PublicFuction.CNullToDec(row["当前净值"]);
                     msgremark = department + " 转移到 " + outdp;
 
                     if (string.IsNullOrEmpty(indepid))
                         throw new Exception("调入部门不能为空!");
 
-                    indepid= indepid.Substring(11, indepid.Length - 11).Split('-')[0];
+                    indepid= indepid.Replace("ObtelixOU://", "").Split('-')[0];
                     long indepidValue;
                     if (!long.TryParse(indepid, out indepidValue))
                         throw new Exception("调入部门不正确!");
@@ -171,7 +171,7 @@ namespace PrideNex.Process.OA
                 if (string.IsNullOrEmpty(indepid))
                     throw new Exception("转入单位不能为空!");
 
-                indepid = indepid.Substring(11, indepid.Length - 11).Split('-')[0];
+                indepid = indepid.Replace("ObtelixOU://", "").Split('-')[0];
                 long indepidValue;
                 if (!long.TryParse(indepid, out indepidValue))
                     throw new Exception("转入单位不正确!");

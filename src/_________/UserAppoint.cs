@@ -19,7 +19,6 @@ using COSystemLib.BPMWorkFlow;
 using COSystemLib.Ado;
 using COSystemLib.Base;
 using Newtonsoft.Json.Linq;
-using NewFrame;
 
 namespace PrideNex.Process
 {

@@ -25,7 +25,6 @@ using System.Xml;
 using System.Data;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using NewFrame;
 
 namespace PrideNex.Process
 {

@@ -14,7 +14,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data;
 
-using COSystemLib.Security;
 using COSystemLib;
 using COSystemLib.Base;
 using System.Collections;
@@ -43,6 +42,10 @@ namespace PrideNex.Process
         /// </summary>
         private static string _V10_URL = "";
         #endregion
+
+        // BPM服务以 (taskid, processName) 构造：Agent 按流程名查 WF_EventAgent
+        public EventAgent() { }
+        public EventAgent(int taskid, string processName) : base(taskid, processName) { }
 
         #region 属性
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Data;
 using COSystemLib;
-using COSystemLib.Template;
 using COSystemLib.BPMWorkFlow;
 using COSystemLib.Base;
 using System.Xml;

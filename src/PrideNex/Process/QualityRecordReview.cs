@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using COSystemLib.BPMWorkFlow;
+using COSystemLib;
 using COSystemLib.Ado;
 using System.Xml;
 using COSystemLib.Base;

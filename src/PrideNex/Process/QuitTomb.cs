@@ -1,5 +1,6 @@
 using System;
 using COSystemLib.BPMWorkFlow;
+using COSystemLib;
 using System.Data.SqlClient;
 using System.Data;
 using COSystemLib.Ado;

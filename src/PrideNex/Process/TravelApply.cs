@@ -5,6 +5,7 @@ using System.Xml;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
+using Ado = COSystemLib.Ado;
 using Obtelix.Interface;
 using Newtonsoft.Json;
 

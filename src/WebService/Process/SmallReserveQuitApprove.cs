@@ -9,7 +9,6 @@ using ObteLix.Other;
 using COSystemLib;
 using COSystemLib.BPMWorkFlow;
 using COSystemLib.Ado;
-using COSystemLib.DataT;
 using COSystemLib.Base;
 
 namespace PrideNex.Process

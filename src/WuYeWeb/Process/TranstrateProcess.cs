@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using COSystemLib;
+using Ado = COSystemLib.Ado;
 using System.Data;
 using System.Data.SqlClient;
 using COSystemLib.Base;

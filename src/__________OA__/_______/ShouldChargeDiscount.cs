@@ -12,7 +12,6 @@ using System.Xml;
 using System.Configuration;
 using System.Web;
 using Newtonsoft.Json;
-using WyglClass.Charge.Entity;
 
 namespace PrideNex.Process
 {

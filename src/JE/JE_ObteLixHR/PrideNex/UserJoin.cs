@@ -8,7 +8,6 @@ using System.Collections;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.Ado;
-using COSystemLib.Control;
 using AdministrationLib;
 using COSystemLib.BPMWorkFlow;
 

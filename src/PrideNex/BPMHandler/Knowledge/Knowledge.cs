@@ -8,9 +8,6 @@ using System.Data;
 using System.Net.Mail;
 using System.Web;
 using System.Data.SqlClient;
-using PrideNex.TaskAppend.Class;
-using PrideNex.TaskAppend.Interface;
-using COSystemLib.BOFramework;
 using Obtelix.Interface;
 
 namespace PrideNex.Process

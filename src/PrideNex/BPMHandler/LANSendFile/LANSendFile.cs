@@ -9,8 +9,6 @@ using System.Web;
 using System.Data.SqlClient;
 using BPM.Client;
 using BPM;
-using PrideNex.TaskAppend.Interface;
-using WyglClass.Tenant;
 using Obtelix.Interface;
 
 namespace PrideNex.Process

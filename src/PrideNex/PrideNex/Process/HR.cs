@@ -9,14 +9,8 @@ using COSystemLib.Base;
 using COSystemLib.Ado;
 using HumanResourceLib.HumanInfo;
 using System.Xml;
-using HumanResourceLib.RulesWork.Work;
-using HumanResourceLib.RulesWork.Check;
 using System.Text.RegularExpressions;
-using HumanResourceLib.Preset;
-using HumanResourceLib.Salary;
 using HumanResourceLib.Recruitting;
-using HumanResourceLib.RulesWork.Archives;
-using HumanResourceLib.RulesWork.Chart;
 
 namespace PrideNex.Process
 {

@@ -1,5 +1,6 @@
 using System;
 using COSystemLib.BPMWorkFlow;
+using Base = COSystemLib.Base;
 using System.Xml;
 using System.Data;
 using COSystemLib;

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using COSystemLib.BPMWorkFlow;
+using Base = COSystemLib.Base;
+using Ado = COSystemLib.Ado;
 using COSystemLib;
 using COSystemLib.Base;
 using System.Data;

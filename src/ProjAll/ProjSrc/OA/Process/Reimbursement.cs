@@ -1,6 +1,5 @@
 using System;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.DataHole;
 using COSystemLib;
 using System.Xml;
 using System.Data;
@@ -9,7 +8,6 @@ using System.Drawing.Imaging;
 using System.Web.UI;
 using ObteLix.Sales;
 using COSystemLib.Base;
-using HumanResource.HumanResourceLib;
 
 namespace PrideNex.Process
 {

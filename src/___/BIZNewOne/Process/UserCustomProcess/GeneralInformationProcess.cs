@@ -9,7 +9,6 @@ using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.Ado;
 using COSystemLib.BPMWorkFlow;
-using WyglClass.MaterialManagement;
 using WyglClass.StoreHouse;
 
 namespace PrideNex.Process

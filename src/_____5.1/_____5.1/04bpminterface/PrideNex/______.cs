@@ -5,9 +5,9 @@ using System.Data.SqlClient;
 using System.Web;
 using System.Xml;
 using COSystemLib;
+using Ado = COSystemLib.Ado;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.DBAccessLib;
 
 namespace PrideNex.Process
 {

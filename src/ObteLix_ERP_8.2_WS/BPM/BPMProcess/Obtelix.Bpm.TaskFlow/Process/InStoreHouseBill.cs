@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.ConstDefine;
 using System.Data;
 using COSystemLib.Ado;
 

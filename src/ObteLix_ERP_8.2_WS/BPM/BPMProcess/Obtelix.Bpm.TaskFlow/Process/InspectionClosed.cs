@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.ConstDefine;
 using System.Data;
 
 namespace PrideNex.Process

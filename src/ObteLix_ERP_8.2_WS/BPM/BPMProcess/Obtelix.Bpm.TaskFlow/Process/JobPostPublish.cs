@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.ConstDefine;
 using COSystemLib.Ado;
 using System.Data;
 using System.Collections;

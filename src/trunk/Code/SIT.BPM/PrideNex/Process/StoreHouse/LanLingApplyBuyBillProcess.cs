@@ -1,7 +1,5 @@
 using COSystemLib;
 using COSystemLib.Base;
-using COSystemLib.DataService.Implement;
-using COSystemLib.DataService.Mapper;
 using System;
 using System.Collections.Generic;
 using System.Data;

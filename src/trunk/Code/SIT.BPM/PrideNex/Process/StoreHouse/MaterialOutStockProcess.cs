@@ -1,8 +1,6 @@
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.DataService.Implement;
-using DataFactory;
 using System;
 using System.Data;
 using System.Xml;

@@ -1,6 +1,5 @@
 using COSystemLib;
 using COSystemLib.Base;
-using COSystemLib.DataService.Implement;
 using System;
 using System.Data;
 using WyglClass;

@@ -1,5 +1,4 @@
 using COSystemLib.Base;
-using COSystemLib.DataService.Implement;
 using System;
 using WyglClass;
 

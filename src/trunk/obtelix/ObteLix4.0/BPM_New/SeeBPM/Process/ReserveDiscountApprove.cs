@@ -3,8 +3,7 @@ using System.Linq;
 using System.Text;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.ExcelProcess;
-using COSystemLib.DataBPM.DataBase;
+using COSystemLib;
 using System.Data;
 using System.IO;
 using System.Xml;
@@ -13,7 +12,6 @@ using System.Data.SqlClient;
 using ObteLix.XForm.SingContent;
 using Newtonsoft.Json;
 using System.Net.Mail;
-using PrideNex.ServiceProvider;
 
 namespace PrideNex.Process
 {

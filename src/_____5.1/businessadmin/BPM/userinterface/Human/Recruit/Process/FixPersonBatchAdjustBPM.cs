@@ -1,9 +1,9 @@
 using System;
 using System.Data;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.DBAccessLib;
 using System.Xml;
 using COSystemLib;
+using Ado = COSystemLib.Ado;
 using COSystemLib.Base;
 namespace PrideNex.Process
 {

@@ -6,7 +6,6 @@ using System.Xml;
 using COSystemLib;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
-using COSystemLib.DBAccessLib;
 
 namespace PrideNex.Process
 {

@@ -1,0 +1,9 @@
+namespace COSystemLib.Util
+{
+    /// <summary>
+    /// 编码
+    /// </summary>
+    public static class Encode
+    {
+    }
+}

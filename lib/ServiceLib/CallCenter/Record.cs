@@ -1,0 +1,44 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.Text;
+using COSystemLib;
+using COSystemLib.Base;
+
+namespace ServiceLib.CallCenter
+{
+    /// <summary>
+    /// 呼叫中心来电记录状态
+    /// </summary>
+    public enum RecordStatus
+    {
+        /// <summary>新建</summary>
+        Created = 0,
+        /// <summary>处理中</summary>
+        Processing = 1,
+        /// <summary>已完成</summary>
+        Complete = 2
+    }
+
+    /// <summary>
+    /// 呼叫中心来电记录：CRM_Record
+    /// </summary>
+    public class Record
+    {
+        /// <summary>
+        /// 按字段表保存记录
+        /// </summary>
+        public ReturnCode Save(Hashtable ht, long ID)
+        {
+            StringBuilder sb = new StringBuilder();
+            ParameterList pl = new ParameterList();
+            foreach (DictionaryEntry de in ht)
+            {
+                sb.Append(sb.Length == 0 ? "" : ",").Append(de.Key).Append("=@").Append(de.Key);
+                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
+            }
+            pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
+            return DataSource.Execute("UPDATE CRM_Record SET " + sb.ToString() + " WHERE ID=@ID", pl);
+        }
+    }
+}

@@ -1,0 +1,77 @@
+// 替身：SQL Server 及 ERP 数据库的简单替身（数据来自 DataSet XML 文件），连接
+using System;
+using System.Data;
+using System.Data.Common;
+using System.IO;
+
+namespace SqlServerStub
+{
+    /// <summary>
+    /// 连接串：Data Source=.;AttachDbFilename=数据文件或目录;Workstation ID=日志文件（相对 AppDomain 基目录）
+    /// </summary>
+    public sealed class StubConnection : DbConnection
+    {
+        private string connectionString = "";
+        private ConnectionState state = ConnectionState.Closed;
+
+        public StubConnection() { }
+        public StubConnection(string connectionString) { ConnectionString = connectionString; }
+
+        public override string ConnectionString
+        {
+            get { return connectionString; }
+            set { connectionString = value ?? ""; }
+        }
+
+        /// <summary>数据文件（.xml）或目录的完整路径</summary>
+        internal string DataPath { get { return getPath("AttachDbFilename"); } }
+        /// <summary>日志文件的完整路径，未配置时为 null</summary>
+        internal string JournalPath { get { return getPath("Workstation ID"); } }
+
+        private string getPath(string key)
+        {
+            var sb = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            object v;
+            if (!sb.TryGetValue(key, out v) || string.IsNullOrEmpty(Convert.ToString(v))) return null;
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Convert.ToString(v).Replace('\\', '/')));
+        }
+
+        public override string Database { get { return "ERP"; } }
+        public override string DataSource { get { return "."; } }
+        public override string ServerVersion { get { return "10.50.0000"; } }
+        public override ConnectionState State { get { return state; } }
+        public override void ChangeDatabase(string databaseName) { }
+        public override void Open() { state = ConnectionState.Open; }
+        public override void Close() { state = ConnectionState.Closed; }
+
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+        {
+            return new StubTransaction(this, isolationLevel);
+        }
+
+        protected override DbCommand CreateDbCommand()
+        {
+            return new StubCommand { Connection = this };
+        }
+    }
+
+    /// <summary>
+    /// 事务：提交、回滚都不做任何事（数据文件只读）
+    /// </summary>
+    public sealed class StubTransaction : DbTransaction
+    {
+        private readonly DbConnection connection;
+        private readonly IsolationLevel isolationLevel;
+
+        internal StubTransaction(DbConnection connection, IsolationLevel isolationLevel)
+        {
+            this.connection = connection;
+            this.isolationLevel = isolationLevel;
+        }
+
+        protected override DbConnection DbConnection { get { return connection; } }
+        public override IsolationLevel IsolationLevel { get { return isolationLevel; } }
+        public override void Commit() { }
+        public override void Rollback() { }
+    }
+}

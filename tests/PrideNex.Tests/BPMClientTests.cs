@@ -1,0 +1,177 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Runtime.CompilerServices;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using BPM;
+using BPM.Client;
+using Newtonsoft.Json.Linq;
+using Outside;
+using PrideNex.BPMGlobal;
+using PrideNex.Client;
+using Xunit;
+
+namespace PrideNex.Tests
+{
+    /// <summary>
+    /// 用 BPM 引擎替身（stubs/BPM.Client，状态在 BPMInstTasks、BPMInstProcSteps 等表中）的作业：
+    /// 待办列表、步骤处理动作、表单页的审批意见、事件代理（EventAgent）转发事件、购房折扣审批通过后发起使用确认流程
+    /// </summary>
+    public class BPMClientTests
+    {
+        static BPMClientTests()
+        {
+            // Bpm 的静态构造：初始化 System.Web 后保留测试的 .config
+            RuntimeHelpers.RunClassConstructor(typeof(Bpm).TypeHandle);
+            // 外部系统替身（127.0.0.1:8091，日志 App_Data/outside.journal）由 OutsideTests 启动
+            RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
+        }
+
+        public BPMClientTests()
+        {
+            Db.Reset();
+            // 任务 901：开始步骤已由张三提交，当前在李四处审批
+            Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "购房折扣审批流程", OwnerAccount = "zhangsan", State = "Running" });
+            Db.Add("BPMInstProcSteps", new { StepID = 9011, TaskID = 901, NodeName = "开始", HumanStep = 1, OwnerAccount = "zhangsan", HandlerAccount = "zhangsan", OwnerPositionID = 3, FinishAt = new DateTime(2026, 3, 1, 9, 30, 0), SelAction = "提交", Comments = "请审批" });
+            Db.Add("BPMInstProcSteps", new { StepID = 9012, TaskID = 901, NodeName = "销售经理审批", HumanStep = 1, OwnerAccount = "lisi", OwnerPositionID = 4 });
+            Db.Add("System_Users", new { UserID = 8, Account = "zhangsan", UserName = "张三", DepartmentID = 31 });
+            Db.Add("System_Users", new { UserID = 9, Account = "lisi", UserName = "李四", DepartmentID = 32 });
+            Db.Add("System_Department", new { DepartmentID = 31, DepartmentName = "销售部" });
+            Db.Add("System_Department", new { DepartmentID = 32, DepartmentName = "营销中心" });
+        }
+
+        /// <summary>在带会话的请求中运行（ERP 页面）</summary>
+        private static void InRequest(Action action)
+        {
+            HttpContext ctx = new HttpContext(new HttpRequest("Form.aspx", "http://127.0.0.1/Form.aspx", ""), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            ctx.Session["UserID"] = "9";
+            HttpContext.Current = ctx;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        [Fact]
+        public void TaskListLoadsTasksWithTheirCurrentHandler()
+        {
+            // NSTask.QueryMyTaskTable 查出的待办行
+            DataTable dt = new DataTable();
+            foreach (string c in "TaskID,StepID,ProcessName,StepName,OwnerAccount,AgentAccount,CreateAt,ReceiveAt,Description,Share,SerialNum,TimeoutFirstNotifyDate,TimeoutDeadline,TimeoutNotifyCount,UrgentLevel,Context".Split(','))
+                dt.Columns.Add(c);
+            dt.Rows.Add("901", "9012", "购房折扣审批流程", "销售经理审批", "zhangsan", null, "2026-03-01 09:00:00", "2026-03-01 09:30:00", "折扣申请", "0", "ZK001", null, null, "0", "2", "m");
+            NSBPMTaskListCollection list = new NSBPMTaskListCollection();
+
+            InRequest(() => list.Read(dt));
+
+            NSBPMTaskListItem item = Assert.Single(list);
+            Assert.Equal(9012, item.StepID);
+            Assert.Equal("销售经理审批", item.DisplayStepName);
+            Assert.Equal("李四", item.Extend.CurrStepHandleName);
+            Assert.Equal(1, item.Extend.IsNewMobile);
+            Assert.Contains("Text: SELECT * FROM BPMInstProcSteps WHERE TaskID=@TaskID | @TaskID=901", Db.Journal());
+        }
+
+        [Fact]
+        public void StepActionNamesTheStepsAction()
+        {
+            Db.Add("BPMInstProcSteps", new { StepID = 9013, TaskID = 902, NodeName = "财务审批", HumanStep = 1, SelAction = "同意", AgreeActionType = 2, FinishAt = new DateTime(2026, 3, 2) });
+            Db.Add("BPMInstProcSteps", new { StepID = 9014, TaskID = 902, NodeName = "总经理审批", HumanStep = 1, SelAction = "sysReject", FinishAt = new DateTime(2026, 3, 3) });
+            BPMConnection cn = new BPMConnection();
+            cn.Open(new CnnData("127.0.0.1", "lisi", "", 1580));
+            DataTable dtStep = COSystemLib.BPMWorkFlow.BPMUtility.FindHumanStepByTask(902);
+
+            BPMProcStep agreed = BPMProcStep.Load(cn, 9013);
+            Assert.Equal("同意修改意见", StepAction.GetStepActionName(dtStep, agreed));
+            Assert.Equal("Agree2.png", StepAction.GetStepActionIcon(dtStep, agreed));
+            BPMProcStep rejected = BPMProcStep.Load(cn, 9014);
+            Assert.Equal("拒绝", StepAction.GetStepActionName(dtStep, rejected));
+            Assert.Equal("Action-Reject", StepAction.GetStepActionClass(dtStep, rejected));
+        }
+
+        [Fact]
+        public void FormPageShowsEachFinishedStepsCommentsAtItsNode()
+        {
+            Page page = new Page();
+            HtmlForm form = new HtmlForm();
+            page.Controls.Add(form);
+            typeof(HtmlForm).GetMethod("OnInit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { EventArgs.Empty });
+            Label start = new Label();
+            start.Attributes["ProcessName"] = "开始";
+            Label manager = new Label();
+            manager.Attributes["ProcessName"] = "销售经理审批";
+            form.Controls.Add(start);
+            form.Controls.Add(manager);
+            string stepName = "";
+
+            InRequest(() => new FormProcess().SetProcessComments(new BPMConnection(), page, "购房折扣审批流程", "901", ref stepName));
+
+            Assert.Contains("销售部--张三--(2026-03-01 09:30)", start.Text);
+            Assert.Contains("请审批", start.Text);
+            Assert.Contains("营销中心--李四--(处理中...)", manager.Text);
+        }
+        [Fact]
+        public void EventAgentForwardsTheEventWithTheTaskFormAndItsRefusalStopsTheStep()
+        {
+            string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
+            Db.Add("BPMInstTasks", new { TaskID = 903, ProcessName = "事件代理流程", State = "Running" });
+            Db.Add("BPMSysProcessTables", new { ProcessName = "事件代理流程", TableName = "BPM_事件代理单" });
+            Db.Add("BPM_事件代理单", new { TaskID = 903, Title = "维修申请" });
+            Db.Add("WF_EventAgent", new { ProcessName = "事件代理流程", EventName = "Reject", Enable = 1, SysCode = "v10", API = "api/event", StateSync = 1, Auth = 0 });
+            File.WriteAllText(outside, "");
+
+            JObject r = Bpm.Fire("Reject", "事件代理流程", 903, 9031, "", "fromBPM=true");
+
+            Assert.True((bool)r["ok"], (string)r["message"]);
+            string[] received = File.ReadAllLines(outside);
+            JObject sent = JObject.Parse(received[Array.IndexOf(received, "== POST /v10/api/event") + 1]);
+            Assert.Equal("Reject", (string)sent["currEvent"]);
+            Assert.Equal(903, (int)sent["TaskID"]);
+            string form = Encoding.UTF8.GetString(Convert.FromBase64String((string)sent["requestBody"]));
+            Assert.Contains("<BPM_事件代理单>", form);
+            Assert.Contains("<Title>维修申请</Title>", form);
+            Assert.Contains("INSERT INTO BPM_EventBusinessOpLog", Db.Journal());
+
+            OutsideServer.Refuse = true;
+            try
+            {
+                r = Bpm.Fire("Reject", "事件代理流程", 903, 9031, "", "fromBPM=true");
+            }
+            finally
+            {
+                OutsideServer.Refuse = false;
+            }
+            Assert.False((bool)r["ok"]);
+        }
+
+        [Fact]
+        public void ApprovedSpecialDiscountStartsTheUseConfirmProcess()
+        {
+            Db.Add("Sales_DiscountApprove", new { TaskID = 901, DraftPerson = "张三", DraftAccount = "zhangsan", PrecinctID = 5, PrecinctName = "东苑", HouseID = 0, HouseName = "", CustomerID = 77, CustomerName = "王五", DiscountSpecial = 2000 });
+
+            JObject r = Bpm.Fire("Approved", "购房折扣审批流程", 901, 9012, "", "fromBPM=true");
+
+            Assert.True((bool)r["ok"], (string)r["message"]);
+            string journal = Db.Journal();
+            Assert.Contains("INSERT INTO BPMInstTasks(TaskID,ProcessName,OwnerAccount,CreateAt,State) VALUES(@TaskID,@ProcessName,@OwnerAccount,@CreateAt,@State) | @TaskID=902; @ProcessName=购房特殊折扣使用确认流程", journal);
+            Assert.Contains("| @StepID=9013; @TaskID=902; @ProcessName=购房特殊折扣使用确认流程; @NodeName=开始", journal);
+            Assert.Contains("INSERT INTO Sales_BPM_DiscountUseConfirm(TaskID,ProjectName,ProjectID,Title,", journal);
+            Assert.Contains("@DiscountApproveTaskID=901", journal);
+            Assert.Contains("@DiscountApplyAmount=2000", journal);
+            // 新任务的开始步骤改为原申请人（UpdateOwner）
+            Assert.Contains("SET OwnerPosition = @OwnerPosition,OwnerAccount = @OwnerAccount WHERE TaskID = @TaskID END | @TaskID=902", journal);
+        }
+    }
+}

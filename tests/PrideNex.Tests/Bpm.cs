@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Web;
+using System.Web.SessionState;
+using Newtonsoft.Json.Linq;
+using PrideNex.Web;
+
+namespace PrideNex.Tests
+{
+    /// <summary>
+    /// 在带会话（Session["UserID"]）的 HttpContext 中调用 BPM 服务（BPMService.ashx 的同一代码）
+    /// </summary>
+    public static class Bpm
+    {
+        /// <summary>会话中的当前用户</summary>
+        public const string UserID = "8";
+
+        static Bpm()
+        {
+            // Mono 的 System.Web 初始化（HttpRuntime）时把 ConfigurationManager 换成网站配置（只认 web.config），
+            // 测试进程中便读不到本程序的 .config（appSettings、DbProviderFactories）；初始化后换回原来的
+            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object client = ConfigurationManager.AppSettings != null && configSystem != null ? configSystem.GetValue(null) : null;
+            RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
+            if (client != null)
+                configSystem.SetValue(null, client);
+        }
+
+        /// <summary>
+        /// 触发流程事件，例如 Bpm.Fire("Reject", "报事审批流程", 12, 3, form, "fromBPM=true")；
+        /// args 为 "名=值"（fromBPM, Method, IsFinished, isSaved, isBatchApproved, fromStepID, toStepIDs, toStepName, userid）。
+        /// 返回应答：{"ok":true,"result":..} / {"ok":true,"RCode":..,"RMsg":..} / {"ok":false,"message":..}
+        /// </summary>
+        public static JObject Fire(string eventName, string processName, int taskId, int stepId, string body, params string[] args)
+        {
+            NameValueCollection nv = new NameValueCollection();
+            foreach (string a in args)
+            {
+                int i = a.IndexOf('=');
+                nv[a.Substring(0, i)] = a.Substring(i + 1);
+            }
+            string answer = null;
+            InRequest(() => answer = BPMService.Fire(eventName, processName, taskId, stepId, nv, body));
+            return JObject.Parse(answer);
+        }
+
+        /// <summary>
+        /// 在带会话的 HttpContext（Session["UserID"] = Bpm.UserID）中执行 action
+        /// </summary>
+        public static void InRequest(Action action)
+        {
+            HttpContext ctx = new HttpContext(new HttpRequest("BPMService.ashx", "http://127.0.0.1/BPMService.ashx", ""), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            ctx.Session["UserID"] = UserID;
+            HttpContext.Current = ctx;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        /// <summary>
+        /// 表单XML：&lt;XForm&gt;&lt;Header&gt;&lt;Method&gt;..&lt;/Method&gt;&lt;/Header&gt;&lt;FormData&gt;&lt;表名&gt;&lt;列&gt;值..，
+        /// 例如 Bpm.Form("BPM_报事审批单", new { ID = 5, Remark = "x" })；多个表依次给出 表名, 行, 表名, 行 ...
+        /// </summary>
+        public static string Form(params object[] tablesAndRows)
+        {
+            string data = "";
+            for (int i = 0; i + 1 < tablesAndRows.Length; i += 2)
+            {
+                string cols = string.Concat(tablesAndRows[i + 1].GetType().GetProperties()
+                    .Select(p => string.Format("<{0}>{1}</{0}>", p.Name, SecurityElement.Escape(System.Convert.ToString(p.GetValue(tablesAndRows[i + 1], null), System.Globalization.CultureInfo.InvariantCulture)))));
+                data += string.Format("<{0}>{1}</{0}>", tablesAndRows[i], cols);
+            }
+            return "<XForm><Header><Method>Post</Method></Header><FormData>" + data + "</FormData></XForm>";
+        }
+    }
+}
