@@ -79,6 +79,9 @@ namespace PrideNex.Tests
             Assert.True((bool)r["ok"], (string)r["message"]);
             Assert.Equal("", (string)r["result"]);
             Assert.Contains("== POST /step\n{\"taskId\":12,\"stepId\":\"3\",\"flowState\":\"1\",\"sendType\":0}", Received());
+            // 删除任务：通知步骤状态 3（TaskDelete 须覆盖基类事件，BPM 服务才会调用）
+            Assert.Equal("", (string)Bpm.Fire("TaskDelete", "招标流程", 12, 3, "", "fromBPM=true")["result"]);
+            Assert.Contains("\"flowState\":\"3\"", Received());
 
             OutsideServer.Refuse = true;
             r = Bpm.Fire("Reject", "招标流程", 12, 3, "", "fromBPM=true");

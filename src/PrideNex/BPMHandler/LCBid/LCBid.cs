@@ -103,7 +103,7 @@ namespace PrideNex.Process
             return rc.Code.Equals((int)PubEnumBOFramework.CodeValue.SUCCESS) ? "" : rc.Summary;
         }
 
-        public virtual string TaskDelete(bool fromBPM)
+        public override string TaskDelete(bool fromBPM)
         {
             ReturnCode rc = new ReturnCode();
             try
