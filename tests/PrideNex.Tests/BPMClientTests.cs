@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Runtime.CompilerServices;
@@ -65,23 +66,21 @@ namespace PrideNex.Tests
         }
 
         [Fact]
-        public void TaskListLoadsTasksWithTheirCurrentHandler()
+        public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
         {
-            // NSTask.QueryMyTaskTable 查出的待办行
-            DataTable dt = new DataTable();
-            foreach (string c in "TaskID,StepID,ProcessName,StepName,OwnerAccount,AgentAccount,CreateAt,ReceiveAt,Description,Share,SerialNum,TimeoutFirstNotifyDate,TimeoutDeadline,TimeoutNotifyCount,UrgentLevel,Context".Split(','))
-                dt.Columns.Add(c);
-            dt.Rows.Add("901", "9012", "购房折扣审批流程", "销售经理审批", "zhangsan", null, "2026-03-01 09:00:00", "2026-03-01 09:30:00", "折扣申请", "0", "ZK001", null, null, "0", "2", "m");
-            NSBPMTaskListCollection list = new NSBPMTaskListCollection();
+            // 替身按 FROM 后第一张表（BPMInstProcSteps）答待办查询：任务的列也放在步骤行上
+            Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", AgentAccount = "", ProcessName = "付款审批流程", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Description = "付款申请", Share = 0, SerialNum = "FK001", UrgentLevel = 2, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
+            NSBPMTaskListCollection list = null;
 
-            InRequest(() => list.Read(dt));
+            InRequest(() => list = new NSTask().QueryMyTask("lisi"));
 
-            NSBPMTaskListItem item = Assert.Single(list);
-            Assert.Equal(9012, item.StepID);
-            Assert.Equal("销售经理审批", item.DisplayStepName);
+            Assert.Equal(new[] { 9012, 9021 }, list.Select(i => i.StepID).OrderBy(i => i));
+            NSBPMTaskListItem item = list.Single(i => i.StepID == 9021);
+            Assert.Equal("付款申请", item.Description);
+            Assert.Equal(2, item.Extend.UrgentLevel);
             Assert.Equal("李四", item.Extend.CurrStepHandleName);
             Assert.Equal(1, item.Extend.IsNewMobile);
-            Assert.Contains("Text: SELECT * FROM BPMInstProcSteps WHERE TaskID=@TaskID | @TaskID=901", Db.Journal());
+            Assert.Contains("Text: SELECT * FROM BPMInstProcSteps WHERE TaskID=@TaskID | @TaskID=902", Db.Journal());
         }
 
         [Fact]
@@ -122,6 +121,7 @@ namespace PrideNex.Tests
             Assert.Contains("请审批", start.Text);
             Assert.Contains("营销中心--李四--(处理中...)", manager.Text);
         }
+
         [Fact]
         public void EventAgentForwardsTheEventWithTheTaskFormAndItsRefusalStopsTheStep()
         {

@@ -1,0 +1,150 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using Outside;
+using Xunit;
+
+namespace PrideNex.Tests
+{
+    /// <summary>
+    /// 其余测试未触发的流程处理类：经 BPM 服务触发主事件，查数据库替身日志、外部系统替身日志或应答
+    /// </summary>
+    public class HandlerTests3
+    {
+        private const int TaskID = 12;
+        /// <summary>存储过程模板的参数（任务 12 在步骤 3 结束，会话用户 8）</summary>
+        private const string SP = " | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8";
+
+        public HandlerTests3()
+        {
+            Db.Reset();
+        }
+
+        private static void Ok(JObject r)
+        {
+            Assert.True((bool)r["ok"], (string)r["message"]);
+        }
+
+        /// <summary>日志中有一行依次含 pattern 以 "*" 分开的各段</summary>
+        private static void Journaled(string pattern)
+        {
+            string journal = Db.Journal();
+            string[] parts = pattern.Split('*');
+            Assert.True(journal.Split('\n').Any(line =>
+            {
+                int at = 0;
+                foreach (string part in parts)
+                {
+                    at = line.IndexOf(part, at, StringComparison.Ordinal);
+                    if (at < 0) return false;
+                    at += part.Length;
+                }
+                return true;
+            }), "日志中没有 " + pattern + "\n" + journal);
+        }
+
+        [Theory]
+        [InlineData("退认筹审批流程", "Post", "0", "1", "Proc: Sales_SmallReserveQuitApprove_BPM_CustomBusiness" + SP)]
+        [InlineData("墓位施工流程", "Post", "0", "1", "Proc: CustomerService_TombConstruction_BPM_CustomBusiness" + SP)]
+        [InlineData("墓型施工流程", "Post", "0", "1", "Proc: EngineeringManagement_TombPatternConstruction_BPM_CustomBusiness" + SP)]
+        [InlineData("决策数据填报审批流程", "Post", "0", "1", "Text: update BPM_Decision_DataFillIn set ItemStatus=2 where TaskID = 12")]
+        [InlineData("工作联系单", "Save", "1", "0", "update BPMInstProcSteps set FinishAt = getdate() where StepID = @stepid insert into BPMInstRouting*| @stepid=3")]
+        public void CustomBusinessWritesItsBusiness(string process, string method, string isSaved, string isFinished, string expected)
+        {
+            Ok(Bpm.Fire("DoCustomBusiness", process, TaskID, 3, Bpm.Form(), "fromBPM=true", "Method=" + method, "isSaved=" + isSaved, "IsFinished=" + isFinished));
+            Journaled(expected);
+        }
+
+        [Fact]
+        public void ManagerMonthReport_LogsTheActionAndLinksTheReportAtPostThenSetsSumsAtProcess()
+        {
+            Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Post", "isSaved=0", "IsFinished=0"));
+            Journaled("INSERT INTO Sales_ManagerMonth_OpLog(UserID, TaskID, OpTime)*| @UserID=8; @TaskID=12");
+            Journaled("Proc: Sales_BPM_ManagerMonth_SetTaskID | @TaskID=12");
+            Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=0"));
+            Journaled("Proc: Sales_BPM_ManagerMonth_SetSumAndItemID | @TaskID=12");
+        }
+
+        [Fact]
+        public void Transfer_ApprovedRunsBusinessCode1003()
+        {
+            Db.Add("System_Users", new { UserID = 30, Account = "zhang", IsDifficulty = 1 });
+            JObject r = Bpm.Fire("Approved", "人员调动流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_人员调动\":{\"UserID\":\"30\",\"Account\":\"zhang\",\"调动日期\":\"2026-06-01\"}}");
+            Ok(r);
+            Assert.Equal("0000", (string)r["RCode"]);
+            Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=1003; @Status=1; @UserID=8");
+        }
+
+        [Fact]
+        public void ShouldChargeDiscountV10_FinishedReportsApprovalToV10AndAnswersItsRefusal()
+        {
+            // 外部系统替身由 OutsideTests 启动（V10 地址 System_ParamValue 303500166/2，见 web/App_Data/outside.xml）
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
+            string received = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
+            File.WriteAllText(received, "");
+            Db.Add("Wygl_BPM_ShouldChargeDiscount", new { RefTaskID = 3001, IsPass = 0, TaskID });
+            Ok(Bpm.Fire("DoCustomBusiness", "V10减免流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1"));
+            Assert.Contains("== POST /v10/api/owner/discountProcess/remote/call/systemDiscountApproval\n{\"taskSerialNumber\":3001,\"approvalState\":1,\"procInstID\":\"12\"}", File.ReadAllText(received));
+
+            OutsideServer.Refuse = true;
+            try
+            {
+                Assert.Equal("外部系统拒绝：/v10/api/owner/discountProcess/remote/call/systemDiscountApproval", (string)Bpm.Fire("Reject", "V10减免流程", TaskID, 3, "", "fromBPM=true")["result"]);
+            }
+            finally
+            {
+                OutsideServer.Refuse = false;
+            }
+        }
+
+        [Fact]
+        public void DevelopImportProcess_FinishedInPartitionModeClosesTheImportAndRunsItsProc()
+        {
+            // 分区库 1（种子 System_ParamValue 90100585/1）即主库替身
+            InPartitionMode(() => Ok(Bpm.Fire("DoCustomBusiness", "地产支付导入确认流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1")));
+            Journaled("UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 2 WHERE TaskID = 12");
+            Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness" + SP);
+        }
+
+        [Fact]
+        public void DevelopImportProcess_BatchApprovedLastStepPushesCarParkChargesToSmartCommunity()
+        {
+            // 智慧社区地址 System_ParamValue 90100914/1（outside.xml），外部系统替身由 OutsideTests 启动
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
+            string received = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
+            File.WriteAllText(received, "");
+            Db.Add("Wygl_DevelopImportProcess_BPM_CustomBusiness", new { R = "0|成功" });
+            Db.Add("Charge_DevelopCarCharge", new { ID = 77, ActualChargeSum = 150.5, CarNum = "浙A12345", HouseShortName = "1-P01", HouseID = 501, PrecinctID = 3, CalcStartDate = "2026-12-01", CalcEndDate = "2026-12-31" });
+            InPartitionMode(() => Ok(Bpm.Fire("StepBtachApproved", "地产支付导入确认流程", TaskID, 3, "", "IsFinished=1")));
+            Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8");
+            string posted = File.ReadAllText(received);
+            Assert.Contains("== POST /community/api/parkinglotapp/chargeOnline\n", posted);
+            Assert.Contains("\"money\":15050,\"chargeType\":\"MONTH\",\"chargeNum\":1,\"carNum\":\"浙A12345\",\"carportCode\":\"\",\"carportErpId\":\"501\",\"chargeMode\":9,\"validEndTime\":\"2026-12-31\",\"validStartDate\":\"2026-12-01\"", posted);
+            Journaled("Proc: Wygl_ParkingCloud_PostData | @PostType=0; @HouseID=501; @ChargeType=3; @IsDelete=0; @BusinessID=77");
+        }
+
+        /// <summary>
+        /// 分区模式（appSettings UsingDBAccess=1，测试配置为 0）下执行 action。Mono 每次读 AppSettings 都从配置节新建只读集合，
+        /// 故暂时改写 ConfigurationManager 所用配置（Mono 的 ClientConfigurationSystem）中的配置节，事后复原
+        /// </summary>
+        private static void InPartitionMode(Action action)
+        {
+            object configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration config = (Configuration)configSystem.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configSystem, null);
+            KeyValueConfigurationElement setting = ((AppSettingsSection)config.GetSection("appSettings")).Settings["UsingDBAccess"];
+            string old = setting.Value;
+            setting.Value = "1";
+            try
+            {
+                action();
+            }
+            finally
+            {
+                setting.Value = old;
+            }
+        }
+    }
+}
