@@ -5,7 +5,7 @@ using Xunit;
 namespace PrideNex.Tests
 {
     /// <summary>
-    /// 只用 COSystemLib、不在 /work/coord/half1.txt、half2.txt 中的流程处理类：经 BPM 服务（Bpm.Fire）触发主事件，查数据库替身日志
+    /// 只用 COSystemLib、不在 HandlerTests1、HandlerTests2 中的流程处理类：经 BPM 服务（Bpm.Fire）触发主事件，查数据库替身日志
     /// </summary>
     public class HandlerTests
     {
