@@ -291,13 +291,23 @@ namespace Outside
                 return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><soap:Fault><faultcode>soap:Server</faultcode><faultstring>"
                     + SecurityElement("外部系统拒绝：" + name) + "</faultstring></soap:Fault></soap:Body></soap:Envelope>";
             }
-            if (name.StartsWith("Down"))
+            // 附件的内容取其文件名（filename / fileId / FileName）的 UTF-8 字节；分段下载读完后不再带结果
+            XmlElement file = (XmlElement)(call["filename"] ?? call["fileId"] ?? call["FileName"]);
+            byte[] content = Encoding.UTF8.GetBytes(file == null ? "" : file.InnerText);
+            if (name == "DownloadFileLength")
             {
-                inner = "<" + name + "Result></" + name + "Result>" + (name == "DownloadFile" ? "" : "<filelen>0</filelen>");
+                inner = "<" + name + "Result>" + content.Length + "</" + name + "Result>";
             }
-            else if (name == "DownloadFileLength")
+            else if (name == "DownloadFile")
             {
-                inner = "<" + name + "Result>0</" + name + "Result>";
+                inner = "<" + name + "Result>" + Convert.ToBase64String(content) + "</" + name + "Result>";
+            }
+            else if (name.StartsWith("Down"))
+            {
+                int offset = call["offset"] == null ? 0 : int.Parse(call["offset"].InnerText);
+                int buflen = call["buflen"] == null ? content.Length : int.Parse(call["buflen"].InnerText);
+                inner = (offset < content.Length ? "<" + name + "Result>" + Convert.ToBase64String(content, offset, Math.Min(buflen, content.Length - offset)) + "</" + name + "Result>" : "")
+                    + "<filelen>" + content.Length + "</filelen>";
             }
             else if (name == "TotalSatisfyRate" || name == "CallDuration")
             {

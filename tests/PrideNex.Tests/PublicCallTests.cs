@@ -3,13 +3,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
 using COSystemLib.Ado;
-using COSystemLib.BPMWorkFlow;
 using Outside;
+using PrideNex.OUProviders;
 using PrideNex.Process;
 using Xunit;
 
@@ -27,23 +28,18 @@ namespace PrideNex.Tests
         static PublicCallTests()
         {
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", bin);
+            AppDomain.CurrentDomain.SetData(".appPath", bin.TrimEnd('/') + "/");
+            // 测试进程中的网站配置（见 Bpm）
+            RuntimeHelpers.RunClassConstructor(typeof(Bpm).TypeHandle);
             // 相对路径的系统参数（附件目录）以网站目录为准，同网站启动（web/Global.asax）
-//CWD
-            try
-            {
-                // 外部系统替身开在种子地址的端口（web/App_Data/outside.xml）
-                //OutsideServer.Start(18091, outside);
-            }
-            catch (System.Net.Sockets.SocketException)
-            {
-                // 已由 OutsideTests 启动
-            }
+            Directory.SetCurrentDirectory(bin);
+            // 外部系统替身开在种子地址的端口（web/App_Data/outside.xml）
+            OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100804", "7")).Port, outside);
         }
 
         public PublicCallTests()
         {
-            //Db.Reset();
+            Db.Reset();
             File.WriteAllText(outside, "");
             OutsideServer.Refuse = false;
         }
@@ -95,24 +91,195 @@ namespace PrideNex.Tests
             }
         }
 
+        private static string Received()
+        {
+            return File.ReadAllText(outside);
+        }
+
+        /// <summary>等后台任务写下 text（最多 10 秒）</summary>
+        private static void WaitFor(Func<string> journal, string text)
+        {
+            for (int i = 0; i < 100 && !journal().Contains(text); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Contains(text, journal());
+        }
+
+        [Fact]
+        public void QuickWordsAreReadAddedAndChangedPerUser()
+        {
+            Db.Add("BPM_Sys_UserQuickWords", new { ID = 1, Content = "同意", OrderID = 0, CreateUserID = 8, CreateDate = "2026-01-02" });
+            Db.Add("BPM_Sys_UserQuickWords", new { ID = 2, Content = "不同意", OrderID = 0, CreateUserID = 9, CreateDate = "2026-01-02" });
+            UserQuickWords words = new UserQuickWords();
+            Assert.Equal(new[] { "同意" }, words.Query(8).Select(w => w.Content));
+            Assert.Equal(100, words.Add("已阅", 8).Code);
+            Assert.Equal(100, words.UpdateContent(1, "同意。").Code);
+            Assert.Contains("insert into BPMDB..BPM_Sys_UserQuickWords(Content,OrderID,CreateUserID)values(@Content,0,@CreateUserID) | @Content=已阅; @CreateUserID=8", Db.Journal());
+            Assert.Contains("update BPMDB..BPM_Sys_UserQuickWords set Content=@Content where ID=@ID | @Content=同意。; @ID=1", Db.Journal());
+        }
+
+        [Fact]
+        public void HabitProcessesAreKeptPerUser()
+        {
+            Db.Add("HabitProcessConfig", new { ID = 3, BpmVersion = "v5", UserID = "8", ProcessName = "请假申请", CreateAt = "2026-01-02" });
+            Db.Add("BPMInstDrafts", new { DraftID = "d1", Comments = "草稿批注" });
+            ProcessHabit habit = new ProcessHabit();
+            Assert.Equal("请假申请", habit.GetHabitProcess("8", 12).Rows[0]["ProcessName"]);
+            Assert.Equal(0, habit.GetHabitProcess("9", 12).Rows.Count);
+            Assert.Equal("草稿批注", habit.GetDraftsComments("d1"));
+            Assert.Equal("", habit.SetCommonProcess("8", "出差申请", "出差", "v5"));
+            Assert.Contains("INSERT INTO BPMDB..HabitProcessConfig ([BpmVersion],[UserID],[ProcessName],[ProcessDescription],[CreateAt]) VALUES (@BpmVersion,@UserID,@ProcessName,@ProcessDescription,GETDATE());", Db.Journal());
+            Assert.Contains("@BpmVersion=v5; @UserID=8; @ProcessName=出差申请; @ProcessDescription=出差", Db.Journal());
+            habit.DelCommonProcess(new List<string>());
+            Assert.DoesNotContain("DELETE", Db.Journal());
+            habit.DelCommonProcess(new List<string> { "3", "4" });
+            Assert.Contains("DELETE BPMDB..HabitProcessConfig WHERE ID IN (@ID0,@ID1) | @ID0=3; @ID1=4", Db.Journal());
+        }
+
         [Fact]
         public void SSOTokenIsCheckedByTheWorkFlowService()
         {
-            string v = Environment.GetEnvironmentVariable("V"); string a = v;
-            if (v == "1") new Page().Open();
-            if (v == "2" || v == "3") HttpContext.Current = new HttpContext(new HttpRequest(v == "2" ? "BPMService.ashx" : "Page.aspx", "http://127.0.0.1/" + (v == "2" ? "BPMService.ashx" : "Page.aspx"), ""), new HttpResponse(new StringWriter()));
-            if (v == "4") { new Page().Open(); HttpContext.Current = null; new Page().Open(); }
-            if (v == "5") { Bpm.Fire("Approved", "x", 12, 3, "", "fromBPM=true"); new Page().Open(); }
-            string b = System.Configuration.ConfigurationManager.AppSettings["DbProviderName"];
-            Activator.CreateInstance(typeof(LCWebService).Assembly.GetType("PrideNex.BPMAttach.Attach"));
-            string c = System.Configuration.ConfigurationManager.AppSettings["DbProviderName"];
-            Assert.True(LCWebService.CheckSSOTokenByUserCode("zhangsan", "tok-1"), a + "|" + b + "|" + c);
-            Assert.Contains("<token xsi:type=\"xsd:string\">tok-1</token><user_id xsi:type=\"xsd:string\">zhangsan</user_id>", File.ReadAllText(outside));
+            new Page().Open();
+            Assert.True(LCWebService.CheckSSOTokenByUserCode("zhangsan", "tok-1"));
+            Assert.Contains("<token xsi:type=\"xsd:string\">tok-1</token><user_id xsi:type=\"xsd:string\">zhangsan</user_id>", Received());
 
             Assert.False(LCWebService.CheckSSOTokenByUserCode("zhangsan", ""));
             Assert.Contains("单点登录验证失败！（user：zhangsan，ssotoken：）", Db.Journal());
             Assert.False(LCWebService.CheckSSOTokenByUserCode("zhangsan", "error-token"));
             Assert.Contains("单点登录验证失败！（返回值：1，说明：外部系统拒绝：checkSSOTokenXml，帐号：zhangsan）", Db.Journal());
+        }
+
+        [Fact]
+        public void UploadedDocumentIsSavedOnDiskOrInOSS()
+        {
+            string dir = Path.Combine(bin, "App_Data", "formfile");
+            Directory.CreateDirectory(dir);
+            HttpPostedFile file = new Page("合同.doc", Encoding.UTF8.GetBytes("合同正文")).Open().Request.Files[0];
+            Assert.Equal("0-保存成功！", Attachment.SaveDoc(file, dir, "合同.doc", "f-new").Summary);
+            Assert.Equal("合同正文", File.ReadAllText(Path.Combine(dir, "合同.doc")));
+
+            Db.Add("YZAppAttachment", new { FileID = "f-oss", Name = "合同.doc", Ext = ".doc", OSS = 1 });
+            Assert.Equal("oss-保存成功！", Attachment.SaveDoc(file, dir, "合同.doc", "f-oss").Summary);
+            Assert.Contains("Update YZAppAttachment WITH(ROWLOCK) Set URL=@URL,Size=@Size,BucketName=@BucketName,Endpoint=@Endpoint where FileID=@FileID | @FileID=f-oss; @URL=Flow/" + DateTime.Now.ToString("yyyyMM") + "/f-oss", Db.Journal());
+
+            Assert.Equal(-100, Attachment.SaveDoc(file, Path.Combine(dir, "没有的目录"), "合同.doc", "f-new").Code);
+        }
+
+        [Fact]
+        public void AttachmentIsDownloadedFromTheAttachmentFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(bin, "App_Data", "attachment"));
+            File.WriteAllText(Path.Combine(bin, "App_Data", "attachment", "f-local.txt"), "附件内容");
+            Db.Add("YZAppAttachment", new { FileID = "f-local", Name = "说明.txt", Ext = ".txt", OSS = 0, URL = "f-local.txt" });
+            Page page = new Page();
+            page.Open();
+            BPMUpDownFile.DownloadBPMAttachment("f-local");
+            Assert.Equal("附件内容", Encoding.UTF8.GetString(page.Output.ToArray()));
+            Assert.Contains("Content-Disposition: attachment;filename=" + HttpUtility.UrlEncode("说明.txt"), page.Headers);
+
+            File.WriteAllText(Path.Combine(bin, "App_Data", "attachment", "f-local2.txt"), "附件二");
+            Db.Add("YZAppAttachment", new { FileID = "f-local2", Name = "说明二.txt", Ext = ".txt", OSS = 0, URL = "f-local2.txt" });
+            page = new Page();
+            BPMUpDownFile.DownloadZip("f-local,f-local2", page.Open().Response, false);
+            Assert.StartsWith("PK", Encoding.UTF8.GetString(page.Output.ToArray()));
+            Assert.Contains("说明二.txt", Encoding.UTF8.GetString(page.Output.ToArray()));
+
+            // 工作流的附件经附件服务分段下载（90100580/1），读完为止
+            page = new Page();
+            page.Open();
+            BPMUpDownFile.DownFile("12", "流程附件.doc", "2026");
+            Assert.Equal("流程附件.doc", Encoding.UTF8.GetString(page.Output.ToArray()));
+            Assert.Contains("<offset>" + Encoding.UTF8.GetByteCount("流程附件.doc") + "</offset>", Received());
+
+            new Page().Open();
+            Assert.Equal("文件不存在！", Assert.Throws<Exception>(() => BPMUpDownFile.DownloadBPMAttachment("没有的附件")).Message);
+        }
+
+        [Fact]
+        public void NTKODocumentFolderIsUnderTheSite()
+        {
+            new Page().Open();
+            Assert.Equal(Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data/formfile/"), NTKOOffice.ServerPath);
+            Assert.True(Directory.Exists(NTKOOffice.ServerPath));
+        }
+
+        [Fact]
+        public void AutoPostIsConfigured()
+        {
+            AutoPostTask task = new AutoPostTask();
+            Hashtable ht = new Hashtable { { "ProcessType", "请假申请,出差申请" }, { "IsEnable", "是" } };
+            Assert.Equal(100, task.Add(ht).Code);
+            Assert.Contains("@ProcessType_0=请假申请; @ProcessType_1=出差申请", Db.Journal());
+
+            Db.Add("Proc_BPMProcessAutoPost_Query", new { Total = 1 });
+            Db.Add("Proc_BPMProcessAutoPost_Query_2", new { ID = 1, ProcessType = "请假申请" });
+            long total;
+            Assert.Equal("请假申请", task.Query(new Hashtable { { "PageIndex", 1 } }, out total).Rows[0]["ProcessType"]);
+            Assert.Equal(1, total);
+            Assert.Equal(0, task.IsRepeat("请假申请"));
+            Db.Add("BPM_ProcessAutoPost", new { ID = 1, ProcessType = "请假申请" });
+            Assert.Equal(1, task.IsRepeat("请假申请"));
+        }
+
+        [Fact]
+        public void DueAutoPostStartsTheProcessForEachReceiver()
+        {
+            new AutoPostTask().Execute();
+            Assert.Equal("", Received());
+
+            Db.Add("BPM_ProcessAutoPost", new { ID = 1, ProcessType = "请假申请", MainTableName = "BPM_请假单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
+                DateUnit = "Y", FrequencyM = DateTime.Now.Month, DatePoint = DateTime.Now.Hour + ":00", ReceiverRoles = "3", IsEnable = "是" });
+            Db.Add("System_RoleUser", new { RoleID = 3, UserID = 8, PID = 1, ReceiverUserID = 8, ReceiverAccount = "lisi", ReceiverUserName = "李四", ResultMsg = "未发送", PostResult = 0, PostDate = DateTime.Now });
+            Db.Add("BPMSysProcessNodes", new { ProcessName = "请假申请", ProcessVersion = "2.0", NodeName = "开始" });
+            new AutoPostTask().Execute();
+            WaitFor(Db.Journal, "@Summary=[请假申请]");
+            Assert.Contains("update BPM_ProcessAutoPost set LastPostDate = GETDATE() where ID = @ID | @ID=1", Db.Journal());
+            Assert.Contains("== POST /bpm/BPMSite/XMLService/PostForServer.aspx?NWExID=", Received());
+            Assert.Contains("<ProcessName>请假申请</ProcessName><ProcessVersion>2.0</ProcessVersion>", Received());
+            Assert.Contains("<BPM_请假单>", Received());
+            Assert.Contains("<Account>lisi</Account>", Received());
+            Assert.Contains("<UserName>李四</UserName>", Received());
+        }
+
+        [Fact]
+        public void AutoRejectedBorrowingsAreReportedToTheArchiveSystem()
+        {
+            Db.Add("Proc_FileFlow_AutoRejected", new { TaskID = 12, uuid = "u-1" });
+            Db.Add("Proc_FileFlow_AutoRejected", new { TaskID = 13, uuid = "" });
+            new FileUse().AutoRejected();
+            Assert.Contains("== POST /archive/token", Received());
+            Assert.Contains("\"serviceCode\":\"NSOA001\"", Received());
+            Assert.Contains("\"uuid\":\"u-1\",\n\"pass\":\"0\"", Received());
+            Assert.Single(Received().Split(new[] { "== POST /archive/service" }, StringSplitOptions.None).Skip(1));
+            Assert.Contains("taskid=12;发送审批结果(自动拒绝)返回信息:", Db.Journal());
+        }
+
+        [Fact]
+        public void ChangedAccountIsRenamedInTheBPMTasks()
+        {
+            Db.Add("System_Users", new { UserID = 108, Account = "lisi", UserName = "李四" });
+            SystemUsers users = new SystemUsers();
+            new SystemUserChangeListener(users);
+            users.UpdateAccount("108", "lisi");
+            Assert.DoesNotContain("BPMInstTasks", Db.Journal());
+            users.UpdateAccount("108", "lisi2");
+            Assert.Contains("update BPMDB..BPMInstTasks set OwnerAccount=@NewAccount where OwnerAccount=@OldAccount", Db.Journal());
+            Assert.Contains("update BPMDB..BPMInstProcSteps set HandlerAccount=@NewAccount where HandlerAccount=@OldAccount", Db.Journal());
+            Assert.Contains("| @NewAccount=lisi2; @OldAccount=lisi", Db.Journal());
+        }
+
+        [Fact]
+        public void CallCentreFiguresComeFromTheCallCentreService()
+        {
+            new Page().Open();
+            CallCenter center = new CallCenter();
+            DateTime begin = new DateTime(2026, 1, 1), end = new DateTime(2026, 1, 31);
+            Assert.Equal(0, center.TotalSatisfyRate(begin, end, "WG1"));
+            Assert.Contains("<strWGId>WG1</strWGId>", Received());
+            Assert.NotNull(center.CallEveryDayNum(begin, end, "WG1"));
+
+            OutsideServer.Refuse = true;
+            Assert.Equal(100, center.TotalSatisfyRate(begin, end, "WG1"));
+            Assert.Equal(0, center.CallDuration(begin, end, "WG1"));
         }
     }
 }

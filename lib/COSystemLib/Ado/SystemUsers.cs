@@ -102,6 +102,22 @@ namespace COSystemLib.Ado
         }
 
         /// <summary>
+        /// 修改用户账号，成功后触发 UserChangeEvent（旧账号、新账号）
+        /// </summary>
+        public ReturnCode UpdateAccount(string userID, string newAccount)
+        {
+            findByUser(userID);
+            string oldAccount = PublicFuction.CNullToStr(fieldByName("Account"));
+            ParameterList pl = new ParameterList();
+            pl.addParameter("@Account", SqlDbType.VarChar, 50, newAccount);
+            pl.addParameter("@UserID", SqlDbType.BigInt, 0, userID);
+            ReturnCode rc = DataSource.Execute("UPDATE System_Users SET Account = @Account WHERE UserID = @UserID", pl);
+            if (rc.Code == 100 && oldAccount != "" && oldAccount != newAccount && UserChangeEvent != null)
+                UserChangeEvent(this, new UserChangeEventArgs { OldAccount = oldAccount, NewAccount = newAccount });
+            return rc;
+        }
+
+        /// <summary>
         /// 多个账号（逗号分隔）换成用户ID（逗号分隔）
         /// </summary>
         public string GetUserIdsByAccount(string accounts)
