@@ -5,7 +5,6 @@ using COSystemLib.Base;
 using COSystemLib.Log;
 using System.Security.Cryptography;
 using BPM;
-using BPM.Constant;
 using COSystemLib.BPMWorkFlow;
 using COSystemLib.Ado;
 using BPM.Client;

@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Text;
 using COSystemLib.Ado;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,14 +28,9 @@ namespace BudgetManageLib
         /// <param name="TaskID">任务ID</param>
         /// <param name="StepID">步骤ID</param>
         /// <param name="BillType">单据类型：0 采购</param>
-        /// <returns>平台返回码，0000 成功；未配置平台地址时返回空</returns>
-        public static string SendBPMStep(BPMStepInfoEntity entity, long TaskID, string StepID, int BillType)
+        public static void SendBPMStep(BPMStepInfoEntity entity, long TaskID, string StepID, int BillType)
         {
-            string url = new SystemParamValue().getParamValue("9010050005", "1");
-            if (string.IsNullOrEmpty(url))
-            {
-                return "";
-            }
+            string url = new SystemParamValue().getParamValue("9010050005", "1") + "/ns-face-finance/service";
             TimeSpan timestamp = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0); //时间戳
             JArray request = new JArray(new JObject(new JProperty("Request", new JObject(
                 new JProperty("Head", new JObject(
@@ -51,18 +44,10 @@ namespace BudgetManageLib
                     new JProperty("sucStatus", entity.sucStatus),
                     new JProperty("BillType", BillType)))))));
 
-            using (WebClient client = new WebClient())
+            JObject data = (JObject)JArray.Parse(DoHttpPost.DoPostJson(request.ToString(Formatting.None), url))[0]["Response"]["Data"];
+            if ((string)data["NWRespCode"] != "0000")
             {
-                client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = "application/json;charset=utf-8";
-                string response = client.UploadString(url.TrimEnd('/') + "/ns-face-finance/service", request.ToString(Formatting.None));
-                JArray result = JArray.Parse(response);
-                string code = (string)result[0]["Response"]["Data"]["NWRespCode"];
-                if (code != "0000")
-                {
-                    throw new Exception("预算平台接收步骤信息失败：" + (string)result[0]["Response"]["Data"]["NWErrMsg"]);
-                }
-                return code;
+                throw new Exception("预算平台接收步骤信息失败：" + (string)data["NWErrMsg"]);
             }
         }
     }

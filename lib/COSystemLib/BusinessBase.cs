@@ -5,18 +5,15 @@ namespace COSystemLib
     /// </summary>
     public class BusinessBase
     {
-        /// <summary>
-        /// 业务主表名
-        /// </summary>
-        protected string TableName;
-
         public BusinessBase()
         {
         }
 
+        /// <summary>
+        /// tableName：业务主表名
+        /// </summary>
         public BusinessBase(string tableName)
         {
-            TableName = tableName;
         }
     }
 }

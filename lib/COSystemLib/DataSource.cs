@@ -94,7 +94,7 @@ namespace COSystemLib
                 using (DbCommand cmd = conn.CreateCommand())
                 {
                     // 传入的 SqlConnection 只取其连接串（分区服务器），统一走同一个提供程序
-                    conn.ConnectionString = sqlConn != null ? sqlConn.ConnectionString : PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]);
+                    conn.ConnectionString = sqlConn != null ? sqlConn.ConnectionString : SysConfig.ConnectionString;
                     cmd.CommandText = text;
                     cmd.CommandType = type;
                     if (timeout > 0) cmd.CommandTimeout = timeout;
@@ -158,7 +158,7 @@ namespace COSystemLib
                 string name = baseName;
                 for (int n = 1; Array.IndexOf(map, t.Columns.IndexOf(name), 0, i) >= 0; n++)
                     name = baseName + n;
-                if (!t.Columns.Contains(name)) t.Columns.Add(name, reader.GetFieldType(i) ?? typeof(object));
+                if (!t.Columns.Contains(name)) t.Columns.Add(name, reader.GetFieldType(i));
                 map[i] = t.Columns.IndexOf(name);
             }
             object[] values = new object[map.Length];

@@ -10,7 +10,6 @@ namespace COSystemLib
         /// </summary>
         public string GetReplacedMessage(string message)
         {
-            if (message == null) return "";
             if (message.Contains("PRIMARY KEY") || message.Contains("UNIQUE KEY") || message.Contains("duplicate key"))
                 return "数据已存在，不能重复保存！";
             if (message.Contains("REFERENCE") || message.Contains("FOREIGN KEY"))

@@ -98,49 +98,12 @@ namespace PrideNexControl
 
         /// <summary>意见字体颜色</summary>
         public Color FontColor { get; set; }
-
-        protected override void RenderContents(System.Web.UI.HtmlTextWriter writer)
-        {
-            writer.Write(ProcessCommentsText);
-        }
     }
 
     /// <summary>
     /// 审批意见签名框（V2）
     /// </summary>
-    public class XObteLixSignV2 : WebControl
+    public class XObteLixSignV2 : XObteLixSign
     {
-        /// <summary>
-        /// 部门显示方式
-        /// </summary>
-        public enum FontTypeEnum
-        {
-            /// <summary>显示完整部门</summary>
-            FullDepartment,
-            /// <summary>只显示最后一级部门</summary>
-            LastDepartment,
-            /// <summary>不显示部门</summary>
-            NoDepartment
-        }
-
-        /// <summary>对应的流程步骤名称</summary>
-        public string ProcessName { get; set; }
-
-        /// <summary>可以签署意见的步骤名称，逗号分隔</summary>
-        public string CanSelectStepNames { get; set; } = "";
-
-        /// <summary>审批意见内容（HTML）</summary>
-        public string ProcessCommentsText { get; set; } = "";
-
-        /// <summary>部门显示方式</summary>
-        public FontTypeEnum FontType { get; set; }
-
-        /// <summary>意见字体颜色</summary>
-        public Color FontColor { get; set; }
-
-        protected override void RenderContents(System.Web.UI.HtmlTextWriter writer)
-        {
-            writer.Write(ProcessCommentsText);
-        }
     }
 }

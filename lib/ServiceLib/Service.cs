@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
-using System.Text;
+using System.Linq;
 using COSystemLib;
 using COSystemLib.Base;
 
@@ -76,11 +76,7 @@ namespace ServiceLib
             {
                 throw new Exception(rc.Summary);
             }
-            if (dt.Rows.Count == 0)
-            {
-                return 0;
-            }
-            return PublicFuction.CNullToInt64(dt.Rows[0][0]);
+            return dt.Rows.Count > 0 ? PublicFuction.CNullToInt64(dt.Rows[0][0]) : 0;
         }
 
         /// <summary>
@@ -88,15 +84,9 @@ namespace ServiceLib
         /// </summary>
         public ReturnCode UpdateService(long ID, Hashtable ht)
         {
-            StringBuilder sb = new StringBuilder();
-            ParameterList pl = new ParameterList();
-            foreach (DictionaryEntry de in ht)
-            {
-                sb.Append(sb.Length == 0 ? "" : ",").Append(de.Key).Append("=@").Append(de.Key);
-                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
-            }
+            ParameterList pl = PublicFunction.Hashtable2PlNoTrans(ht);
             pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-            return DataSource.Execute("UPDATE SR_Services SET " + sb.ToString() + " WHERE ID=@ID", pl);
+            return DataSource.Execute("UPDATE SR_Services SET " + string.Join(",", ht.Keys.Cast<object>().Select(k => k + "=@" + k)) + " WHERE ID=@ID", pl);
         }
     }
 }

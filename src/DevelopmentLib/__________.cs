@@ -12,7 +12,6 @@ using BudgetManageLib;
 using System.Web;
 using Obtelix.MessageCenter.Bus;
 using Obtelix.MessageCenter.Model;
-using Obtelix.MessageCenter.BusInterface;
 using WyglClass.Charge;
 
 namespace PrideNex.Process

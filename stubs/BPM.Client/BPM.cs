@@ -42,22 +42,16 @@ namespace BPM
     }
 
     /// <summary>
-    /// 连接 BPM 服务器的参数：服务器、帐号、密码、端口
+    /// 连接 BPM 服务器的参数（替身只用帐号）
     /// </summary>
     public class CnnData
     {
         public CnnData(string server, string account, string password, int port)
         {
-            Server = server;
             Account = account;
-            Password = password;
-            Port = port;
         }
 
-        public string Server { get; private set; }
         public string Account { get; private set; }
-        public string Password { get; private set; }
-        public int Port { get; private set; }
     }
 
     /// <summary>
@@ -89,12 +83,10 @@ namespace BPM
     }
 
     /// <summary>
-    /// 可打包的列表：新建项、加入项
+    /// 可打包的列表
     /// </summary>
     public interface IPackableCollection
     {
-        IPackableItem GetNewItem();
-        void InterAdd(IPackableItem value);
     }
 
     /// <summary>
@@ -110,17 +102,6 @@ namespace BPM
     public class BPMObjectNameCollection : List<string>
     {
     }
-}
-
-// 只被 using 引入、src 未使用其类型的命名空间（留一个内部类型，使命名空间存在于程序集中）
-namespace BPM.Constant
-{
-    internal static class NamespaceDoc { }
-}
-
-namespace BPM.BPM_Interface
-{
-    internal static class NamespaceDoc { }
 }
 
 namespace BPM.WF

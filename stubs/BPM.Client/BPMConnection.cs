@@ -1,12 +1,11 @@
 // 替身：BPM 引擎（FlowPortal）客户端 SDK 的简单替身——连接。BPM 服务器不在此处：引擎状态在引擎自己的表中，
-// 经 System.Data 读写（连接串 appSettings["ConnectionString_BPM"]，提供程序 appSettings["DbProviderName"]）
+// 经 COSystemLib.BPMWorkFlow.BPMDataSource 读写（连接串 appSettings["ConnectionString_BPM"]，提供程序同 DataSource）
 using System;
-using System.Configuration;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
 using System.Web;
 using COSystemLib.Base;
+using COSystemLib.BPMWorkFlow;
 
 namespace BPM.Client
 {
@@ -69,12 +68,7 @@ namespace BPM.Client
         internal DataTable Query(string sql, params object[] args)
         {
             DataTable dt = new DataTable();
-            using (DbConnection cn = Connect())
-            using (DbCommand cmd = Command(cn, sql, args))
-            using (DbDataReader reader = cmd.ExecuteReader())
-            {
-                dt.Load(reader);
-            }
+            BPMDataSource.Query(sql, Params(args), dt);
             return dt;
         }
 
@@ -83,11 +77,7 @@ namespace BPM.Client
         /// </summary>
         internal void Execute(string sql, params object[] args)
         {
-            using (DbConnection cn = Connect())
-            using (DbCommand cmd = Command(cn, sql, args))
-            {
-                cmd.ExecuteNonQuery();
-            }
+            BPMDataSource.Execute(sql, Params(args));
         }
 
         /// <summary>
@@ -100,27 +90,14 @@ namespace BPM.Client
             return dt.Rows.Count > 0 && dt.Columns.Contains("UserName") ? PublicFuction.CNullToStr(dt.Rows[0]["UserName"]) : account;
         }
 
-        private static DbConnection Connect()
+        private static ParameterList Params(object[] args)
         {
-            DbProviderFactory factory = DbProviderFactories.GetFactory(ConfigurationManager.AppSettings["DbProviderName"] ?? "System.Data.SqlClient");
-            DbConnection cn = factory.CreateConnection();
-            cn.ConnectionString = PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString_BPM"]);
-            cn.Open();
-            return cn;
-        }
-
-        private static DbCommand Command(DbConnection cn, string sql, object[] args)
-        {
-            DbCommand cmd = cn.CreateCommand();
-            cmd.CommandText = sql;
+            ParameterList pl = new ParameterList();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
-                DbParameter p = cmd.CreateParameter();
-                p.ParameterName = (string)args[i];
-                p.Value = args[i + 1] ?? DBNull.Value;
-                cmd.Parameters.Add(p);
+                pl.addParameter((string)args[i], args[i + 1]);
             }
-            return cmd;
+            return pl;
         }
 
         /// <summary>行中某列的值，没有该列时为 null</summary>

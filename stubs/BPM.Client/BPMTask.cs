@@ -99,8 +99,6 @@ namespace BPM.Client
     /// </summary>
     public class BPMTask
     {
-        public int TaskID { get; private set; }
-
         /// <summary>
         /// 打开任务，没有时抛 BPMException
         /// </summary>
@@ -110,7 +108,6 @@ namespace BPM.Client
             {
                 throw new BPMException("任务不存在：" + taskID);
             }
-            TaskID = taskID;
         }
 
         /// <summary>

@@ -26,13 +26,6 @@ namespace XFormDesigner.Framework
 namespace XFormDesigner.Framework.Web.UI
 {
     /// <summary>
-    /// 表单文本框
-    /// </summary>
-    public class XTextBox : System.Web.UI.WebControls.TextBox
-    {
-    }
-
-    /// <summary>
     /// 表单下拉框
     /// </summary>
     public class XDropDownList : System.Web.UI.WebControls.DropDownList

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 using System.Xml;
 using Formatting = Newtonsoft.Json.Formatting;
 using Newtonsoft.Json.Linq;
@@ -54,15 +53,6 @@ namespace Outside
             l.Start();
             listener = l;
             l.BeginGetContext(OnContext, l);
-        }
-
-        public static void Stop()
-        {
-            if (listener != null)
-            {
-                listener.Close();
-                listener = null;
-            }
         }
 
         private static void OnContext(IAsyncResult ar)
@@ -123,7 +113,7 @@ namespace Outside
                         }
                         break;
                     default:
-                        answer = Json(system, path, body, ctx.Request.QueryString, error);
+                        answer = Json(system, path, body, error);
                         break;
                 }
             }
@@ -141,7 +131,7 @@ namespace Outside
             ctx.Response.Close();
         }
 
-        private static string Json(string system, string path, string body, System.Collections.Specialized.NameValueCollection query, bool error)
+        private static string Json(string system, string path, string body, bool error)
         {
             string refusal = "外部系统拒绝：" + path;
             JObject o = new JObject();
@@ -184,7 +174,6 @@ namespace Outside
                     if (path.EndsWith("/token"))
                     {
                         // OAuth2 client_credentials
-                        System.Collections.Specialized.NameValueCollection form = HttpUtility.ParseQueryString(body);
                         if (error)
                         {
                             o["error"] = "invalid_client";
@@ -193,16 +182,10 @@ namespace Outside
                         else
                         {
                             o["access_token"] = Guid.NewGuid().ToString("N");
-                            o["expires_in"] = "7200";
-                            o["state"] = form["state"];
                         }
                         return o.ToString(Formatting.None);
                     }
-                    JObject meta = (JObject)JObject.Parse(body)["meta"];
                     JObject answerMeta = new JObject();
-                    answerMeta["ver"] = meta["ver"];
-                    answerMeta["serviceCode"] = meta["serviceCode"];
-                    answerMeta["state"] = meta["state"];
                     answerMeta["respCode"] = error ? "9999" : "0000";
                     answerMeta["respMsg"] = error ? refusal : "成功";
                     o["meta"] = answerMeta;
@@ -218,14 +201,11 @@ namespace Outside
                         else
                         {
                             o["access_token"] = Guid.NewGuid().ToString("N");
-                            o["expires_in"] = 7200;
                         }
                         return o.ToString(Formatting.None);
                     }
                     o["errcode"] = error ? "1" : "0";
                     o["errmsg"] = error ? refusal : "";
-                    o["successful"] = error ? "false" : "true";
-                    o["requestid"] = JObject.Parse(body)["requestid"];
                     return o.ToString(Formatting.None);
                 case "weaver":
                     o["operResult"] = error ? "0" : "1";

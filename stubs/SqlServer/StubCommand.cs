@@ -41,12 +41,7 @@ namespace SqlServerStub
             return select ? -1 : 1;
         }
 
-        public override object ExecuteScalar()
-        {
-            bool select;
-            DataTable[] tables = Run(out select);
-            return tables.Length > 0 && tables[0].Rows.Count > 0 && tables[0].Columns.Count > 0 ? tables[0].Rows[0][0] : null;
-        }
+        public override object ExecuteScalar() { throw new NotSupportedException(); }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {

@@ -14,9 +14,6 @@ namespace SqlServerStub
         private string connectionString = "";
         private ConnectionState state = ConnectionState.Closed;
 
-        public StubConnection() { }
-        public StubConnection(string connectionString) { ConnectionString = connectionString; }
-
         public override string ConnectionString
         {
             get { return connectionString; }
@@ -44,34 +41,11 @@ namespace SqlServerStub
         public override void Open() { state = ConnectionState.Open; }
         public override void Close() { state = ConnectionState.Closed; }
 
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
-        {
-            return new StubTransaction(this, isolationLevel);
-        }
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) { throw new NotSupportedException(); }
 
         protected override DbCommand CreateDbCommand()
         {
             return new StubCommand { Connection = this };
         }
-    }
-
-    /// <summary>
-    /// 事务：提交、回滚都不做任何事（数据文件只读）
-    /// </summary>
-    public sealed class StubTransaction : DbTransaction
-    {
-        private readonly DbConnection connection;
-        private readonly IsolationLevel isolationLevel;
-
-        internal StubTransaction(DbConnection connection, IsolationLevel isolationLevel)
-        {
-            this.connection = connection;
-            this.isolationLevel = isolationLevel;
-        }
-
-        protected override DbConnection DbConnection { get { return connection; } }
-        public override IsolationLevel IsolationLevel { get { return isolationLevel; } }
-        public override void Commit() { }
-        public override void Rollback() { }
     }
 }

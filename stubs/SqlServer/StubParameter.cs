@@ -32,9 +32,6 @@ namespace SqlServerStub
 
         public override int Count { get { return items.Count; } }
         public override object SyncRoot { get { return ((ICollection)items).SyncRoot; } }
-        public override bool IsFixedSize { get { return false; } }
-        public override bool IsReadOnly { get { return false; } }
-        public override bool IsSynchronized { get { return false; } }
 
         public override int Add(object value) { items.Add((DbParameter)value); return items.Count - 1; }
         public override void AddRange(Array values) { foreach (object v in values) Add(v); }

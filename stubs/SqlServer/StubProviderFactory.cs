@@ -11,16 +11,5 @@ namespace SqlServerStub
         public static readonly StubProviderFactory Instance = new StubProviderFactory();
 
         public override DbConnection CreateConnection() { return new StubConnection(); }
-        public override DbCommand CreateCommand() { return new StubCommand(); }
-        public override DbParameter CreateParameter() { return new StubParameter(); }
-        public override DbDataAdapter CreateDataAdapter() { return new StubDataAdapter(); }
-        public override DbConnectionStringBuilder CreateConnectionStringBuilder() { return new DbConnectionStringBuilder(); }
-    }
-
-    /// <summary>
-    /// 数据适配器：DbDataAdapter.Fill 通过 SelectCommand 取数
-    /// </summary>
-    public sealed class StubDataAdapter : DbDataAdapter
-    {
     }
 }

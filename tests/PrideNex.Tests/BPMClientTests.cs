@@ -1,12 +1,9 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Runtime.CompilerServices;
-using System.Web;
-using System.Web.SessionState;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
@@ -30,13 +27,12 @@ namespace PrideNex.Tests
         {
             // Bpm 的静态构造：初始化 System.Web 后保留测试的 .config
             RuntimeHelpers.RunClassConstructor(typeof(Bpm).TypeHandle);
-            // 外部系统替身（127.0.0.1:8091，日志 App_Data/outside.journal）由 OutsideTests 启动
-            RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
         }
 
         public BPMClientTests()
         {
             Db.Reset();
+            Db.ResetOutside();
             // 任务 901：开始步骤已由张三提交，当前在李四处审批
             Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "购房折扣审批流程", OwnerAccount = "zhangsan", State = "Running" });
             Db.Add("BPMInstProcSteps", new { StepID = 9011, TaskID = 901, NodeName = "开始", HumanStep = 1, OwnerAccount = "zhangsan", HandlerAccount = "zhangsan", OwnerPositionID = 3, FinishAt = new DateTime(2026, 3, 1, 9, 30, 0), SelAction = "提交", Comments = "请审批" });
@@ -47,24 +43,6 @@ namespace PrideNex.Tests
             Db.Add("System_Department", new { DepartmentID = 32, DepartmentName = "营销中心" });
         }
 
-        /// <summary>在带会话的请求中运行（ERP 页面）</summary>
-        private static void InRequest(Action action)
-        {
-            HttpContext ctx = new HttpContext(new HttpRequest("Form.aspx", "http://127.0.0.1/Form.aspx", ""), new HttpResponse(new StringWriter()));
-            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
-                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            ctx.Session["UserID"] = "9";
-            HttpContext.Current = ctx;
-            try
-            {
-                action();
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
-        }
-
         [Fact]
         public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
         {
@@ -72,7 +50,7 @@ namespace PrideNex.Tests
             Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", AgentAccount = "", ProcessName = "付款审批流程", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Description = "付款申请", Share = 0, SerialNum = "FK001", UrgentLevel = 2, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
             NSBPMTaskListCollection list = null;
 
-            InRequest(() => list = new NSTask().QueryMyTask("lisi"));
+            Bpm.InRequest(() => list = new NSTask().QueryMyTask("lisi"), "9");
 
             Assert.Equal(new[] { 9012, 9021 }, list.Select(i => i.StepID).OrderBy(i => i));
             NSBPMTaskListItem item = list.Single(i => i.StepID == 9021);
@@ -115,7 +93,7 @@ namespace PrideNex.Tests
             form.Controls.Add(manager);
             string stepName = "";
 
-            InRequest(() => new FormProcess().SetProcessComments(new BPMConnection(), page, "购房折扣审批流程", "901", ref stepName));
+            Bpm.InRequest(() => new FormProcess().SetProcessComments(new BPMConnection(), page, "购房折扣审批流程", "901", ref stepName), "9");
 
             Assert.Contains("销售部--张三--(2026-03-01 09:30)", start.Text);
             Assert.Contains("请审批", start.Text);
@@ -125,17 +103,15 @@ namespace PrideNex.Tests
         [Fact]
         public void EventAgentForwardsTheEventWithTheTaskFormAndItsRefusalStopsTheStep()
         {
-            string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
             Db.Add("BPMInstTasks", new { TaskID = 903, ProcessName = "事件代理流程", State = "Running" });
             Db.Add("BPMSysProcessTables", new { ProcessName = "事件代理流程", TableName = "BPM_事件代理单" });
             Db.Add("BPM_事件代理单", new { TaskID = 903, Title = "维修申请" });
             Db.Add("WF_EventAgent", new { ProcessName = "事件代理流程", EventName = "Reject", Enable = 1, SysCode = "v10", API = "api/event", StateSync = 1, Auth = 0 });
-            File.WriteAllText(outside, "");
 
             JObject r = Bpm.Fire("Reject", "事件代理流程", 903, 9031, "", "fromBPM=true");
 
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            string[] received = File.ReadAllLines(outside);
+            Bpm.Ok(r);
+            string[] received = Db.Received().Split('\n');
             JObject sent = JObject.Parse(received[Array.IndexOf(received, "== POST /v10/api/event") + 1]);
             Assert.Equal("Reject", (string)sent["currEvent"]);
             Assert.Equal(903, (int)sent["TaskID"]);
@@ -159,12 +135,13 @@ namespace PrideNex.Tests
         [Fact]
         public void ApprovedSpecialDiscountStartsTheUseConfirmProcess()
         {
-            Db.Add("Sales_DiscountApprove", new { TaskID = 901, DraftPerson = "张三", DraftAccount = "zhangsan", PrecinctID = 5, PrecinctName = "东苑", HouseID = 0, HouseName = "", CustomerID = 77, CustomerName = "王五", DiscountSpecial = 2000 });
+            Db.Add("Sales_DiscountApprove", new { TaskID = 901, DraftPerson = "张三", DraftAccount = "zhangsan", PrecinctID = 5, PrecinctName = "东苑", HouseID = 0, HouseName = "1-101", CustomerID = 77, CustomerName = "王五", DiscountSpecial = 2000 });
 
             JObject r = Bpm.Fire("Approved", "购房折扣审批流程", 901, 9012, "", "fromBPM=true");
 
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             string journal = Db.Journal();
+            Assert.Contains("Proc: Sales_DiscountApprove_BPM_Approved | @TaskID=901", journal);
             Assert.Contains("INSERT INTO BPMInstTasks(TaskID,ProcessName,OwnerAccount,CreateAt,State) VALUES(@TaskID,@ProcessName,@OwnerAccount,@CreateAt,@State) | @TaskID=902; @ProcessName=购房特殊折扣使用确认流程", journal);
             Assert.Contains("| @StepID=9013; @TaskID=902; @ProcessName=购房特殊折扣使用确认流程; @NodeName=开始", journal);
             Assert.Contains("INSERT INTO Sales_BPM_DiscountUseConfirm(TaskID,ProjectName,ProjectID,Title,", journal);
@@ -172,6 +149,10 @@ namespace PrideNex.Tests
             Assert.Contains("@DiscountApplyAmount=2000", journal);
             // 新任务的开始步骤改为原申请人（UpdateOwner）
             Assert.Contains("SET OwnerPosition = @OwnerPosition,OwnerAccount = @OwnerAccount WHERE TaskID = @TaskID END | @TaskID=902", journal);
+            // 同时在第三方 OA 发起
+            Assert.Contains("== POST /oa/TestConnection\n", Db.Received());
+            Assert.Contains("== POST /oa/DoStartProcess\n", Db.Received());
+            Assert.Contains("\"Title\":\"折扣使用确认：1-101 王五\"", Db.Received());
         }
     }
 }

@@ -16,7 +16,7 @@ namespace PrideNex.Tests
         public void EventReachesRegisteredHandlerWithSessionUser()
         {
             var r = Bpm.Fire("Approved", "延期签约审批流程", 12, 3, Bpm.Form("BPM_延期签约审批", new { ID = 1 }), "fromBPM=true");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.Contains("Proc: Sales_ReserveDelaySignApprove_BPM_Approved | @TaskID=12; @UserID=" + Bpm.UserID, Db.Journal());
         }
 

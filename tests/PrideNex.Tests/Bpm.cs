@@ -50,16 +50,18 @@ namespace PrideNex.Tests
             return JObject.Parse(answer);
         }
 
-        /// <summary>
-        /// 在带会话的 HttpContext（Session["UserID"] = Bpm.UserID）中执行 action
-        /// </summary>
-        public static void InRequest(Action action)
+        /// <summary>应答为成功</summary>
+        public static void Ok(JObject r)
         {
-            HttpContext ctx = new HttpContext(new HttpRequest("BPMService.ashx", "http://127.0.0.1/BPMService.ashx", ""), new HttpResponse(new StringWriter()));
-            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
-                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            ctx.Session["UserID"] = UserID;
-            HttpContext.Current = ctx;
+            Xunit.Assert.True((bool)r["ok"], (string)r["message"]);
+        }
+
+        /// <summary>
+        /// 在带会话的 HttpContext（Session["UserID"] = userId，默认 Bpm.UserID）中执行 action
+        /// </summary>
+        public static void InRequest(Action action, string userId = UserID)
+        {
+            HttpContext.Current = WithSession(new HttpContext(new HttpRequest("BPMService.ashx", "http://127.0.0.1/BPMService.ashx", ""), new HttpResponse(new StringWriter())), userId);
             try
             {
                 action();
@@ -68,6 +70,15 @@ namespace PrideNex.Tests
             {
                 HttpContext.Current = null;
             }
+        }
+
+        /// <summary>给请求加上会话，Session["UserID"] = userId</summary>
+        public static HttpContext WithSession(HttpContext ctx, string userId = UserID)
+        {
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            ctx.Session["UserID"] = userId;
+            return ctx;
         }
 
         /// <summary>
@@ -83,6 +94,17 @@ namespace PrideNex.Tests
                     .Select(p => string.Format("<{0}>{1}</{0}>", p.Name, SecurityElement.Escape(System.Convert.ToString(p.GetValue(tablesAndRows[i + 1], null), System.Globalization.CultureInfo.InvariantCulture)))));
                 data += string.Format("<{0}>{1}</{0}>", tablesAndRows[i], cols);
             }
+            return "<XForm><Header><Method>Post</Method></Header><FormData>" + data + "</FormData></XForm>";
+        }
+
+        /// <summary>表单XML："表/列=值/列=值"，多个表以 ";" 分隔（用于 InlineData）</summary>
+        public static string Form(string spec)
+        {
+            string data = string.Concat(spec.Split(';').Where(t => t != "").Select(t =>
+            {
+                string[] p = t.Split('/');
+                return "<" + p[0] + ">" + string.Concat(p.Skip(1).Select(c => string.Format("<{0}>{1}</{0}>", c.Split('=')[0], SecurityElement.Escape(c.Substring(c.IndexOf('=') + 1))))) + "</" + p[0] + ">";
+            }));
             return "<XForm><Header><Method>Post</Method></Header><FormData>" + data + "</FormData></XForm>";
         }
     }

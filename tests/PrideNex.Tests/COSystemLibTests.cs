@@ -12,10 +12,14 @@ namespace PrideNex.Tests
     /// </summary>
     public class COSystemLibTests
     {
+        public COSystemLibTests()
+        {
+            Db.Reset();
+        }
+
         [Fact]
         public void TimeoutOperatorReport_ListsOperatorsOfItsProc()
         {
-            Db.Reset();
             Db.Add("BPM_TimeoutOperator_Query", new { UserName = "张三", Account = "zhangs", ProcessName = "请假流程", TimeoutTaskCount = 3, TotalTimeoutTaskCount = 5 });
 
             var items = new TimeoutOperatorReport().GetReportData("2026-01-01", "2026-01-31", "12");
@@ -29,7 +33,6 @@ namespace PrideNex.Tests
         [Fact]
         public void TimeoutTaskDetailReport_ListsOverdueTasks()
         {
-            Db.Reset();
             Db.Add("BPM_TimeoutTaskDetail_Query", new { TaskID = 901, ProcessName = "请假流程", NodeName = "部门经理", TimeoutHour = 30, TimeoutDay = 1.25m, ReceiveAt = new DateTime(2026, 1, 5, 9, 0, 0) });
 
             var item = Assert.Single(new TimeoutTaskDetailReport().GetReportData("12"));
@@ -42,7 +45,6 @@ namespace PrideNex.Tests
         [Fact]
         public void Business2BPM_QueriesTheProcessesOfABusiness()
         {
-            Db.Reset();
             Db.Add("HR_BPM_Query", new { TaskID = 31, ProcessName = "入职流程" });
             Db.Add("WF_BusinessUserBPM", new { ID = 1, BusinessCode = 1006, BusinessID = 77, TaskID = 31 });
             Db.Add("WF_BusinessUserBPM", new { ID = 2, BusinessCode = 1006, BusinessID = 78, TaskID = 32 });
@@ -59,8 +61,6 @@ namespace PrideNex.Tests
         [Fact]
         public void ComplaintDailyReport_ReadsAreaSummaryAndTheFormRowsOfTheTask()
         {
-            Db.Reset();
-            Db.Add("System_ParamValue", new { ParamTypeID = 100801, ParamValueID = 2, ParamValueName = "BPM数据库", ParamValue = "BPMDB" });
             Db.Add("BPM_ComplaintDailySummaryByArea", new { AreaName = "一区", ComplaintCount = 4 });
             Db.Add("BPM_ComplaintDailyReport_AreaDetail", new { TaskID = 55, AreaName = "一区" });
             Db.Add("BPM_ComplaintDailyReport_AreaDetail", new { TaskID = 56, AreaName = "二区" });
@@ -77,7 +77,6 @@ namespace PrideNex.Tests
         [Fact]
         public void ProjectExtend_GetRecInfo_BuildsTheRecommendationJson()
         {
-            Db.Reset();
             Db.Add("ProjectExpand_Recommend", new { RecID = 7, ProjectName = "东区地块" });
             Db.Add("ProjectExpand_RecommendPosition", new { RecID = 7, Longitude = "120.1", Latitude = "30.2", Type = "1", Tips = "入口" });
 

@@ -2,6 +2,9 @@ using System;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using COSystemLib.Ado;
+using Outside;
 
 // 测试共用同一份数据文件和日志，不能并行
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +19,10 @@ namespace PrideNex.Tests
     {
         private static readonly string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "zz_test.xml");
         private static readonly string journalFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "erp.journal");
+        private static readonly string outsideFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
+
+        /// <summary>主库（测试配置的 ConnectionString，已加密），分区服务器参数 90100585 用</summary>
+        public const string MainConn = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApYpFkMWNwdqCs=";
 
         /// <summary>删除上一个测试加的行，清空日志</summary>
         public static void Reset()
@@ -46,6 +53,41 @@ namespace PrideNex.Tests
         public static string Journal()
         {
             return File.Exists(journalFile) ? File.ReadAllText(journalFile) : "";
+        }
+
+        /// <summary>日志中有一行依次含 pattern 以 "*" 分开的各段</summary>
+        public static void Journaled(string pattern)
+        {
+            string journal = Journal();
+            string[] parts = pattern.Split('*');
+            Xunit.Assert.True(journal.Split('\n').Any(line =>
+            {
+                int at = 0;
+                foreach (string part in parts)
+                {
+                    at = line.IndexOf(part, at, StringComparison.Ordinal);
+                    if (at < 0) return false;
+                    at += part.Length;
+                }
+                return true;
+            }), "日志中没有 " + pattern + "\n" + journal);
+        }
+
+        /// <summary>
+        /// 外部系统替身（stubs/Outside）开在种子地址的端口（web/App_Data/outside.xml：127.0.0.1:8091），本进程已启动时沿用；
+        /// 清空其日志 App_Data/outside.journal，恢复正常应答
+        /// </summary>
+        public static void ResetOutside()
+        {
+            OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100804", "7")).Port, outsideFile);
+            File.WriteAllText(outsideFile, "");
+            OutsideServer.Refuse = false;
+        }
+
+        /// <summary>ResetOutside 以来外部系统替身收到的请求</summary>
+        public static string Received()
+        {
+            return File.ReadAllText(outsideFile);
         }
     }
 }

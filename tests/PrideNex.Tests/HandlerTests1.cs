@@ -1,16 +1,11 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Security;
-using COSystemLib.Ado;
 using Newtonsoft.Json.Linq;
-using Outside;
 using Xunit;
 
 namespace PrideNex.Tests
 {
     /// <summary>
-    /// 流程处理类（按路径排序的前一半）：经 BPM 服务触发主事件，查数据库替身日志或应答。
+    /// 流程处理类（按路径排序的前一半，及其余几个结束时的节点自定义方法）：经 BPM 服务触发主事件，查数据库替身日志或应答。
     /// 替身答 SELECT 时给整行（不按所选列、不算别名），种子行按处理类读的列名给出
     /// </summary>
     public class HandlerTests1
@@ -24,26 +19,10 @@ namespace PrideNex.Tests
             Db.Reset();
         }
 
-        /// <summary>表单XML："表/列=值/列=值"，多个表以 ";" 分隔</summary>
-        private static string Form(string spec)
-        {
-            string data = string.Concat(spec.Split(';').Where(t => t != "").Select(t =>
-            {
-                string[] p = t.Split('/');
-                return "<" + p[0] + ">" + string.Concat(p.Skip(1).Select(c => string.Format("<{0}>{1}</{0}>", c.Split('=')[0], SecurityElement.Escape(c.Substring(c.IndexOf('=') + 1))))) + "</" + p[0] + ">";
-            }));
-            return "<XForm><Header><Method>Post</Method></Header><FormData>" + data + "</FormData></XForm>";
-        }
-
         /// <summary>任务 12 在步骤 3 结束时的节点自定义方法</summary>
         private static JObject Finish(string process, string form)
         {
-            return Bpm.Fire("DoCustomBusiness", process, TaskID, 3, Form(form), "fromBPM=true", "Method=Post", "isSaved=0", "IsFinished=1");
-        }
-
-        private static void Ok(JObject r)
-        {
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            return Bpm.Fire("DoCustomBusiness", process, TaskID, 3, Bpm.Form(form), "fromBPM=true", "Method=Post", "isSaved=0", "IsFinished=1");
         }
 
         private static void Refused(JObject r, string message)
@@ -92,11 +71,15 @@ namespace PrideNex.Tests
         [InlineData("佣金确认单", "", "Proc: Sales_CommissionApprove_BPM_CustomBusiness" + SP)]
         [InlineData("项目拓展审批流程", "BPM_ProjectExpandApproval/ProjectID=5", "update ProjectExpand_Recommend set RecStatus='PASS' where RecID = @RecID | @RecID=5")]
         [InlineData("供方(合同)评审表", "BPM_YJ_供方合同评审流程/新供方单位名称=安居建材/联系人=李四/联系电话=0571-1/评审类型=1", "insert into CRM_PurveyCompany (CompanyName,Linkman,Phone)*| @CompanyName=安居建材; @Linkman=李四; @Phone=0571-1")]
-        [InlineData("打卡补签调整流程", "", "Proc: HR_BPM_PunchRetroactiveAdjustment | @TaskID=12; @UserID=8")]
         [InlineData("奖惩流程", "", "Proc: HR_BPM_Punishments*@TaskID=12*@StepID=3*@Status=1*@UserID=8")]
+        [InlineData("退认购审批流程", "", "Proc: Sales_ReserveUndoApprove_BPM_CustomBusiness" + SP)]
+        [InlineData("退认筹审批流程", "", "Proc: Sales_SmallReserveQuitApprove_BPM_CustomBusiness" + SP)]
+        [InlineData("墓位施工流程", "", "Proc: CustomerService_TombConstruction_BPM_CustomBusiness" + SP)]
+        [InlineData("墓型施工流程", "", "Proc: EngineeringManagement_TombPatternConstruction_BPM_CustomBusiness" + SP)]
+        [InlineData("决策数据填报审批流程", "", "Text: update BPM_Decision_DataFillIn set ItemStatus=2 where TaskID = 12")]
         public void FinishedTaskRunsItsBusiness(string process, string form, string expected)
         {
-            Ok(Finish(process, form));
+            Bpm.Ok(Finish(process, form));
             Journaled(expected);
         }
 
@@ -107,7 +90,7 @@ namespace PrideNex.Tests
         public void HRCallbackApprovedRunsItsBusinessCode(string process, string businessCode)
         {
             JObject r = Bpm.Fire("Approved", process, TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\"}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);
             Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=" + businessCode + "; @Status=1; @UserID=8");
         }
@@ -117,7 +100,7 @@ namespace PrideNex.Tests
         {
             Db.Add("System_Users", new { UserID = 30, Account = "zhang" });
             JObject r = Bpm.Fire("BeforePost", "请假单流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_请假单\":{\"请假人UserID\":\"30\",\"请假人Account\":\"zhang\",\"开始日期\":\"2026-05-03\",\"结束日期\":\"2026-05-01\"}}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("-100", (string)r["RCode"]);
             Assert.Equal("开始时间不能大于结束时间!", (string)r["RMsg"]);
         }
@@ -138,14 +121,14 @@ namespace PrideNex.Tests
         [InlineData("BeforeAbort", "房间收费导入确认流程", "", "该流程不能撤销，要作废流程请使用删除功能！")]
         public void EventIsRefusedWithItsMessage(string eventName, string process, string form, string message)
         {
-            Refused(Bpm.Fire(eventName, process, TaskID, 3, Form(form), "fromBPM=true", "Method=Post", "isSaved=0", "IsFinished=1"), message);
+            Refused(Bpm.Fire(eventName, process, TaskID, 3, Bpm.Form(form), "fromBPM=true", "Method=Post", "isSaved=0", "IsFinished=1"), message);
         }
 
         [Fact]
         public void BudgetExpenseReportPurchase_FixedAssetPurchaseIsLeftAlone()
         {
             Db.Add("BPM_标准_物料申购审核", new { TaskID, 采购级别 = "固定资产申购" });
-            Ok(Finish("物料申购报销流程", ""));
+            Bpm.Ok(Finish("物料申购报销流程", ""));
             Assert.DoesNotContain("Proc: BPM_Budget_ApplyBuyBill_Purchase_ExpenseReport", Db.Journal());
         }
 
@@ -154,7 +137,7 @@ namespace PrideNex.Tests
         {
             Db.Add("BPMInstTasks", new { TaskID, State = "Approved" });
             JObject r = Bpm.Fire("BeforeDelete", "员工部门调整流程", TaskID, 3, "", "fromBPM=true");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.False((bool)r["result"]);
         }
 
@@ -163,7 +146,7 @@ namespace PrideNex.Tests
         {
             Db.Add("Sales_Coupons", new { ID = 7, CanUseAmount = 100 });
             JObject r = Bpm.Fire("BeforeStepApproved", "购房特殊折扣使用确认流程", TaskID, 3,
-                Form("Sales_BPM_CouponsUseDetail/CouponsID=7/CouponsNo=Q001/UserName=王五/SendCompany=销售公司/UsedAmount=500"), "Method=Post");
+                Bpm.Form("Sales_BPM_CouponsUseDetail/CouponsID=7/CouponsNo=Q001/UserName=王五/SendCompany=销售公司/UsedAmount=500"), "Method=Post");
             Refused(r, "优惠券：[Q001]的[使用金额]大于[可用余额]，请检查！");
         }
 
@@ -171,7 +154,8 @@ namespace PrideNex.Tests
         public void PunchRetroactiveAdjustment_FinishedRegeneratesTheMonthsAttendance()
         {
             Db.Add("HR_WorkCheck_Reset", new { ID = 1, TaskID, UserID = 30, CheckMonth = 202605, BeginDate = "2026-05-01", EndDate = "2026-05-31" });
-            Ok(Finish("打卡补签调整流程", ""));
+            Bpm.Ok(Finish("打卡补签调整流程", ""));
+            Journaled("Proc: HR_BPM_PunchRetroactiveAdjustment | @TaskID=12; @UserID=8");
             Journaled("EXEC HR_WorkCheck_Express*| @UserID=30; @Month=2026-5; @LoadBegin=2026-05-01; @LoadEnd=2026-05-31; @CreateUserID=8; @ID=1");
         }
 
@@ -179,7 +163,7 @@ namespace PrideNex.Tests
         public void MaterialApplyUser_FinishedChecksTheStoreHouseBill()
         {
             Db.Add("BPM_物品领用单的流程", new { TaskID, storeHouseBillID = 77 });
-            Ok(Finish("物品领用单的流程", ""));
+            Bpm.Ok(Finish("物品领用单的流程", ""));
             Journaled("UPDATE SH_StoreHouseBill SET TaskCheckStatus=2,TaskID='12',IsCheck=1,CheckUserID='8',CheckDate=GETDATE() WHERE ID=77");
         }
 
@@ -192,7 +176,7 @@ namespace PrideNex.Tests
                 备注 = "", 资产来源 = "采购", 申购时间 = "2026-12-01", 通过时间 = "2026-12-02", 入账时间 = "2026-12-03", 管理公司 = "", 管理公司名称 = "",
                 净残值率 = 5, 预计使用期间数 = 36, UserID = 8, DepartmentID = 4, NumRemark = "", 请示内容 = ""
             });
-            Ok(Finish("固定资产审批单", ""));
+            Bpm.Ok(Finish("固定资产审批单", ""));
             Journaled("insert into Assets_AssetsInfo(AssetsID,AssetsName*@r0_AssetsName=笔记本电脑;*@r0_AssetsID0=ZC-001; @r0_AssetsID1=ZC-001-1");
         }
 
@@ -200,7 +184,7 @@ namespace PrideNex.Tests
         public void AssetsTransfer_FinishedMovesTheAssetToTheReceivingDepartment()
         {
             Db.Add("BPM_固定资产转移审批流程", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", ID = 9, 当前净值 = 800 });
-            Ok(Finish("固定资产转移申请流程", ""));
+            Bpm.Ok(Finish("固定资产转移申请流程", ""));
             Journaled("update Assets_AssetsInfo set ManageDepartmentID=5,DepreciateSum=800 where ID=9*values(9,6012,1,getdate(),8,getdate(),8,'工程部 转移到 客服部','12')");
         }
 
@@ -209,22 +193,20 @@ namespace PrideNex.Tests
         {
             Db.Add("BPMInstProcSteps", new { StepID = 3, TaskID, NodeName = "发起人确认" });
             Db.Add("BPM_ZTWY_资产调拨审批单", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", 使用人 = "王五", 存放地点 = "3号楼", 情况说明 = "调拨", 领用人ID = 31, 领用日期 = "2026-12-01", DepartmentID = 4, ManagerUserID = 32, 保管人ID = 33, ID = 9 });
-            JObject r = Bpm.Fire("BeforeStepApproved", "资产调拨审批单", TaskID, 3, Form(""), "Method=Process");
-            Ok(r);
+            JObject r = Bpm.Fire("BeforeStepApproved", "资产调拨审批单", TaskID, 3, Bpm.Form(""), "Method=Process");
+            Bpm.Ok(r);
             Journaled("update Assets_AssetsInfo set Place=@Place, ManagerUserID=31 ,DepartmentID=@DepartmentID where ID=9*values(@OrgDepartmentID,32,@DepartmentID,31,33,9,6003*@Place=3号楼; @DepartmentID=5; @OrgDepartmentID=4");
         }
 
         [Fact]
         public void Proxy_ForwardsTheEventToTheBusinessApi()
         {
-            // 业务接口在外部系统替身上（地址 System_ParamValue 100808/1），本进程已启动时沿用
-            string received = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
-            OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100808", "1")).Port, received);
-            File.WriteAllText(received, "");
+            // 业务接口在外部系统替身上（地址 System_ParamValue 100808/1）
+            Db.ResetOutside();
             JObject r = Bpm.Fire("Reject", "业务代理流程", TaskID, 3, "", "fromBPM=true");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
-            string request = File.ReadAllText(received);
+            string request = Db.Received();
             Assert.Contains("== POST /proxy", request);
             Assert.Contains("\"ActionName\":\"Reject\"", request);
             Assert.Contains("\"TaskID\":12", request);

@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Security;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,51 +12,16 @@ namespace PrideNex.Tests
         private const int TaskID = 12;
         /// <summary>分区库 2（与主库同一替身，连接串不同）：Data Source=.;AttachDbFilename=App_Data;Workstation ID=App_Data/erp.journal;Initial Catalog=ERP2（已加密）</summary>
         private const string SubConn2 = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApY0TQ76G9+BQNNW/EFPfGIfIP5ZG5IvzmFB3pJDYs4aaw=";
-        private const string MainConn = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApYpFkMWNwdqCs=";
 
         public HandlerTests2()
         {
             Db.Reset();
         }
 
-        /// <summary>表单XML："表/列=值/列=值"，多个表以 ";" 分隔</summary>
-        private static string Form(string spec)
-        {
-            string data = string.Concat(spec.Split(';').Where(t => t != "").Select(t =>
-            {
-                string[] p = t.Split('/');
-                return "<" + p[0] + ">" + string.Concat(p.Skip(1).Select(c => string.Format("<{0}>{1}</{0}>", c.Split('=')[0], SecurityElement.Escape(c.Substring(c.IndexOf('=') + 1))))) + "</" + p[0] + ">";
-            }));
-            return "<XForm><Header><Method>Post</Method></Header><FormData>" + data + "</FormData></XForm>";
-        }
-
         /// <summary>节点自定义方法：stepId 0 为发起（未完成），否则为流程结束的步骤</summary>
         private static JObject Custom(string process, int stepId, string form)
         {
-            return Bpm.Fire("DoCustomBusiness", process, TaskID, stepId, Form(form), "fromBPM=true", "isSaved=0", "IsFinished=" + (stepId == 0 ? "0" : "1"));
-        }
-
-        private static void Ok(JObject r)
-        {
-            Assert.True((bool)r["ok"], (string)r["message"]);
-        }
-
-        /// <summary>日志中有一行依次含 pattern 以 "*" 分开的各段</summary>
-        private static void Journaled(string pattern)
-        {
-            string journal = Db.Journal();
-            string[] parts = pattern.Split('*');
-            Assert.True(journal.Split('\n').Any(line =>
-            {
-                int at = 0;
-                foreach (string part in parts)
-                {
-                    at = line.IndexOf(part, at, System.StringComparison.Ordinal);
-                    if (at < 0) return false;
-                    at += part.Length;
-                }
-                return true;
-            }), "日志中没有 " + pattern + "\n" + journal);
+            return Bpm.Fire("DoCustomBusiness", process, TaskID, stepId, Bpm.Form(form), "fromBPM=true", "isSaved=0", "IsFinished=" + (stepId == 0 ? "0" : "1"));
         }
 
         [Theory]
@@ -96,8 +59,8 @@ namespace PrideNex.Tests
         [InlineData("延期签约审批流程", 3, "", "Proc: Sales_ReserveDelaySignApprove_BPM_CustomBusiness | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8")]
         public void CustomBusinessWritesItsBusiness(string process, int stepId, string form, string expected)
         {
-            Ok(Custom(process, stepId, form));
-            Journaled(expected);
+            Bpm.Ok(Custom(process, stepId, form));
+            Db.Journaled(expected);
         }
 
         [Theory]
@@ -106,9 +69,9 @@ namespace PrideNex.Tests
         [InlineData("集团级短信审批流程", "BPM_集团级短信审批流程")]
         public void MessageSend_FinishedMarksMessageGroupApprovedInMainDb(string process, string table)
         {
-            Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 1, ParamValueName = "主库", ParamValue = MainConn });
-            Ok(Custom(process, 3, table + "/MessageGroupCode=MG01/DBAccessID=1"));
-            Journaled("UPDATE CRM_MessageGroup SET MessageGroupStatus=2 WHERE MessageGroupCode=@MessageCode*| @MessageCode=MG01");
+            Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 1, ParamValueName = "主库", ParamValue = Db.MainConn });
+            Bpm.Ok(Custom(process, 3, table + "/MessageGroupCode=MG01/DBAccessID=1"));
+            Db.Journaled("UPDATE CRM_MessageGroup SET MessageGroupStatus=2 WHERE MessageGroupCode=@MessageCode*| @MessageCode=MG01");
         }
 
         [Fact]
@@ -116,8 +79,8 @@ namespace PrideNex.Tests
         {
             Db.Add("BPM_银行托收退款审批流程", new { TaskID, DBID = 2, BatNo = "B01", Sn = 3 });
             Db.Add("Wygl_System_SubConnConfig", new { ConnString = SubConn2, DBID = 2 });
-            Ok(Custom("通联退款审批流程", 0, ""));
-            Journaled("update a set a.TaskID=12 from*Wygl_Charge_KftRemittingBankDetail*a.Lstno=3 | @BatNo=B01");
+            Bpm.Ok(Custom("通联退款审批流程", 0, ""));
+            Db.Journaled("update a set a.TaskID=12 from*Wygl_Charge_KftRemittingBankDetail*a.Lstno=3 | @BatNo=B01");
         }
 
         [Fact]
@@ -125,9 +88,9 @@ namespace PrideNex.Tests
         {
             Db.Add("BPM_操作员权限审批单", new { TaskID, 申请人UserID = 30, 管理部门 = "5,7", 角色id = "2", 是否清空密码 = "0" });
             Db.Add("system_userpermission", new { ManageDepartmentsID = "3,5", UserID = 30 });
-            Ok(Bpm.Fire("Approved", "操作员权限审批单", TaskID, 3, ""));
-            Journaled("update System_UserPermission set ManageDepartmentsID = @ManageDepartmentsID where UserID = @UserID | @UserID=30; @ManageDepartmentsID=3,5,7");
-            Journaled("insert into System_RoleUser*| @UserID=30; @RoleID=2");
+            Bpm.Ok(Bpm.Fire("Approved", "操作员权限审批单", TaskID, 3, ""));
+            Db.Journaled("update System_UserPermission set ManageDepartmentsID = @ManageDepartmentsID where UserID = @UserID | @UserID=30; @ManageDepartmentsID=3,5,7");
+            Db.Journaled("insert into System_RoleUser*| @UserID=30; @RoleID=2");
         }
 
         [Fact]
@@ -135,10 +98,10 @@ namespace PrideNex.Tests
         {
             Db.Add("HR_SalaryUserWellFill", new { TaskID, GUID = "g1", UserID = 30 });
             Db.Add("HR_SalaryUserWellFill", new { TaskID, GUID = "g1", UserID = 31 });
-            var r = Bpm.Fire("DoCustomBusiness", "社保公积金增减员审批流程", TaskID, 3, Form("BPM_社保公积金增减员审批流程/GUID=g1/StartDate=2026-07-01"), "IsFinished=0");
-            Ok(r);
-            Journaled("UPDATE BPM_社保公积金增减员审批流程 SET AuditCount='2' WHERE [GUID]=@GUID | @GUID=g1");
-            Journaled("Proc: HR_BPM_WellUserBatchAdjust | @TaskID=12; @StepID=3; @Status=0; @UserID=8; @GUID=g1; @StartDate=2026-07-01");
+            var r = Bpm.Fire("DoCustomBusiness", "社保公积金增减员审批流程", TaskID, 3, Bpm.Form("BPM_社保公积金增减员审批流程/GUID=g1/StartDate=2026-07-01"), "IsFinished=0");
+            Bpm.Ok(r);
+            Db.Journaled("UPDATE BPM_社保公积金增减员审批流程 SET AuditCount='2' WHERE [GUID]=@GUID | @GUID=g1");
+            Db.Journaled("Proc: HR_BPM_WellUserBatchAdjust | @TaskID=12; @StepID=3; @Status=0; @UserID=8; @GUID=g1; @StartDate=2026-07-01");
         }
 
         [Fact]
@@ -146,9 +109,17 @@ namespace PrideNex.Tests
         {
             Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 2, ParamValueName = "分区库2", ParamValue = SubConn2 });
             Db.Add("BPM_自助授权修改流程", new { DraftUserID = 30, TaskID, NewHouseIds = "101" });
-            Ok(Custom("自助授权修改流程", 3, ""));
-            Journaled("Proc: Proc_EmployeeSelfService | @OpUserID=8; @TaskID=12; @Action=1");
-            Journaled("DELETE CRM_OperatorHouse WHERE OperatorCode = @DraftUserID | @DraftUserID=30");
+            Bpm.Ok(Custom("自助授权修改流程", 3, ""));
+            Db.Journaled("Proc: Proc_EmployeeSelfService | @OpUserID=8; @TaskID=12; @Action=1");
+            Db.Journaled("DELETE CRM_OperatorHouse WHERE OperatorCode = @DraftUserID | @DraftUserID=30");
+        }
+
+        [Fact]
+        public void ConsultAndSuggest_StartTextsTheResponsibleUser()
+        {
+            Db.Add("System_Users", new { UserID = 30, Account = "zhang", MobilePhone = "13900000001" });
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "咨询建议单", 12, 0, Bpm.Form("BPM_AdviceForm", new { MainDepartmentFullName = "zhang", Title = "电梯故障" }), "Method=Post", "isSaved=0", "IsFinished=0"));
+            Db.Journaled("INSERT INTO System_SendMobile*| @Mobile=13900000001; @Content=电梯故障，请您及时处理！");
         }
 
         [Fact]
@@ -158,16 +129,16 @@ namespace PrideNex.Tests
             Db.Add("WF_Business2BPM", new { ID = 9201, BusinessCode = 1009, BPMName = "投诉处理流程(短信)", DllName = "PrideNex", FullClassName = "PrideNex.Process.ComplaintDeal", Status = 0 });
             Db.Add("BPMInstProcSteps", new { StepID = 3, TaskID, NodeName = "流程审核" });
             Db.Add("System_Users", new { UserID = 31, Account = "kf01", MobilePhone = "13800000001" });
-            Ok(Custom("投诉处理流程(短信)", 3, "BPM_投诉处理单/主责部门全称=kf01/CustomerRoomName=1-101/ContactName=王先生/ContactPhone=13900000000"));
-            Journaled("INSERT INTO System_SendMobile*| @Mobile=13800000001; @Content=1-101投诉处理单已发至您OA，请您注意查收。客户王先生联系电话：13900000000");
+            Bpm.Ok(Custom("投诉处理流程(短信)", 3, "BPM_投诉处理单/主责部门全称=kf01/CustomerRoomName=1-101/ContactName=王先生/ContactPhone=13900000000"));
+            Db.Journaled("INSERT INTO System_SendMobile*| @Mobile=13800000001; @Content=1-101投诉处理单已发至您OA，请您注意查收。客户王先生联系电话：13900000000");
         }
 
         [Fact]
         public void MaterialBuyPay_FinishedMarksStoreHouseBillPaid()
         {
             Db.Add("SH_StoreHouseBill", new { ID = 5, TaskID, IsPay = 0 });
-            Ok(Custom("采购付款流程", 3, "BPM_MaterialBuyPay/BillIds=5"));
-            Journaled("UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in(@ID)*| @ID=5; @UserID=8");
+            Bpm.Ok(Custom("采购付款流程", 3, "BPM_MaterialBuyPay/BillIds=5"));
+            Db.Journaled("UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in(@ID)*| @ID=5; @UserID=8");
         }
 
         [Theory]
@@ -179,9 +150,9 @@ namespace PrideNex.Tests
             Db.Add("WF_Business2BPM", new { ID = 9202, BusinessCode = 1002, BPMName = "应收数减免申请(事件回调)", DllName = "PrideNex", FullClassName = "PrideNex.Process.ShouldChargeDiscountNew", Status = 0 });
             Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 2, ParamValueName = "分区库2", ParamValue = SubConn2 });
             var r = Bpm.Fire("HumanStepEnded", process, TaskID, 3, "{\"taskid\":12}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);
-            Journaled(expected);
+            Db.Journaled(expected);
         }
 
         [Fact]
@@ -189,9 +160,9 @@ namespace PrideNex.Tests
         {
             Db.Add("System_Users", new { UserID = 30, Account = "zhang", IsDifficulty = 1 });
             var r = Bpm.Fire("Approved", "转正流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_转正\":{\"UserID\":\"30\",\"Account\":\"zhang\",\"ForceDate\":\"2026-06-01\"}}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);
-            Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=1002; @Status=1; @UserID=8");
+            Db.Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=1002; @Status=1; @UserID=8");
         }
 
         [Fact]
@@ -200,7 +171,7 @@ namespace PrideNex.Tests
             Db.Add("System_Users", new { UserID = 30, Account = "zhang", IsDifficulty = 1 });
             Db.Add("WF_BusinessUserBPM", new { TaskID = 40, UserID = 30, BusinessCode = 1003, Status = 0, SerialNum = "RS0040", UserName = "李四" });
             var r = Bpm.Fire("BeforePost", "转正流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_转正\":{\"UserID\":\"30\"}}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("-100", (string)r["RCode"]);
             Assert.Equal("该员工有正在走的人事流程，不能发起流程！流水号：RS0040,发起人：李四。", (string)r["RMsg"]);
         }
@@ -213,14 +184,14 @@ namespace PrideNex.Tests
             var r = Bpm.Fire("BeforeReject", "认购审批流程", TaskID, 3, "", "fromBPM=true");
             Assert.False((bool)r["ok"]);
             Assert.Contains("认购已签约，不能拒绝", (string)r["message"]);
-            Journaled("Proc: Sales_Reserve_SubmitCheck | @ReserveID=55; @IsSubmitCheck=4; @IsChek=1");
+            Db.Journaled("Proc: Sales_Reserve_SubmitCheck | @ReserveID=55; @IsSubmitCheck=4; @IsChek=1");
         }
 
         [Fact]
         public void DepPersonSet_BeforeStepApprovedRefusesCutAboveFixedPersons()
         {
             Db.Add("System_Department", new { DepartmentID = 5, FixedPersons = 2 });
-            var r = Bpm.Fire("BeforeStepApproved", "部门定编调整", TaskID, 3, Form("BPM_编制/DepartmentID=5/TypeID=3/FixedPersons=4"), "Method=Post");
+            var r = Bpm.Fire("BeforeStepApproved", "部门定编调整", TaskID, 3, Bpm.Form("BPM_编制/DepartmentID=5/TypeID=3/FixedPersons=4"), "Method=Post");
             Assert.False((bool)r["ok"]);
             Assert.Contains("申请减少编制人数大于当前部门设置的定编人数，不能提交！", (string)r["message"]);
         }
@@ -229,7 +200,7 @@ namespace PrideNex.Tests
         public void UserWorkClassAdjust_BeforeStepApprovedRefusesWithoutSchedule()
         {
             var r = Bpm.Fire("BeforeStepApproved", "调班审批流程", TaskID, 3,
-                Form("BPM_调班审批表/调班人UserID=30;BPM_调班审批明细表/开始日期=2026-05-01/结束日期=2026-05-02/调整前班次=早班/调整前班次ID=1/调整后班次ID=2"), "Method=Process");
+                Bpm.Form("BPM_调班审批表/调班人UserID=30;BPM_调班审批明细表/开始日期=2026-05-01/结束日期=2026-05-02/调整前班次=早班/调整前班次ID=1/调整后班次ID=2"), "Method=Process");
             Assert.False((bool)r["ok"]);
             Assert.Contains("未找到该员工2026-05-01到2026-05-02的排班！", (string)r["message"]);
         }

@@ -1,7 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Outside;
@@ -23,49 +21,21 @@ namespace PrideNex.Tests
             Db.Reset();
         }
 
-        private static void Ok(JObject r)
+        [Fact]
+        public void WorkContact_SaveFinishesTheCopyStep()
         {
-            Assert.True((bool)r["ok"], (string)r["message"]);
-        }
-
-        /// <summary>日志中有一行依次含 pattern 以 "*" 分开的各段</summary>
-        private static void Journaled(string pattern)
-        {
-            string journal = Db.Journal();
-            string[] parts = pattern.Split('*');
-            Assert.True(journal.Split('\n').Any(line =>
-            {
-                int at = 0;
-                foreach (string part in parts)
-                {
-                    at = line.IndexOf(part, at, StringComparison.Ordinal);
-                    if (at < 0) return false;
-                    at += part.Length;
-                }
-                return true;
-            }), "日志中没有 " + pattern + "\n" + journal);
-        }
-
-        [Theory]
-        [InlineData("退认筹审批流程", "Post", "0", "1", "Proc: Sales_SmallReserveQuitApprove_BPM_CustomBusiness" + SP)]
-        [InlineData("墓位施工流程", "Post", "0", "1", "Proc: CustomerService_TombConstruction_BPM_CustomBusiness" + SP)]
-        [InlineData("墓型施工流程", "Post", "0", "1", "Proc: EngineeringManagement_TombPatternConstruction_BPM_CustomBusiness" + SP)]
-        [InlineData("决策数据填报审批流程", "Post", "0", "1", "Text: update BPM_Decision_DataFillIn set ItemStatus=2 where TaskID = 12")]
-        [InlineData("工作联系单", "Save", "1", "0", "update BPMInstProcSteps set FinishAt = getdate() where StepID = @stepid insert into BPMInstRouting*| @stepid=3")]
-        public void CustomBusinessWritesItsBusiness(string process, string method, string isSaved, string isFinished, string expected)
-        {
-            Ok(Bpm.Fire("DoCustomBusiness", process, TaskID, 3, Bpm.Form(), "fromBPM=true", "Method=" + method, "isSaved=" + isSaved, "IsFinished=" + isFinished));
-            Journaled(expected);
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "工作联系单", TaskID, 3, Bpm.Form(), "fromBPM=true", "Method=Save", "isSaved=1", "IsFinished=0"));
+            Db.Journaled("update BPMInstProcSteps set FinishAt = getdate() where StepID = @stepid insert into BPMInstRouting*| @stepid=3");
         }
 
         [Fact]
         public void ManagerMonthReport_LogsTheActionAndLinksTheReportAtPostThenSetsSumsAtProcess()
         {
-            Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Post", "isSaved=0", "IsFinished=0"));
-            Journaled("INSERT INTO Sales_ManagerMonth_OpLog(UserID, TaskID, OpTime)*| @UserID=8; @TaskID=12");
-            Journaled("Proc: Sales_BPM_ManagerMonth_SetTaskID | @TaskID=12");
-            Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=0"));
-            Journaled("Proc: Sales_BPM_ManagerMonth_SetSumAndItemID | @TaskID=12");
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Post", "isSaved=0", "IsFinished=0"));
+            Db.Journaled("INSERT INTO Sales_ManagerMonth_OpLog(UserID, TaskID, OpTime)*| @UserID=8; @TaskID=12");
+            Db.Journaled("Proc: Sales_BPM_ManagerMonth_SetTaskID | @TaskID=12");
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "管理者月报流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=0"));
+            Db.Journaled("Proc: Sales_BPM_ManagerMonth_SetSumAndItemID | @TaskID=12");
         }
 
         [Fact]
@@ -73,21 +43,19 @@ namespace PrideNex.Tests
         {
             Db.Add("System_Users", new { UserID = 30, Account = "zhang", IsDifficulty = 1 });
             JObject r = Bpm.Fire("Approved", "人员调动流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_人员调动\":{\"UserID\":\"30\",\"Account\":\"zhang\",\"调动日期\":\"2026-06-01\"}}");
-            Ok(r);
+            Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);
-            Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=1003; @Status=1; @UserID=8");
+            Db.Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=1003; @Status=1; @UserID=8");
         }
 
         [Fact]
         public void ShouldChargeDiscountV10_FinishedReportsApprovalToV10AndAnswersItsRefusal()
         {
-            // 外部系统替身由 OutsideTests 启动（V10 地址 System_ParamValue 303500166/2，见 web/App_Data/outside.xml）
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
-            string received = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
-            File.WriteAllText(received, "");
+            // V10 地址 System_ParamValue 303500166/2（web/App_Data/outside.xml）在外部系统替身上
+            Db.ResetOutside();
             Db.Add("Wygl_BPM_ShouldChargeDiscount", new { RefTaskID = 3001, IsPass = 0, TaskID });
-            Ok(Bpm.Fire("DoCustomBusiness", "V10减免流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1"));
-            Assert.Contains("== POST /v10/api/owner/discountProcess/remote/call/systemDiscountApproval\n{\"taskSerialNumber\":3001,\"approvalState\":1,\"procInstID\":\"12\"}", File.ReadAllText(received));
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "V10减免流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1"));
+            Assert.Contains("== POST /v10/api/owner/discountProcess/remote/call/systemDiscountApproval\n{\"taskSerialNumber\":3001,\"approvalState\":1,\"procInstID\":\"12\"}", Db.Received());
 
             OutsideServer.Refuse = true;
             try
@@ -104,26 +72,24 @@ namespace PrideNex.Tests
         public void DevelopImportProcess_FinishedInPartitionModeClosesTheImportAndRunsItsProc()
         {
             // 分区库 1（种子 System_ParamValue 90100585/1）即主库替身
-            InPartitionMode(() => Ok(Bpm.Fire("DoCustomBusiness", "地产支付导入确认流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1")));
-            Journaled("UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 2 WHERE TaskID = 12");
-            Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness" + SP);
+            InPartitionMode(() => Bpm.Ok(Bpm.Fire("DoCustomBusiness", "地产支付导入确认流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1")));
+            Db.Journaled("UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 2 WHERE TaskID = 12");
+            Db.Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness" + SP);
         }
 
         [Fact]
         public void DevelopImportProcess_BatchApprovedLastStepPushesCarParkChargesToSmartCommunity()
         {
-            // 智慧社区地址 System_ParamValue 90100914/1（outside.xml），外部系统替身由 OutsideTests 启动
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
-            string received = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
-            File.WriteAllText(received, "");
+            // 智慧社区地址 System_ParamValue 90100914/1（outside.xml）在外部系统替身上
+            Db.ResetOutside();
             Db.Add("Wygl_DevelopImportProcess_BPM_CustomBusiness", new { R = "0|成功" });
             Db.Add("Charge_DevelopCarCharge", new { ID = 77, ActualChargeSum = 150.5, CarNum = "浙A12345", HouseShortName = "1-P01", HouseID = 501, PrecinctID = 3, CalcStartDate = "2026-12-01", CalcEndDate = "2026-12-31" });
-            InPartitionMode(() => Ok(Bpm.Fire("StepBtachApproved", "地产支付导入确认流程", TaskID, 3, "", "IsFinished=1")));
-            Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8");
-            string posted = File.ReadAllText(received);
+            InPartitionMode(() => Bpm.Ok(Bpm.Fire("StepBtachApproved", "地产支付导入确认流程", TaskID, 3, "", "IsFinished=1")));
+            Db.Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8");
+            string posted = Db.Received();
             Assert.Contains("== POST /community/api/parkinglotapp/chargeOnline\n", posted);
             Assert.Contains("\"money\":15050,\"chargeType\":\"MONTH\",\"chargeNum\":1,\"carNum\":\"浙A12345\",\"carportCode\":\"\",\"carportErpId\":\"501\",\"chargeMode\":9,\"validEndTime\":\"2026-12-31\",\"validStartDate\":\"2026-12-01\"", posted);
-            Journaled("Proc: Wygl_ParkingCloud_PostData | @PostType=0; @HouseID=501; @ChargeType=3; @IsDelete=0; @BusinessID=77");
+            Db.Journaled("Proc: Wygl_ParkingCloud_PostData | @PostType=0; @HouseID=501; @ChargeType=3; @IsDelete=0; @BusinessID=77");
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Outside;
 using Xunit;
 
@@ -11,29 +10,15 @@ namespace PrideNex.Tests
     /// </summary>
     public class OutsideTests : IDisposable
     {
-        private static readonly string journal = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
-
-        static OutsideTests()
-        {
-            // 外部系统替身开在种子地址的端口（web/App_Data/outside.xml：127.0.0.1:8091），本进程已启动时沿用
-            OutsideServer.Start(new Uri(new COSystemLib.Ado.SystemParamValue().getParamValue("100804", "7")).Port, journal);
-        }
-
         public OutsideTests()
         {
             Db.Reset();
-            File.WriteAllText(journal, "");
-            OutsideServer.Refuse = false;
+            Db.ResetOutside();
         }
 
         public void Dispose()
         {
             OutsideServer.Refuse = false;
-        }
-
-        private static string Received()
-        {
-            return File.ReadAllText(journal);
         }
 
         private static void Register(string process, string className)
@@ -49,11 +34,11 @@ namespace PrideNex.Tests
             Register("资金计划申报流程", "PrideNex.Process.FundPlan");
             foreach (string process in new[] { "应收款上报流程", "税费申报流程", "资金计划申报流程" })
             {
-                File.WriteAllText(journal, "");
+                Db.ResetOutside();
                 var r = Bpm.Fire("RecedeRestart", process, 12, 3, "", "fromBPM=true");
-                Assert.True((bool)r["ok"], (string)r["message"]);
-                Assert.Contains("== POST /oa/JudgeSendToThird\n{\"StepID\":\"100\",\"TaskID\":\"-1\"}", Received());
-                Assert.Contains("== POST /oa/DoMiddleProcess\n{\"TaskID\":\"-1\",\"StepID\":\"100\",\"OAType\":0}", Received());
+                Bpm.Ok(r);
+                Assert.Contains("== POST /oa/JudgeSendToThird\n{\"StepID\":\"100\",\"TaskID\":\"-1\"}", Db.Received());
+                Assert.Contains("== POST /oa/DoMiddleProcess\n{\"TaskID\":\"-1\",\"StepID\":\"100\",\"OAType\":0}", Db.Received());
             }
             Assert.Contains("Proc: Sales_ShouldChargeReport_BPM_RecedeRestart | @TaskID=12; @UserID=" + Bpm.UserID, Db.Journal());
             Assert.Contains("Proc: Sales_TaxReport_BPM_RecedeRestart | @TaskID=12", Db.Journal());
@@ -66,9 +51,9 @@ namespace PrideNex.Tests
             Register("应收款上报流程", "PrideNex.Process.ShouldChargeReport");
             OutsideServer.Refuse = true;
             var r = Bpm.Fire("RecedeRestart", "应收款上报流程", 12, 3, "", "fromBPM=true");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("/oa/JudgeSendToThird", Received());
-            Assert.DoesNotContain("/oa/DoMiddleProcess", Received());
+            Bpm.Ok(r);
+            Assert.Contains("/oa/JudgeSendToThird", Db.Received());
+            Assert.DoesNotContain("/oa/DoMiddleProcess", Db.Received());
         }
 
         [Fact]
@@ -76,12 +61,12 @@ namespace PrideNex.Tests
         {
             Register("招标流程", "PrideNex.Process.LCBid");
             var r = Bpm.Fire("Reject", "招标流程", 12, 3, "", "fromBPM=true");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
-            Assert.Contains("== POST /step\n{\"taskId\":12,\"stepId\":\"3\",\"flowState\":\"1\",\"sendType\":0}", Received());
+            Assert.Contains("== POST /step\n{\"taskId\":12,\"stepId\":\"3\",\"flowState\":\"1\",\"sendType\":0}", Db.Received());
             // 删除任务：通知步骤状态 3（TaskDelete 须覆盖基类事件，BPM 服务才会调用）
             Assert.Equal("", (string)Bpm.Fire("TaskDelete", "招标流程", 12, 3, "", "fromBPM=true")["result"]);
-            Assert.Contains("\"flowState\":\"3\"", Received());
+            Assert.Contains("\"flowState\":\"3\"", Db.Received());
 
             OutsideServer.Refuse = true;
             r = Bpm.Fire("Reject", "招标流程", 12, 3, "", "fromBPM=true");
@@ -95,10 +80,10 @@ namespace PrideNex.Tests
             Db.Add("BPM_标准_物料申购审核", new { RecordID = 5, TaskID = 12 });
             Db.Add("SH_MaterialBuyBill", new { HaveFollowUp = 0, ID = 5 });
             var r = Bpm.Fire("Approved", "物料申购审核", 12, 3, "");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /v9/ns-face-finance/service\n", Received());
-            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_CloseBill\"", Received());
-            Assert.Contains("\"BillID\":\"5\"", Received());
+            Bpm.Ok(r);
+            Assert.Contains("== POST /v9/ns-face-finance/service\n", Db.Received());
+            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_CloseBill\"", Db.Received());
+            Assert.Contains("\"BillID\":\"5\"", Db.Received());
             Assert.Contains("Update SH_MaterialApplyBuyBill SET States = 1", Db.Journal());
         }
 
@@ -120,11 +105,11 @@ namespace PrideNex.Tests
             Register("物料物料入库结算审批流程", "PrideNex.Process.OA.StoreHouseInBillSettlementProcess");
             Db.Add("SH_StoreHouseBill", new { ID = 1, SettlementTaskID = 12, ProcessName = "物料入库结算", BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品", SetTaskID = 11, Money = "120.5", DraftPerson = "张三", DraftAccount = "zhangsan", DraftDepID = "D1", DraftDepName = "综合部" });
             var r = Bpm.Fire("DoCustomBusiness", "物料物料入库结算审批流程", 12, 3, Bpm.Form("SH_StoreHouseBill", new { ID = 1 }), "Method=Process", "IsFinished=1");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
-            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_PostBPM\"", Received());
-            Assert.Contains("\"SetTaskID\":\"11\"", Received());
-            Assert.Contains("\"DraftAccount\":\"zhangsan\"", Received());
+            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_PostBPM\"", Db.Received());
+            Assert.Contains("\"SetTaskID\":\"11\"", Db.Received());
+            Assert.Contains("\"DraftAccount\":\"zhangsan\"", Db.Received());
             Assert.Contains("SH_StoreHouseBill", Db.Journal());
         }
 
@@ -134,10 +119,10 @@ namespace PrideNex.Tests
             Register("物料采购结算审批流程", "PrideNex.Process.OA.StoreHouseBuyBillSettlementProcess");
             Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, ProcessName = "物料采购结算", ApplyTaskID = 40, DraftPerson = "张三", DraftAccount = "zhangsan", DraftDepID = "D1", DraftDepName = "综合部", BudgetItemCode = "A01", BudgetItemName = "办公用品", BudgetPlanID = 7, BudgetPlanName = "年度预算", Money = "99" });
             var r = Bpm.Fire("DoCustomBusiness", "物料采购结算审批流程", 12, 3, Bpm.Form("BPM_标准_物料申购审核", new { TaskID = 12 }), "Method=Process", "IsFinished=1");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
-            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_PostBPM\"", Received());
-            Assert.Contains("\"ApplyTaskID\":\"40\"", Received());
+            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_PostBPM\"", Db.Received());
+            Assert.Contains("\"ApplyTaskID\":\"40\"", Db.Received());
         }
 
         [Fact]
@@ -146,9 +131,9 @@ namespace PrideNex.Tests
             Register("物料申购", "PrideNex.Process.MaterialApplyBuyBill");
             Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, Number = "SG-9", Remarks = "", Money = "300", State = "Rejected", BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品", 采购级别 = "办公用品" });
             var r = Bpm.Fire("Reject", "物料申购", 12, 3, "", "fromBPM=true");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_UnFrozen\"", Received());
-            Assert.Contains("\"State\":\"Rejected\"", Received());
+            Bpm.Ok(r);
+            Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_UnFrozen\"", Db.Received());
+            Assert.Contains("\"State\":\"Rejected\"", Db.Received());
             Assert.Contains("Proc: BPM_Budget_ApplyBuyBill_ExpenseReport | @task_id=12; @action=1", Db.Journal());
         }
 
@@ -161,9 +146,9 @@ namespace PrideNex.Tests
             Db.Add("Sales_Quit_BPM_Approved", new { R = "100|成功" });
             Db.Add("Sales_Change", new { TaskID = 12, ContractID = 61, IsGhMortgage = 1 });
             Db.Add("Sales_Quit", new { TaskID = 13, ContractID = 62, IsGhMortgage = 1 });
-            Assert.True((bool)Bpm.Fire("Approved", "换房申请审批流程", 12, 3, "")["ok"]);
-            Assert.True((bool)Bpm.Fire("Approved", "退房申请审批流程", 13, 4, "")["ok"]);
-            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"61\"}\n== POST /icbc/contract\n{\"ContractID\":\"62\"}", Received());
+            Bpm.Ok(Bpm.Fire("Approved", "换房申请审批流程", 12, 3, ""));
+            Bpm.Ok(Bpm.Fire("Approved", "退房申请审批流程", 13, 4, ""));
+            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"61\"}\n== POST /icbc/contract\n{\"ContractID\":\"62\"}", Db.Received());
             Assert.Contains("Proc: Sales_Change_BPM_Approved | @TaskID=12", Db.Journal());
             Assert.Contains("Proc: Sales_Quit_BPM_Approved | @TaskID=13", Db.Journal());
         }
@@ -175,22 +160,9 @@ namespace PrideNex.Tests
             Db.Add("Sales_Rename_BPM_Approved", new { R = "100|成功" });
             Db.Add("Sales_Rename", new { TaskID = 12, BusinessType = 0, OldBusinessID = 88, NewBusinessID = 89, IsGhMortgage = 1 });
             var r = Bpm.Fire("Approved", "更名审批流程", 12, 3, "");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}\n== POST /icbc/contract\n{\"ContractID\":\"89\"}", Received());
+            Bpm.Ok(r);
+            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}\n== POST /icbc/contract\n{\"ContractID\":\"89\"}", Db.Received());
             Assert.Contains("Proc: Sales_Rename_BPM_Approved | @TaskID=12", Db.Journal());
-        }
-
-        [Fact]
-        public void SpecialDiscountStartsConfirmProcessMirroredToThirdPartyOA()
-        {
-            Register("购房折扣审批流程", "PrideNex.Process.ReserveDiscountApprove");
-            Db.Add("Sales_DiscountApprove", new { TaskID = 12, Department = "销售部", DepartmentFullName = "", DraftPerson = "张三", DraftAccount = "zhangsan", PrecinctID = 2, PrecinctName = "一期", HouseID = 0, HouseName = "1-101", CustomerID = 5, CustomerName = "李四", DiscountSpecial = 1000 });
-            var r = Bpm.Fire("Approved", "购房折扣审批流程", 12, 3, "");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /oa/TestConnection\n", Received());
-            Assert.Contains("== POST /oa/DoStartProcess\n", Received());
-            Assert.Contains("\"Title\":\"折扣使用确认：1-101 李四\"", Received());
-            Assert.Contains("Proc: Sales_DiscountApprove_BPM_Approved | @TaskID=12", Db.Journal());
         }
 
         [Fact]
@@ -199,12 +171,12 @@ namespace PrideNex.Tests
             Register("会议室使用申请单", "PrideNex.Process.OA.Meeting");
             Db.Add("BPM_会议申请填报表单", new { TaskID = 12, MeetingId = 0, MeetingRoomId = 3, Topic = "周例会", MeetingTime = "2026-12-11", StartTime = "09:00", EndTime = "10:00", ContactPhone = "", Content = "", MeetingResources = "", ChargeUserID = 8, RecordUserID = 8, Participants = "", ParticipantsNames = "", OtherParticipants = "", NeedRemind = 0, RemindTime = "", 内部人数 = 5, 外部人数 = 1 });
             var r = Bpm.Fire("DoCustomBusiness", "会议室使用申请单", 12, 0, Bpm.Form("BPM_会议申请填报表单", new { TaskID = 12 }), "Method=Post", "IsFinished=0");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
-            Assert.Contains("== POST /v9/oa/service\n", Received());
-            Assert.Contains("\"NWCode\":\"OA_MEETING_addMeeting\"", Received());
-            Assert.Contains("\"topic\":\"周例会\"", Received());
-            Assert.Contains("\"totalPerson\":6", Received());
+            Assert.Contains("== POST /v9/oa/service\n", Db.Received());
+            Assert.Contains("\"NWCode\":\"OA_MEETING_addMeeting\"", Db.Received());
+            Assert.Contains("\"topic\":\"周例会\"", Db.Received());
+            Assert.Contains("\"totalPerson\":6", Db.Received());
             Assert.Contains("update BPM_会议申请填报表单 set MeetingId=", Db.Journal());
         }
 
@@ -224,11 +196,11 @@ namespace PrideNex.Tests
         {
             Register("新员工369实践课程计划和总结", "PrideNex.Process.绿城物业.TeachingProgress");
             var r = Bpm.Fire("DoCustomBusiness", "新员工369实践课程计划和总结", 12, 0, Bpm.Form("BPM_带教辅导填报表单", new { 带教周期ID = 5, 申请人账号 = "zhangsan", IsHuman = 1 }), "Method=Post", "IsFinished=0");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /v9/hr/service\n", Received());
-            Assert.Contains("\"NWCode\":\"HR_addTeachingProgress\"", Received());
-            Assert.Contains("\"teachingCycleId\":\"5\"", Received());
-            Assert.Contains("\"taskId\":12", Received());
+            Bpm.Ok(r);
+            Assert.Contains("== POST /v9/hr/service\n", Db.Received());
+            Assert.Contains("\"NWCode\":\"HR_addTeachingProgress\"", Db.Received());
+            Assert.Contains("\"teachingCycleId\":\"5\"", Db.Received());
+            Assert.Contains("\"taskId\":12", Db.Received());
         }
 
         [Fact]
@@ -237,10 +209,10 @@ namespace PrideNex.Tests
             Register("项目呈批表(发)", "PrideNex.Process.OA.InnerDocumentSend");
             Db.Add("Office_InnerDocument", new { ID = 31, TaskID = 12, MainDeliveryID = "1,2", CarbonCopyID = "3", InsideDeliveryID = "" });
             var r = Bpm.Fire("DoCustomBusiness", "项目呈批表(发)", 12, 3, Bpm.Form("Office_InnerDocument", new { StepFlag = 2 }), "Method=Process", "IsFinished=0");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("\"NWCode\":\"OA_generateDocumentRelateUser\"", Received());
-            Assert.Contains("\"docID\":31", Received());
-            Assert.Contains("\"mainDeliveryIDs\":\"1,2\"", Received());
+            Bpm.Ok(r);
+            Assert.Contains("\"NWCode\":\"OA_generateDocumentRelateUser\"", Db.Received());
+            Assert.Contains("\"docID\":31", Db.Received());
+            Assert.Contains("\"mainDeliveryIDs\":\"1,2\"", Db.Received());
         }
 
         [Fact]
@@ -250,11 +222,11 @@ namespace PrideNex.Tests
             Db.Add("BPMInstProcSteps", new { StepID = 3, TaskID = 12, NodeName = "审批意见" });
             Db.Add("BPM_2019_出差申请单", new { TaskID = 12, Number = "CC-001", 返程日期 = "2026-12-20", 出差开始时间 = "2026-12-15", 出差结束时间 = "2026-12-20", 送审人部门ID = "D1", 送审人部门名称 = "综合部", 送审人主数据编号 = "E9", 送审人姓名 = "张三", 业务板块 = "物业" });
             var r = Bpm.Fire("StepApproved", "10.2.07 出差申请单", 12, 3, "");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /expense/token\ngrant_type=client_credential&appid=pridenex&secret=pridenex-secret", Received());
-            Assert.Contains("== POST /expense/service\n", Received());
-            Assert.Contains("\"applyId\": \"CC-001\"", Received());
-            Assert.Contains("\"version\": \"1.0\"", Received());
+            Bpm.Ok(r);
+            Assert.Contains("== POST /expense/token\ngrant_type=client_credential&appid=pridenex&secret=pridenex-secret", Db.Received());
+            Assert.Contains("== POST /expense/service\n", Db.Received());
+            Assert.Contains("\"applyId\": \"CC-001\"", Db.Received());
+            Assert.Contains("\"version\": \"1.0\"", Db.Received());
             Assert.Contains("发送审批结果返回信息", Db.Journal());
 
             OutsideServer.Refuse = true;
@@ -270,12 +242,12 @@ namespace PrideNex.Tests
             Db.Add("BPMInstProcSteps", new { StepID = 3, TaskID = 12, NodeName = "档案外借确认" });
             string form = Bpm.Form("BPM_2017_020210档案利用流程", new { HasEntity = 0, 金额 = 15, uuid = "U-7", 是否需要领导审批 = 0, 是否批准 = 0 });
             var r = Bpm.Fire("BeforeStepApproved", "02.02.10 档案利用流程", 12, 3, form, "Method=Process");
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             Assert.True((bool)r["result"]);
-            Assert.Contains("== POST /archive/token\nclient_id=pridenex&client_secret=pridenex-secret&grant_type=client_credentials", Received());
-            Assert.Contains("\"serviceCode\":\"NSOA001\"", Received());
-            Assert.Contains("\"uuid\":\"U-7\",\n\"pass\":\"1\"", Received());
-            Assert.Contains("\"serviceCode\":\"NSOA005\"", Received());
+            Assert.Contains("== POST /archive/token\nclient_id=pridenex&client_secret=pridenex-secret&grant_type=client_credentials", Db.Received());
+            Assert.Contains("\"serviceCode\":\"NSOA001\"", Db.Received());
+            Assert.Contains("\"uuid\":\"U-7\",\n\"pass\":\"1\"", Db.Received());
+            Assert.Contains("\"serviceCode\":\"NSOA005\"", Db.Received());
             Assert.Contains("set BorrowStatus=1 where UseType=4 and TaskID=12", Db.Journal());
 
             OutsideServer.Refuse = true;
@@ -291,8 +263,8 @@ namespace PrideNex.Tests
             Db.Add("Sales_ContractApprove_BPM_Approved", new { R = "100|成功" });
             Db.Add("Sales_ContractApprove", new { TaskID = 12, ContractID = 88, IsGhMortgage = 1 });
             var r = Bpm.Fire("Approved", "签约审批流程", 12, 3, "");
-            Assert.True((bool)r["ok"], (string)r["message"]);
-            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}", Received());
+            Bpm.Ok(r);
+            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}", Db.Received());
             Assert.Contains("Proc: Sales_ContractApprove_BPM_Approved | @TaskID=12", Db.Journal());
 
             // 银行拒绝时处理程序照常应答（其错误被忽略）

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
-using System.Web.SessionState;
 using COSystemLib.Ado;
 using Outside;
 using PrideNex.OUProviders;
@@ -23,7 +22,6 @@ namespace PrideNex.Tests
     public class PublicCallTests : IDisposable
     {
         private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string outside = Path.Combine(bin, "App_Data", "outside.journal");
 
         static PublicCallTests()
         {
@@ -33,15 +31,12 @@ namespace PrideNex.Tests
             RuntimeHelpers.RunClassConstructor(typeof(Bpm).TypeHandle);
             // 相对路径的系统参数（附件目录）以网站目录为准，同网站启动（web/Global.asax）
             Directory.SetCurrentDirectory(bin);
-            // 外部系统替身开在种子地址的端口（web/App_Data/outside.xml）
-            OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100804", "7")).Port, outside);
         }
 
         public PublicCallTests()
         {
             Db.Reset();
-            File.WriteAllText(outside, "");
-            OutsideServer.Refuse = false;
+            Db.ResetOutside();
         }
 
         public void Dispose()
@@ -70,11 +65,7 @@ namespace PrideNex.Tests
 
             public HttpContext Open()
             {
-                HttpContext ctx = new HttpContext(this);
-                SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
-                    new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-                ctx.Session["UserID"] = Bpm.UserID;
-                return HttpContext.Current = ctx;
+                return HttpContext.Current = Bpm.WithSession(new HttpContext(this));
             }
 
             public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
@@ -89,11 +80,6 @@ namespace PrideNex.Tests
                 if (index == HeaderContentLength) return body == null ? null : body.Length.ToString();
                 return null;
             }
-        }
-
-        private static string Received()
-        {
-            return File.ReadAllText(outside);
         }
 
         /// <summary>等后台任务写下 text（最多 10 秒）</summary>
@@ -140,7 +126,7 @@ namespace PrideNex.Tests
         {
             new Page().Open();
             Assert.True(LCWebService.CheckSSOTokenByUserCode("zhangsan", "tok-1"));
-            Assert.Contains("<token xsi:type=\"xsd:string\">tok-1</token><user_id xsi:type=\"xsd:string\">zhangsan</user_id>", Received());
+            Assert.Contains("<token xsi:type=\"xsd:string\">tok-1</token><user_id xsi:type=\"xsd:string\">zhangsan</user_id>", Db.Received());
 
             Assert.False(LCWebService.CheckSSOTokenByUserCode("zhangsan", ""));
             Assert.Contains("单点登录验证失败！（user：zhangsan，ssotoken：）", Db.Journal());
@@ -188,7 +174,7 @@ namespace PrideNex.Tests
             page.Open();
             BPMUpDownFile.DownFile("12", "流程附件.doc", "2026");
             Assert.Equal("流程附件.doc", Encoding.UTF8.GetString(page.Output.ToArray()));
-            Assert.Contains("<offset>" + Encoding.UTF8.GetByteCount("流程附件.doc") + "</offset>", Received());
+            Assert.Contains("<offset>" + Encoding.UTF8.GetByteCount("流程附件.doc") + "</offset>", Db.Received());
 
             new Page().Open();
             Assert.Equal("文件不存在！", Assert.Throws<Exception>(() => BPMUpDownFile.DownloadBPMAttachment("没有的附件")).Message);
@@ -224,7 +210,7 @@ namespace PrideNex.Tests
         public void DueAutoPostStartsTheProcessForEachReceiver()
         {
             new AutoPostTask().Execute();
-            Assert.Equal("", Received());
+            Assert.Equal("", Db.Received());
 
             Db.Add("BPM_ProcessAutoPost", new { ID = 1, ProcessType = "请假申请", MainTableName = "BPM_请假单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
                 DateUnit = "Y", FrequencyM = DateTime.Now.Month, DatePoint = DateTime.Now.Hour + ":00", ReceiverRoles = "3", IsEnable = "是" });
@@ -233,11 +219,11 @@ namespace PrideNex.Tests
             new AutoPostTask().Execute();
             WaitFor(Db.Journal, "@Summary=[请假申请]");
             Assert.Contains("update BPM_ProcessAutoPost set LastPostDate = GETDATE() where ID = @ID | @ID=1", Db.Journal());
-            Assert.Contains("== POST /bpm/BPMSite/XMLService/PostForServer.aspx?NWExID=", Received());
-            Assert.Contains("<ProcessName>请假申请</ProcessName><ProcessVersion>2.0</ProcessVersion>", Received());
-            Assert.Contains("<BPM_请假单>", Received());
-            Assert.Contains("<Account>lisi</Account>", Received());
-            Assert.Contains("<UserName>李四</UserName>", Received());
+            Assert.Contains("== POST /bpm/BPMSite/XMLService/PostForServer.aspx?NWExID=", Db.Received());
+            Assert.Contains("<ProcessName>请假申请</ProcessName><ProcessVersion>2.0</ProcessVersion>", Db.Received());
+            Assert.Contains("<BPM_请假单>", Db.Received());
+            Assert.Contains("<Account>lisi</Account>", Db.Received());
+            Assert.Contains("<UserName>李四</UserName>", Db.Received());
         }
 
         [Fact]
@@ -246,10 +232,10 @@ namespace PrideNex.Tests
             Db.Add("Proc_FileFlow_AutoRejected", new { TaskID = 12, uuid = "u-1" });
             Db.Add("Proc_FileFlow_AutoRejected", new { TaskID = 13, uuid = "" });
             new FileUse().AutoRejected();
-            Assert.Contains("== POST /archive/token", Received());
-            Assert.Contains("\"serviceCode\":\"NSOA001\"", Received());
-            Assert.Contains("\"uuid\":\"u-1\",\n\"pass\":\"0\"", Received());
-            Assert.Single(Received().Split(new[] { "== POST /archive/service" }, StringSplitOptions.None).Skip(1));
+            Assert.Contains("== POST /archive/token", Db.Received());
+            Assert.Contains("\"serviceCode\":\"NSOA001\"", Db.Received());
+            Assert.Contains("\"uuid\":\"u-1\",\n\"pass\":\"0\"", Db.Received());
+            Assert.Single(Db.Received().Split(new[] { "== POST /archive/service" }, StringSplitOptions.None).Skip(1));
             Assert.Contains("taskid=12;发送审批结果(自动拒绝)返回信息:", Db.Journal());
         }
 
@@ -274,7 +260,7 @@ namespace PrideNex.Tests
             CallCenter center = new CallCenter();
             DateTime begin = new DateTime(2026, 1, 1), end = new DateTime(2026, 1, 31);
             Assert.Equal(0, center.TotalSatisfyRate(begin, end, "WG1"));
-            Assert.Contains("<strWGId>WG1</strWGId>", Received());
+            Assert.Contains("<strWGId>WG1</strWGId>", Db.Received());
             Assert.NotNull(center.CallEveryDayNum(begin, end, "WG1"));
 
             OutsideServer.Refuse = true;

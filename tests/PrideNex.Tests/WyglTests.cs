@@ -187,7 +187,7 @@ namespace PrideNex.Tests
 
         #endregion
 
-        #region 表单数据（XmlData）与蓝凌（LL/RK）版本：TSBPMHandler 的成员，Incident 为外部流程实例ID
+        #region 表单数据（XmlData）与蓝凌（LL/RK）版本：经 TSBPMHandlerFactory（Incident 为 iProcInstID 5001）；带表单数据、NC 明细或分区库连接的成员（ESB 不带）直接调用
 
         private const string Xml = "<NewDataSet><Proc_HD_StoreHouseBill_DT><DetailID>41</DetailID><NCCode>NC-1</NCCode></Proc_HD_StoreHouseBill_DT></NewDataSet>";
 
@@ -204,50 +204,41 @@ namespace PrideNex.Tests
             return Db.Journal().Substring(from);
         }
 
-        /// <summary>审批中（CheckStatus=2）的资产出入库单</summary>
+        /// <summary>审批中（CheckStatus=2）的资产出入库单（外部流程实例 5001）</summary>
         private static void InOutBill(string busType)
         {
-            Db.Add("SH_AssetInOutStockBill", new { ID = 40, BillNo = "ZC1", BusType = busType, CheckStatus = 2, BPMIncident = "1001", LanLingBPMIncident = "1001", StoreHouseId = 3, CreateUserID = 8 });
-        }
-
-        [Fact]
-        public void EsbReachesXmlDataAndLanLingHandlers()
-        {
-            Db.Add("SH_AssetInOutStockBill", new { ID = 40, BusType = "9601", CheckStatus = 2, BPMIncident = "5001" });
-            Assert.Contains("@CheckStatus=1; @Incident=5001", Line(Approve("BFCLProcess"), "FROM SH_AssetInOutStockBill b WHERE b.BPMIncident=@Incident AND b.BusType IN (9601)"));
-            Assert.Contains("@TaskStatus=5; @Incident=5001", Line(SendBack("ThirdInventoryProcess"), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident"));
+            Db.Add("SH_AssetInOutStockBill", new { ID = 40, BillNo = "ZC1", BusType = busType, CheckStatus = 2, BPMIncident = "5001", LanLingBPMIncident = "5001", StoreHouseId = 3, CreateUserID = 8 });
         }
 
         [Fact]
         public void ApplyBuyBillProcess()
         {
-            Db.Add("SH_AssetBuyBill", new { ID = 31, BPMIncident = "1001", IsBidding = 1 });
-            var h = new ApplyBuyBillProcess { Incident = "1001" };
-            string approve = Run(() => h.Approved(""));
-            Assert.Contains("@CheckStatus=1; @Incident=1001", Line(approve, "update SH_AssetBuyBill set CheckStatus=@CheckStatus where BPMIncident=@Incident"));
+            Db.Add("SH_AssetBuyBill", new { ID = 31, BPMIncident = "5001", IsBidding = 1 });
+            string approve = Approve("ApplyBuyBillProcess");
+            Assert.Contains("@CheckStatus=1; @Incident=5001", Line(approve, "update SH_AssetBuyBill set CheckStatus=@CheckStatus where BPMIncident=@Incident"));
             Assert.Contains("@BuyBillID=31", Line(approve, "Proc: SH_BiddingPurchase_Push"));
-            Assert.Contains("@CheckStatus=3", Run(() => h.Back("")));
-            Assert.Contains("@CheckStatus=4", Run(() => h.Reject("")));
+            Assert.Contains("@CheckStatus=3", SendBack("ApplyBuyBillProcess"));
+            Assert.Contains("@CheckStatus=4", Reject("ApplyBuyBillProcess"));
         }
 
         [Fact]
         public void ApplyOutProcess()
         {
             InOutBill("9201");
-            var h = new ApplyOutProcess { Incident = "1001" };
-            string approve = Line(Run(() => h.Approved("")), "b.BPMIncident=@Incident AND b.BusType IN (9201,9202,9203,9204,9205,9206,9207,9208,9209,9210,9211)");
+            string approve = Line(Approve("ApplyOutProcess"), "b.BPMIncident=@Incident AND b.BusType IN (9201,9202,9203,9204,9205,9206,9207,9208,9209,9210,9211)");
             Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount,m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount", approve);
-            Assert.Contains("@CheckStatus=1; @Incident=1001", approve);
-            Assert.DoesNotContain("SH_MaterialBalance", Line(Run(() => h.Back("")), "@CheckStatus=3"));
-            Assert.Contains("SET m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount", Line(Run(() => h.Reject("")), "@CheckStatus=4"));
+            Assert.Contains("@CheckStatus=1; @Incident=5001", approve);
+            Assert.DoesNotContain("SH_MaterialBalance", Line(SendBack("ApplyOutProcess"), "@CheckStatus=3"));
+            Assert.Contains("SET m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount", Line(Reject("ApplyOutProcess"), "@CheckStatus=4"));
         }
 
         [Fact]
         public void ApplyOutProcessRefusesBillNotInApproval()
         {
-            Db.Add("SH_AssetInOutStockBill", new { ID = 40, BusType = "9201", CheckStatus = 1, BPMIncident = "1001" });
-            var ex = Assert.Throws<Exception>(() => new ApplyOutProcess { Incident = "1001" }.Approved(""));
-            Assert.Equal("单据不在审批中", ex.Message);
+            Db.Add("SH_AssetInOutStockBill", new { ID = 40, BusType = "9201", CheckStatus = 1, BPMIncident = "5001" });
+            string rsp = new TSBPMHandlerFactory().DoActive("approveclose", "{\"I_REQUEST\":{\"REQ_BASEINFO\":{},\"MESSAGE\":{\"REQ_ITEM\":{\"strBTID\":\"ApplyOutProcess\",\"iProcInstID\":\"5001\",\"eProcessInstanceResult\":\"1\"}}}}");
+            Assert.Contains("\"RSP_STATUS_CODE\": \"E0M1\"", rsp);
+            Assert.Contains("单据不在审批中", rsp);
             Assert.DoesNotContain("UPDATE", Db.Journal());
         }
 
@@ -255,43 +246,40 @@ namespace PrideNex.Tests
         public void AssetBFProcess()
         {
             InOutBill("9401");
-            var h = new AssetBFProcess { Incident = "1001" };
-            string approve = Line(Run(() => h.Approved("")), "b.BusType IN (9401)");
+            string approve = Line(Approve("AssetBFProcess"), "b.BusType IN (9401)");
             Assert.Contains("SET m.AssetStatus=@AssetStatus", approve);
             Assert.Contains("@AssetStatus=4", approve);
-            Assert.Contains("@CheckStatus=3", Run(() => h.Back("")));
-            Assert.Contains("@CheckStatus=4", Run(() => h.Reject("")));
+            Assert.Contains("@CheckStatus=3", SendBack("AssetBFProcess"));
+            Assert.Contains("@CheckStatus=4", Reject("AssetBFProcess"));
         }
 
         [Fact]
         public void AssetDBProcess()
         {
             InOutBill("9301");
-            var h = new AssetDBProcess { Incident = "1001" };
-            Assert.Contains("SET m.StoreHouseID=b.InStoreHouseId", Line(Run(() => h.Approved("")), "b.BusType IN (9301,9302)"));
-            Assert.Contains("@CheckStatus=3", Line(Run(() => h.Back("")), "b.BusType IN (9301,9302)"));
-            Assert.Contains("@CheckStatus=4", Line(Run(() => h.Reject("")), "b.BusType IN (9301,9302)"));
+            Assert.Contains("SET m.StoreHouseID=b.InStoreHouseId", Line(Approve("AssetDBProcess"), "b.BusType IN (9301,9302)"));
+            Assert.Contains("@CheckStatus=3", Line(SendBack("AssetDBProcess"), "b.BusType IN (9301,9302)"));
+            Assert.Contains("@CheckStatus=4", Line(Reject("AssetDBProcess"), "b.BusType IN (9301,9302)"));
         }
 
         [Fact]
         public void BFCLProcess()
         {
             InOutBill("9601");
-            var h = new BFCLProcess { Incident = "1001" };
-            Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount", Line(Run(() => h.Approved("")), "b.BusType IN (9601)"));
-            Assert.Contains("@CheckStatus=3", Run(() => h.Back("")));
-            Assert.Contains("@CheckStatus=4", Run(() => h.Reject("")));
+            Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount", Line(Approve("BFCLProcess"), "b.BusType IN (9601)"));
+            Assert.Contains("@CheckStatus=3", SendBack("BFCLProcess"));
+            Assert.Contains("@CheckStatus=4", Reject("BFCLProcess"));
         }
 
         [Fact]
         public void BuyInStockProcess()
         {
             InOutBill("9001");
-            var h = new BuyInStockProcess { Incident = "1001" };
+            var h = new BuyInStockProcess { Incident = "5001" };
             string approve = Line(Run(() => h.Approved(Xml)), "update SH_AssetInOutStockBill set CheckStatus=@CheckStatus where BPMIncident=@Incident AND BusType ='9001'");
             Assert.Contains("update SH_AssetInOutStockBillDetail set NCCode=@NCCode0 where ID=41", approve);
             Assert.Contains("insert into SH_MaterialBalance(", approve);
-            Assert.Contains("@NCCode0=NC-1; @CheckStatus=1; @Incident=1001", approve);
+            Assert.Contains("@NCCode0=NC-1; @CheckStatus=1; @Incident=5001", approve);
             Assert.Contains("@CheckStatus=3", Run(() => h.Back("")));
             Assert.Contains("SET A.InStockAmount=A.InStockAmount-B.Amount", Line(Run(() => h.Reject("")), "@CheckStatus=4"));
         }
@@ -299,7 +287,7 @@ namespace PrideNex.Tests
         [Fact]
         public void UnBuyRKProcess()
         {
-            var h = new UnBuyRKProcess { Incident = "1001" };
+            var h = new UnBuyRKProcess { Incident = "5001" };
             string approve = Line(Run(() => h.Approved(Xml)), "update SH_AssetInOutStockBill set CheckStatus=@CheckStatus where BPMIncident=@Incident AND BusType in (9101");
             Assert.Contains("update SH_AssetInOutStockBillDetail set NCCode='NC-1' where ID=41", approve);
             Assert.Contains("insert into SH_MaterialBalance(", approve);
@@ -310,31 +298,29 @@ namespace PrideNex.Tests
         [Fact]
         public void LanLingApplyBuyBillProcess()
         {
-            Db.Add("SH_AssetBuyBill", new { ID = 32, LanLingBPMIncident = "1001", IsBidding = 0 });
-            var h = new LanLingApplyBuyBillProcess { Incident = "1001" };
-            string approve = Run(() => h.LLApproved("", null));
-            Assert.Contains("@CheckStatus=1; @Incident=1001", Line(approve, "update SH_AssetBuyBill set CheckStatus=@CheckStatus where LanLingBPMIncident=@Incident"));
+            Db.Add("SH_AssetBuyBill", new { ID = 32, LanLingBPMIncident = "5001", IsBidding = 0 });
+            string approve = Approve("LanLingApplyBuyBillProcess");
+            Assert.Contains("@CheckStatus=1; @Incident=5001", Line(approve, "update SH_AssetBuyBill set CheckStatus=@CheckStatus where LanLingBPMIncident=@Incident"));
             Assert.Contains("@BuyBillID=32", Line(approve, "SELECT IsBidding FROM SH_AssetBuyBill"));
             Assert.DoesNotContain("Proc:", approve);
-            Assert.Contains("@CheckStatus=3", Run(() => h.LLBack("", null)));
-            Assert.Contains("@CheckStatus=4", Run(() => h.LLReject("", null)));
+            Assert.Contains("@CheckStatus=3", SendBack("LanLingApplyBuyBillProcess"));
+            Assert.Contains("@CheckStatus=4", Reject("LanLingApplyBuyBillProcess"));
         }
 
         [Fact]
         public void ThirdApplyOutProcess()
         {
             InOutBill("9201");
-            var h = new ThirdApplyOutProcess { Incident = "1001" };
-            Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount", Line(Run(() => h.LLApproved("", null)), "b.LanLingBPMIncident=@Incident AND b.BusType IN (9201"));
-            Assert.Contains("@CheckStatus=3", Run(() => h.LLBack("", null)));
-            Assert.Contains("SET m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount", Line(Run(() => h.LLReject("", null)), "@CheckStatus=4"));
+            Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount", Line(Approve("ThirdApplyOutProcess"), "b.LanLingBPMIncident=@Incident AND b.BusType IN (9201"));
+            Assert.Contains("@CheckStatus=3", SendBack("ThirdApplyOutProcess"));
+            Assert.Contains("SET m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount", Line(Reject("ThirdApplyOutProcess"), "@CheckStatus=4"));
         }
 
         [Fact]
         public void ThirdAssetDBProcessOnPartitionDb()
         {
             InOutBill("9302");
-            var h = new ThirdAssetDBProcess { Incident = "1001", WyglConn = new System.Data.SqlClient.SqlConnection(COSystemLib.Base.PublicFuction.Decrypt(System.Configuration.ConfigurationManager.AppSettings["ConnectionString"])) };
+            var h = new ThirdAssetDBProcess { Incident = "5001", WyglConn = new System.Data.SqlClient.SqlConnection(COSystemLib.Base.PublicFuction.Decrypt(System.Configuration.ConfigurationManager.AppSettings["ConnectionString"])) };
             Assert.Contains("SET m.StoreHouseID=b.InStoreHouseId", Line(Run(() => h.LLApproved("", null)), "b.LanLingBPMIncident=@Incident AND b.BusType IN (9301,9302)"));
             Assert.Contains("@CheckStatus=3", Run(() => h.LLBack("", null)));
             Assert.Contains("@CheckStatus=4", Run(() => h.LLReject("", null)));
@@ -343,7 +329,7 @@ namespace PrideNex.Tests
         [Fact]
         public void ThirdBFCLProcess()
         {
-            var h = new ThirdBFCLProcess { Incident = "1001" };
+            var h = new ThirdBFCLProcess { Incident = "5001" };
             string approve = Run(() => h.LLApproved("", NC()));
             Assert.Contains("@NCCode=NC-1; @Price=12.5; @ID=41", Line(approve, "UPDATE SH_AssetInOutStockBillDetail SET NCCode=@NCCode,Price=@Price,TotalMoney=Amount*@Price WHERE ID=@ID"));
             Assert.Contains("m.Amount=m.Amount-d.MinUnitAmount", Line(approve, "b.LanLingBPMIncident=@Incident AND b.BusType IN (9601)"));
@@ -354,20 +340,19 @@ namespace PrideNex.Tests
         [Fact]
         public void ThirdInventoryProcess()
         {
-            var h = new ThirdInventoryProcess { Incident = "1001" };
-            Assert.Contains("@TaskStatus=1; @Incident=1001", Line(Run(() => h.LLApproved("", null)), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident"));
-            Assert.Contains("@TaskStatus=5", Run(() => h.LLBack("", null)));
-            Assert.Contains("@TaskStatus=6", Run(() => h.LLReject("", null)));
+            Assert.Contains("@TaskStatus=1; @Incident=5001", Line(Approve("ThirdInventoryProcess"), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident"));
+            Assert.Contains("@TaskStatus=5", SendBack("ThirdInventoryProcess"));
+            Assert.Contains("@TaskStatus=6", Reject("ThirdInventoryProcess"));
         }
 
         /// <summary>入库通过时的明细重算要先读出单据明细（DECLARE 开头的查询），数据库替身答不了，只测退回、拒绝</summary>
         [Fact]
         public void ThirdBuyInStockProcess()
         {
-            var h = new ThirdBuyInStockProcess { Incident = "1001" };
+            var h = new ThirdBuyInStockProcess { Incident = "5001" };
             string back = Run(() => h.RKBack("", NC()));
             Assert.Contains("@NCCode=NC-1; @Price=12.5; @ID=41", Line(back, "UPDATE SH_AssetInOutStockBillDetail SET NCCode=@NCCode,Price=@Price"));
-            Assert.Contains("@CheckStatus=3; @Incident=1001", Line(back, "update SH_AssetInOutStockBill set CheckStatus=@CheckStatus where LanLingBPMIncident=@Incident AND BusType ='9001'"));
+            Assert.Contains("@CheckStatus=3; @Incident=5001", Line(back, "update SH_AssetInOutStockBill set CheckStatus=@CheckStatus where LanLingBPMIncident=@Incident AND BusType ='9001'"));
             Assert.Contains("SET InStockAmount=InStockAmount-B.Amount", Line(Run(() => h.LLReject("", null)), "@CheckStatus=4"));
         }
 
@@ -375,9 +360,9 @@ namespace PrideNex.Tests
         [Fact]
         public void ThirdUnBuyRKProcess()
         {
-            var h = new ThirdUnBuyRKProcess { Incident = "1001" };
+            var h = new ThirdUnBuyRKProcess { Incident = "5001" };
             Assert.Contains("update SH_AssetInOutStockBillDetail set NCCode='NC-1' where ID=41", Line(Run(() => h.LLBack(Xml, null)), "@CheckStatus=3"));
-            Assert.Contains("@CheckStatus=4; @Incident=1001", Line(Run(() => h.LLReject("", null)), "where LanLingBPMIncident=@Incident AND BusType in (9101"));
+            Assert.Contains("@CheckStatus=4; @Incident=5001", Line(Run(() => h.LLReject("", null)), "where LanLingBPMIncident=@Incident AND BusType in (9101"));
         }
 
         #endregion
@@ -393,7 +378,7 @@ namespace PrideNex.Tests
             Db.Add("WF_Business2BPM", new { ID = 9900, BPMName = name, DllName = "PrideNex", FullClassName = cls, Status = 0 });
             int from = Db.Journal().Length;
             var r = Bpm.Fire(eventName, name, taskId, stepId, body, args);
-            Assert.True((bool)r["ok"], (string)r["message"]);
+            Bpm.Ok(r);
             if (r["RCode"] != null) Assert.Contains((string)r["RCode"], new[] { "0000", "" });
             else if (r["result"].Type == Newtonsoft.Json.Linq.JTokenType.String) Assert.Equal("", (string)r["result"]);
             return Db.Journal().Substring(from);
@@ -589,8 +574,8 @@ namespace PrideNex.Tests
         [Fact]
         public void MaterialApplyBuyBillApprovedSplitsBuyBillsBySupplier()
         {
-            // 预算控制（30502020/5，outside.xml 已开）经外部系统替身：由 OutsideTests 启动
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OutsideTests).TypeHandle);
+            // 预算控制（30502020/5，outside.xml 已开）经外部系统替身
+            Db.ResetOutside();
             Db.Add("System_ParamValue", new { ParamTypeID = 30502020, ParamValueID = 109, ParamValue = "1" });
             Db.Add("BPM_标准_物料申购审核", new { RecordID = 67, TaskID = 321, State = "Approved" });
             Db.Add("System_RoleCode_Get", new { Code = "CG&0001" });

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Data;
 using COSystemLib;
@@ -23,11 +22,7 @@ namespace AdministrationLib.Document
         public ReturnCode Send(Hashtable ht, string ChiefRelateUserID, string ChiefRelateDepID, string MinorRelateUserID, string MinorRelateDepID, out long DraftID)
         {
             DraftID = 0;
-            ParameterList pl = new ParameterList();
-            foreach (DictionaryEntry de in ht)
-            {
-                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
-            }
+            ParameterList pl = PublicFunction.Hashtable2PlNoTrans(ht);
             pl.addParameter("@ChiefRelateUserID", SqlDbType.VarChar, 4000, ChiefRelateUserID);
             pl.addParameter("@ChiefRelateDepID", SqlDbType.VarChar, 4000, ChiefRelateDepID);
             pl.addParameter("@MinorRelateUserID", SqlDbType.VarChar, 4000, MinorRelateUserID);

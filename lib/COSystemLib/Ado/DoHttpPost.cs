@@ -1,6 +1,4 @@
-using System.IO;
-using System.Net;
-using System.Text;
+using COSystemLib.Log;
 
 namespace COSystemLib.Ado
 {
@@ -14,14 +12,7 @@ namespace COSystemLib.Ado
         /// </summary>
         public string PostHttp(string url, string data, string contentType)
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = "POST";
-            req.ContentType = contentType;
-            byte[] body = Encoding.UTF8.GetBytes(data ?? "");
-            using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-            using (WebResponse resp = req.GetResponse())
-            using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                return sr.ReadToEnd();
+            return HttpHelper.Post(url, data, contentType);
         }
 
         /// <summary>

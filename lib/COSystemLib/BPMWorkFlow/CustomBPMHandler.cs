@@ -74,12 +74,7 @@ namespace COSystemLib.BPMWorkFlow
         /// </summary>
         public string[] GetStepNames(int[] stepids)
         {
-            if (stepids == null)
-                return new string[0];
-            string[] names = new string[stepids.Length];
-            for (int i = 0; i < stepids.Length; i++)
-                names[i] = GetStepName(stepids[i]);
-            return names;
+            return Array.ConvertAll(stepids, GetStepName);
         }
 
         #region 事件

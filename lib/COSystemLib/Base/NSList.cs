@@ -24,12 +24,10 @@ namespace COSystemLib.Base
                 {
                     PropertyInfo p = typeof(T).GetProperty(col.ColumnName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     if (p == null || !p.CanWrite || row[col] == DBNull.Value) continue;
-                    Type t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
-                    p.SetValue(item, t.IsEnum ? Enum.ToObject(t, row[col]) : Convert.ChangeType(row[col], t), null);
+                    p.SetValue(item, Convert.ChangeType(row[col], p.PropertyType), null);
                 }
                 Add(item);
             }
-            RecodeCount = Count;
         }
     }
 }

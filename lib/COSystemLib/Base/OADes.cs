@@ -11,8 +11,7 @@ namespace COSystemLib.Base
     {
         public string EncryStrHex(string s)
         {
-            byte[] key = Encoding.ASCII.GetBytes("PrideNex");
-            using (var des = new DESCryptoServiceProvider { Key = key, IV = key })
+            using (var des = new DESCryptoServiceProvider { Key = PublicFuction.DesKey, IV = PublicFuction.DesKey })
             {
                 byte[] data = Encoding.UTF8.GetBytes(s ?? "");
                 return BitConverter.ToString(des.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).Replace("-", "");

@@ -12,7 +12,7 @@ namespace COSystemLib.Base
     /// </summary>
     public static class PublicFuction
     {
-        private static readonly byte[] DesKey = Encoding.ASCII.GetBytes("PrideNex");
+        internal static readonly byte[] DesKey = Encoding.ASCII.GetBytes("PrideNex");
 
         private static bool IsNull(object o)
         {
@@ -115,8 +115,7 @@ namespace COSystemLib.Base
             ParameterList pl = new ParameterList();
             pl.addParameter("@TypeID", SqlDbType.VarChar, 50, typeID);
             DataTable dt = new DataTable();
-            if (conn == null) DataSource.RunProc("System_RoleCode_Get", pl, dt);
-            else DataSource.RunProc(conn, "System_RoleCode_Get", pl, dt);
+            DataSource.RunProc(conn, "System_RoleCode_Get", pl, dt);
             return dt.Rows.Count > 0 ? CNullToStr(dt.Rows[0][0]) : "";
         }
 

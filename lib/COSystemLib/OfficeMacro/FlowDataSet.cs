@@ -24,7 +24,7 @@ namespace COSystemLib.OfficeMacro
         /// <summary>是否明细（可重复）表</summary>
         public bool IsRepeatableTable { get; set; }
         /// <summary>是否允许添加记录</summary>
-        public bool AllowAddRecord { get; set; } = true;
+        public bool AllowAddRecord { get; set; }
         /// <summary>行</summary>
         public List<FlowDataRow> Rows { get; } = new List<FlowDataRow>();
     }

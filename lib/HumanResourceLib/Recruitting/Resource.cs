@@ -19,14 +19,10 @@ namespace HumanResourceLib.Recruitting
         /// <param name="newID">新资讯ID</param>
         public ReturnCode Add(Hashtable htParams, Hashtable htPower, ref long newID)
         {
-            ParameterList pl = new ParameterList();
-            foreach (DictionaryEntry de in htParams)
-            {
-                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
-            }
+            ParameterList pl = PublicFunction.Hashtable2PlNoTrans(htParams);
             foreach (DictionaryEntry de in htPower)
             {
-                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
+                pl.addParameter("@" + de.Key, de.Value);
             }
             DataTable dt = new DataTable();
             ReturnCode rc = DataSource.RunProc("HR_Recruitting_Resource_Add", pl, dt);

@@ -13,12 +13,7 @@ namespace Obtelix.Interface
         public string sendRequest(string NWCode, Hashtable param)
         {
             string url = WebPost.Address("9010050005", "1") + "/ns-face-finance/service";
-            string response = WebPost.Post(url, WebPost.V9Package(NWCode, param), "application/json;charset=utf-8");
-            JObject data = WebPost.V9Data(response);
-            if (data == null)
-            {
-                return "预算平台返回无法识别：" + response;
-            }
+            JObject data = WebPost.V9Data(WebPost.Post(url, WebPost.V9Package(NWCode, param), "application/json;charset=utf-8"));
             string code = PublicFuction.CNullToStr(data["NWRespCode"]);
             if (code != "0000")
             {

@@ -1,5 +1,4 @@
 // Obtelix.Interface：第三方 OA 中间流程（发起、中间、结束、保存同步）
-using System;
 using System.Configuration;
 using COSystemLib.Ado;
 using COSystemLib.Base;

@@ -24,7 +24,7 @@ namespace Obtelix.Interface
         public string Submit(string NWCode, Hashtable param)
         {
             JObject data = WebPost.V9Data(SendRequest(NWCode, param));
-            if (data == null || PublicFuction.CNullToStr(data["NWRespCode"]) != "0000" || data["Record"] == null)
+            if (PublicFuction.CNullToStr(data["NWRespCode"]) != "0000" || data["Record"] == null)
             {
                 return "";
             }

@@ -31,7 +31,7 @@ namespace Obtelix.Interface
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "POST";
             req.ContentType = contentType;
-            byte[] bytes = Encoding.UTF8.GetBytes(data ?? "");
+            byte[] bytes = Encoding.UTF8.GetBytes(data);
             req.ContentLength = bytes.Length;
             using (Stream s = req.GetRequestStream())
             {
@@ -74,19 +74,11 @@ namespace Obtelix.Interface
         }
 
         /// <summary>
-        /// V9 应答的 Response.Data（含 NWRespCode、NWErrMsg），读不出时为 null
+        /// V9 应答的 Response.Data（含 NWRespCode、NWErrMsg）
         /// </summary>
         internal static JObject V9Data(string response)
         {
-            try
-            {
-                JArray arr = JArray.Parse(response);
-                return arr.Count > 0 ? arr[0]["Response"]["Data"] as JObject : null;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
+            return (JObject)JArray.Parse(response)[0]["Response"]["Data"];
         }
     }
 }

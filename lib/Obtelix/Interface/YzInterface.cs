@@ -33,12 +33,7 @@ namespace Obtelix.Interface
             {
                 throw new Exception(PublicFuction.CNullToStr(resp["errorMessage"]));
             }
-            SearchProcessDetail detail = resp.ToObject<SearchProcessDetail>();
-            if (detail.children == null)
-            {
-                detail.children = new List<SearchProcessChildrenItem>();
-            }
-            return detail;
+            return resp.ToObject<SearchProcessDetail>();
         }
     }
 }

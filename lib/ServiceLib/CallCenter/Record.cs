@@ -1,7 +1,6 @@
-using System;
 using System.Collections;
 using System.Data;
-using System.Text;
+using System.Linq;
 using COSystemLib;
 using COSystemLib.Base;
 
@@ -30,15 +29,9 @@ namespace ServiceLib.CallCenter
         /// </summary>
         public ReturnCode Save(Hashtable ht, long ID)
         {
-            StringBuilder sb = new StringBuilder();
-            ParameterList pl = new ParameterList();
-            foreach (DictionaryEntry de in ht)
-            {
-                sb.Append(sb.Length == 0 ? "" : ",").Append(de.Key).Append("=@").Append(de.Key);
-                pl.addParameter("@" + de.Key, de.Value == null ? DBNull.Value : de.Value);
-            }
+            ParameterList pl = PublicFunction.Hashtable2PlNoTrans(ht);
             pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-            return DataSource.Execute("UPDATE CRM_Record SET " + sb.ToString() + " WHERE ID=@ID", pl);
+            return DataSource.Execute("UPDATE CRM_Record SET " + string.Join(",", ht.Keys.Cast<object>().Select(k => k + "=@" + k)) + " WHERE ID=@ID", pl);
         }
     }
 }

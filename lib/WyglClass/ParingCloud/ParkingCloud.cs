@@ -29,8 +29,7 @@ namespace WyglClass.ParingCloud
             pl.addParameter("@ChargeType", SqlDbType.Int, 0, ChargeType);
             pl.addParameter("@IsDelete", SqlDbType.Int, 0, IsDelete);
             pl.addParameter("@BusinessID", SqlDbType.BigInt, 0, BusinessID);
-            SqlConnection conn = string.IsNullOrEmpty(connStr) ? null : new SqlConnection(PublicFuction.Decrypt(connStr));
-            return DataSource.RunProc(conn, "Wygl_ParkingCloud_PostData", pl, new DataTable());
+            return DataSource.RunProc(new SqlConnection(PublicFuction.Decrypt(connStr)), "Wygl_ParkingCloud_PostData", pl, new DataTable());
         }
     }
 }

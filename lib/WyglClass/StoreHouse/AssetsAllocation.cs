@@ -34,7 +34,7 @@ namespace WyglClass.StoreHouse
         /// </summary>
         public ReturnCode CheckReturn(long ID)
         {
-            return SetStatus(ID, 2);
+            return SetStatus("SH_AssetsAllocation", "AllocationID", ID, 2);
         }
 
         /// <summary>
@@ -42,15 +42,18 @@ namespace WyglClass.StoreHouse
         /// </summary>
         public ReturnCode CheckRefuse(long ID)
         {
-            return SetStatus(ID, 3);
+            return SetStatus("SH_AssetsAllocation", "AllocationID", ID, 3);
         }
 
-        private ReturnCode SetStatus(long ID, int status)
+        /// <summary>
+        /// 更新单据（table）的审核状态，拒绝（3）时按明细（table + Detail，外键 detailKey）恢复资产状态
+        /// </summary>
+        internal static ReturnCode SetStatus(string table, string detailKey, long ID, int status)
         {
-            string sql = "UPDATE SH_AssetsAllocation SET CheckStatus=@CheckStatus WHERE ID=@ID";
+            string sql = "UPDATE " + table + " SET CheckStatus=@CheckStatus WHERE ID=@ID";
             if (status == 3)
             {
-                sql += "\r\nUPDATE SH_Assets SET AssetsStatus=b.OldAssetsStatus FROM SH_Assets a INNER JOIN SH_AssetsAllocationDetail b ON a.ID=b.AssetsID WHERE b.AllocationID=@ID";
+                sql += "\r\nUPDATE SH_Assets SET AssetsStatus=b.OldAssetsStatus FROM SH_Assets a INNER JOIN " + table + "Detail b ON a.ID=b.AssetsID WHERE b." + detailKey + "=@ID";
             }
             ParameterList pl = new ParameterList();
             pl.addParameter("@CheckStatus", SqlDbType.Int, 0, status);

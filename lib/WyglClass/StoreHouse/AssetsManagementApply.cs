@@ -32,7 +32,7 @@ namespace WyglClass.StoreHouse
         /// </summary>
         public ReturnCode CheckReturn(long ID)
         {
-            return SetStatus(ID, 2);
+            return AssetsAllocation.SetStatus("SH_AssetsManagementApply", "ManagementApplyID", ID, 2);
         }
 
         /// <summary>
@@ -40,20 +40,7 @@ namespace WyglClass.StoreHouse
         /// </summary>
         public ReturnCode CheckRefuse(long ID)
         {
-            return SetStatus(ID, 3);
-        }
-
-        private ReturnCode SetStatus(long ID, int status)
-        {
-            string sql = "UPDATE SH_AssetsManagementApply SET CheckStatus=@CheckStatus WHERE ID=@ID";
-            if (status == 3)
-            {
-                sql += "\r\nUPDATE SH_Assets SET AssetsStatus=b.OldAssetsStatus FROM SH_Assets a INNER JOIN SH_AssetsManagementApplyDetail b ON a.ID=b.AssetsID WHERE b.ManagementApplyID=@ID";
-            }
-            ParameterList pl = new ParameterList();
-            pl.addParameter("@CheckStatus", SqlDbType.Int, 0, status);
-            pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-            return DataSource.Execute(sql, pl);
+            return AssetsAllocation.SetStatus("SH_AssetsManagementApply", "ManagementApplyID", ID, 3);
         }
     }
 }

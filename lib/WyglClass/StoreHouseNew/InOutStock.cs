@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
 using System.Text;
 using COSystemLib;
 using COSystemLib.Base;
@@ -240,7 +239,7 @@ SET @BillID=SCOPE_IDENTITY()
 
         private ReturnCode BillCheck(string IncidentColumn, int CheckStatus, string BPMIncident, int AssetStatus, string BusTypes, SqlConnection WyglConn)
         {
-            string where = "b." + IncidentColumn + "=@Incident AND b.BusType IN (" + InList(BusTypes) + ")";
+            string where = "b." + IncidentColumn + "=@Incident AND b.BusType IN (" + BusTypes + ")";
             string sql = "UPDATE b SET b.CheckStatus=@CheckStatus,b.CheckDate=GETDATE() FROM SH_AssetInOutStockBill b WHERE " + where + "\n";
             if (CheckStatus == 1 && AssetStatus >= 0)
             {
@@ -278,11 +277,6 @@ SET @BillID=SCOPE_IDENTITY()
         private static string StockSql(string where, string set)
         {
             return "UPDATE m SET " + set + " FROM SH_MaterialBalance m INNER JOIN SH_AssetInOutStockBillDetail d ON m.ID=d.FromDetailID INNER JOIN SH_AssetInOutStockBill b ON d.BillID=b.ID WHERE " + where + "\n";
-        }
-
-        private static string InList(string BusTypes)
-        {
-            return string.Join(",", BusTypes.Split(',').Select(t => PublicFuction.CNullToInt64(t)));
         }
 
         private static string Str(string s)

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Data.SqlClient;
 using COSystemLib;
+using COSystemLib.Ado;
 using COSystemLib.Base;
 
 namespace WyglClass.StoreHouseNew
@@ -39,11 +40,7 @@ namespace WyglClass.StoreHouseNew
         /// </summary>
         public string QuerySubHouseConnStr(string DBID)
         {
-            ParameterList pl = new ParameterList();
-            pl.addParameter("@DBID", SqlDbType.VarChar, 50, DBID);
-            DataTable dt = new DataTable();
-            DataSource.Query("SELECT ParamValue FROM System_ParamValue WITH(NOLOCK) WHERE ParamTypeID=90100585 AND ParamValueID=@DBID", pl, dt);
-            return dt.Rows.Count > 0 ? PublicFuction.CNullToStr(dt.Rows[0]["ParamValue"]) : "";
+            return new SystemParamValue().getParamValue("90100585", DBID);
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using COSystemLib.Ado;
 using COSystemLib.Base;
 using COSystemLib.BPMWorkFlow;
 using Obtelix.Interface;
-using Obtelix.Interface.Intelligence;
 using Newtonsoft.Json;
 using System;
 using System.Data;
@@ -164,7 +163,6 @@ namespace PrideNex.Process.HumanResources
     using System.Linq;
     using System.Web.Security;
     using Obtelix.Interface;
-    using Obtelix.Interface.Intelligence;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 
@@ -263,7 +261,6 @@ namespace PrideNex.Process.HumanResources
     using System.Linq;
     using System.Web.Security;
     using Obtelix.Interface;
-    using Obtelix.Interface.Intelligence;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 

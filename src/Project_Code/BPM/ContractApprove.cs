@@ -7,7 +7,6 @@ using COSystemLib;
 using COSystemLib.BPMWorkFlow;
 using COSystemLib.Base;
 using System.Data;
-using BPM.BPM_Interface;
 
 namespace PrideNex.Process
 {

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using COSystemLib;
 using COSystemLib.BPMWorkFlow;
 using COSystemLib.Base;
-using BPM.BPM_Interface;
 using System.Xml;
 
 namespace PrideNex.Process

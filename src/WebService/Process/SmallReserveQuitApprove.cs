@@ -4,7 +4,6 @@ using System.Data;
 using System.Xml;
 using ObteLix.Sales.Sales;
 
-using ObteLix.Other;
 
 using COSystemLib;
 using COSystemLib.BPMWorkFlow;

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using COSystemLib.Ado;
 using System.Net.Mail;
 using Obtelix.Interface;
-using Obtelix.Validation;
 using System.Web;
 namespace PrideNex.Process
 {

@@ -6,7 +6,6 @@ using System.Data;
 using COSystemLib;
 using Obtelix.Interface;
 using System.Data.SqlClient;
-using Obtelix.Interface.KingdeeERP;
 using System.Collections;
 using COSystemLib.Ado;
 

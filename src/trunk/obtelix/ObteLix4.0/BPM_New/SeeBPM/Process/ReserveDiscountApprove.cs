@@ -9,7 +9,6 @@ using System.IO;
 using System.Xml;
 using System.Web;
 using System.Data.SqlClient;
-using ObteLix.XForm.SingContent;
 using Newtonsoft.Json;
 using System.Net.Mail;
 
