@@ -132,9 +132,11 @@ namespace PrideNex.Web
             string name = p.Name;
             if (t == typeof(XmlDocument))
             {
+                // 没有表单（如批量同意）时为 null
+                if (string.IsNullOrEmpty(body))
+                    return null;
                 XmlDocument doc = new XmlDocument();
-                if (!string.IsNullOrEmpty(body))
-                    doc.LoadXml(body);
+                doc.LoadXml(body);
                 return doc;
             }
             if (name == "DataJson")

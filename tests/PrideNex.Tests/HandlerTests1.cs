@@ -125,6 +125,14 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void ShouldChargeModify_BatchApprovalIsRefusedAtFilingStep()
+        {
+            // 批量同意不带表单（doc 为 null）
+            Db.Add("BPMInstProcSteps", new { StepID = 3, NodeName = "主责部门备案归档" });
+            Refused(Bpm.Fire("BeforeStepApproved", "应收款调整流程", TaskID, 3, "", "isBatchApproved=true"), "应收款调整流程-主责部门备案归档步骤不能使用批量同意功能！");
+        }
+
+        [Fact]
         public void BudgetExpenseReportPurchase_FixedAssetPurchaseIsLeftAlone()
         {
             Db.Add("BPM_标准_物料申购审核", new { TaskID, 采购级别 = "固定资产申购" });
