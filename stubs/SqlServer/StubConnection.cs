@@ -13,6 +13,7 @@ namespace SqlServerStub
     {
         private string connectionString = "";
         private ConnectionState state = ConnectionState.Closed;
+        internal readonly StubSession Session = new StubSession();
 
         public override string ConnectionString
         {

@@ -1,0 +1,124 @@
+// 替身：SQL Server 及 ERP 数据库的简单替身（数据来自 DataSet XML 文件），执行命令：查询表、存储过程结果集与日志
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace SqlServerStub
+{
+    /// <summary>
+    /// 一个连接的状态：临时表（#t）
+    /// </summary>
+    public sealed class StubSession
+    {
+        public readonly Dictionary<string, DataTable> TempTables = new Dictionary<string, DataTable>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// 执行命令（ADO.NET 提供程序与其它前端共用）：SELECT 答 FROM 后第一张表中符合 WHERE 里简单条件（列 = @参数 | '文本' | 数字，以 AND 连接）的行；
+    /// 存储过程答与过程同名的表（后续结果集：过程名_2、过程名_3 ...）；其余答影响 1 行。
+    /// 每条命令连同参数值写入日志一行：Text|Proc: 命令文本 | @p1=v1; @p2=v2
+    /// </summary>
+    public static class StubEngine
+    {
+        private static readonly object journalLock = new object();
+
+        /// <summary>写日志并求结果集；affected：影响的行数，查询为 -1</summary>
+        public static DataTable[] Execute(string commandText, CommandType commandType, IList<DbParameter> parameters,
+            string dataPath, string journalPath, StubSession session, out int affected)
+        {
+            string text = (commandText ?? "").Trim();
+            Match exec = Regex.Match(text, @"^exec(?:ute)?\s+(?:@\w+\s*=\s*)?([\w\.\[\]#]+)", RegexOptions.IgnoreCase);
+            bool proc = commandType == CommandType.StoredProcedure || exec.Success;
+            bool select = !proc && Regex.IsMatch(text, @"^\(*\s*select\b", RegexOptions.IgnoreCase);
+            affected = select ? -1 : 1;
+            Journal(journalPath, (proc ? "Proc: " : "Text: ") + commandText, parameters);
+            DataSet db = StubDatabase.Get(dataPath);
+            if (proc)
+            {
+                string name = LastName(exec.Success ? exec.Groups[1].Value : text);
+                var list = new List<DataTable>();
+                for (int i = 1; db.Tables.Contains(i == 1 ? name : name + "_" + i); i++)
+                    list.Add(db.Tables[i == 1 ? name : name + "_" + i].Copy());
+                return list.ToArray();
+            }
+            if (!select) return new DataTable[0];
+            Match from = Regex.Match(text, @"\bfrom\s+((?:\[[^\]]+\]|[\w#]+|\.)+)(?:\s+(?:as\s+)?(?!(?:where|join|inner|left|right|full|cross|outer|on|order|group|having|union|with)\b)(\w+))?", RegexOptions.IgnoreCase);
+            if (!from.Success || !db.Tables.Contains(LastName(from.Groups[1].Value))) return new[] { new DataTable() };
+            DataTable table = db.Tables[LastName(from.Groups[1].Value)];
+            string alias = from.Groups[2].Success ? from.Groups[2].Value : table.TableName;
+            var conditions = new List<KeyValuePair<DataColumn, object>>();
+            Match where = Regex.Match(text.Substring(from.Index + from.Length), @"\bwhere\b(.*?)(?:\border\s+by\b|\bgroup\s+by\b|\bhaving\b|\bunion\b|;|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (where.Success)
+            {
+                foreach (string part in Regex.Split(where.Groups[1].Value, @"\band\b", RegexOptions.IgnoreCase))
+                {
+                    Match c = Regex.Match(part, @"^\s*\(*\s*(?:\[?(\w+)\]?\.)?\[?(\w+)\]?\s*=\s*(@\w+|N?'(?:[^']|'')*'|-?\d+(?:\.\d+)?)\s*\)*\s*$", RegexOptions.IgnoreCase);
+                    if (!c.Success || !table.Columns.Contains(c.Groups[2].Value)) continue;
+                    if (c.Groups[1].Success && !c.Groups[1].Value.Equals(alias, StringComparison.OrdinalIgnoreCase) && !c.Groups[1].Value.Equals(table.TableName, StringComparison.OrdinalIgnoreCase)) continue;
+                    string v = c.Groups[3].Value;
+                    object value;
+                    if (v.StartsWith("@"))
+                    {
+                        DbParameter p = parameters.FirstOrDefault(x => string.Equals((x.ParameterName ?? "").TrimStart('@'), v.Substring(1), StringComparison.OrdinalIgnoreCase));
+                        if (p == null) continue;
+                        value = p.Value;
+                    }
+                    else if (v.EndsWith("'")) value = v.Substring(v.IndexOf('\'') + 1, v.Length - v.IndexOf('\'') - 2).Replace("''", "'");
+                    else value = v;
+                    conditions.Add(new KeyValuePair<DataColumn, object>(table.Columns[c.Groups[2].Value], value));
+                }
+            }
+            DataTable result = table.Clone();
+            foreach (DataRow row in table.Rows)
+                if (conditions.All(c => Same(row[c.Key], c.Value))) result.ImportRow(row);
+            return new[] { result };
+        }
+
+        /// <summary>去掉库名、架构名、方括号：db..T、xx.dbo.[T] -> T</summary>
+        private static string LastName(string name)
+        {
+            string[] parts = name.Trim().Split('.');
+            return parts[parts.Length - 1].Trim().Trim('[', ']');
+        }
+
+        /// <summary>按 SQL 比较：NULL 不等于任何值；数字按数值，其余不分大小写、忽略尾部空格</summary>
+        private static bool Same(object a, object b)
+        {
+            if (a == null || a is DBNull || b == null || b is DBNull) return false;
+            string x = Str(a).TrimEnd(), y = Str(b).TrimEnd();
+            decimal m, n;
+            DateTime d, e;
+            if (decimal.TryParse(x, NumberStyles.Any, CultureInfo.InvariantCulture, out m) && decimal.TryParse(y, NumberStyles.Any, CultureInfo.InvariantCulture, out n)) return m == n;
+            if (DateTime.TryParse(x, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) && DateTime.TryParse(y, CultureInfo.InvariantCulture, DateTimeStyles.None, out e)) return d == e;
+            return string.Equals(x, y, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static string Str(object v)
+        {
+            if (v == null || v is DBNull) return "NULL";
+            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            if (v is bool) return (bool)v ? "1" : "0";
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>日志一行：Text|Proc: 命令文本（换行变空格） | @p1=v1; @p2=v2</summary>
+        public static void Journal(string path, string line, IList<DbParameter> parameters)
+        {
+            if (path == null) return;
+            if (parameters != null && parameters.Count > 0)
+                line += " | " + string.Join("; ", parameters.Select(p => "@" + (p.ParameterName ?? "").TrimStart('@') + "=" + Str(p.Value)));
+            line = Regex.Replace(line, @"\s*[\r\n]+\s*", " ").Trim();
+            lock (journalLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.AppendAllText(path, line + "\n", new UTF8Encoding(false));
+            }
+        }
+    }
+}
