@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 
 namespace COSystemLib.Base
 {
     /// <summary>
-    /// 实体列表：DataTable 每行生成一个实体，列名对应属性名（不分大小写）
+    /// 实体列表：DataTable 每行生成一个实体，列名对应属性名（先找同名的，再找不分大小写的）
     /// </summary>
     public class NSList<T> : List<T> where T : NSEntityBase, new()
     {
@@ -22,7 +23,9 @@ namespace COSystemLib.Base
                 T item = new T();
                 foreach (DataColumn col in dt.Columns)
                 {
-                    PropertyInfo p = typeof(T).GetProperty(col.ColumnName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                    // 先取与列名完全相同的属性，没有时才取大小写不同的（实体可有 TaskID 与 TaskId 两个属性）
+                    PropertyInfo p = typeof(T).GetProperty(col.ColumnName, BindingFlags.Public | BindingFlags.Instance)
+                        ?? typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(x => string.Equals(x.Name, col.ColumnName, StringComparison.OrdinalIgnoreCase));
                     if (p == null || !p.CanWrite || row[col] == DBNull.Value) continue;
                     p.SetValue(item, Convert.ChangeType(row[col], p.PropertyType), null);
                 }

@@ -31,11 +31,13 @@ namespace PrideNex.Process
         public TravelApply(int taskid)
             : base(taskid)
         {
+            BPMDBName = new Ado.SystemParamValue().getParamValue("100801","2");
             processName = "10.2.07 出差申请单";
         }
         public TravelApply(int taskid, string processName)
             : base(taskid, processName)
         {
+            BPMDBName = new Ado.SystemParamValue().getParamValue("100801","2");
             processName = "10.2.07 出差申请单";
         }
         #endregion
