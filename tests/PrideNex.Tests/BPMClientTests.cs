@@ -8,6 +8,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using BPM;
+using COSystemLib.Base;
 using BPM.Client;
 using Newtonsoft.Json.Linq;
 using Outside;
@@ -59,6 +60,17 @@ namespace PrideNex.Tests
             Assert.Equal("李四", item.Extend.CurrStepHandleName);
             Assert.Equal(1, item.Extend.IsNewMobile);
             Assert.Contains("Text: SELECT * FROM BPMInstProcSteps WHERE TaskID=@TaskID | @TaskID=902", Db.Journal());
+        }
+
+        [Fact]
+        public void TasksByIdsFillEntitiesWithTaskIDAndTaskId()
+        {
+            // NSTaskEntity 有 TaskID 与只读的 TaskId 两个属性
+            NSList<NSTaskEntity> list = new NSTask().QueryByTaskIDs(",901,");
+
+            NSTaskEntity task = list.Single(t => t.TaskID == 901);
+            Assert.Equal(901, task.TaskId);
+            Assert.Equal("购房折扣审批流程", task.ProcessName);
         }
 
         [Fact]

@@ -228,6 +228,7 @@ namespace PrideNex.Tests
             Assert.Contains("\"applyId\": \"CC-001\"", Db.Received());
             Assert.Contains("\"version\": \"1.0\"", Db.Received());
             Assert.Contains("发送审批结果返回信息", Db.Journal());
+            Assert.Contains("from BPMDB..BPM_2019_出差申请单 as a", Db.Journal());
 
             OutsideServer.Refuse = true;
             r = Bpm.Fire("StepApproved", "10.2.07 出差申请单", 12, 3, "");
