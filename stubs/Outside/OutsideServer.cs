@@ -1,10 +1,14 @@
-// 替身：处理程序调用的外部系统（费控、档案、V9/V10 平台、第三方 OA、工行、步骤状态接收、泛微待办、业务代理、单点登录 WorkFlowService.jws、附件/呼叫中心 Attach.asmx）的简单替身
+// 替身：处理程序调用的外部系统（费控、档案、V9/V10 平台、第三方 OA、工行、步骤状态接收、泛微待办、业务代理、单点登录 WorkFlowService.jws、附件/呼叫中心 Attach.asmx）的简单替身；呼叫中心与第三方待办答自记录文件
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using System.Xml.Serialization;
 using Formatting = Newtonsoft.Json.Formatting;
 using Newtonsoft.Json.Linq;
 
@@ -15,11 +19,13 @@ namespace Outside
     /// v9、v10、archive、expense、oa、icbc、step、community、cloud、hotent、yz、weaver、proxy、axis、attach。
     /// 按收到的内容应答该系统的成功报文；请求内容含 "error" 或路径含 "/error" 时应答该系统的错误报文。
     /// 每个请求（方法、路径、内容）追加到日志文件。
+    /// 呼叫中心、云客服待办、宏天待办、YZ 可发起流程按记录文件（DataSet XML，默认日志旁的 outside.records）应答。
     /// </summary>
     public static class OutsideServer
     {
         private static HttpListener listener;
         private static string journal;
+        private static string records;
         private static readonly object journalLock = new object();
         private static long lastID;
 
@@ -33,16 +39,21 @@ namespace Outside
             int port = args.Length > 0 ? int.Parse(args[0]) : 8091;
             string path = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data/outside.journal");
             Start(port, path);
-            Console.WriteLine("外部系统替身：http://127.0.0.1:" + port + "/ ，日志 " + journal);
+            if (args.Length > 2)
+            {
+                records = Path.GetFullPath(args[2]);
+            }
+            Console.WriteLine("外部系统替身：http://127.0.0.1:" + port + "/ ，日志 " + journal + " ，记录 " + records);
             Thread.Sleep(Timeout.Infinite);
         }
 
         /// <summary>
-        /// 启动（本进程已启动时只改日志文件）
+        /// 启动（本进程已启动时只改日志文件）；记录文件为日志旁的 outside.records
         /// </summary>
         public static void Start(int port, string journalPath)
         {
             journal = Path.GetFullPath(journalPath);
+            records = Path.Combine(Path.GetDirectoryName(journal), "outside.records");
             Directory.CreateDirectory(Path.GetDirectoryName(journal));
             if (listener != null)
             {
@@ -220,8 +231,10 @@ namespace Outside
                     }
                     else
                     {
-                        o["total"] = 0;
-                        o["children"] = new JArray();
+                        // 该帐号可发起的流程（表 YzProcess：Account、ProcessName）
+                        JArray children = Rows("YzProcess", body);
+                        o["total"] = children.Count;
+                        o["children"] = children;
                     }
                     return o.ToString(Formatting.None);
                 case "proxy":
@@ -232,13 +245,14 @@ namespace Outside
                     // oa、icbc、step、community、cloud、hotent：{"code":"0","msg":..}
                     o["code"] = error ? "1" : "0";
                     o["msg"] = error ? refusal : "成功";
+                    // 该帐号的待办：云客服（表 CloudWaitTask）、宏天（表 HotentTodo），各列即 DataItem / RowItem 的属性
                     if (!error && system == "cloud")
                     {
-                        o["data"] = new JArray();
+                        o["data"] = Rows("CloudWaitTask", body);
                     }
                     if (!error && system == "hotent")
                     {
-                        o["rows"] = new JArray();
+                        o["rows"] = Rows("HotentTodo", body);
                     }
                     return o.ToString(Formatting.None);
             }
@@ -259,7 +273,7 @@ namespace Outside
         }
 
         /// <summary>
-        /// ASMX document/literal（Attach.asmx）：文件下载返回空内容和长度 0，统计返回 0 或空 DataSet；错误时 SOAP Fault
+        /// ASMX document/literal（Attach.asmx）：文件下载返回文件名的字节，呼叫中心统计取自记录；错误时 SOAP Fault
         /// </summary>
         private static string Asmx(string body, bool error)
         {
@@ -289,18 +303,142 @@ namespace Outside
                 inner = (offset < content.Length ? "<" + name + "Result>" + Convert.ToBase64String(content, offset, Math.Min(buflen, content.Length - offset)) + "</" + name + "Result>" : "")
                     + "<filelen>" + content.Length + "</filelen>";
             }
-            else if (name == "TotalSatisfyRate" || name == "CallDuration")
-            {
-                inner = "<" + name + "Result>0</" + name + "Result>";
-            }
             else
             {
-                inner = "<" + name + "Result><xs:schema id=\"NewDataSet\" xmlns=\"\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" xmlns:msdata=\"urn:schemas-microsoft-com:xml-msdata\">"
-                    + "<xs:element name=\"NewDataSet\" msdata:IsDataSet=\"true\"><xs:complexType><xs:choice minOccurs=\"0\" maxOccurs=\"unbounded\" /></xs:complexType></xs:element></xs:schema>"
-                    + "<diffgr:diffgram xmlns:msdata=\"urn:schemas-microsoft-com:xml-msdata\" xmlns:diffgr=\"urn:schemas-microsoft-com:xml-diffgram-v1\" /></" + name + "Result>";
+                inner = CallCenter(call);
             }
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
                 + "<" + name + "Response xmlns=\"" + call.NamespaceURI + "\">" + inner + "</" + name + "Response></soap:Body></soap:Envelope>";
+        }
+
+        /// <summary>
+        /// 呼叫中心的 …Result 元素：期间（BeginDate..EndDate，按日期含两端）、工作组 strWGId（空为全部）内的通话（表 CallRecord：CallTime、WGId、
+        /// AgentID、Duration 秒、Satisfied 1 满意 / 0 不满意 / 空为未评价）。满意率 = 满意 / 已评价，通话时长为合计，
+        /// 按时段、按日为通话数；考勤为该座席（AgentID，空为全部）期间内的考勤记录（表 AgentAttend：AgentID、AttendDate ...）
+        /// </summary>
+        private static string CallCenter(XmlElement call)
+        {
+            DateTime begin = DateTime.Parse(call["BeginDate"].InnerText, CultureInfo.InvariantCulture).Date;
+            DateTime end = DateTime.Parse(call["EndDate"].InnerText, CultureInfo.InvariantCulture).Date;
+            if (call.LocalName == "AgentOpAttendCheck")
+            {
+                DataTable attend = Records("AgentAttend");
+                DataTable found = attend.Clone();
+                foreach (DataRow r in attend.Rows)
+                {
+                    DateTime day = DateTime.Parse(Text(r, "AttendDate"), CultureInfo.InvariantCulture).Date;
+                    if (day >= begin && day <= end && (Text(call, "AgentID") == "" || Text(r, "AgentID") == Text(call, "AgentID")))
+                    {
+                        found.ImportRow(r);
+                    }
+                }
+                return DataSetXml(call, found);
+            }
+            int rated = 0, satisfied = 0, duration = 0;
+            SortedDictionary<string, int> counts = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            foreach (DataRow r in Records("CallRecord").Rows)
+            {
+                DateTime time = DateTime.Parse(Text(r, "CallTime"), CultureInfo.InvariantCulture);
+                if (time.Date < begin || time.Date > end || (Text(call, "strWGId") != "" && Text(r, "WGId") != Text(call, "strWGId")))
+                {
+                    continue;
+                }
+                if (Text(r, "Satisfied") != "")
+                {
+                    rated++;
+                    satisfied += Text(r, "Satisfied") == "1" ? 1 : 0;
+                }
+                duration += Text(r, "Duration") == "" ? 0 : int.Parse(Text(r, "Duration"));
+                string key = call.LocalName == "CallPeriodNum" ? time.Hour.ToString("00") : time.ToString("yyyy-MM-dd");
+                counts[key] = counts.ContainsKey(key) ? counts[key] + 1 : 1;
+            }
+            switch (call.LocalName)
+            {
+                case "TotalSatisfyRate":
+                    return "<TotalSatisfyRateResult>" + XmlConvert.ToString(rated == 0 ? 0 : (double)satisfied / rated) + "</TotalSatisfyRateResult>";
+                case "CallDuration":
+                    return "<CallDurationResult>" + duration + "</CallDurationResult>";
+                default:
+                    // CallPeriodNum：Hour（时）、Num；CallEveryDayNum：CallDate（日期）、Num
+                    DataTable dt = new DataTable(call.LocalName);
+                    dt.Columns.Add(call.LocalName == "CallPeriodNum" ? "Hour" : "CallDate", call.LocalName == "CallPeriodNum" ? typeof(int) : typeof(string));
+                    dt.Columns.Add("Num", typeof(int));
+                    foreach (KeyValuePair<string, int> c in counts)
+                    {
+                        dt.Rows.Add(c.Key, c.Value);
+                    }
+                    return DataSetXml(call, dt);
+            }
+        }
+
+        /// <summary>
+        /// 记录文件中的表（没有文件或没有该表时为空表）
+        /// </summary>
+        private static DataTable Records(string table)
+        {
+            DataSet ds = new DataSet();
+            if (File.Exists(records))
+            {
+                ds.ReadXml(records);
+            }
+            return ds.Tables.Contains(table) ? ds.Tables[table] : new DataTable(table);
+        }
+
+        /// <summary>
+        /// 表中帐号为请求的 account 的行，Account 以外的各列为属性
+        /// </summary>
+        private static JArray Rows(string table, string body)
+        {
+            string account = (string)JObject.Parse(body)["account"];
+            DataTable dt = Records(table);
+            JArray rows = new JArray();
+            foreach (DataRow r in dt.Rows)
+            {
+                if (Text(r, "Account") != account)
+                {
+                    continue;
+                }
+                JObject row = new JObject();
+                foreach (DataColumn c in dt.Columns)
+                {
+                    if (c.ColumnName != "Account" && !r.IsNull(c))
+                    {
+                        row[c.ColumnName] = Convert.ToString(r[c]);
+                    }
+                }
+                rows.Add(row);
+            }
+            return rows;
+        }
+
+        private static string Text(DataRow r, string column)
+        {
+            return r.Table.Columns.Contains(column) ? Convert.ToString(r[column]) : "";
+        }
+
+        private static string Text(XmlElement call, string name)
+        {
+            return call[name] == null ? "" : call[name].InnerText;
+        }
+
+        /// <summary>
+        /// 返回 DataSet 的 …Result 元素（在请求的命名空间中）：架构加 diffgram
+        /// </summary>
+        private static string DataSetXml(XmlElement call, DataTable dt)
+        {
+            DataSet ds = new DataSet("NewDataSet");
+            ds.Tables.Add(dt);
+            StringBuilder sb = new StringBuilder();
+            XmlWriterSettings settings = new XmlWriterSettings();
+            settings.OmitXmlDeclaration = true;
+            settings.ConformanceLevel = ConformanceLevel.Fragment;
+            using (XmlWriter w = XmlWriter.Create(sb, settings))
+            {
+                w.WriteStartElement(call.LocalName + "Result", call.NamespaceURI);
+                ((IXmlSerializable)ds).WriteXml(w);
+                w.WriteEndElement();
+            }
+            return sb.ToString();
         }
 
         private static XmlElement SoapCall(string body)

@@ -62,6 +62,30 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void TaskListTakesInTheUsersToDosOfTheCloudPlatformAndHotent()
+        {
+            // 王五没有 BPM 待办；菜单 6027 云客服待办、77100 宏天待办（第三方待办开关 90100900/1 见种子 outside.xml）
+            Db.Add("System_Users", new { UserID = 10, Account = "wangwu", UserName = "王五" });
+            Db.Add("View_System_UserMenu", new { UserID = 10, MenuID = "6027" });
+            Db.Add("View_System_UserMenu", new { UserID = 10, MenuID = "77100" });
+            Db.AddOutside("CloudWaitTask", new { Account = "wangwu", Title = "客诉：楼道漏水", beginTime = "2026-03-02 10:00:00", createUser = "赵六", curNodeName = "受理", dealUrl = "http://cloud/deal?id=1", warningType = 3, workType = "报修" });
+            Db.AddOutside("CloudWaitTask", new { Account = "lisi", Title = "客诉：噪音", beginTime = "2026-03-02 11:00:00" });
+            Db.AddOutside("HotentTodo", new { Account = "wangwu", subject = "合同会签", name = "法务审核", creator = "赵六", createTime = "2026-03-03 11:00:00", procDefName = "合同审批", mbUrl = "http://hotent/m/1" });
+            NSBPMTaskListCollection list = null;
+
+            Bpm.InRequest(() => list = new NSTask().QueryMyTask("wangwu"), "10");
+
+            Assert.Equal(2, list.Count);
+            NSBPMTaskListItem cloud = list.Single(i => i.Extend.TaskSource == "客诉工单");
+            Assert.Equal("客诉：楼道漏水", cloud.Description);
+            Assert.Equal("报修", cloud.ProcessName);
+            Assert.Equal(2, cloud.Extend.UrgentLevel);
+            NSBPMTaskListItem hotent = list.Single(i => i.Extend.TaskSource == "宏天待办");
+            Assert.Equal("合同会签", hotent.Description);
+            Assert.Equal("http://hotent/m/1", hotent.Extend.DealUrl);
+        }
+
+        [Fact]
         public void StepActionNamesTheStepsAction()
         {
             Db.Add("BPMInstProcSteps", new { StepID = 9013, TaskID = 902, NodeName = "财务审批", HumanStep = 1, SelAction = "同意", AgreeActionType = 2, FinishAt = new DateTime(2026, 3, 2) });

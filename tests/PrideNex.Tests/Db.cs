@@ -20,6 +20,7 @@ namespace PrideNex.Tests
         private static readonly string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "zz_test.xml");
         private static readonly string journalFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "erp.journal");
         private static readonly string outsideFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
+        private static readonly string outsideRecords = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.records");
 
         /// <summary>主库（测试配置的 ConnectionString，已加密），分区服务器参数 90100585 用</summary>
         public const string MainConn = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApYpFkMWNwdqCs=";
@@ -34,6 +35,17 @@ namespace PrideNex.Tests
 
         /// <summary>加一行：匿名对象的属性即列，例如 Db.Add("System_ParamValue", new { Type = 1, ID = "a" })</summary>
         public static void Add(string table, object row)
+        {
+            AddTo(dataFile, table, row);
+        }
+
+        /// <summary>给外部系统替身的记录文件（其日志旁的 outside.records）加一行，同 Add</summary>
+        public static void AddOutside(string table, object row)
+        {
+            AddTo(outsideRecords, table, row);
+        }
+
+        private static void AddTo(string dataFile, string table, object row)
         {
             var ds = new DataSet("NewDataSet");
             if (File.Exists(dataFile)) ds.ReadXml(dataFile);
@@ -75,12 +87,13 @@ namespace PrideNex.Tests
 
         /// <summary>
         /// 外部系统替身（stubs/Outside）开在种子地址的端口（web/App_Data/outside.xml：127.0.0.1:8091），本进程已启动时沿用；
-        /// 清空其日志 App_Data/outside.journal，恢复正常应答
+        /// 清空其日志 App_Data/outside.journal，删除其记录 App_Data/outside.records，恢复正常应答
         /// </summary>
         public static void ResetOutside()
         {
             OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100804", "7")).Port, outsideFile);
             File.WriteAllText(outsideFile, "");
+            File.Delete(outsideRecords);
             OutsideServer.Refuse = false;
         }
 

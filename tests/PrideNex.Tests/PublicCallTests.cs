@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -256,12 +257,21 @@ namespace PrideNex.Tests
         [Fact]
         public void CallCentreFiguresComeFromTheCallCentreService()
         {
+            Db.AddOutside("CallRecord", new { CallTime = new DateTime(2026, 1, 5, 9, 10, 0), WGId = "WG1", AgentID = "A1", Duration = 120, Satisfied = 1 });
+            Db.AddOutside("CallRecord", new { CallTime = new DateTime(2026, 1, 6, 9, 40, 0), WGId = "WG1", AgentID = "A1", Duration = 60, Satisfied = 0 });
+            Db.AddOutside("CallRecord", new { CallTime = new DateTime(2026, 1, 6, 14, 0, 0), WGId = "WG1", AgentID = "A2", Duration = 30 });
+            Db.AddOutside("CallRecord", new { CallTime = new DateTime(2026, 1, 7, 10, 0, 0), WGId = "WG2", AgentID = "A3", Duration = 90, Satisfied = 1 });
+            Db.AddOutside("CallRecord", new { CallTime = new DateTime(2026, 2, 1, 10, 0, 0), WGId = "WG1", AgentID = "A1", Duration = 45, Satisfied = 0 });
             new Page().Open();
             CallCenter center = new CallCenter();
             DateTime begin = new DateTime(2026, 1, 1), end = new DateTime(2026, 1, 31);
-            Assert.Equal(0, center.TotalSatisfyRate(begin, end, "WG1"));
-            Assert.Contains("<strWGId>WG1</strWGId>", Db.Received());
-            Assert.NotNull(center.CallEveryDayNum(begin, end, "WG1"));
+            Assert.Equal(50, center.TotalSatisfyRate(begin, end, "WG1"));
+            Assert.Equal(100, center.TotalSatisfyRate(begin, end, "WG2"));
+            Assert.Equal(210, center.CallDuration(begin, end, "WG1"));
+            DataTable days = center.CallEveryDayNum(begin, end, "WG1").Tables[0];
+            Assert.Equal("2026-01-05:1 2026-01-06:2", string.Join(" ", days.Rows.Cast<DataRow>().Select(r => r["CallDate"] + ":" + r["Num"])));
+            DataTable hours = center.CallPeriodNum(begin, end, "WG1").Tables[0];
+            Assert.Equal("9:2 14:1", string.Join(" ", hours.Rows.Cast<DataRow>().Select(r => r["Hour"] + ":" + r["Num"])));
 
             OutsideServer.Refuse = true;
             Assert.Equal(100, center.TotalSatisfyRate(begin, end, "WG1"));
