@@ -32,7 +32,13 @@ namespace SqlServerStub
             return affected;
         }
 
-        public override object ExecuteScalar() { throw new NotSupportedException(); }
+        /// <summary>第一个结果集的第一行第一列，没有时为 null</summary>
+        public override object ExecuteScalar()
+        {
+            int affected;
+            DataTable[] tables = Run(out affected);
+            return tables.Length > 0 && tables[0].Rows.Count > 0 && tables[0].Columns.Count > 0 ? tables[0].Rows[0][0] : null;
+        }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {

@@ -20,8 +20,10 @@ namespace SqlServerStub
     }
 
     /// <summary>
-    /// 执行命令（ADO.NET 提供程序与其它前端共用）：SELECT 答 FROM 后第一张表中符合 WHERE 里简单条件（列 = @参数 | '文本' | 数字，以 AND 连接）的行；
-    /// 存储过程答与过程同名的表（后续结果集：过程名_2、过程名_3 ...）；其余答影响 1 行。
+    /// 执行命令（ADO.NET 提供程序与其它前端共用）。文本命令由 SqlInterpreter 逐条执行：DECLARE / SET / SELECT @v = ...、IF / ELSE /
+    /// BEGIN ... END、exec(@SQL) 与 sp_executesql、#临时表与 @表变量、f_splitstr；每个不是赋值的 SELECT 按种子表求一个结果集
+    /// （选出的列、WHERE 的各种条件、连接、分组与聚合、子查询、UNION、ORDER BY、TOP）；条件中引用种子表没有的列时该条件略去。
+    /// 存储过程答与过程同名的表（后续结果集：过程名_2、过程名_3 ...）；UPDATE / INSERT / DELETE 不改种子表，答影响 1 行。
     /// 每条命令连同参数值写入日志一行：Text|Proc: 命令文本 | @p1=v1; @p2=v2
     /// </summary>
     public static class StubEngine
@@ -34,22 +36,33 @@ namespace SqlServerStub
         {
             string text = (commandText ?? "").Trim();
             Match exec = Regex.Match(text, @"^exec(?:ute)?\s+(?:@\w+\s*=\s*)?([\w\.\[\]#]+)", RegexOptions.IgnoreCase);
-            bool proc = commandType == CommandType.StoredProcedure || exec.Success;
+            bool proc = commandType == CommandType.StoredProcedure
+                || (exec.Success && !LastName(exec.Groups[1].Value).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && !Regex.IsMatch(text.Substring(exec.Length), @"\b(select|insert|update|delete|declare|exec|execute)\b", RegexOptions.IgnoreCase));
             bool select = !proc && Regex.IsMatch(text, @"^\(*\s*select\b", RegexOptions.IgnoreCase);
             affected = select ? -1 : 1;
             Journal(journalPath, (proc ? "Proc: " : "Text: ") + commandText, parameters);
             DataSet db = StubDatabase.Get(dataPath);
             if (proc)
             {
-                string name = LastName(exec.Success ? exec.Groups[1].Value : text);
+                string name = LastName(exec.Success && commandType != CommandType.StoredProcedure ? exec.Groups[1].Value : text);
                 var list = new List<DataTable>();
                 for (int i = 1; db.Tables.Contains(i == 1 ? name : name + "_" + i); i++)
                     list.Add(db.Tables[i == 1 ? name : name + "_" + i].Copy());
                 return list.ToArray();
             }
-            if (!select) return new DataTable[0];
+            var engine = new SqlInterpreter(db, session);
+            engine.RunBatch(text, (parameters ?? new DbParameter[0]).Select(p => new KeyValuePair<string, object>(p.ParameterName ?? "", p.Value)));
+            return engine.Results.ToArray();
+        }
+
+        /// <summary>
+        /// 旧规则（读不懂的 SELECT 用）：FROM 后第一张表中符合 WHERE 里简单条件（列 = @变量 | '文本' | 数字，以 AND 连接）的行；
+        /// variable 答变量的值，没有该变量时答 Missing.Value（条件略去）
+        /// </summary>
+        internal static DataTable LegacySelect(string text, Func<string, object> variable, DataSet db)
+        {
             Match from = Regex.Match(text, @"\bfrom\s+((?:\[[^\]]+\]|[\w#]+|\.)+)(?:\s+(?:as\s+)?(?!(?:where|join|inner|left|right|full|cross|outer|on|order|group|having|union|with)\b)(\w+))?", RegexOptions.IgnoreCase);
-            if (!from.Success || !db.Tables.Contains(LastName(from.Groups[1].Value))) return new[] { new DataTable() };
+            if (!from.Success || !db.Tables.Contains(LastName(from.Groups[1].Value))) return new DataTable();
             DataTable table = db.Tables[LastName(from.Groups[1].Value)];
             string alias = from.Groups[2].Success ? from.Groups[2].Value : table.TableName;
             var conditions = new List<KeyValuePair<DataColumn, object>>();
@@ -65,9 +78,8 @@ namespace SqlServerStub
                     object value;
                     if (v.StartsWith("@"))
                     {
-                        DbParameter p = parameters.FirstOrDefault(x => string.Equals((x.ParameterName ?? "").TrimStart('@'), v.Substring(1), StringComparison.OrdinalIgnoreCase));
-                        if (p == null) continue;
-                        value = p.Value;
+                        value = variable(v);
+                        if (value is Missing) continue;
                     }
                     else if (v.EndsWith("'")) value = v.Substring(v.IndexOf('\'') + 1, v.Length - v.IndexOf('\'') - 2).Replace("''", "'");
                     else value = v;
@@ -77,7 +89,7 @@ namespace SqlServerStub
             DataTable result = table.Clone();
             foreach (DataRow row in table.Rows)
                 if (conditions.All(c => Same(row[c.Key], c.Value))) result.ImportRow(row);
-            return new[] { result };
+            return result;
         }
 
         /// <summary>去掉库名、架构名、方括号：db..T、xx.dbo.[T] -> T</summary>
@@ -87,16 +99,11 @@ namespace SqlServerStub
             return parts[parts.Length - 1].Trim().Trim('[', ']');
         }
 
-        /// <summary>按 SQL 比较：NULL 不等于任何值；数字按数值，其余不分大小写、忽略尾部空格</summary>
+        /// <summary>按 SQL 比较：NULL 不等于任何值；数字按数值，日期按日期，其余不分大小写、忽略尾部空格</summary>
         private static bool Same(object a, object b)
         {
-            if (a == null || a is DBNull || b == null || b is DBNull) return false;
-            string x = Str(a).TrimEnd(), y = Str(b).TrimEnd();
-            decimal m, n;
-            DateTime d, e;
-            if (decimal.TryParse(x, NumberStyles.Any, CultureInfo.InvariantCulture, out m) && decimal.TryParse(y, NumberStyles.Any, CultureInfo.InvariantCulture, out n)) return m == n;
-            if (DateTime.TryParse(x, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) && DateTime.TryParse(y, CultureInfo.InvariantCulture, DateTimeStyles.None, out e)) return d == e;
-            return string.Equals(x, y, StringComparison.OrdinalIgnoreCase);
+            if (SqlValues.IsNull(a) || SqlValues.IsNull(b)) return false;
+            return SqlValues.Compare(a, b) == 0;
         }
 
         private static string Str(object v)
@@ -117,7 +124,19 @@ namespace SqlServerStub
             lock (journalLock)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.AppendAllText(path, line + "\n", new UTF8Encoding(false));
+                // 读日志的一方（测试、运行中的查看）可能正开着文件：稍候再写，不丢行
+                for (int attempt = 0; ; attempt++)
+                {
+                    try
+                    {
+                        File.AppendAllText(path, line + "\n", new UTF8Encoding(false));
+                        return;
+                    }
+                    catch (IOException) when (attempt < 100)
+                    {
+                        System.Threading.Thread.Sleep(10);
+                    }
+                }
             }
         }
     }

@@ -46,13 +46,19 @@ namespace PrideNex.Tests
         [Fact]
         public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
         {
-            // 替身按 FROM 后第一张表（BPMInstProcSteps）答待办查询：任务的列也放在步骤行上
-            Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", AgentAccount = "", ProcessName = "付款审批流程", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Description = "付款申请", Share = 0, SerialNum = "FK001", UrgentLevel = 2, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
+            // 待办查询连接步骤（BPMInstProcSteps）、任务（BPMInstTasks）与发起人（System_Users）：各表各放自己的行
+            Db.Add("BPMInstTasks", new { TaskID = 902, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Running", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), Description = "付款申请", SerialNum = "FK001", UrgentLevel = 2 });
+            Db.Add("BPMInstTasks", new { TaskID = 903, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Running", CreateAt = new DateTime(2026, 3, 3, 8, 0, 0), Description = "代理的付款", SerialNum = "FK002", UrgentLevel = 1 });
+            Db.Add("BPMInstTasks", new { TaskID = 904, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Approved", CreateAt = new DateTime(2026, 3, 4, 8, 0, 0), Description = "已结束", SerialNum = "FK003", UrgentLevel = 1 });
+            Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Share = 0, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
+            Db.Add("BPMInstProcSteps", new { StepID = 9020, TaskID = 902, NodeName = "开始", HumanStep = 1, OwnerAccount = "lisi", FinishAt = new DateTime(2026, 3, 2, 8, 30, 0) });
+            Db.Add("BPMInstProcSteps", new { StepID = 9031, TaskID = 903, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "wangwu", AgentAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 3, 9, 0, 0), Share = 0, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0 });
+            Db.Add("BPMInstProcSteps", new { StepID = 9041, TaskID = 904, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 4, 9, 0, 0) });
             NSBPMTaskListCollection list = null;
 
             Bpm.InRequest(() => list = new NSTask().QueryMyTask("lisi"), "9");
 
-            Assert.Equal(new[] { 9012, 9021 }, list.Select(i => i.StepID).OrderBy(i => i));
+            Assert.Equal(new[] { 9031, 9021, 9012 }, list.Select(i => i.StepID));
             NSBPMTaskListItem item = list.Single(i => i.StepID == 9021);
             Assert.Equal("付款申请", item.Description);
             Assert.Equal(2, item.Extend.UrgentLevel);

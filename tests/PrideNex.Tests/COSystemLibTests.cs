@@ -77,12 +77,17 @@ namespace PrideNex.Tests
         [Fact]
         public void ProjectExtend_GetRecInfo_BuildsTheRecommendationJson()
         {
-            Db.Add("ProjectExpand_Recommend", new { RecID = 7, ProjectName = "东区地块" });
+            Db.Add("ProjectExpand_Recommend", new { RecID = 7, ProjectName = "东区地块", ProvinceID = 33, CityID = 3301, Type = "2" });
+            Db.Add("ProjectExpand_Recommend", new { RecID = 8, ProjectName = "西区地块", ProvinceID = 33, CityID = 3302, Type = "1" });
             Db.Add("ProjectExpand_RecommendPosition", new { RecID = 7, Longitude = "120.1", Latitude = "30.2", Type = "1", Tips = "入口" });
+            Db.Add("System_Area", new { AreaCode = 33, AreaName = "浙江省" });
+            Db.Add("System_Area", new { AreaCode = 3301, AreaName = "杭州市" });
+            Db.Add("System_ParamValue", new { ParamTypeID = "60501001", ParamValue = "2", ParamValueName = "商业用地" });
+            Db.Add("System_ParamValue", new { ParamTypeID = "60501002", ParamValue = "2", ParamValueName = "住宅" });
 
             string json = new ProjectExtend().GetRecInfo(7);
-            Assert.StartsWith("[{\"RecID\":\"7\",\"ProjectName\":\"东区地块\"", json);
-            Assert.EndsWith("\"ProjectName\":\"东区地块\",MapPoints:[{\"RecID\":\"7\",\"Longitude\":\"120.1\",\"Latitude\":\"30.2\",\"Type\":\"1\",\"Tips\":\"入口\"}]}]", json);
+            Assert.StartsWith("[{\"RecID\":\"7\",\"ProjectName\":\"东区地块\",\"ProvinceID\":\"33\",\"CityID\":\"3301\",\"Type\":\"2\",\"ProvinceName\":\"浙江省\",\"CityName\":\"杭州市\",\"DistrictName\":null,\"LandKindName\":\"商业用地\",\"ProjectTypeName\":null,MapPoints:", json);
+            Assert.EndsWith("MapPoints:[{\"Longitude\":\"120.1\",\"Latitude\":\"30.2\",\"Type\":\"1\",\"Tips\":\"入口\"}]}]", json);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using PrideNex.Report;
 using Xunit;
 
@@ -16,10 +17,17 @@ namespace PrideNex.Tests
         [Fact]
         public void TaskStateReport_CountsPerProcessWithPercentages_FiltersDepartments()
         {
-            Db.Add("BPMInstTasks", new { ProcessName = "请假流程", ApprovedCount = 3, RunningCount = 1, RejectedCount = 0, TotalCount = 4 });
+            // 请假流程在期间内 3 个同意、1 个进行中；已删除的、admin 发起的、期间外的不计
+            foreach (string state in new[] { "Approved", "Approved", "Running", "Approved", "Deleted" })
+                Db.Add("BPMInstTasks", new { ProcessName = "请假流程", State = state, OwnerAccount = "zhangsan", CreateAt = "2026-03-01 09:00:00" });
+            Db.Add("BPMInstTasks", new { ProcessName = "请假流程", State = "Running", OwnerAccount = "admin", CreateAt = "2026-03-01 09:00:00" });
+            Db.Add("BPMInstTasks", new { ProcessName = "请假流程", State = "Running", OwnerAccount = "zhangsan", CreateAt = "2025-12-31 23:00:00" });
+            Db.Add("BPMInstTasks", new { ProcessName = "出差流程", State = "Rejected", OwnerAccount = "zhangsan", CreateAt = "2026-04-01 09:00:00" });
 
             var items = new TaskStateReport().GetReportData("2026-01-01", "2026-12-31");
             Assert.Contains(items, i => i.ProcessName == "请假流程" && i.ApprovedPrecent == 75m && i.RunningPrecent == 25m);
+            Assert.Contains(items, i => i.ProcessName == "出差流程" && i.ApprovedPrecent == 0m && i.RunningPrecent == 0m);
+            Assert.Equal(new[] { "请假流程", "出差流程" }, items.Select(i => i.ProcessName));
             Assert.Contains("FROM BPMDB..BPMInstTasks t WHERE State <>'Deleted'", Db.Journal());
             Assert.Contains("@BeginDate=2026-01-01; @EndDate=2026-12-31", Db.Journal());
 
@@ -30,9 +38,14 @@ namespace PrideNex.Tests
         [Fact]
         public void MostSpentTimeTaskReport_ListsApprovedTasksWithDays()
         {
-            Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "请假流程", UsedHour = 36 });
+            Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "请假流程", State = "Approved", OwnerAccount = "zhangsan", CreateAt = "2026-03-01 08:00:00", FinishAt = "2026-03-02 20:00:00" });
+            Db.Add("BPMInstTasks", new { TaskID = 902, ProcessName = "请假流程", State = "Approved", OwnerAccount = "zhangsan", CreateAt = "2026-03-01 08:00:00", FinishAt = "2026-03-01 20:00:00" });
+            Db.Add("BPMInstTasks", new { TaskID = 903, ProcessName = "请假流程", State = "Running", OwnerAccount = "zhangsan", CreateAt = "2026-03-01 08:00:00" });
+            Db.Add("BPMInstTasks", new { TaskID = 904, ProcessName = "请假流程", State = "Approved", OwnerAccount = "zhangsan", CreateAt = "2025-03-01 08:00:00", FinishAt = "2025-06-01 08:00:00" });
+            Db.Add("System_Users", new { UserID = 8, Account = "zhangsan", UserName = "张三" });
 
             var items = new MostSpentTimeTaskReport().GetReportData("2026-01-01", "");
+            Assert.Equal(new[] { 901, 902 }, items.Select(i => i.TaskID));
             Assert.Contains(items, i => i.TaskID == 901 && i.UsedDay == 1.5m);
             Assert.Contains("FROM BPMDB..BPMInstTasks t WITH(NOLOCK) ,System_Users u WITH(NOLOCK) WHERE t.State='Approved'", Db.Journal());
         }
@@ -40,10 +53,16 @@ namespace PrideNex.Tests
         [Fact]
         public void AbnormalOperationReport_ListsRecededStepsWithStateName()
         {
-            Db.Add("BPMInstTasks", new { ProcessName = "请假流程", SerialNum = "QJ001", NodeName = "部门经理审批", TaskState = "Rejected " });
+            Db.Add("BPMInstTasks", new { TaskID = 905, ProcessName = "请假流程", SerialNum = "QJ001", OwnerAccount = "zhangsan", State = "Rejected ", CreateAt = "2026-03-01 08:00:00" });
+            Db.Add("BPMInstTasks", new { TaskID = 906, ProcessName = "请假流程", SerialNum = "QJ002", OwnerAccount = "zhangsan", State = "Approved", CreateAt = "2026-03-01 08:00:00" });
+            Db.Add("BPMInstProcSteps", new { TaskID = 905, ProcessName = "请假流程", NodeName = "部门经理审批", SelAction = "sysRecedeRestart", HumanStep = 1, HandlerAccount = "lisi", FinishAt = "2026-03-02 08:00:00" });
+            Db.Add("BPMInstProcSteps", new { TaskID = 906, ProcessName = "请假流程", NodeName = "部门经理审批", SelAction = "同意", HumanStep = 1, HandlerAccount = "lisi", FinishAt = "2026-03-02 08:00:00" });
+            Db.Add("System_Users", new { UserID = 8, Account = "zhangsan", UserName = "张三" });
+            Db.Add("System_Users", new { UserID = 9, Account = "lisi", UserName = "李四" });
 
             var items = new AbnormalOperationReport().GetReportData("", "", "请假流程");
-            Assert.Contains(items, i => i.SerialNum == "QJ001" && i.TaskStateName == "已拒绝");
+            Assert.Contains(items, i => i.SerialNum == "QJ001" && i.TaskStateName == "已拒绝" && i.NodeName == "部门经理审批");
+            Assert.Single(items);
             Assert.Contains("FROM BPMDB..BPMInstProcSteps s WITH(NOLOCK) ,System_Users u WITH(NOLOCK) WHERE s.ProcessName=@processName AND s.SelAction = 'sysRecedeRestart'", Db.Journal());
             Assert.Contains("@ProcessName=请假流程", Db.Journal());
         }
@@ -67,6 +86,8 @@ namespace PrideNex.Tests
         public void Business2BPM_AddsProcessesWithTheBusinessHandler_AndLocksOperations()
         {
             Db.Add("WF_BusinessConfig", new { ParamValue = 1, BPMName = "请假流程", ParamValueID = 3 });
+            Db.Add("WF_BusinessConfig", new { ParamValue = 1, BPMName = "出差流程", ParamValueID = 4 });
+            Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "请假流程" });
             var config = new Business2BPM();
 
             Assert.Equal(100, config.AddBPMName(1001, "请假流程§销假流程").Code);

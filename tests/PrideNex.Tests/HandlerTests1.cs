@@ -191,7 +191,7 @@ namespace PrideNex.Tests
         [Fact]
         public void AssetsTransfer_FinishedMovesTheAssetToTheReceivingDepartment()
         {
-            Db.Add("BPM_固定资产转移审批流程", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", ID = 9, 当前净值 = 800 });
+            Db.Add("BPM_固定资产转移审批流程", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", 变动流水 = 9, 当前净值 = 800 });
             Bpm.Ok(Finish("固定资产转移申请流程", ""));
             Journaled("update Assets_AssetsInfo set ManageDepartmentID=5,DepreciateSum=800 where ID=9*values(9,6012,1,getdate(),8,getdate(),8,'工程部 转移到 客服部','12')");
         }
@@ -200,7 +200,11 @@ namespace PrideNex.Tests
         public void AssetsChangeOwner_ApplicantConfirmationMovesTheAsset()
         {
             Db.Add("BPMInstProcSteps", new { StepID = 3, TaskID, NodeName = "发起人确认" });
-            Db.Add("BPM_ZTWY_资产调拨审批单", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", 使用人 = "王五", 存放地点 = "3号楼", 情况说明 = "调拨", 领用人ID = 31, 领用日期 = "2026-12-01", DepartmentID = 4, ManagerUserID = 32, 保管人ID = 33, ID = 9 });
+            Db.Add("BPM_ZTWY_资产调拨审批单", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", 使用人 = "王五", 存放地点 = "3号楼", 情况说明 = "调拨", 领用人_Account = "ly31", 领用日期 = "2026-12-01", 保管人_Account = "bg33", 资产编号 = "ZC-9\n" });
+            Db.Add("Assets_AssetsInfo", new { ID = 8, AssetsID = "ZC-8", DepartmentID = 7, ManagerUserID = 34 });
+            Db.Add("Assets_AssetsInfo", new { ID = 9, AssetsID = "ZC-9", DepartmentID = 4, ManagerUserID = 32 });
+            Db.Add("System_Users", new { UserID = 31, Account = "ly31" });
+            Db.Add("System_Users", new { UserID = 33, Account = "bg33" });
             JObject r = Bpm.Fire("BeforeStepApproved", "资产调拨审批单", TaskID, 3, Bpm.Form(""), "Method=Process");
             Bpm.Ok(r);
             Journaled("update Assets_AssetsInfo set Place=@Place, ManagerUserID=31 ,DepartmentID=@DepartmentID where ID=9*values(@OrgDepartmentID,32,@DepartmentID,31,33,9,6003*@Place=3号楼; @DepartmentID=5; @OrgDepartmentID=4");

@@ -77,7 +77,9 @@ namespace PrideNex.Tests
         [Fact]
         public void RemittingBankRefund_StartMarksRefundDetailsInBusinessDb()
         {
-            Db.Add("BPM_银行托收退款审批流程", new { TaskID, DBID = 2, BatNo = "B01", Sn = 3 });
+            Db.Add("BPM_银行托收退款审批流程", new { TaskID, DBID = 2, BatNo = "B01" });
+            Db.Add("BPM_银行托收退款审批流程明细", new { TaskID, Sn = 3 });
+            Db.Add("BPM_银行托收退款审批流程明细", new { TaskID = 13, Sn = 4 });
             Db.Add("Wygl_System_SubConnConfig", new { ConnString = SubConn2, DBID = 2 });
             Bpm.Ok(Custom("通联退款审批流程", 0, ""));
             Db.Journaled("update a set a.TaskID=12 from*Wygl_Charge_KftRemittingBankDetail*a.Lstno=3 | @BatNo=B01");
@@ -169,7 +171,11 @@ namespace PrideNex.Tests
         public void UserZhuanZheng_BeforePostRefusesEmployeeWithRunningHRProcess()
         {
             Db.Add("System_Users", new { UserID = 30, Account = "zhang", IsDifficulty = 1 });
-            Db.Add("WF_BusinessUserBPM", new { TaskID = 40, UserID = 30, BusinessCode = 1003, Status = 0, SerialNum = "RS0040", UserName = "李四" });
+            Db.Add("System_Users", new { UserID = 31, Account = "lisi", UserName = "李四" });
+            Db.Add("WF_BusinessUserBPM", new { TaskID = 39, UserID = 30, BusinessCode = 1003, Status = 1 });
+            Db.Add("WF_BusinessUserBPM", new { TaskID = 40, UserID = 30, BusinessCode = 1003, Status = 0 });
+            Db.Add("BPMInstTasks", new { TaskID = 39, SerialNum = "RS0039", OwnerAccount = "lisi" });
+            Db.Add("BPMInstTasks", new { TaskID = 40, SerialNum = "RS0040", OwnerAccount = "lisi" });
             var r = Bpm.Fire("BeforePost", "转正流程", TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\",\"BPM_转正\":{\"UserID\":\"30\"}}");
             Bpm.Ok(r);
             Assert.Equal("-100", (string)r["RCode"]);

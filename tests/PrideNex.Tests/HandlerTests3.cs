@@ -72,6 +72,7 @@ namespace PrideNex.Tests
         public void DevelopImportProcess_FinishedInPartitionModeClosesTheImportAndRunsItsProc()
         {
             // 分区库 1（种子 System_ParamValue 90100585/1）即主库替身
+            Db.Add("BPM_HD_地产支付确认", new { TaskID, DBID = 1 });
             InPartitionMode(() => Bpm.Ok(Bpm.Fire("DoCustomBusiness", "地产支付导入确认流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1")));
             Db.Journaled("UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 2 WHERE TaskID = 12");
             Db.Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness" + SP);
@@ -83,6 +84,7 @@ namespace PrideNex.Tests
             // 智慧社区地址 System_ParamValue 90100914/1（outside.xml）在外部系统替身上
             Db.ResetOutside();
             Db.Add("Wygl_DevelopImportProcess_BPM_CustomBusiness", new { R = "0|成功" });
+            Db.Add("BPM_HD_地产支付确认", new { TaskID, DBID = 1 });
             Db.Add("Charge_DevelopCarCharge", new { ID = 77, ActualChargeSum = 150.5, CarNum = "浙A12345", HouseShortName = "1-P01", HouseID = 501, PrecinctID = 3, CalcStartDate = "2026-12-01", CalcEndDate = "2026-12-31" });
             InPartitionMode(() => Bpm.Ok(Bpm.Fire("StepBtachApproved", "地产支付导入确认流程", TaskID, 3, "", "IsFinished=1")));
             Db.Journaled("Proc: Wygl_DevelopImportProcess_BPM_CustomBusiness | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8");

@@ -103,13 +103,20 @@ namespace PrideNex.Tests
         public void FinishedInBillSettlementPostsBudgetExecution()
         {
             Register("物料物料入库结算审批流程", "PrideNex.Process.OA.StoreHouseInBillSettlementProcess");
-            Db.Add("SH_StoreHouseBill", new { ID = 1, SettlementTaskID = 12, ProcessName = "物料入库结算", BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品", SetTaskID = 11, Money = "120.5", DraftPerson = "张三", DraftAccount = "zhangsan", DraftDepID = "D1", DraftDepName = "综合部" });
+            // 入库单 1 在结算任务 12 中，其两条明细合计 120.5；预算、冻结任务、发起人取自结算流程的表单
+            Db.Add("SH_StoreHouseBill", new { ID = 1, SettlementTaskID = 12 });
+            Db.Add("SH_StoreHouseBillDetail", new { StoreHouseBillID = 1, Amount = "100.5" });
+            Db.Add("SH_StoreHouseBillDetail", new { StoreHouseBillID = 1, Amount = "20" });
+            Db.Add("SH_StoreHouseBillDetail", new { StoreHouseBillID = 2, Amount = "1000" });
+            Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, 结算报销流程 = "物料入库结算", BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品", FreezeTaskID = 11, DraftPerson = "张三", DraftAccount = "zhangsan", DepartmentFullName = "ObtelixOU://D1-综合部", Department = "综合部" });
             var r = Bpm.Fire("DoCustomBusiness", "物料物料入库结算审批流程", 12, 3, Bpm.Form("SH_StoreHouseBill", new { ID = 1 }), "Method=Process", "IsFinished=1");
             Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
             Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_PostBPM\"", Db.Received());
             Assert.Contains("\"SetTaskID\":\"11\"", Db.Received());
             Assert.Contains("\"DraftAccount\":\"zhangsan\"", Db.Received());
+            Assert.Contains("\"DraftDepID\":\"D1\"", Db.Received());
+            Assert.Contains("%22Money%22%3a%22120.5%22", Db.Received());
             Assert.Contains("SH_StoreHouseBill", Db.Journal());
         }
 
@@ -117,7 +124,14 @@ namespace PrideNex.Tests
         public void FinishedBuyBillSettlementPostsBudgetExecution()
         {
             Register("物料采购结算审批流程", "PrideNex.Process.OA.StoreHouseBuyBillSettlementProcess");
-            Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, ProcessName = "物料采购结算", ApplyTaskID = 40, DraftPerson = "张三", DraftAccount = "zhangsan", DraftDepID = "D1", DraftDepName = "综合部", BudgetItemCode = "A01", BudgetItemName = "办公用品", BudgetPlanID = 7, BudgetPlanName = "年度预算", Money = "99" });
+            // 结算任务 12 结算入库单 5；其采购明细 21 来自申购单 31，申购单经已同意的申购任务 40 审批
+            Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, 结算报销流程 = "物料采购结算", StoreHouseBillIDs = "5", DraftPerson = "张三", DraftAccount = "zhangsan", DepartmentFullName = "ObtelixOU://D1-综合部", Department = "综合部" });
+            Db.Add("BPM_标准_物料申购审核", new { TaskID = 40, RecordID = 31 });
+            Db.Add("BPMInstTasks", new { TaskID = 40, State = "Approved" });
+            Db.Add("SH_StoreHouseBill", new { ID = 5 });
+            Db.Add("SH_StoreHouseBill_BuyDetail", new { StoreHouseBillID = 5, MaterialBuyDetailID = 21, Balance = "99" });
+            Db.Add("SH_MaterialBuyBillDetail", new { ID = 21, MaterialApplyBuyBillID = 31 });
+            Db.Add("SH_MaterialApplyBuyBill", new { ID = 31, BudgetItemCode = "A01", BudgetItemName = "办公用品", BudgetPlanID = 7, BudgetPlanName = "年度预算" });
             var r = Bpm.Fire("DoCustomBusiness", "物料采购结算审批流程", 12, 3, Bpm.Form("BPM_标准_物料申购审核", new { TaskID = 12 }), "Method=Process", "IsFinished=1");
             Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
@@ -129,7 +143,9 @@ namespace PrideNex.Tests
         public void RejectedApplyBuyBillUnfreezesBudget()
         {
             Register("物料申购", "PrideNex.Process.MaterialApplyBuyBill");
-            Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, Number = "SG-9", Remarks = "", Money = "300", State = "Rejected", BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品", 采购级别 = "办公用品" });
+            Db.Add("BPM_标准_物料申购审核", new { TaskID = 12, Number = "SG-9", 备注 = "", 合计金额 = "300", RecordID = 31, 采购级别 = "办公用品" });
+            Db.Add("BPMInstTasks", new { TaskID = 12, State = "Rejected " });
+            Db.Add("SH_MaterialApplyBuyBill", new { ID = 31, BudgetPlanID = 7, BudgetPlanName = "年度预算", BudgetItemCode = "A01", BudgetItemName = "办公用品" });
             var r = Bpm.Fire("Reject", "物料申购", 12, 3, "", "fromBPM=true");
             Bpm.Ok(r);
             Assert.Contains("\"NWCode\":\"Fin_ForeignBudget_UnFrozen\"", Db.Received());
@@ -144,13 +160,42 @@ namespace PrideNex.Tests
             Register("退房申请审批流程", "PrideNex.Process.HouseQuitApply");
             Db.Add("Sales_Change_BPM_Approved", new { R = "100|成功" });
             Db.Add("Sales_Quit_BPM_Approved", new { R = "100|成功" });
-            Db.Add("Sales_Change", new { TaskID = 12, ContractID = 61, IsGhMortgage = 1 });
-            Db.Add("Sales_Quit", new { TaskID = 13, ContractID = 62, IsGhMortgage = 1 });
+            Db.Add("Sales_Change", new { TaskID = 12, ContractID = 61 });
+            Db.Add("Sales_Quit", new { TaskID = 13, ContractID = 62 });
+            Db.Add("Sales_Quit", new { TaskID = 14, ContractID = 63 });
+            Db.Add("Sales_Contract", new { ID = 61, IsGhMortgage = 1 });
+            Db.Add("Sales_Contract", new { ID = 62, IsGhMortgage = 1 });
+            Db.Add("Sales_Contract", new { ID = 63, IsGhMortgage = 0 });
             Bpm.Ok(Bpm.Fire("Approved", "换房申请审批流程", 12, 3, ""));
             Bpm.Ok(Bpm.Fire("Approved", "退房申请审批流程", 13, 4, ""));
-            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"61\"}\n== POST /icbc/contract\n{\"ContractID\":\"62\"}", Db.Received());
+            Bpm.Ok(Bpm.Fire("Approved", "退房申请审批流程", 14, 4, ""));
+            Assert.Equal("== POST /icbc/contract\n{\"ContractID\":\"61\"}\n== POST /icbc/contract\n{\"ContractID\":\"62\"}\n", Db.Received());
             Assert.Contains("Proc: Sales_Change_BPM_Approved | @TaskID=12", Db.Journal());
             Assert.Contains("Proc: Sales_Quit_BPM_Approved | @TaskID=13", Db.Journal());
+        }
+
+        [Fact]
+        public void ExchangedAndQuitHousesWithBankMortgageArePushedToICBCWhenTheirLastStepFinishes()
+        {
+            // 结束时按步骤找任务（declare @intTaskID; select @intTaskID = TaskID from BPMInstProcSteps ...; select ... where a.TaskID = @intTaskID）
+            Register("换房申请审批流程", "PrideNex.Process.HouseExchangeApply");
+            Register("退房申请审批流程", "PrideNex.Process.HouseQuitApply");
+            Db.Add("Sales_Change_BPM_CustomBusiness", new { R = "100|成功" });
+            Db.Add("Sales_Quit_BPM_CustomBusiness", new { R = "100|成功" });
+            Db.Add("BPMInstProcSteps", new { StepID = 7, TaskID = 12, ProcessName = "换房申请审批流程" });
+            Db.Add("BPMInstProcSteps", new { StepID = 8, TaskID = 13, ProcessName = "退房申请审批流程" });
+            Db.Add("BPMInstProcSteps", new { StepID = 9, TaskID = 13, ProcessName = "换房申请审批流程" });
+            Db.Add("Sales_Change", new { TaskID = 13, ContractID = 60 });
+            Db.Add("Sales_Change", new { TaskID = 12, ContractID = 61 });
+            Db.Add("Sales_Quit", new { TaskID = 13, ContractID = 62 });
+            Db.Add("Sales_Contract", new { ID = 60, IsGhMortgage = 1 });
+            Db.Add("Sales_Contract", new { ID = 61, IsGhMortgage = 1 });
+            Db.Add("Sales_Contract", new { ID = 62, IsGhMortgage = 1 });
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "换房申请审批流程", 12, 7, Bpm.Form(), "Method=Process", "IsFinished=1"));
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "退房申请审批流程", 13, 8, Bpm.Form(), "Method=Process", "IsFinished=1"));
+            Assert.Equal("== POST /icbc/contract\n{\"ContractID\":\"61\"}\n== POST /icbc/contract\n{\"ContractID\":\"62\"}\n", Db.Received());
+            Db.Journaled("Text: declare @intTaskID int select @intTaskID = TaskID from BPMDB..BPMInstProcSteps*where StepID = @StepOrTaskID and ProcessName = '换房申请审批流程'*where a.TaskID = @intTaskID*| @StepOrTaskID=7");
+            Db.Journaled("Text: declare @intTaskID int*ProcessName = '退房申请审批流程'*| @StepOrTaskID=8");
         }
 
         [Fact]
@@ -158,11 +203,22 @@ namespace PrideNex.Tests
         {
             Register("更名审批流程", "PrideNex.Process.RenameApprove");
             Db.Add("Sales_Rename_BPM_Approved", new { R = "100|成功" });
-            Db.Add("Sales_Rename", new { TaskID = 12, BusinessType = 0, OldBusinessID = 88, NewBusinessID = 89, IsGhMortgage = 1 });
+            Db.Add("Sales_Rename", new { TaskID = 12, BusinessType = 1, OldBusinessID = 70, NewBusinessID = 71 });
+            Db.Add("Sales_Rename", new { TaskID = 12, BusinessType = 0, OldBusinessID = 88, NewBusinessID = 89 });
+            Db.Add("Sales_Contract", new { ID = 70, IsGhMortgage = 1 });
+            Db.Add("Sales_Contract", new { ID = 88, IsGhMortgage = 1 });
             var r = Bpm.Fire("Approved", "更名审批流程", 12, 3, "");
             Bpm.Ok(r);
-            Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}\n== POST /icbc/contract\n{\"ContractID\":\"89\"}", Db.Received());
+            Assert.Equal("== POST /icbc/contract\n{\"ContractID\":\"88\"}\n== POST /icbc/contract\n{\"ContractID\":\"89\"}\n", Db.Received());
             Assert.Contains("Proc: Sales_Rename_BPM_Approved | @TaskID=12", Db.Journal());
+
+            // 最后一步结束时按步骤找任务
+            Db.ResetOutside();
+            Db.Add("Sales_Rename_BPM_CustomBusiness", new { R = "100|成功" });
+            Db.Add("BPMInstProcSteps", new { StepID = 6, TaskID = 12, ProcessName = "更名审批流程" });
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "更名审批流程", 12, 6, Bpm.Form(), "Method=Process", "IsFinished=1"));
+            Assert.Equal("== POST /icbc/contract\n{\"ContractID\":\"88\"}\n== POST /icbc/contract\n{\"ContractID\":\"89\"}\n", Db.Received());
+            Db.Journaled("Text: declare @intTaskID int*ProcessName = '更名审批流程'*a.TaskID = @intTaskID and a.BusinessType = 0*| @StepOrTaskID=6");
         }
 
         [Fact]
@@ -261,7 +317,8 @@ namespace PrideNex.Tests
         {
             Register("签约审批流程", "PrideNex.Process.ContractApprove");
             Db.Add("Sales_ContractApprove_BPM_Approved", new { R = "100|成功" });
-            Db.Add("Sales_ContractApprove", new { TaskID = 12, ContractID = 88, IsGhMortgage = 1 });
+            Db.Add("Sales_ContractApprove", new { TaskID = 12, ContractID = 88 });
+            Db.Add("Sales_Contract", new { ID = 88, IsGhMortgage = 1 });
             var r = Bpm.Fire("Approved", "签约审批流程", 12, 3, "");
             Bpm.Ok(r);
             Assert.Contains("== POST /icbc/contract\n{\"ContractID\":\"88\"}", Db.Received());

@@ -212,18 +212,47 @@ namespace PrideNex.Tests
             new AutoPostTask().Execute();
             Assert.Equal("", Db.Received());
 
+            // 到期：按年（本月）、按月（今天）、按天；未到期：别的月份、停用、别的钟点、别的星期
+            DateTime now = DateTime.Now;
+            string point = now.Hour + ":00";
+            string otherWeekday = new[] { "日", "一", "二", "三", "四", "五", "六" }[((int)now.DayOfWeek + 1) % 7];
             Db.Add("BPM_ProcessAutoPost", new { ID = 1, ProcessType = "请假申请", MainTableName = "BPM_请假单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
-                DateUnit = "Y", FrequencyM = DateTime.Now.Month, DatePoint = DateTime.Now.Hour + ":00", ReceiverRoles = "3", IsEnable = "是" });
-            Db.Add("System_RoleUser", new { RoleID = 3, UserID = 8, PID = 1, ReceiverUserID = 8, ReceiverAccount = "lisi", ReceiverUserName = "李四", ResultMsg = "未发送", PostResult = 0, PostDate = DateTime.Now });
-            Db.Add("BPMSysProcessNodes", new { ProcessName = "请假申请", ProcessVersion = "2.0", NodeName = "开始" });
+                DateUnit = "Y", FrequencyM = now.Month, DatePoint = point, ReceiverRoles = "3", IsEnable = "是" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 2, ProcessType = "出差申请", MainTableName = "BPM_出差单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
+                DateUnit = "M", FrequencyD = now.Day, DatePoint = point, ReceiverRoles = "4", IsEnable = "是" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 3, ProcessType = "报销申请", MainTableName = "BPM_报销单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
+                DateUnit = "D", DatePoint = point, ReceiverRoles = "3", IsEnable = "是", LastPostDate = now.AddDays(-1) });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 4, ProcessType = "年假申请", DateUnit = "Y", FrequencyM = now.Month % 12 + 1, DatePoint = point, ReceiverRoles = "3", IsEnable = "是" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 5, ProcessType = "停用申请", DateUnit = "D", DatePoint = point, ReceiverRoles = "3", IsEnable = "否" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 6, ProcessType = "晚间申请", DateUnit = "D", DatePoint = (now.Hour + 1) % 24 + ":00", ReceiverRoles = "3", IsEnable = "是" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 7, ProcessType = "周报申请", DateUnit = "W", FrequencyW = otherWeekday, DatePoint = point, ReceiverRoles = "3", IsEnable = "是" });
+            Db.Add("BPM_ProcessAutoPost", new { ID = 8, ProcessType = "今日已发", DateUnit = "D", DatePoint = point, ReceiverRoles = "3", IsEnable = "是", LastPostDate = now });
+            Db.Add("System_RoleUser", new { RoleID = 3, UserID = 8 });
+            Db.Add("System_RoleUser", new { RoleID = 3, UserID = 10 });
+            Db.Add("System_RoleUser", new { RoleID = 4, UserID = 9 });
+            Db.Add("System_Users", new { UserID = 8, Account = "lisi", UserName = "李四", UserStatus = 1 });
+            Db.Add("System_Users", new { UserID = 9, Account = "wangwu", UserName = "王五", UserStatus = 1 });
+            Db.Add("System_Users", new { UserID = 10, Account = "zhaoliu", UserName = "赵六", UserStatus = 0 });
+            foreach (string process in new[] { "请假申请", "出差申请", "报销申请" })
+                Db.Add("BPMSysProcessNodes", new { ProcessName = process, ProcessVersion = "2.0", NodeName = "开始" });
             new AutoPostTask().Execute();
             WaitFor(Db.Journal, "@Summary=[请假申请]");
-            Assert.Contains("update BPM_ProcessAutoPost set LastPostDate = GETDATE() where ID = @ID | @ID=1", Db.Journal());
-            Assert.Contains("== POST /bpm/BPMSite/XMLService/PostForServer.aspx?NWExID=", Db.Received());
-            Assert.Contains("<ProcessName>请假申请</ProcessName><ProcessVersion>2.0</ProcessVersion>", Db.Received());
-            Assert.Contains("<BPM_请假单>", Db.Received());
-            Assert.Contains("<Account>lisi</Account>", Db.Received());
-            Assert.Contains("<UserName>李四</UserName>", Db.Received());
+            WaitFor(Db.Journal, "@Summary=[出差申请]");
+            WaitFor(Db.Journal, "@Summary=[报销申请]");
+            string journal = Db.Journal();
+            foreach (int id in new[] { 1, 2, 3 })
+                Assert.Contains("update BPM_ProcessAutoPost set LastPostDate = GETDATE() where ID = @ID | @ID=" + id + "\n", journal);
+            foreach (int id in new[] { 4, 5, 6, 7, 8 })
+                Assert.DoesNotContain("update BPM_ProcessAutoPost set LastPostDate = GETDATE() where ID = @ID | @ID=" + id + "\n", journal);
+            string received = Db.Received();
+            Assert.Contains("== POST /bpm/BPMSite/XMLService/PostForServer.aspx?NWExID=", received);
+            Assert.Contains("<ProcessName>请假申请</ProcessName><ProcessVersion>2.0</ProcessVersion>", received);
+            Assert.Contains("<BPM_请假单><Account>lisi</Account><UserName>李四</UserName>", received.Replace("\n", "").Replace(" ", ""));
+            Assert.Contains("<BPM_出差单><Account>wangwu</Account><UserName>王五</UserName>", received.Replace("\n", "").Replace(" ", ""));
+            Assert.Contains("<BPM_报销单><Account>lisi</Account><UserName>李四</UserName>", received.Replace("\n", "").Replace(" ", ""));
+            Assert.Equal(new[] { "出差申请", "报销申请", "请假申请" }, System.Text.RegularExpressions.Regex.Matches(received, "<ProcessName>([^<]*)</ProcessName>")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+            Assert.DoesNotContain("zhaoliu", received);
         }
 
         [Fact]
