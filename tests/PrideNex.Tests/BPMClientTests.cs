@@ -43,8 +43,11 @@ namespace PrideNex.Tests
             Db.Add("System_Department", new { DepartmentID = 32, DepartmentName = "营销中心" });
         }
 
-        [Fact]
-        public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
+        /// <summary>
+        /// 李四的待办（任务 901 的步骤 9012 之外）：902 的步骤 9021、代理王五的 903 的步骤 9031；
+        /// 902 已结束的步骤 9020 和已结束任务 904 的步骤 9041 不算
+        /// </summary>
+        private static void MoreTasksForLisi()
         {
             // 待办查询连接步骤（BPMInstProcSteps）、任务（BPMInstTasks）与发起人（System_Users）：各表各放自己的行
             Db.Add("BPMInstTasks", new { TaskID = 902, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Running", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), Description = "付款申请", SerialNum = "FK001", UrgentLevel = 2 });
@@ -54,6 +57,12 @@ namespace PrideNex.Tests
             Db.Add("BPMInstProcSteps", new { StepID = 9020, TaskID = 902, NodeName = "开始", HumanStep = 1, OwnerAccount = "lisi", FinishAt = new DateTime(2026, 3, 2, 8, 30, 0) });
             Db.Add("BPMInstProcSteps", new { StepID = 9031, TaskID = 903, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "wangwu", AgentAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 3, 9, 0, 0), Share = 0, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0 });
             Db.Add("BPMInstProcSteps", new { StepID = 9041, TaskID = 904, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 4, 9, 0, 0) });
+        }
+
+        [Fact]
+        public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
+        {
+            MoreTasksForLisi();
             NSBPMTaskListCollection list = null;
 
             Bpm.InRequest(() => list = new NSTask().QueryMyTask("lisi"), "9");
@@ -65,6 +74,24 @@ namespace PrideNex.Tests
             Assert.Equal("李四", item.Extend.CurrStepHandleName);
             Assert.Equal(1, item.Extend.IsNewMobile);
             Assert.Contains("Text: SELECT * FROM BPMInstProcSteps WHERE TaskID=@TaskID | @TaskID=902", Db.Journal());
+        }
+
+        [Fact]
+        public void TaskCountCountsTheUsersOpenStepsAndThirdSystemTasks()
+        {
+            MoreTasksForLisi();
+            Db.Add("ThirdSystemTasks", new { ID = 1, DealAccount = "lisi", Status = 0, IsMobileNotShow = 0 });
+            Db.Add("ThirdSystemTasks", new { ID = 2, DealAccount = "lisi", Status = 1, IsMobileNotShow = 0 });
+            Db.Add("ThirdSystemTasks", new { ID = 3, DealAccount = "lisi", Status = 0, IsMobileNotShow = 1 });
+            Db.Add("ThirdSystemTasks", new { ID = 4, DealAccount = "zhangsan", Status = 0, IsMobileNotShow = 0 });
+            int steps = 0, total = 0;
+
+            Bpm.InRequest(() => { steps = new NSTask().GetTaskCountByAccount("lisi"); total = new NSTask().QueryMyTaskCount("lisi"); }, "9");
+
+            Assert.Equal(3, steps);
+            Assert.Equal(4, total);
+            Db.Journaled("SELECT  count(1)   FROM BPMDB..BPMInstProcSteps ps With(NOLOCK)*| @Account=lisi");
+            Db.Journaled("select count(1) from  ThirdSystemTasks with(nolock) where DealAccount='lisi' and Status=0 and IsMobileNotShow = 0");
         }
 
         [Fact]

@@ -89,7 +89,9 @@ namespace PrideNex.Tests
         public void OperatorApproval_ApprovedMergesDepartmentsAndRoles()
         {
             Db.Add("BPM_操作员权限审批单", new { TaskID, 申请人UserID = 30, 管理部门 = "5,7", 角色id = "2", 是否清空密码 = "0" });
-            Db.Add("system_userpermission", new { ManageDepartmentsID = "3,5", UserID = 30 });
+            // 读 select ManageDepartmentsID ... 的第一列：种子中它不在第一列
+            Db.Add("system_userpermission", new { UserID = 31, ManageDepartmentsID = "9" });
+            Db.Add("system_userpermission", new { UserID = 30, ManageDepartmentsID = "3,5" });
             Bpm.Ok(Bpm.Fire("Approved", "操作员权限审批单", TaskID, 3, ""));
             Db.Journaled("update System_UserPermission set ManageDepartmentsID = @ManageDepartmentsID where UserID = @UserID | @UserID=30; @ManageDepartmentsID=3,5,7");
             Db.Journaled("insert into System_RoleUser*| @UserID=30; @RoleID=2");
@@ -110,10 +112,19 @@ namespace PrideNex.Tests
         public void EmployeeSelfServiceEdit_FinishedRunsProcAndClearsOldHousesInPartitions()
         {
             Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 2, ParamValueName = "分区库2", ParamValue = SubConn2 });
-            Db.Add("BPM_自助授权修改流程", new { DraftUserID = 30, TaskID, NewHouseIds = "101" });
+            Db.Add("BPM_自助授权修改流程", new { DraftUserID = 30, TaskID, NewHouseIds = "101,102, 104,x" });
+            // 新房产 101、102 在分区库 2，104 在主库（分区 1，不另授权）；103 不在表单中
+            Db.Add("CRM_HouseInfo", new { ID = 101, DBID = 2, SubHouseID = 5001 });
+            Db.Add("CRM_HouseInfo", new { ID = 102, DBID = 2, SubHouseID = 5002 });
+            Db.Add("CRM_HouseInfo", new { ID = 103, DBID = 2, SubHouseID = 5003 });
+            Db.Add("CRM_HouseInfo", new { ID = 104, DBID = 1, SubHouseID = 5004 });
             Bpm.Ok(Custom("自助授权修改流程", 3, ""));
             Db.Journaled("Proc: Proc_EmployeeSelfService | @OpUserID=8; @TaskID=12; @Action=1");
             Db.Journaled("DELETE CRM_OperatorHouse WHERE OperatorCode = @DraftUserID | @DraftUserID=30");
+            Db.Journaled("DECLARE @HouseIDs VARCHAR(500) select C.DBID,C.SubHouseID,P.ParamValue from CRM_HouseInfo C*WHERE C.ID IN (101,102,104)");
+            Db.Journaled("Proc: Proc_EmployeeSelfService_SubDB | @DraftUserID=30; @NewHouseIds=5001,5002");
+            Assert.DoesNotContain("5003", Db.Journal());
+            Assert.DoesNotContain("5004", Db.Journal());
         }
 
         [Fact]

@@ -106,8 +106,15 @@ namespace PrideNex.Tests
         [Fact]
         public void StampSeal_Finish_CountsSeals()
         {
+            // 两张子表的印章（GetBPMTable：DECLARE、SELECT @BPMDB = ...、exec(@SQL) 连接 BPMInstTasks）
+            Db.Add("BPMInstTasks", new { TaskID = 702, SerialNum = "GZ-702" });
+            Db.Add("BPMInstTasks", new { TaskID = 709, SerialNum = "GZ-709" });
+            Db.Add("BPM_合同协议审批及盖章流程_子表", new { TaskID = 702, 印章ID = 3 });
+            Db.Add("BPM_公章合同章审批流程_子表", new { TaskID = 702, 印章ID = 4 });
+            Db.Add("BPM_公章合同章审批流程_子表", new { TaskID = 709, 印章ID = 8 });
+            Db.Add("BPM_公章合同章审批流程_子表", new { TaskID = 702, 印章ID = 5 });
             Bpm.Ok(Bpm.Fire("DoCustomBusiness", "公章合同章审批流程", 702, 6, Bpm.Form("BPM_公章合同章审批流程", new { TaskID = 702 }), "IsFinished=1"));
-            Assert.Contains("UPDATE Office_Stamp SET SealCount=ISNULL(SealCount,0)+1 WHERE ID IN (", Db.Journal());
+            Assert.Contains("Text: UPDATE Office_Stamp SET SealCount=ISNULL(SealCount,0)+1 WHERE ID IN (3,4,5)\n", Db.Journal());
         }
 
         [Fact]

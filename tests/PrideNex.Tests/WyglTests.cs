@@ -345,7 +345,7 @@ namespace PrideNex.Tests
             Assert.Contains("@TaskStatus=6", Reject("ThirdInventoryProcess"));
         }
 
-        /// <summary>入库通过时的明细重算要先读出单据明细（DECLARE 开头的查询），数据库替身答不了，只测退回、拒绝</summary>
+        /// <summary>退回、拒绝；入库通过（DECLARE @BillID ... 读出单据明细后重写）见 SqlBatchTests</summary>
         [Fact]
         public void ThirdBuyInStockProcess()
         {
@@ -356,7 +356,7 @@ namespace PrideNex.Tests
             Assert.Contains("SET InStockAmount=InStockAmount-B.Amount", Line(Run(() => h.LLReject("", null)), "@CheckStatus=4"));
         }
 
-        /// <summary>同上，入库通过不测</summary>
+        /// <summary>同上</summary>
         [Fact]
         public void ThirdUnBuyRKProcess()
         {
@@ -410,7 +410,9 @@ namespace PrideNex.Tests
         [Fact]
         public void MoveStoreHouseBillApprovedAndRejected()
         {
-            Db.Add("BPM_调拨单审批流程", new { RecordID = 53, TaskID = 303 });
+            // select RecordID ... 按位置读：种子中 RecordID 不在第一列
+            Db.Add("BPM_调拨单审批流程", new { TaskID = 302, Title = "别的调拨", RecordID = 52 });
+            Db.Add("BPM_调拨单审批流程", new { TaskID = 303, Title = "调拨", RecordID = 53 });
             Db.Add("SH_StoreHouseBill", new { ID = 53, TaskID = 303, IsCheck = 0 });
             string approve = Line(Fire("PrideNex.Process.MoveStoreHouseBill", "Approved", 303, 0, ""), "UPDATE SH_StoreHouseBill SET IsCheck=1,TaskCheckStatus=2");
             Assert.Contains("SELECT d.MaterialID,b.InStoreHouseID", approve);
@@ -468,6 +470,15 @@ namespace PrideNex.Tests
             Assert.Contains("@CheckStatus=2; @TaskID=309; @ID=61", j);
             Line(j, "UPDATE SH_AssetInOutStockBill SET CheckStatus=@CheckStatus,BPMIncident=@TaskID WHERE ID=@ID | @CheckStatus=1; @TaskID=309; @ID=61");
             Assert.Contains("@ID=61", Line(j, "SET m.Amount=m.Amount-d.MinUnitAmount,m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount FROM SH_MaterialBalance m INNER JOIN SH_AssetInOutStockBillDetail d ON m.ID=d.FromDetailID INNER JOIN SH_AssetInOutStockBill b ON d.BillID=b.ID WHERE d.BillID=@ID"));
+        }
+
+        [Fact]
+        public void CrossGroupMoveProcessRejected()
+        {
+            // SELECT billId,DBID ... 按位置读：种子中两列不在前面
+            Db.Add("BPM_跨集团调拨出库审批流程", new { TaskID = 308, Title = "别的调拨", DBID = 1, billId = 60 });
+            Db.Add("BPM_跨集团调拨出库审批流程", new { TaskID = 309, Title = "跨集团调拨", DBID = 1, billId = 61 });
+            Assert.Contains("@TaskID=309; @ID=61", Line(Fire("PrideNex.Process.StoreHouse.CrossGroupMoveProcess", "Reject", 309, 0, "", "fromBPM=true"), "UPDATE SH_AssetInOutStockBill SET CheckStatus=@CheckStatus,BPMIncident=@TaskID WHERE ID=@ID"));
         }
 
         [Fact]
