@@ -120,7 +120,18 @@ namespace SqlServerStub
             if (++depth > 32) throw new SqlEvalException("动态 SQL 嵌套过深");
             try
             {
-                foreach (Stmt s in SqlParser.ParseBatch(scope.Text))
+                List<Stmt> batch;
+                try
+                {
+                    batch = SqlParser.ParseBatch(scope.Text);
+                }
+                catch (SqlSyntaxException ex)
+                {
+                    // 切不成词（如未结束的字符串）：整批当作一条读不懂的语句
+                    string text = scope.Text.TrimStart();
+                    batch = new List<Stmt> { new FailedStmt { Start = 0, End = scope.Text.Length, Error = ex.Message, IsSelect = text.StartsWith("select", StringComparison.OrdinalIgnoreCase) } };
+                }
+                foreach (Stmt s in batch)
                     if (Exec(s, scope) == Flow.Return) break;
             }
             finally
@@ -1067,8 +1078,7 @@ namespace SqlServerStub
             var u = e as Unary;
             if (u != null && u.Op == "NOT")
             {
-                Truth t = Test(u.Operand, c);
-                return t == Truth.True ? Truth.False : t == Truth.False ? Truth.True : t;
+                return Not(Test(u.Operand, c));
             }
             var ex = e as ExistsExpr;
             if (ex != null) return EvalQuery(ex.Query, c).Rows.Count > 0 ? Truth.True : Truth.False;
@@ -1096,8 +1106,7 @@ namespace SqlServerStub
                         if (SqlValues.IsNull(y)) { t = Truth.Unknown; continue; }
                         if (SqlValues.Compare(x, y) == 0) { t = Truth.True; break; }
                     }
-                if (!i.Not) return t;
-                return t == Truth.True ? Truth.False : t == Truth.False ? Truth.True : t;
+                return i.Not ? Not(t) : t;
             }
             var l2 = e as LikeExpr;
             if (l2 != null)
@@ -1116,14 +1125,18 @@ namespace SqlServerStub
                     Left = new Binary { Op = ">=", Left = bt.Value, Right = bt.Low },
                     Right = new Binary { Op = "<=", Left = bt.Value, Right = bt.High }
                 }, c);
-                if (!bt.Not) return t;
-                return t == Truth.True ? Truth.False : t == Truth.False ? Truth.True : t;
+                return bt.Not ? Not(t) : t;
             }
             object v = Eval(e, c);
             if (v is Missing) return c.MissingAsNull ? Truth.Unknown : Truth.Skip;
             if (SqlValues.IsNull(v)) return Truth.Unknown;
             decimal d;
             return SqlValues.TryNumber(v, out d) && d == 0 ? Truth.False : Truth.True;
+        }
+
+        private static Truth Not(Truth t)
+        {
+            return t == Truth.True ? Truth.False : t == Truth.False ? Truth.True : t;
         }
 
         /// <summary>聚合：COUNT / SUM / AVG / MIN / MAX 在当前分组上</summary>

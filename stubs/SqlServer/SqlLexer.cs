@@ -71,49 +71,20 @@ namespace SqlServerStub
                 if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < n && text[i + 1] == '\''))
                 {
                     if (c != '\'') i++;
-                    i++;
-                    var sb = new StringBuilder();
-                    while (true)
-                    {
-                        if (i >= n) throw new SqlSyntaxException("未结束的字符串");
-                        if (text[i] == '\'')
-                        {
-                            if (i + 1 < n && text[i + 1] == '\'') { sb.Append('\''); i += 2; continue; }
-                            i++;
-                            break;
-                        }
-                        sb.Append(text[i++]);
-                    }
+                    t.Text = Quoted(text, ref i, '\'', "字符串");
                     t.Kind = TokenKind.String;
-                    t.Text = sb.ToString();
                 }
                 else if (c == '[')
                 {
-                    i++;
-                    var sb = new StringBuilder();
-                    while (true)
-                    {
-                        if (i >= n) throw new SqlSyntaxException("未结束的 [名称]");
-                        if (text[i] == ']')
-                        {
-                            if (i + 1 < n && text[i + 1] == ']') { sb.Append(']'); i += 2; continue; }
-                            i++;
-                            break;
-                        }
-                        sb.Append(text[i++]);
-                    }
+                    t.Text = Quoted(text, ref i, ']', "[名称]");
                     t.Kind = TokenKind.Name;
-                    t.Text = sb.ToString();
                     t.Quoted = true;
                 }
                 else if (c == '"')
                 {
-                    int close = text.IndexOf('"', i + 1);
-                    if (close < 0) throw new SqlSyntaxException("未结束的 \"名称\"");
+                    t.Text = Quoted(text, ref i, '"', "\"名称\"");
                     t.Kind = TokenKind.Name;
-                    t.Text = text.Substring(i + 1, close - i - 1);
                     t.Quoted = true;
-                    i = close + 1;
                 }
                 else if (c == '@')
                 {
@@ -162,6 +133,20 @@ namespace SqlServerStub
             }
             list.Add(new Token { Kind = TokenKind.End, Text = "", Start = n, End = n });
             return list;
+        }
+
+        /// <summary>从开头的引号（text[i]）读到收尾的 close，成对的 close 为其本身；i 移到收尾之后</summary>
+        private static string Quoted(string text, ref int i, char close, string what)
+        {
+            var sb = new StringBuilder();
+            for (i++; ; i++)
+            {
+                if (i >= text.Length) throw new SqlSyntaxException("未结束的" + what);
+                if (text[i] != close) { sb.Append(text[i]); continue; }
+                if (i + 1 < text.Length && text[i + 1] == close) { sb.Append(close); i++; continue; }
+                i++;
+                return sb.ToString();
+            }
         }
 
         private static bool IsNameChar(char c)
