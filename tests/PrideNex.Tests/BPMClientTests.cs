@@ -44,16 +44,31 @@ namespace PrideNex.Tests
             Db.Add("System_Department", new { DepartmentID = 32, DepartmentName = "营销中心" });
         }
 
+        /// <summary>
+        /// 李四的待办（任务 901 的步骤 9012 之外）：902 的步骤 9021、代理王五的 903 的步骤 9031；
+        /// 902 已结束的步骤 9020 和已结束任务 904 的步骤 9041 不算
+        /// </summary>
+        private static void MoreTasksForLisi()
+        {
+            // 待办查询连接步骤（BPMInstProcSteps）、任务（BPMInstTasks）与发起人（System_Users）：各表各放自己的行
+            Db.Add("BPMInstTasks", new { TaskID = 902, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Running", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), Description = "付款申请", SerialNum = "FK001", UrgentLevel = 2 });
+            Db.Add("BPMInstTasks", new { TaskID = 903, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Running", CreateAt = new DateTime(2026, 3, 3, 8, 0, 0), Description = "代理的付款", SerialNum = "FK002", UrgentLevel = 1 });
+            Db.Add("BPMInstTasks", new { TaskID = 904, ProcessName = "付款审批流程", OwnerAccount = "zhangsan", State = "Approved", CreateAt = new DateTime(2026, 3, 4, 8, 0, 0), Description = "已结束", SerialNum = "FK003", UrgentLevel = 1 });
+            Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Share = 0, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
+            Db.Add("BPMInstProcSteps", new { StepID = 9020, TaskID = 902, NodeName = "开始", HumanStep = 1, OwnerAccount = "lisi", FinishAt = new DateTime(2026, 3, 2, 8, 30, 0) });
+            Db.Add("BPMInstProcSteps", new { StepID = 9031, TaskID = 903, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "wangwu", AgentAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 3, 9, 0, 0), Share = 0, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0 });
+            Db.Add("BPMInstProcSteps", new { StepID = 9041, TaskID = 904, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", ReceiveAt = new DateTime(2026, 3, 4, 9, 0, 0) });
+        }
+
         [Fact]
         public void TaskListLoadsTheUsersTasksWithTheirCurrentHandler()
         {
-            // 替身按 FROM 后第一张表（BPMInstProcSteps）答待办查询：任务的列也放在步骤行上
-            Db.Add("BPMInstProcSteps", new { StepID = 9021, TaskID = 902, NodeName = "财务审批", HumanStep = 1, OwnerAccount = "lisi", AgentAccount = "", ProcessName = "付款审批流程", CreateAt = new DateTime(2026, 3, 2, 8, 0, 0), ReceiveAt = new DateTime(2026, 3, 2, 9, 0, 0), Description = "付款申请", Share = 0, SerialNum = "FK001", UrgentLevel = 2, TimeoutFirstNotifyDate = "", TimeoutDeadline = "", TimeoutNotifyCount = 0, Context = "m" });
+            MoreTasksForLisi();
             NSBPMTaskListCollection list = null;
 
             Bpm.InRequest(() => list = new NSTask().QueryMyTask("lisi"), "9");
 
-            Assert.Equal(new[] { 9012, 9021 }, list.Select(i => i.StepID).OrderBy(i => i));
+            Assert.Equal(new[] { 9031, 9021, 9012 }, list.Select(i => i.StepID));
             NSBPMTaskListItem item = list.Single(i => i.StepID == 9021);
             Assert.Equal("付款申请", item.Description);
             Assert.Equal(2, item.Extend.UrgentLevel);
@@ -71,12 +86,15 @@ namespace PrideNex.Tests
             NSTaskEntity task = list.Single(t => t.TaskID == 901);
             Assert.Equal(901, task.TaskId);
             Assert.Equal("购房折扣审批流程", task.ProcessName);
+            Assert.Equal("张三", task.OwnerUserName);
+            Assert.Single(list);
         }
 
         [Fact]
         public void TaskListTakesInTheUsersToDosOfTheCloudPlatformAndHotent()
         {
-            // 王五没有 BPM 待办；菜单 6027 云客服待办、77100 宏天待办（第三方待办开关 90100900/1 见种子 outside.xml）
+            // 王五没有 BPM 待办（他的步骤 9031 由李四代理）；菜单 6027 云客服待办、77100 宏天待办（第三方待办开关 90100900/1 见种子 outside.xml）
+            MoreTasksForLisi();
             Db.Add("System_Users", new { UserID = 10, Account = "wangwu", UserName = "王五" });
             Db.Add("View_System_UserMenu", new { UserID = 10, MenuID = "6027" });
             Db.Add("View_System_UserMenu", new { UserID = 10, MenuID = "77100" });
@@ -95,6 +113,24 @@ namespace PrideNex.Tests
             NSBPMTaskListItem hotent = list.Single(i => i.Extend.TaskSource == "宏天待办");
             Assert.Equal("合同会签", hotent.Description);
             Assert.Equal("http://hotent/m/1", hotent.Extend.DealUrl);
+        }
+
+        [Fact]
+        public void TaskCountCountsTheUsersOpenStepsAndThirdSystemTasks()
+        {
+            MoreTasksForLisi();
+            Db.Add("ThirdSystemTasks", new { ID = 1, DealAccount = "lisi", Status = 0, IsMobileNotShow = 0 });
+            Db.Add("ThirdSystemTasks", new { ID = 2, DealAccount = "lisi", Status = 1, IsMobileNotShow = 0 });
+            Db.Add("ThirdSystemTasks", new { ID = 3, DealAccount = "lisi", Status = 0, IsMobileNotShow = 1 });
+            Db.Add("ThirdSystemTasks", new { ID = 4, DealAccount = "zhangsan", Status = 0, IsMobileNotShow = 0 });
+            int steps = 0, total = 0;
+
+            Bpm.InRequest(() => { steps = new NSTask().GetTaskCountByAccount("lisi"); total = new NSTask().QueryMyTaskCount("lisi"); }, "9");
+
+            Assert.Equal(3, steps);
+            Assert.Equal(4, total);
+            Db.Journaled("SELECT  count(1)   FROM BPMDB..BPMInstProcSteps ps With(NOLOCK)*| @Account=lisi");
+            Db.Journaled("select count(1) from  ThirdSystemTasks with(nolock) where DealAccount='lisi' and Status=0 and IsMobileNotShow = 0");
         }
 
         [Fact]
