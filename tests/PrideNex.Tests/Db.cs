@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using COSystemLib.Ado;
 using Outside;
+using SqlServerStub;
 
 // 测试共用同一份数据文件和日志，不能并行
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -13,7 +14,7 @@ namespace PrideNex.Tests
 {
     /// <summary>
     /// 测试数据：输出目录 App_Data 下的种子文件（web/App_Data/*.xml 的副本）加上本测试的 App_Data/zz_test.xml；
-    /// 数据库替身把每条命令写入 App_Data/erp.journal
+    /// 数据库替身把每条命令写入 App_Data/erp.journal；处理类自己的 SqlClient 连接经本进程开的 TDS 监听（127.0.0.1:1433）到同一替身
     /// </summary>
     public static class Db
     {
@@ -22,11 +23,12 @@ namespace PrideNex.Tests
         private static readonly string outsideFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
 
         /// <summary>主库（测试配置的 ConnectionString，已加密），分区服务器参数 90100585 用</summary>
-        public const string MainConn = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApYpFkMWNwdqCs=";
+        public const string MainConn = "9cAx2iqZS+NFu0o/y0yC3VUecDpmTwE3SN0HoigHoAEsSmzsXj3VTP6xN2A+6JFAvvGk+UpCESWq+YYfEluAB5XxTEjKJQfrzHvWTxInpTbHkFoHG4mbni/iRfDFWsF+";
 
         /// <summary>删除上一个测试加的行，清空日志</summary>
         public static void Reset()
         {
+            TdsServer.Start(1433, AppDomain.CurrentDomain.BaseDirectory);
             Directory.CreateDirectory(Path.GetDirectoryName(dataFile));
             File.Delete(dataFile);
             File.WriteAllText(journalFile, "");

@@ -10,8 +10,8 @@ namespace PrideNex.Tests
     public class HandlerTests2
     {
         private const int TaskID = 12;
-        /// <summary>分区库 2（与主库同一替身，连接串不同）：Data Source=.;AttachDbFilename=App_Data;Workstation ID=App_Data/erp.journal;Initial Catalog=ERP2（已加密）</summary>
-        private const string SubConn2 = "9cAx2iqZS+O0o3FED5MtCLifzbOvHl+Qsyl7mSJXXXYFKi213pExsdyqzAcGaIWIVJM29blnpGMhVlUUdXkqqmw+v8ez/ApY0TQ76G9+BQNNW/EFPfGIfIP5ZG5IvzmFB3pJDYs4aaw=";
+        /// <summary>分区库 2（与主库同一替身，连接串不同）：Data Source=127.0.0.1,1433;AttachDbFilename=App_Data;Workstation ID=App_Data/erp.journal;Initial Catalog=ERP2（已加密）</summary>
+        private const string SubConn2 = "9cAx2iqZS+NFu0o/y0yC3VUecDpmTwE3SN0HoigHoAEsSmzsXj3VTP6xN2A+6JFAvvGk+UpCESWq+YYfEluAB5XxTEjKJQfrzHvWTxInpTbHkFoHG4mbnrS8mY8PktANM+KeF4eDga4WxMuWrBy2Yg==";
 
         public HandlerTests2()
         {

@@ -214,7 +214,8 @@ namespace PrideNex.Tests
 
             Db.Add("BPM_ProcessAutoPost", new { ID = 1, ProcessType = "请假申请", MainTableName = "BPM_请假单", FirstApprovalAccountField = "Account", FirstApprovalPersonField = "UserName",
                 DateUnit = "Y", FrequencyM = DateTime.Now.Month, DatePoint = DateTime.Now.Hour + ":00", ReceiverRoles = "3", IsEnable = "是" });
-            Db.Add("System_RoleUser", new { RoleID = 3, UserID = 8, PID = 1, ReceiverUserID = 8, ReceiverAccount = "lisi", ReceiverUserName = "李四", ResultMsg = "未发送", PostResult = 0, PostDate = DateTime.Now });
+            // 替身答 System_RoleUser 的整行，即各接收人的明细行（列同 BPM_ProcessAutoPostDetail）
+            Db.Add("System_RoleUser", new { PID = 1, ReceiverUserID = 8, ReceiverAccount = "lisi", ReceiverUserName = "李四", ResultMsg = "未发送", PostResult = 0, PostDate = DateTime.Now });
             Db.Add("BPMSysProcessNodes", new { ProcessName = "请假申请", ProcessVersion = "2.0", NodeName = "开始" });
             new AutoPostTask().Execute();
             WaitFor(Db.Journal, "@Summary=[请假申请]");
@@ -224,6 +225,8 @@ namespace PrideNex.Tests
             Assert.Contains("<BPM_请假单>", Db.Received());
             Assert.Contains("<Account>lisi</Account>", Db.Received());
             Assert.Contains("<UserName>李四</UserName>", Db.Received());
+            // 明细行（SqlBulkCopy）：BPM 站点的应答不含 success，记为 -1
+            WaitFor(Db.Journal, "Bulk: BPM_ProcessAutoPostDetail | @PID=1; @ReceiverUserID=8; @ReceiverAccount=lisi; @ReceiverUserName=李四; @ResultMsg={\"code\":\"0\",\"msg\":\"成功\"}; @PostResult=-1; @PostDate=");
         }
 
         [Fact]
