@@ -455,10 +455,6 @@ namespace SqlServerStub
             var t = new TypeInfo { Type = r.ReadByte() };
             switch (t.Type)
             {
-                case 0x30: case 0x32: t.Length = 1; break;                                 // INT1 BIT
-                case 0x34: t.Length = 2; break;                                            // INT2
-                case 0x38: case 0x3A: case 0x3B: case 0x7A: t.Length = 4; break;          // INT4 DATETIM4 FLT4 MONEY4
-                case 0x3C: case 0x3D: case 0x3E: case 0x7F: t.Length = 8; break;          // MONEY DATETIME FLT8 INT8
                 case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:          // GUID INTN BITN FLTN MONEYN DATETIMN
                     t.Length = r.ReadByte();
                     break;
@@ -467,14 +463,11 @@ namespace SqlServerStub
                     r.ReadByte();
                     t.Scale = r.ReadByte();
                     break;
-                case 0x28: break;                                                          // DATE
-                case 0x2A: t.Scale = r.ReadByte(); break;                                  // DATETIME2
                 case 0xA5: case 0xAD: t.Length = r.ReadUInt16(); break;                    // VARBINARY BINARY
                 case 0xA7: case 0xAF: case 0xE7: case 0xEF:                                // VARCHAR CHAR NVARCHAR NCHAR
                     t.Length = r.ReadUInt16();
                     t.Encoding = TextEncoding(t.Type, r.ReadBytes(5));
                     break;
-                case 0x22: t.Length = r.ReadInt32(); break;                                // IMAGE
                 case 0x23: case 0x63:                                                      // TEXT NTEXT
                     t.Length = r.ReadInt32();
                     t.Encoding = TextEncoding(t.Type, r.ReadBytes(5));
@@ -492,15 +485,12 @@ namespace SqlServerStub
             return Encoding.GetEncoding(collation[4] != 0 ? 1252 : CultureInfo.GetCultureInfo(lcid).TextInfo.ANSICodePage);
         }
 
-        /// <summary>值：NULL 为 null</summary>
+        /// <summary>值：NULL 为 null；max 类型分块（PLP）</summary>
         private static object ReadValue(BinaryReader r, TypeInfo t)
         {
             int length;
             switch (t.Type)
             {
-                case 0x30: case 0x32: case 0x34: case 0x38: case 0x3A: case 0x3B: case 0x7A: case 0x3C: case 0x3D: case 0x3E: case 0x7F:
-                    length = t.Length;
-                    break;
                 case 0xA5: case 0xAD: case 0xA7: case 0xAF: case 0xE7: case 0xEF:
                     if (t.Length == 0xFFFF)
                     {
@@ -512,7 +502,7 @@ namespace SqlServerStub
                     length = r.ReadUInt16();
                     if (length == 0xFFFF) return null;
                     break;
-                case 0x22: case 0x23: case 0x63:
+                case 0x23: case 0x63:
                     length = r.ReadInt32();
                     if (length == -1) return null;
                     break;
@@ -528,14 +518,11 @@ namespace SqlServerStub
         {
             switch (t.Type)
             {
-                case 0x32: case 0x68: return b[0] != 0;
-                case 0x30: case 0x34: case 0x38: case 0x7F: case 0x26:
-                    return b.Length == 1 ? b[0] : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b.Length == 4 ? BitConverter.ToInt32(b, 0) : (object)BitConverter.ToInt64(b, 0);
-                case 0x3B: case 0x3E: case 0x6D:
-                    return b.Length == 4 ? BitConverter.ToSingle(b, 0) : (object)BitConverter.ToDouble(b, 0);
-                case 0x7A: case 0x3C: case 0x6E:
-                    return (b.Length == 4 ? BitConverter.ToInt32(b, 0) : (long)BitConverter.ToInt32(b, 0) << 32 | BitConverter.ToUInt32(b, 4)) / 10000m;
-                case 0x3A: case 0x3D: case 0x6F:
+                case 0x68: return b[0] != 0;
+                case 0x26: return b.Length == 1 ? b[0] : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b.Length == 4 ? BitConverter.ToInt32(b, 0) : (object)BitConverter.ToInt64(b, 0);
+                case 0x6D: return b.Length == 4 ? BitConverter.ToSingle(b, 0) : (object)BitConverter.ToDouble(b, 0);
+                case 0x6E: return (b.Length == 4 ? BitConverter.ToInt32(b, 0) : (long)BitConverter.ToInt32(b, 0) << 32 | BitConverter.ToUInt32(b, 4)) / 10000m;
+                case 0x6F:
                     return b.Length == 4 ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
                         : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds((int)(BitConverter.ToUInt32(b, 4) / 0.3 + 0.5));
                 case 0x6A: case 0x6C:
@@ -543,20 +530,9 @@ namespace SqlServerStub
                     Array.Copy(b, 1, mantissa, 0, b.Length - 1);
                     return new decimal(BitConverter.ToInt32(mantissa, 0), BitConverter.ToInt32(mantissa, 4), BitConverter.ToInt32(mantissa, 8), b[0] == 0, t.Scale);
                 case 0x24: return new Guid(b);
-                case 0x28: return Date(b, 0);
-                case 0x2A:
-                    long units = 0;
-                    for (int i = b.Length - 4; i >= 0; i--) units = units << 8 | b[i];
-                    return Date(b, b.Length - 3).AddTicks(units * (long)Math.Pow(10, 7 - t.Scale));
-                case 0xA5: case 0xAD: case 0x22: return b;
+                case 0xA5: case 0xAD: return b;
                 default: return t.Encoding.GetString(b);
             }
-        }
-
-        /// <summary>3 字节的日期：0001-01-01 以来的天数</summary>
-        private static DateTime Date(byte[] b, int at)
-        {
-            return new DateTime(1, 1, 1).AddDays(b[at] | b[at + 1] << 8 | b[at + 2] << 16);
         }
 
         private void Done(int token, int status, int command, long count)
