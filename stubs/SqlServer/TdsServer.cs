@@ -212,8 +212,8 @@ namespace SqlServerStub
             for (int at = 0; at < text.Length;)
             {
                 Match m = protocol.Match(text, at);
-                string before = text.Substring(at, (m.Success ? m.Index : text.Length) - at).Trim(' ', '\t', '\r', '\n', ';');
-                if (before != "") Run(before, CommandType.Text, new List<DbParameter>(), false);
+                string before = text.Substring(at, (m.Success ? m.Index : text.Length) - at);
+                if (before.Trim(' ', '\t', '\r', '\n', ';') != "") Run(before, CommandType.Text, new List<DbParameter>(), false);
                 if (!m.Success) break;
                 Protocol(m);
                 at = m.Index + m.Length;
@@ -275,7 +275,8 @@ namespace SqlServerStub
         {
             SkipHeaders(r);
             int length = r.ReadUInt16();
-            string name = length == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "") : Encoding.Unicode.GetString(r.ReadBytes(length * 2));
+            string name = length == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : null) : Encoding.Unicode.GetString(r.ReadBytes(length * 2));
+            if (name == null) throw new NotSupportedException("只支持 sp_executesql 的过程号");
             r.ReadUInt16();
             var parameters = new List<DbParameter>();
             while (r.BaseStream.Position < r.BaseStream.Length)
