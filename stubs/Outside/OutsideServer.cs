@@ -237,6 +237,17 @@ namespace Outside
                         o["children"] = children;
                     }
                     return o.ToString(Formatting.None);
+                case "bpm":
+                    // BPM 站点发起流程（XMLService/PostForServer.aspx）：调用方看应答中有无 success
+                    if (error)
+                    {
+                        o["errorMessage"] = refusal;
+                    }
+                    else
+                    {
+                        o["success"] = true;
+                    }
+                    return o.ToString(Formatting.None);
                 case "proxy":
                     o["resultCode"] = error ? -1 : 0;
                     o["errorMsg"] = error ? refusal : "";

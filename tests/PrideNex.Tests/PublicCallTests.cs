@@ -252,8 +252,10 @@ namespace PrideNex.Tests
             Assert.Contains("<BPM_出差单><Account>wangwu</Account><UserName>王五</UserName>", received.Replace("\n", "").Replace(" ", ""));
             Assert.Contains("<BPM_报销单><Account>lisi</Account><UserName>李四</UserName>", received.Replace("\n", "").Replace(" ", ""));
             Assert.Equal(new[] { "出差申请", "报销申请", "请假申请" }, System.Text.RegularExpressions.Regex.Matches(received, "<ProcessName>([^<]*)</ProcessName>")
-                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).OrderBy(n => n, StringComparer.Ordinal));
             Assert.DoesNotContain("zhaoliu", received);
+            // 明细行（SqlBulkCopy）：每个接收人一行，BPM 站点答 success 为 1
+            WaitFor(Db.Journal, "Bulk: BPM_ProcessAutoPostDetail | @PID=1; @ReceiverUserID=8; @ReceiverAccount=lisi; @ReceiverUserName=李四; @ResultMsg={\"success\":true}; @PostResult=1; @PostDate=");
         }
 
         [Fact]
