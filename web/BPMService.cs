@@ -144,7 +144,8 @@ namespace PrideNex.Web
             if (name == "RCode" || name == "RMsg")
                 return "";
 
-            string value = args[name];
+            // TaskID/StepID 总取自任务、步骤（stepid=0 即提交，StepID 为空），不取请求参数原文
+            string value = name.ToLower() == "taskid" || name.ToLower() == "stepid" ? null : args[name];
             if (value == null)
             {
                 switch (name.ToLower())

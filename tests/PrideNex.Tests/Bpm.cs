@@ -39,7 +39,8 @@ namespace PrideNex.Tests
         /// </summary>
         public static JObject Fire(string eventName, string processName, int taskId, int stepId, string body, params string[] args)
         {
-            NameValueCollection nv = new NameValueCollection();
+            // 请求参数同 BPMService.ashx 收到的：带 taskid、stepid
+            NameValueCollection nv = new NameValueCollection { { "taskid", taskId.ToString() }, { "stepid", stepId.ToString() } };
             foreach (string a in args)
             {
                 int i = a.IndexOf('=');
