@@ -144,7 +144,8 @@ namespace PrideNex.Web
             if (name == "RCode" || name == "RMsg")
                 return "";
 
-            string value = args[name];
+            // 步骤只按 stepid 的数值取：0 与省略相同，为没有步骤（如发起时 StepID 为空）
+            string value = string.Equals(name, "StepID", StringComparison.OrdinalIgnoreCase) ? null : args[name];
             if (value == null)
             {
                 switch (name.ToLower())

@@ -4,8 +4,7 @@ using Xunit;
 namespace PrideNex.Tests
 {
     /// <summary>
-    /// 流程处理类：经 BPM 服务触发主事件，查数据库替身日志或应答。
-    /// 替身答 SELECT 时给整行（不按所选列），处理类按 Rows[0][0] 读的列在种子行中放第一列
+    /// 流程处理类：经 BPM 服务触发主事件，查数据库替身日志或应答
     /// </summary>
     public class HandlerTests2
     {

@@ -49,7 +49,8 @@ namespace PrideNex.Tests
             Db.Add("System_Users", new { UserID = 31, Account = "zhangsan" });
             Db.Add("System_Users", new { UserID = 32, Account = "lisi" });
 
-            JObject r = Bpm.Fire("DoCustomBusiness", "印章外借审批流程", 703, 0, Bpm.Form(), "IsFinished=0", "isSaved=0");
+            // 发起：请求带 stepid=0（与省略相同，StepID 为空）
+            JObject r = Bpm.Fire("DoCustomBusiness", "印章外借审批流程", 703, 0, Bpm.Form(), "stepid=0", "IsFinished=0", "isSaved=0");
             Bpm.Ok(r);
             Assert.Equal("", (string)r["result"]);
             Db.Journaled("DECLARE @BPMDB VARCHAR(20)*..BPM_印章外借审批流程 A with(nolock) Inner Join*Where A.TaskID=''703'''*exec(@SQL)");
