@@ -5,8 +5,7 @@ using Xunit;
 namespace PrideNex.Tests
 {
     /// <summary>
-    /// 流程处理类（按路径排序的前一半，及其余几个结束时的节点自定义方法）：经 BPM 服务触发主事件，查数据库替身日志或应答。
-    /// 替身答 SELECT 时给整行（不按所选列、不算别名），种子行按处理类读的列名给出
+    /// 流程处理类（按路径排序的前一半，及其余几个结束时的节点自定义方法）：经 BPM 服务触发主事件，查数据库替身日志或应答
     /// </summary>
     public class HandlerTests1
     {
