@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -93,7 +92,7 @@ namespace SqlServerStub
         }
 
         /// <summary>去掉库名、架构名、方括号：db..T、xx.dbo.[T] -> T</summary>
-        private static string LastName(string name)
+        internal static string LastName(string name)
         {
             string[] parts = name.Trim().Split('.');
             return parts[parts.Length - 1].Trim().Trim('[', ']');
@@ -108,10 +107,7 @@ namespace SqlServerStub
 
         private static string Str(object v)
         {
-            if (v == null || v is DBNull) return "NULL";
-            if (v is DateTime) return ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            if (v is bool) return (bool)v ? "1" : "0";
-            return Convert.ToString(v, CultureInfo.InvariantCulture);
+            return SqlValues.Str(v) ?? "NULL";
         }
 
         /// <summary>日志一行：Text|Proc: 命令文本（换行变空格） | @p1=v1; @p2=v2</summary>

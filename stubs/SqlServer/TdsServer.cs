@@ -240,7 +240,7 @@ namespace SqlServerStub
             }
             else if (m.Groups["bulk"].Success)
             {
-                bulkTable = LastName(m.Groups["bulk"].Value);
+                bulkTable = StubEngine.LastName(m.Groups["bulk"].Value);
                 Done(0xFD, DoneMore, 0, 0);
             }
             else
@@ -255,19 +255,12 @@ namespace SqlServerStub
         /// <summary>本连接的临时表或数据文件中的表</summary>
         private DataTable Table(string name)
         {
-            name = LastName(name);
+            name = StubEngine.LastName(name);
             DataTable table;
             if (session.TempTables.TryGetValue(name, out table)) return table;
             DataSet db = StubDatabase.Get(dataPath);
             if (!db.Tables.Contains(name)) throw new InvalidOperationException("对象名 '" + name + "' 无效。");
             return db.Tables[name];
-        }
-
-        /// <summary>去掉库名、架构名、方括号</summary>
-        private static string LastName(string name)
-        {
-            string[] parts = name.Trim().Split('.');
-            return parts[parts.Length - 1].Trim().Trim('[', ']');
         }
 
         /// <summary>RPC：sp_executesql（过程号 10）执行其语句（第 1 个参数，第 2 个为参数声明），其余按存储过程名执行</summary>
@@ -286,7 +279,7 @@ namespace SqlServerStub
                 p.Value = ReadValue(r, ReadType(r)) ?? DBNull.Value;
                 parameters.Add(p);
             }
-            if (LastName(name).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
+            if (StubEngine.LastName(name).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                 Run(Convert.ToString(parameters[0].Value), CommandType.Text, parameters.Skip(2).ToList(), true);
             else
                 Run(name, CommandType.StoredProcedure, parameters, true);
