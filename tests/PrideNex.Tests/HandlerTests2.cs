@@ -154,6 +154,17 @@ namespace PrideNex.Tests
         }
 
         [Theory]
+        [InlineData(1, false)]
+        [InlineData(0, true)]
+        public void MaterialBuyPay_BeforeDeleteRefusesPaidBill(int isPay, bool expected)
+        {
+            Db.Add("SH_StoreHouseBill", new { ID = 5, TaskID, IsPay = isPay });
+            JObject r = Bpm.Fire("BeforeDelete", "采购付款流程", TaskID, 3, "", "fromBPM=true");
+            Bpm.Ok(r);
+            Assert.Equal(expected, (bool)r["result"]);
+        }
+
+        [Theory]
         [InlineData("政策性小业主空置房费用减免申请", "UPDATE BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请 SET IsSubmitCheck = 1 WHERE TaskID = 12")]
         [InlineData("应收数减免申请(事件回调)", "Proc: Wygl_ShouldChargeDiscount_BPM_CustomBusiness | @TaskID=12; @StepID=; @IsSaved=0; @IsFinished=0; @UserID=8")]
         public void ShouldChargeDiscountCallbacks_HumanStepEndedSyncsToPartition(string process, string expected)

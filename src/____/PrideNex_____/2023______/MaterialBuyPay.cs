@@ -184,7 +184,7 @@ namespace PrideNex.Process
         public override bool BeforeDelete(bool fromBPM)
         {
             string billID = GetBillID();
-            string sql = @"IF EXISTS(SELECT 1 FROM SH_StoreHouseBill WITH(NOLOCK) WHERE ID in (@ids) AND IsPay in (0,2)
+            string sql = @"IF EXISTS(SELECT 1 FROM SH_StoreHouseBill WITH(NOLOCK) WHERE ID in (@ids) AND IsPay in (0,2))
 	                                BEGIN
 		                                SELECT 1
 	                                END
