@@ -1,4 +1,4 @@
-// 替身：处理程序调用的外部系统（费控、档案、V9/V10 平台、第三方 OA、工行、步骤状态接收、泛微待办、业务代理、单点登录 WorkFlowService.jws、附件/呼叫中心 Attach.asmx）的简单替身；呼叫中心与第三方待办答自记录文件
+// 替身：处理程序调用的外部系统（费控、档案、V9/V10 平台、第三方 OA、工行、步骤状态接收、泛微待办、业务代理、单点登录 WorkFlowService.jws、附件/呼叫中心 Attach.asmx）的简单替身；呼叫中心与第三方待办答自记录文件，附件下载答自记录文件旁 attachments 目录中的文件
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -19,7 +19,8 @@ namespace Outside
     /// v9、v10、archive、expense、oa、icbc、step、community、cloud、hotent、yz、weaver、proxy、axis、attach。
     /// 按收到的内容应答该系统的成功报文；请求内容含 "error" 或路径含 "/error" 时应答该系统的错误报文。
     /// 每个请求（方法、路径、内容）追加到日志文件。
-    /// 呼叫中心、云客服待办、宏天待办、YZ 可发起流程按记录文件（DataSet XML，默认日志旁的 outside.records）应答。
+    /// 呼叫中心、云客服待办、宏天待办、YZ 可发起流程按记录文件（DataSet XML，默认日志旁的 outside.records）应答；
+    /// 附件下载答记录文件旁 attachments 目录中的文件。
     /// </summary>
     public static class OutsideServer
     {
@@ -48,7 +49,7 @@ namespace Outside
         }
 
         /// <summary>
-        /// 启动（本进程已启动时只改日志文件）；记录文件为日志旁的 outside.records
+        /// 启动（本进程已启动时只改日志文件）；记录文件为日志旁的 outside.records，附件在它旁边的 attachments 目录
         /// </summary>
         public static void Start(int port, string journalPath)
         {
@@ -284,7 +285,7 @@ namespace Outside
         }
 
         /// <summary>
-        /// ASMX document/literal（Attach.asmx）：文件下载返回文件名的字节，呼叫中心统计取自记录；错误时 SOAP Fault
+        /// ASMX document/literal（Attach.asmx）：文件下载返回附件目录中该文件的字节，呼叫中心统计取自记录；错误时 SOAP Fault
         /// </summary>
         private static string Asmx(string body, bool error)
         {
@@ -296,23 +297,23 @@ namespace Outside
                 return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><soap:Fault><faultcode>soap:Server</faultcode><faultstring>"
                     + SecurityElement("外部系统拒绝：" + name) + "</faultstring></soap:Fault></soap:Body></soap:Envelope>";
             }
-            // 附件的内容取其文件名（filename / fileId / FileName）的 UTF-8 字节；分段下载读完后不再带结果
-            XmlElement file = (XmlElement)(call["filename"] ?? call["fileId"] ?? call["FileName"]);
-            byte[] content = Encoding.UTF8.GetBytes(file == null ? "" : file.InnerText);
+            // 附件的内容为附件目录中的文件；没有该文件时长度为 0、不带结果；分段下载读完后不再带结果
+            byte[] content = Attachment(call);
+            int length = content == null ? 0 : content.Length;
             if (name == "DownloadFileLength")
             {
-                inner = "<" + name + "Result>" + content.Length + "</" + name + "Result>";
+                inner = "<" + name + "Result>" + length + "</" + name + "Result>";
             }
             else if (name == "DownloadFile")
             {
-                inner = "<" + name + "Result>" + Convert.ToBase64String(content) + "</" + name + "Result>";
+                inner = content == null ? "" : "<" + name + "Result>" + Convert.ToBase64String(content) + "</" + name + "Result>";
             }
             else if (name.StartsWith("Down"))
             {
                 int offset = call["offset"] == null ? 0 : int.Parse(call["offset"].InnerText);
-                int buflen = call["buflen"] == null ? content.Length : int.Parse(call["buflen"].InnerText);
-                inner = (offset < content.Length ? "<" + name + "Result>" + Convert.ToBase64String(content, offset, Math.Min(buflen, content.Length - offset)) + "</" + name + "Result>" : "")
-                    + "<filelen>" + content.Length + "</filelen>";
+                int buflen = call["buflen"] == null ? length : int.Parse(call["buflen"].InnerText);
+                inner = (offset < length ? "<" + name + "Result>" + Convert.ToBase64String(content, offset, Math.Min(buflen, length - offset)) + "</" + name + "Result>" : "")
+                    + "<filelen>" + length + "</filelen>";
             }
             else
             {
@@ -320,6 +321,27 @@ namespace Outside
             }
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
                 + "<" + name + "Response xmlns=\"" + call.NamespaceURI + "\">" + inner + "</" + name + "Response></soap:Body></soap:Envelope>";
+        }
+
+        /// <summary>
+        /// 附件服务的文件：记录文件旁 attachments 目录下，请求的路径（storepath / userpath / Path，可空）中的文件（filename / fileId / FileName）；
+        /// 没有该文件（或路径出了该目录）时为 null
+        /// </summary>
+        private static byte[] Attachment(XmlElement call)
+        {
+            XmlElement file = call["filename"] ?? call["fileId"] ?? call["FileName"];
+            XmlElement dir = call["storepath"] ?? call["userpath"] ?? call["Path"];
+            if (file == null)
+            {
+                return null;
+            }
+            string folder = Path.Combine(Path.GetDirectoryName(records), "attachments");
+            string path = Path.GetFullPath(Path.Combine(folder, (dir == null ? "" : dir.InnerText).Replace('\\', '/'), file.InnerText));
+            if (!path.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(path))
+            {
+                return null;
+            }
+            return File.ReadAllBytes(path);
         }
 
         /// <summary>

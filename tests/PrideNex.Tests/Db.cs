@@ -22,6 +22,7 @@ namespace PrideNex.Tests
         private static readonly string journalFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "erp.journal");
         private static readonly string outsideFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.journal");
         private static readonly string outsideRecords = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "outside.records");
+        private static readonly string outsideAttachments = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "attachments");
 
         /// <summary>主库（测试配置的 ConnectionString，已加密），分区服务器参数 90100585 用</summary>
         public const string MainConn = "9cAx2iqZS+NFu0o/y0yC3VUecDpmTwE3SN0HoigHoAEsSmzsXj3VTP6xN2A+6JFAvvGk+UpCESWq+YYfEluAB5XxTEjKJQfrzHvWTxInpTbHkFoHG4mbni/iRfDFWsF+";
@@ -45,6 +46,14 @@ namespace PrideNex.Tests
         public static void AddOutside(string table, object row)
         {
             AddTo(outsideRecords, table, row);
+        }
+
+        /// <summary>给外部系统替身的附件服务放一个文件：其记录旁 attachments 目录下的 path（如 "2026/流程附件.doc"）</summary>
+        public static void AddOutsideFile(string path, string content)
+        {
+            string file = Path.Combine(outsideAttachments, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, content);
         }
 
         private static void AddTo(string dataFile, string table, object row)
@@ -89,13 +98,14 @@ namespace PrideNex.Tests
 
         /// <summary>
         /// 外部系统替身（stubs/Outside）开在种子地址的端口（web/App_Data/outside.xml：127.0.0.1:8091），本进程已启动时沿用；
-        /// 清空其日志 App_Data/outside.journal，删除其记录 App_Data/outside.records，恢复正常应答
+        /// 清空其日志 App_Data/outside.journal，删除其记录 App_Data/outside.records 与附件 App_Data/attachments，恢复正常应答
         /// </summary>
         public static void ResetOutside()
         {
             OutsideServer.Start(new Uri(new SystemParamValue().getParamValue("100804", "7")).Port, outsideFile);
             File.WriteAllText(outsideFile, "");
             File.Delete(outsideRecords);
+            if (Directory.Exists(outsideAttachments)) Directory.Delete(outsideAttachments, true);
             OutsideServer.Refuse = false;
         }
 

@@ -170,15 +170,23 @@ namespace PrideNex.Tests
             Assert.StartsWith("PK", Encoding.UTF8.GetString(page.Output.ToArray()));
             Assert.Contains("说明二.txt", Encoding.UTF8.GetString(page.Output.ToArray()));
 
-            // 工作流的附件经附件服务分段下载（90100580/1），读完为止
-            page = new Page();
-            page.Open();
-            BPMUpDownFile.DownFile("12", "流程附件.doc", "2026");
-            Assert.Equal("流程附件.doc", Encoding.UTF8.GetString(page.Output.ToArray()));
-            Assert.Contains("<offset>" + Encoding.UTF8.GetByteCount("流程附件.doc") + "</offset>", Db.Received());
-
             new Page().Open();
             Assert.Equal("文件不存在！", Assert.Throws<Exception>(() => BPMUpDownFile.DownloadBPMAttachment("没有的附件")).Message);
+        }
+
+        [Fact]
+        public void WorkflowAttachmentIsTheAttachmentServersStoredFile()
+        {
+            // 工作流的附件经附件服务（90100580/1）分段下载：其存放目录下的文件，读完为止；没有的文件为“文件不存在！”
+            Db.AddOutsideFile("2026/流程附件.doc", "流程附件正文");
+            Page page = new Page();
+            page.Open();
+            BPMUpDownFile.DownFile("12", "流程附件.doc", "2026");
+            Assert.Equal("流程附件正文", Encoding.UTF8.GetString(page.Output.ToArray()));
+            Assert.Contains("<storepath>2026</storepath><offset>" + Encoding.UTF8.GetByteCount("流程附件正文") + "</offset>", Db.Received());
+
+            new Page().Open();
+            Assert.Equal("文件不存在！", Assert.Throws<Exception>(() => BPMUpDownFile.DownFile("12", "流程附件.doc", "2025")).Message);
         }
 
         [Fact]
