@@ -26,7 +26,7 @@ namespace COSystemLib
 
         public static ReturnCode Execute(SqlConnection conn, string sql, ParameterList pl)
         {
-            return Run(conn, sql, CommandType.Text, pl, null, null, 0);
+            return RunOn(conn, sql, CommandType.Text, pl, null, null, 0);
         }
 
         public static ReturnCode Query(string sql, DataTable dt)
@@ -46,7 +46,7 @@ namespace COSystemLib
 
         public static ReturnCode Query(SqlConnection conn, string sql, ParameterList pl, DataTable dt)
         {
-            return Run(conn, sql, CommandType.Text, pl, dt, null, 0);
+            return RunOn(conn, sql, CommandType.Text, pl, dt, null, 0);
         }
 
         public static ReturnCode QueryDataSet(string sql, ParameterList pl, DataSet ds)
@@ -71,17 +71,30 @@ namespace COSystemLib
 
         public static ReturnCode RunProc(SqlConnection conn, string proc, ParameterList pl, DataTable dt)
         {
-            return Run(conn, proc, CommandType.StoredProcedure, pl, dt, null, 0);
+            return RunOn(conn, proc, CommandType.StoredProcedure, pl, dt, null, 0);
         }
 
         public static ReturnCode RunProc(SqlConnection conn, string proc, ParameterList pl, DataSet ds)
         {
-            return Run(conn, proc, CommandType.StoredProcedure, pl, null, ds, 0);
+            return RunOn(conn, proc, CommandType.StoredProcedure, pl, null, ds, 0);
         }
 
         public static ReturnCode RunProc(SqlConnection conn, string proc, ParameterList pl, DataTable dt, int timeout)
         {
-            return Run(conn, proc, CommandType.StoredProcedure, pl, dt, null, timeout);
+            return RunOn(conn, proc, CommandType.StoredProcedure, pl, dt, null, timeout);
+        }
+
+        // 传入的连接为 null（如未找到分区）时同 ADO.NET：出错，不执行
+        private static ReturnCode RunOn(SqlConnection sqlConn, string text, CommandType type, ParameterList pl, DataTable dt, DataSet ds, int timeout)
+        {
+            if (sqlConn == null)
+            {
+                ReturnCode rc = new ReturnCode();
+                rc.Code = -1;
+                rc.Summary = rc.Message = "Connection property has not been initialized.";
+                return rc;
+            }
+            return Run(sqlConn, text, type, pl, dt, ds, timeout);
         }
 
         private static ReturnCode Run(SqlConnection sqlConn, string text, CommandType type, ParameterList pl, DataTable dt, DataSet ds, int timeout)

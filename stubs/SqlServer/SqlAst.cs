@@ -165,6 +165,15 @@ namespace SqlServerStub
 
     internal sealed class DeleteStmt : Stmt { public string Target; public TableSource From; public Expr Where; }
 
+    /// <summary>DECLARE 游标 CURSOR ... FOR 查询</summary>
+    internal sealed class DeclareCursorStmt : Stmt { public string Name; public QueryExpr Query; }
+
+    /// <summary>OPEN / CLOSE / DEALLOCATE 游标</summary>
+    internal sealed class CursorStmt : Stmt { public string Op, Name; }
+
+    /// <summary>FETCH [NEXT] [FROM] 游标 [INTO @变量, ...]</summary>
+    internal sealed class FetchStmt : Stmt { public string Name; public List<string> Into = new List<string>(); }
+
     internal sealed class ReturnStmt : Stmt { }
 
     internal sealed class LoopControlStmt : Stmt { public bool Break; }

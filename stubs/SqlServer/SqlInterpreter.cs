@@ -1,4 +1,4 @@
-// 替身：SQL Server 及 ERP 数据库的简单替身（数据来自 DataSet XML 文件），执行一批 T-SQL：变量、IF、动态 SQL、临时表、查询
+// 替身：SQL Server 及 ERP 数据库的简单替身（数据来自 DataSet XML 文件），执行一批 T-SQL：变量、IF、动态 SQL、临时表、游标、查询与写入
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -20,6 +20,8 @@ namespace SqlServerStub
         public bool Exists = true;
         /// <summary>来自种子表时，各列的类型</summary>
         public List<Type> SourceTypes;
+        /// <summary>种子表：读进来的数据中的表（写入时写回）</summary>
+        public DataTable Origin;
         public long NextIdentity = 1;
 
         public int IndexOf(string column)
@@ -87,22 +89,36 @@ namespace SqlServerStub
     }
 
     /// <summary>
-    /// 执行一批命令：逐条执行，每个不是赋值的 SELECT 加一个结果集；UPDATE / INSERT / DELETE 只改临时表与表变量
-    /// （种子表不改，命令已记入日志）；读不懂或算不了的 SELECT 按旧规则（FROM 后第一张表 + 简单等值条件）答
+    /// 执行一批命令：逐条执行，每个不是赋值的 SELECT 加一个结果集；UPDATE / INSERT / DELETE 改临时表、表变量和读进来的种子数据
+    /// （每次写入记日志一行，影响的行数计入 Affected）；读不懂或算不了的 SELECT 按旧规则（FROM 后第一张表 + 简单等值条件）答
     /// </summary>
     internal sealed class SqlInterpreter
     {
         private readonly DataSet db;
         private readonly StubSession session;
         private readonly Dictionary<DataTable, Table> seedCache = new Dictionary<DataTable, Table>();
+        private readonly Action<string> journal;
         public readonly List<DataTable> Results = new List<DataTable>();
+        /// <summary>各次写入影响的行数之和，没有写入为 -1</summary>
+        public int Affected = -1;
         private int rowCount;
         private int depth;
+        private readonly Dictionary<string, Cursor> cursors = new Dictionary<string, Cursor>(StringComparer.OrdinalIgnoreCase);
+        private int fetchStatus = -1;
 
-        public SqlInterpreter(DataSet db, StubSession session)
+        /// <summary>游标：查询，OPEN 时取出的行（未打开为 null），下一次 FETCH 的位置</summary>
+        private sealed class Cursor
+        {
+            public QueryExpr Query;
+            public List<object[]> Rows;
+            public int At;
+        }
+
+        public SqlInterpreter(DataSet db, StubSession session, Action<string> journal)
         {
             this.db = db;
             this.session = session ?? new StubSession();
+            this.journal = journal;
         }
 
         /// <summary>执行一批；parameters 为命令的参数（作为已赋值的变量）</summary>
@@ -248,6 +264,36 @@ namespace SqlServerStub
             if (upd != null) { Update(upd, scope); return Flow.Normal; }
             var del = s as DeleteStmt;
             if (del != null) { Delete(del, scope); return Flow.Normal; }
+            var dc = s as DeclareCursorStmt;
+            if (dc != null)
+            {
+                cursors[dc.Name] = new Cursor { Query = dc.Query };
+                return Flow.Normal;
+            }
+            var cs = s as CursorStmt;
+            if (cs != null)
+            {
+                Cursor cur;
+                if (!cursors.TryGetValue(cs.Name, out cur)) throw new SqlEvalException("游标 " + cs.Name + " 不存在");
+                if (cs.Op == "DEALLOCATE") cursors.Remove(cs.Name);
+                cur.Rows = cs.Op == "OPEN" ? EvalQuery(cur.Query, Top(scope)).Rows : null;
+                cur.At = 0;
+                return Flow.Normal;
+            }
+            var fetch = s as FetchStmt;
+            if (fetch != null)
+            {
+                fetchStatus = -1;
+                rowCount = 0;
+                Cursor cur;
+                if (!cursors.TryGetValue(fetch.Name, out cur) || cur.Rows == null) throw new SqlEvalException("游标 " + fetch.Name + " 没有打开");
+                if (cur.At >= cur.Rows.Count) return Flow.Normal;
+                object[] row = cur.Rows[cur.At++];
+                for (int i = 0; i < fetch.Into.Count && i < row.Length; i++) Assign(scope, fetch.Into[i], "=", row[i]);
+                fetchStatus = 0;
+                rowCount = 1;
+                return Flow.Normal;
+            }
             if (s is ReturnStmt) return Flow.Return;
             var lc = s as LoopControlStmt;
             if (lc != null) return lc.Break ? Flow.Break : Flow.Continue;
@@ -452,32 +498,89 @@ namespace SqlServerStub
             return null;
         }
 
-        private void StoreTarget(string name, Table t)
+        /// <summary>写入的目标：#临时表、@表变量、种子表；没有时为 null</summary>
+        private Table WriteTarget(string name, Scope scope)
         {
-            if (name.StartsWith("#")) session.TempTables[name] = ToDataTable(t);
+            if (name.StartsWith("#") || name.StartsWith("@")) return TargetTable(name, scope);
+            return db.Tables.Contains(name) ? Seed(db.Tables[name]) : null;
+        }
+
+        /// <summary>写回：#临时表存回会话，种子表写回读进来的数据（事务中先留下改前的副本）</summary>
+        private void Store(string name, Table t)
+        {
+            if (name.StartsWith("#")) { session.TempTables[name] = ToDataTable(t); return; }
+            DataTable dt = t.Origin;
+            if (dt == null) return;
+            StubEngine.BeforeWrite(session, dt);
+            for (int i = dt.Columns.Count; i < t.Columns.Count; i++) dt.Columns.Add(t.Columns[i], typeof(object));
+            dt.Rows.Clear();
+            foreach (object[] r in t.Rows)
+                dt.Rows.Add(dt.Columns.Cast<DataColumn>().Select(c => StubEngine.Stored(c.Ordinal < r.Length ? r[c.Ordinal] : null, c.DataType)).ToArray());
+        }
+
+        /// <summary>表没有的列加在最后（各行为 NULL），答列的位置</summary>
+        private static int AddColumn(Table t, string column)
+        {
+            int k = t.IndexOf(column);
+            if (k >= 0) return k;
+            t.Columns.Add(column);
+            if (t.SourceTypes != null) t.SourceTypes.Add(null);
+            if (t.Types != null) t.Types.Add(null);
+            if (t.Identity != null) t.Identity.Add(false);
+            int n = t.Columns.Count;
+            t.Rows = t.Rows.Select(r => r.Concat(new object[n - r.Length]).ToArray()).ToList();
+            return n - 1;
+        }
+
+        /// <summary>一次写入：行数计入 @@ROWCOUNT 与 Affected，日志记一行 Write: 动作 表 (行数) | @列=值; ...（各行以 " / " 分开）</summary>
+        private void Wrote(string action, string table, List<string> rows, int n)
+        {
+            rowCount = n;
+            Affected = Math.Max(Affected, 0) + n;
+            if (journal != null) journal("Write: " + action + " " + table + " (" + n + ")" + (rows.Count > 0 ? " | " + string.Join(" / ", rows) : ""));
+        }
+
+        private static string Written(List<string> columns, List<object> values)
+        {
+            return string.Join("; ", columns.Select((c, i) => "@" + c + "=" + (SqlValues.Str(Value(values[i])) ?? "NULL")));
         }
 
         private void Insert(InsertStmt ins, Scope scope)
         {
-            Table target = TargetTable(ins.Target, scope);
             List<object[]> rows = new List<object[]>();
+            List<string> names = null;
             if (ins.Values != null)
                 foreach (List<Expr> r in ins.Values) rows.Add(r.Select(x => Value(Eval(x, Top(scope)))).ToArray());
             else if (ins.Query != null)
             {
-                if (target == null) { rowCount = 1; return; }
-                rows.AddRange(EvalQuery(ins.Query, Top(scope)).Rows);
+                Table q = EvalQuery(ins.Query, Top(scope));
+                names = q.Columns;
+                rows.AddRange(q.Rows);
             }
             else if (ins.Exec != null)
             {
-                List<Table> produced = RunExec(ins.Exec, scope);
-                if (produced.Count > 0) rows.AddRange(produced[0].Rows);
+                // INSERT ... EXEC：过程、动态 SQL 答出的行插入目标表，不答给客户端
+                int before = Results.Count;
+                foreach (Table t in RunExec(ins.Exec, scope)) rows.AddRange(t.Rows);
+                foreach (DataTable dt in Results.Skip(before))
+                    rows.AddRange(dt.Rows.Cast<DataRow>().Select(r => r.ItemArray.Select(v => v is DBNull ? null : v).ToArray()));
+                Results.RemoveRange(before, Results.Count - before);
             }
-            rowCount = rows.Count;
-            if (target == null) return;
+            Table target = WriteTarget(ins.Target, scope);
+            if (target == null && !ins.Target.StartsWith("#") && !ins.Target.StartsWith("@"))
+            {
+                // 种子中没有的表：按插入的列加上
+                DataTable dt = db.Tables.Add(ins.Target);
+                foreach (string c in ins.Columns ?? names ?? Enumerable.Range(1, rows.Count > 0 ? rows[0].Length : 0).Select(i => "Column" + i).ToList())
+                    dt.Columns.Add(c, typeof(object));
+                if (session.Undo != null) session.Undo[dt] = null;
+                target = Seed(dt);
+            }
+            if (target == null) { Wrote("INSERT", ins.Target, new List<string>(), 0); return; }
             List<int> map;
-            if (ins.Columns != null) map = ins.Columns.Select(c => target.IndexOf(c)).ToList();
+            if (ins.Columns != null) map = ins.Columns.Select(c => AddColumn(target, c)).ToList();
             else map = Enumerable.Range(0, target.Columns.Count).Where(i => target.Identity == null || !target.Identity[i]).ToList();
+            var written = new List<string>();
             foreach (object[] r in rows)
             {
                 var values = new object[target.Columns.Count];
@@ -486,8 +589,11 @@ namespace SqlServerStub
                 for (int i = 0; i < map.Count && i < r.Length; i++)
                     if (map[i] >= 0) values[map[i]] = Typed(target, map[i], r[i]);
                 target.Rows.Add(values);
+                List<int> cols = map.Take(r.Length).ToList();
+                written.Add(Written(cols.Select(i => target.Columns[i]).ToList(), cols.Select(i => values[i]).ToList()));
             }
-            StoreTarget(ins.Target, target);
+            Store(ins.Target, target);
+            Wrote("INSERT", ins.Target, written, rows.Count);
         }
 
         private static object Typed(Table t, int i, object v)
@@ -496,47 +602,91 @@ namespace SqlServerStub
             return t.Types != null && i < t.Types.Count ? SqlValues.ConvertTo(v, t.Types[i]) : v;
         }
 
+        /// <summary>UPDATE / DELETE 的目标（别名或表名）在 FROM 中所指的表，没有时为 null</summary>
+        private static NamedTable Find(TableSource from, string target)
+        {
+            var n = from as NamedTable;
+            if (n != null)
+                return string.Equals(n.Alias ?? n.Name, target, StringComparison.OrdinalIgnoreCase)
+                    || (n.Alias != null && string.Equals(n.Name, target, StringComparison.OrdinalIgnoreCase)) ? n : null;
+            var j = from as JoinSource;
+            return j == null ? null : Find(j.Left, target) ?? Find(j.Right, target);
+        }
+
+        private static string TargetName(string target, TableSource from)
+        {
+            NamedTable n = Find(from, target);
+            return n == null ? target : n.Name;
+        }
+
+        /// <summary>UPDATE / DELETE 所在的行：FROM（目标不在其中时与目标表交叉连接），没有 FROM 时为目标表；index 为目标在各来源中的位置</summary>
+        private Rows WriteRows(string target, string name, TableSource from, Scope scope, out int index)
+        {
+            var own = new NamedTable { Name = name };
+            Rows rows = Build(from == null ? own : Find(from, target) != null ? from : new JoinSource { Left = own, Right = from, Kind = "CROSS" }, Top(scope));
+            index = rows.Sources.FindIndex(x => Matches(x, target));
+            return rows;
+        }
+
         private void Update(UpdateStmt upd, Scope scope)
         {
-            Table target = upd.From == null ? TargetTable(upd.Target, scope) : null;
-            rowCount = 1;
-            if (target == null) return;
-            var src = new Source { Alias = upd.Target, Name = upd.Target, Table = target };
-            int n = 0;
-            foreach (object[] row in target.Rows)
+            string name = TargetName(upd.Target, upd.From);
+            Table table = WriteTarget(name, scope);
+            if (table == null) { Wrote("UPDATE", name, new List<string>(), 0); return; }
+            // SET 表没有的列：加上
+            if (upd.Sets.Any(kv => !kv.Key.Column.StartsWith("@") && table.IndexOf(kv.Key.Column) < 0))
             {
-                var ctx = new Ctx { Scope = scope, Sources = new List<Source> { src }, Row = new[] { row } };
+                foreach (var kv in upd.Sets)
+                    if (!kv.Key.Column.StartsWith("@")) AddColumn(table, kv.Key.Column);
+                Store(name, table);
+            }
+            int ti;
+            Rows rows = WriteRows(upd.Target, name, upd.From, scope, out ti);
+            if (ti < 0) { Wrote("UPDATE", name, new List<string>(), 0); return; }
+            Table target = rows.Sources[ti].Table;
+            var done = new HashSet<object[]>();
+            var written = new List<string>();
+            foreach (object[][] r in rows.List)
+            {
+                var ctx = new Ctx { Scope = scope, Sources = rows.Sources, Row = r };
                 Truth t = upd.Where == null ? Truth.True : Test(upd.Where, ctx);
                 if (t != Truth.True && t != Truth.Skip) continue;
+                object[] row = r[ti];
+                if (row == null || !done.Add(row)) continue;
                 var values = upd.Sets.Select(kv => Eval(kv.Value, ctx)).ToList();
+                var cols = new List<string>();
+                var vals = new List<object>();
                 for (int i = 0; i < upd.Sets.Count; i++)
                 {
                     string col = upd.Sets[i].Key.Column;
                     if (col.StartsWith("@")) { Assign(scope, col, "=", values[i]); continue; }
                     int k = target.IndexOf(col);
-                    if (k >= 0) row[k] = Typed(target, k, values[i]);
+                    row[k] = Typed(target, k, values[i]);
+                    cols.Add(target.Columns[k]);
+                    vals.Add(row[k]);
                 }
-                n++;
+                written.Add(Written(cols, vals));
             }
-            rowCount = n;
-            StoreTarget(upd.Target, target);
+            Store(name, target);
+            Wrote("UPDATE", name, written, done.Count);
         }
 
         private void Delete(DeleteStmt del, Scope scope)
         {
-            Table target = del.From == null ? TargetTable(del.Target, scope) : null;
-            rowCount = 1;
-            if (target == null) return;
-            var src = new Source { Alias = del.Target, Name = del.Target, Table = target };
-            int before = target.Rows.Count;
-            target.Rows.RemoveAll(row =>
+            string name = TargetName(del.Target, del.From);
+            int ti = -1;
+            Rows rows = WriteTarget(name, scope) == null ? null : WriteRows(del.Target, name, del.From, scope, out ti);
+            if (rows == null || ti < 0) { Wrote("DELETE", name, new List<string>(), 0); return; }
+            Table target = rows.Sources[ti].Table;
+            var gone = new HashSet<object[]>();
+            foreach (object[][] r in rows.List)
             {
-                if (del.Where == null) return true;
-                Truth t = Test(del.Where, new Ctx { Scope = scope, Sources = new List<Source> { src }, Row = new[] { row } });
-                return t == Truth.True || t == Truth.Skip;
-            });
-            rowCount = before - target.Rows.Count;
-            StoreTarget(del.Target, target);
+                Truth t = del.Where == null ? Truth.True : Test(del.Where, new Ctx { Scope = scope, Sources = rows.Sources, Row = r });
+                if ((t == Truth.True || t == Truth.Skip) && r[ti] != null) gone.Add(r[ti]);
+            }
+            target.Rows.RemoveAll(gone.Contains);
+            Store(name, target);
+            Wrote("DELETE", name, new List<string>(), gone.Count);
         }
 
         // ---------- 查询 ----------
@@ -842,6 +992,7 @@ namespace SqlServerStub
                 Variable v;
                 return scope != null && scope.Vars.TryGetValue(name, out v) && v.Table != null ? v.Table : new Table { Name = name, Exists = false };
             }
+            if (name.Equals("syscolumns", StringComparison.OrdinalIgnoreCase)) return Catalog();
             if (db.Tables.Contains(name)) return Seed(db.Tables[name]);
             return new Table { Name = name, Exists = false };
         }
@@ -850,7 +1001,7 @@ namespace SqlServerStub
         {
             Table t;
             if (seedCache.TryGetValue(dt, out t)) return t;
-            t = new Table { Name = dt.TableName, SourceTypes = new List<Type>() };
+            t = new Table { Name = dt.TableName, SourceTypes = new List<Type>(), Origin = dt };
             foreach (DataColumn c in dt.Columns)
             {
                 t.Columns.Add(c.ColumnName);
@@ -951,7 +1102,8 @@ namespace SqlServerStub
                     int k = s.Table.IndexOf(c.Column);
                     if (k < 0)
                     {
-                        if (c.Qualifier != null) return Missing.Value;
+                        // 种子中没有的表是空表，它的列为 NULL；有的表缺的列不明（条件略去）
+                        if (c.Qualifier != null) return s.Table.Exists ? Missing.Value : null;
                         continue;
                     }
                     object[] values = x.Row == null || i >= x.Row.Length ? null : x.Row[i];
@@ -972,6 +1124,7 @@ namespace SqlServerStub
                 if (c.Scope != null && c.Scope.Vars.TryGetValue(v.Name, out var)) return var.Value;
                 if (v.Name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) return rowCount;
                 if (v.Name.Equals("@@ERROR", StringComparison.OrdinalIgnoreCase) || v.Name.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase)) return 0;
+                if (v.Name.Equals("@@FETCH_STATUS", StringComparison.OrdinalIgnoreCase)) return fetchStatus;
                 if (v.Name.StartsWith("@@")) return null;
                 return Missing.Value;
             }
@@ -1180,13 +1333,31 @@ namespace SqlServerStub
             }
         }
 
-        /// <summary>OBJECT_ID：#临时表或种子中有的表答 1，否则 NULL</summary>
+        /// <summary>OBJECT_ID：#临时表或数据中有的表答各自的编号（由表名算出，临时表为负），否则 NULL</summary>
         public object ObjectId(string name)
         {
             if (name == null) return null;
             string last = name.Split('.').Last().Trim('[', ']');
-            if (last.StartsWith("#")) return session.TempTables.ContainsKey(last) ? (object)1 : null;
-            return db.Tables.Contains(last) ? (object)1 : null;
+            if (last.StartsWith("#")) return session.TempTables.ContainsKey(last) ? (object)ObjectNumber(last) : null;
+            return db.Tables.Contains(last) ? (object)ObjectNumber(last) : null;
+        }
+
+        private static int ObjectNumber(string name)
+        {
+            int h = 17;
+            foreach (char ch in name.ToUpperInvariant()) h = unchecked(h * 31 + ch);
+            h = (h & 0x3FFFFFFF) + 1;
+            return name.StartsWith("#") ? -h : h;
+        }
+
+        /// <summary>syscolumns：数据中每张表及本连接的临时表的列：id（同 OBJECT_ID）、name、colid</summary>
+        private Table Catalog()
+        {
+            var t = new Table { Name = "syscolumns", Columns = { "id", "name", "colid" } };
+            var tables = db.Tables.Cast<DataTable>().Select(dt => new KeyValuePair<string, DataTable>(dt.TableName, dt)).Concat(session.TempTables);
+            foreach (var kv in tables)
+                foreach (DataColumn c in kv.Value.Columns) t.Rows.Add(new object[] { ObjectNumber(kv.Key), c.ColumnName, c.Ordinal + 1 });
+            return t;
         }
 
         // ---------- 读不懂的 SELECT：旧规则 ----------

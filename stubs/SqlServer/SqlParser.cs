@@ -279,6 +279,28 @@ namespace SqlServerStub
                 case "INSERT": return Insert();
                 case "UPDATE": return Update();
                 case "DELETE": return Delete();
+                case "OPEN":
+                case "CLOSE":
+                case "DEALLOCATE":
+                    pos++;
+                    Accept("GLOBAL");
+                    return new CursorStmt { Op = t.Text.ToUpperInvariant(), Name = Name() };
+                case "FETCH":
+                    {
+                        pos++;
+                        if (Cur.Is("PRIOR") || Cur.Is("FIRST") || Cur.Is("LAST") || Cur.Is("ABSOLUTE") || Cur.Is("RELATIVE")) throw Error("只读 FETCH NEXT");
+                        Accept("NEXT");
+                        Accept("FROM");
+                        Accept("GLOBAL");
+                        var s = new FetchStmt { Name = Name() };
+                        if (Accept("INTO"))
+                            do
+                            {
+                                if (Cur.Kind != TokenKind.Variable) throw Error("应为 @变量");
+                                s.Into.Add(Next().Text);
+                            } while (AcceptSymbol(","));
+                        return s;
+                    }
                 case "RETURN":
                     pos++;
                     if (!AtStatementStart) Expression();
@@ -340,6 +362,19 @@ namespace SqlServerStub
         private Stmt Declare()
         {
             Expect("DECLARE");
+            if (Cur.Kind == TokenKind.Name && (Peek(1).Is("CURSOR") || Peek(1).Is("INSENSITIVE") || Peek(1).Is("SCROLL")))
+            {
+                // DECLARE 游标 CURSOR [选项] FOR 查询 [FOR UPDATE | READ ONLY]
+                var c = new DeclareCursorStmt { Name = Next().Text };
+                while (!Accept("FOR"))
+                {
+                    if (Cur.Kind == TokenKind.End) throw Error("游标没有 FOR");
+                    pos++;
+                }
+                c.Query = Query();
+                if (Accept("FOR")) SkipToStatementStart();
+                return c;
+            }
             var s = new DeclareStmt();
             do
             {

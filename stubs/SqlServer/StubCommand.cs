@@ -50,6 +50,7 @@ namespace SqlServerStub
         private DataTable[] Run(out int affected)
         {
             var conn = DbConnection as StubConnection;
+            if (conn != null) conn.Session.Database = conn.Catalog;
             return StubEngine.Execute(CommandText, CommandType, parameters.Items, conn == null ? null : conn.DataPath,
                 conn == null ? null : conn.JournalPath, conn == null ? new StubSession() : conn.Session, out affected);
         }

@@ -23,6 +23,16 @@ namespace SqlServerStub
 
         /// <summary>数据文件（.xml）或目录的完整路径</summary>
         internal string DataPath { get { return getPath("AttachDbFilename"); } }
+        /// <summary>所连的库（Initial Catalog），未给出为 ""</summary>
+        internal string Catalog
+        {
+            get
+            {
+                var sb = new DbConnectionStringBuilder { ConnectionString = connectionString };
+                object v;
+                return sb.TryGetValue("Initial Catalog", out v) || sb.TryGetValue("Database", out v) ? Convert.ToString(v) : "";
+            }
+        }
         /// <summary>日志文件的完整路径，未配置时为 null</summary>
         internal string JournalPath { get { return getPath("Workstation ID"); } }
 

@@ -11,19 +11,24 @@ using System.Text.RegularExpressions;
 namespace SqlServerStub
 {
     /// <summary>
-    /// 一个连接的状态：临时表（#t）
+    /// 一个连接的状态：所连的库、临时表（#t）、事务中改过的表
     /// </summary>
     public sealed class StubSession
     {
         public readonly Dictionary<string, DataTable> TempTables = new Dictionary<string, DataTable>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Initial Catalog，未给出为 ""（主库）</summary>
+        public string Database = "";
+        /// <summary>事务中：改过的表 -> 改前的副本（事务中新加的表为 null）；不在事务中为 null</summary>
+        internal Dictionary<DataTable, DataTable> Undo;
     }
 
     /// <summary>
     /// 执行命令（ADO.NET 提供程序与其它前端共用）。文本命令由 SqlInterpreter 逐条执行：DECLARE / SET / SELECT @v = ...、IF / ELSE /
     /// BEGIN ... END、exec(@SQL) 与 sp_executesql、#临时表与 @表变量、f_splitstr；每个不是赋值的 SELECT 按种子表求一个结果集
     /// （选出的列、WHERE 的各种条件、连接、分组与聚合、子查询、UNION、ORDER BY、TOP）；条件中引用种子表没有的列时该条件略去。
-    /// 存储过程答与过程同名的表（后续结果集：过程名_2、过程名_3 ...）；UPDATE / INSERT / DELETE 不改种子表，答影响 1 行。
-    /// 每条命令连同参数值写入日志一行：Text|Proc: 命令文本 | @p1=v1; @p2=v2
+    /// 存储过程答与过程同名的表（后续结果集：过程名_2、过程名_3 ...）；UPDATE / INSERT / DELETE 改读进来的数据（文件不写），
+    /// 答实际影响的行数。每条命令连同参数值写入日志一行：Text|Proc: 命令文本 | @p1=v1; @p2=v2，批中每次写入另记一行
+    /// Write: UPDATE|INSERT|DELETE 表 (行数) | @列=值; ...（多行以 " / " 分开）
     /// </summary>
     public static class StubEngine
     {
@@ -37,10 +42,9 @@ namespace SqlServerStub
             Match exec = Regex.Match(text, @"^exec(?:ute)?\s+(?:@\w+\s*=\s*)?([\w\.\[\]#]+)", RegexOptions.IgnoreCase);
             bool proc = commandType == CommandType.StoredProcedure
                 || (exec.Success && !LastName(exec.Groups[1].Value).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && !Regex.IsMatch(text.Substring(exec.Length), @"\b(select|insert|update|delete|declare|exec|execute)\b", RegexOptions.IgnoreCase));
-            bool select = !proc && Regex.IsMatch(text, @"^\(*\s*select\b", RegexOptions.IgnoreCase);
-            affected = select ? -1 : 1;
+            affected = 1;
             Journal(journalPath, (proc ? "Proc: " : "Text: ") + commandText, parameters);
-            DataSet db = StubDatabase.Get(dataPath);
+            DataSet db = StubDatabase.Get(dataPath, session.Database);
             if (proc)
             {
                 string name = LastName(exec.Success && commandType != CommandType.StoredProcedure ? exec.Groups[1].Value : text);
@@ -49,9 +53,46 @@ namespace SqlServerStub
                     list.Add(db.Tables[i == 1 ? name : name + "_" + i].Copy());
                 return list.ToArray();
             }
-            var engine = new SqlInterpreter(db, session);
-            engine.RunBatch(text, (parameters ?? new DbParameter[0]).Select(p => new KeyValuePair<string, object>(p.ParameterName ?? "", p.Value)));
+            var engine = new SqlInterpreter(db, session, line => Journal(journalPath, line, null));
+            lock (db)
+                engine.RunBatch(text, (parameters ?? new DbParameter[0]).Select(p => new KeyValuePair<string, object>(p.ParameterName ?? "", p.Value)));
+            affected = engine.Affected;
             return engine.Results.ToArray();
+        }
+
+        /// <summary>写读进来的表之前：事务中留下改前的副本</summary>
+        internal static void BeforeWrite(StubSession session, DataTable dt)
+        {
+            if (session.Undo != null && !session.Undo.ContainsKey(dt)) session.Undo[dt] = dt.Copy();
+        }
+
+        /// <summary>按列的类型存的值：字符串列存其文本，NULL 为 DBNull</summary>
+        internal static object Stored(object v, Type type)
+        {
+            if (SqlValues.IsNull(v) || v is Missing) return DBNull.Value;
+            if (type == typeof(string)) return SqlValues.Str(v);
+            return type == typeof(object) || v.GetType() == type ? v : Convert.ChangeType(v, type, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>事务：开始时记下改过的表，提交时忘掉，回滚时把改过的表恢复为改前的副本、去掉事务中新加的表</summary>
+        public static void Transaction(StubSession session, string dataPath, bool begin, bool commit)
+        {
+            Dictionary<DataTable, DataTable> undo = session.Undo;
+            session.Undo = begin ? new Dictionary<DataTable, DataTable>() : null;
+            if (begin || commit || undo == null) return;
+            lock (StubDatabase.Get(dataPath, session.Database))
+                foreach (var kv in undo)
+                {
+                    DataTable dt = kv.Key;
+                    if (kv.Value == null)
+                    {
+                        if (dt.DataSet != null) dt.DataSet.Tables.Remove(dt);
+                        continue;
+                    }
+                    dt.Rows.Clear();
+                    foreach (DataColumn c in dt.Columns.Cast<DataColumn>().Where(c => !kv.Value.Columns.Contains(c.ColumnName)).ToList()) dt.Columns.Remove(c);
+                    foreach (DataRow r in kv.Value.Rows) dt.Rows.Add(r.ItemArray);
+                }
         }
 
         /// <summary>

@@ -45,9 +45,9 @@ namespace SqlServerStub
 
     /// <summary>
     /// 一个 TDS 连接：SQL 批、RPC（存储过程按名称，sp_executesql 执行其语句）交给 StubEngine，结果集以 COLMETADATA/ROW 答出
-    /// （字符串及其它类型为 nvarchar(max)，整数、bit、浮点、日期按其类型）；事务请求写日志 Tran: begin|commit|rollback。
+    /// （字符串及其它类型为 nvarchar(max)，整数、bit、浮点、日期按其类型）；事务请求写日志 Tran: begin|commit|rollback，回滚撤销事务中的写入。
     /// SqlBulkCopy 的协议语句在这里作答：select @@trancount、SET FMTONLY ON select * from 表 SET FMTONLY OFF（表的列）、
-    /// sp_tablecollations（每列一行）、insert bulk 表（记下表名），随后的批量数据每行写日志：Bulk: 表 | @列=值; ...
+    /// sp_tablecollations（每列一行）、insert bulk 表（记下表名），随后的批量数据每行加入该表并写日志：Bulk: 表 | @列=值; ...
     /// </summary>
     internal sealed class TdsConnection
     {
@@ -93,7 +93,9 @@ namespace SqlServerStub
                         // 连接池再用连接（RESETCONNECTION）：会话重来
                         if ((status & 0x18) != 0)
                         {
-                            session = new StubSession();
+                            // 未结束的事务回滚
+                            StubEngine.Transaction(session, dataPath, false, false);
+                            session = new StubSession { Database = session.Database };
                             tran = 0;
                         }
                         var r = new BinaryReader(new MemoryStream(message));
@@ -182,6 +184,7 @@ namespace SqlServerStub
             journalPath = FullPath(LoginString(m, 36));
             dataPath = FullPath(LoginString(m, 82));
             string database = LoginString(m, 68);
+            session.Database = database;
             EnvChange(1, database == "" ? "ERP" : database, "master");
             EnvChange(7, collation, new byte[0]);
             EnvChange(4, BitConverter.ToInt32(m, 8).ToString(CultureInfo.InvariantCulture), "4096");
@@ -258,7 +261,7 @@ namespace SqlServerStub
             name = StubEngine.LastName(name);
             DataTable table;
             if (session.TempTables.TryGetValue(name, out table)) return table;
-            DataSet db = StubDatabase.Get(dataPath);
+            DataSet db = StubDatabase.Get(dataPath, session.Database);
             if (!db.Tables.Contains(name)) throw new InvalidOperationException("对象名 '" + name + "' 无效。");
             return db.Tables[name];
         }
@@ -303,6 +306,7 @@ namespace SqlServerStub
             int request = r.ReadUInt16();
             if (request != 5 && request != 7 && request != 8) throw new NotSupportedException("事务请求 " + request);
             StubEngine.Journal(journalPath, "Tran: " + (request == 5 ? "begin" : request == 7 ? "commit" : "rollback"), null);
+            StubEngine.Transaction(session, dataPath, request == 5, request == 7);
             if (request == 5)
             {
                 tran = ++lastTran;
@@ -329,13 +333,24 @@ namespace SqlServerStub
                 types[i] = ReadType(r);
                 names[i] = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
             }
+            // 各行加入目标表（事务回滚时去掉）
+            DataTable table = Table(bulkTable);
             int rows = 0;
-            for (; r.ReadByte() == 0xD1; rows++)
+            lock (StubDatabase.Get(dataPath, session.Database))
             {
-                var values = new List<DbParameter>();
-                for (int i = 0; i < names.Length; i++)
-                    values.Add(new StubParameter { ParameterName = names[i], Value = ReadValue(r, types[i]) ?? DBNull.Value });
-                StubEngine.Journal(journalPath, "Bulk: " + bulkTable, values);
+                StubEngine.BeforeWrite(session, table);
+                for (; r.ReadByte() == 0xD1; rows++)
+                {
+                    var values = new List<DbParameter>();
+                    DataRow row = table.NewRow();
+                    for (int i = 0; i < names.Length; i++)
+                    {
+                        values.Add(new StubParameter { ParameterName = names[i], Value = ReadValue(r, types[i]) ?? DBNull.Value });
+                        if (table.Columns.Contains(names[i])) row[names[i]] = StubEngine.Stored(values[i].Value, table.Columns[names[i]].DataType);
+                    }
+                    table.Rows.Add(row);
+                    StubEngine.Journal(journalPath, "Bulk: " + bulkTable, values);
+                }
             }
             Done(0xFD, DoneCount, 0, rows);
         }

@@ -27,13 +27,19 @@ namespace PrideNex.Tests
         /// <summary>主库（测试配置的 ConnectionString，已加密），分区服务器参数 90100585 用</summary>
         public const string MainConn = "9cAx2iqZS+NFu0o/y0yC3VUecDpmTwE3SN0HoigHoAEsSmzsXj3VTP6xN2A+6JFAvvGk+UpCESWq+YYfEluAB5XxTEjKJQfrzHvWTxInpTbHkFoHG4mbni/iRfDFWsF+";
 
-        /// <summary>删除上一个测试加的行，清空日志</summary>
+        /// <summary>删除上一个测试加的行（数据文件变了，替身重新读取，上一个测试写入的也就没有了），清空日志</summary>
         public static void Reset()
         {
             TdsServer.Start(1433, AppDomain.CurrentDomain.BaseDirectory);
             Directory.CreateDirectory(Path.GetDirectoryName(dataFile));
-            File.Delete(dataFile);
+            File.WriteAllText(dataFile, "<NewDataSet />");
             File.WriteAllText(journalFile, "");
+        }
+
+        /// <summary>数据回到种子的样子：数据文件的时间变了，替身重新读取，此前写入的不再有</summary>
+        public static void Rewind()
+        {
+            File.SetLastWriteTimeUtc(dataFile, File.GetLastWriteTimeUtc(dataFile).AddSeconds(1));
         }
 
         /// <summary>加一行：匿名对象的属性即列，例如 Db.Add("System_ParamValue", new { Type = 1, ID = "a" })</summary>

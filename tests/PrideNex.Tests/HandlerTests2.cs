@@ -172,6 +172,8 @@ namespace PrideNex.Tests
             // 应收数减免申请登记为 ShouldChargeDiscount（本类停用），这里另起流程名
             Db.Add("WF_Business2BPM", new { ID = 9202, BusinessCode = 1002, BPMName = "应收数减免申请(事件回调)", DllName = "PrideNex", FullClassName = "PrideNex.Process.ShouldChargeDiscountNew", Status = 0 });
             Db.Add("System_ParamValue", new { ParamTypeID = 90100585, ParamValueID = 2, ParamValueName = "分区库2", ParamValue = SubConn2 });
+            Db.Add("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请", new { TaskID, DBID = 2 });
+            Db.Add("Wygl_BPM_ShouldChargeDiscount", new { TaskID, DBID = 2 });
             var r = Bpm.Fire("HumanStepEnded", process, TaskID, 3, "{\"taskid\":12}");
             Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);

@@ -71,7 +71,7 @@ namespace PrideNex.Tests
         [Fact]
         public void DevelopImportProcess_FinishedInPartitionModeClosesTheImportAndRunsItsProc()
         {
-            // 分区库 1（种子 System_ParamValue 90100585/1）即主库替身
+            // 分区库 1（种子 System_ParamValue 90100585/1，库 ERP1）
             Db.Add("BPM_HD_地产支付确认", new { TaskID, DBID = 1 });
             InPartitionMode(() => Bpm.Ok(Bpm.Fire("DoCustomBusiness", "地产支付导入确认流程", TaskID, 3, Bpm.Form(), "Method=Process", "isSaved=0", "IsFinished=1")));
             Db.Journaled("UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 2 WHERE TaskID = 12");

@@ -130,7 +130,7 @@ namespace PrideNex.Tests
             InStockBills("9001");
             string journal = Approve("ThirdBuyInStockProcess");
             Db.Journaled("Text: DECLARE @BillID varchar(50) SELECT @BillID=ID FROM SH_AssetInOutStockBill*SELECT * FROM SH_AssetInOutStockBillDetail WITH (NOLOCK) WHERE BillID=@BillID | @Incident=5001");
-            string line = journal.Split('\n').Single(l => l.Contains("DELETE SH_AssetInOutStockBillDetail"));
+            string line = journal.Split('\n').Single(l => l.Contains("DELETE SH_AssetInOutStockBillDetail WHERE"));
             Assert.Contains("DELETE SH_AssetInOutStockBillDetail WHERE BillID=40 ", line);
             // 固定资产（类 3）2 台拆成两件并编码 RBID + 物料编码 + 序号；其它明细原样
             Assert.Contains("VALUES(40,9,N'M9',3,N'NC-401',N'RB7M90001'", line);
@@ -144,7 +144,7 @@ namespace PrideNex.Tests
         public void ThirdUnBuyRKProcess_ApprovalRewritesTheBillsDetailsWithAssetCodes()
         {
             InStockBills("9102");
-            string line = Approve("ThirdUnBuyRKProcess").Split('\n').Single(l => l.Contains("DELETE SH_AssetInOutStockBillDetail"));
+            string line = Approve("ThirdUnBuyRKProcess").Split('\n').Single(l => l.Contains("DELETE SH_AssetInOutStockBillDetail WHERE"));
             Db.Journaled("SELECT @BillID=ID FROM SH_AssetInOutStockBill with (nolock) where BusType in (9101,9102,9103,9104,9105,9106) and LanLingBPMIncident=@Incident*| @Incident=5001");
             Assert.Contains("DELETE SH_AssetInOutStockBillDetail WHERE BillID=40 ", line);
             Assert.Contains("VALUES(40,9,N'M9',3,N'NC-401',N'RB7M90002'", line);
@@ -297,6 +297,70 @@ namespace PrideNex.Tests
             Db.Journaled("WHERE A.BusinessCode IN('1001','1002','1003','1004','1005','1006') AND A.Status=0  AND A.TaskID<>'12' AND A.UserID=@UserID | @UserID=30");
 
             Refused(Bpm.Fire("BeforePost", "人事任免流程", TaskID, 3, string.Format(Appoint, 31)), "该员工有正在走的人事流程，不能发起流程！流水号：RS0042,发起人：张三。");
+        }
+
+        // ---------- 写入：改读进来的数据，答实际行数；INSERT ... EXEC；游标；种子中没有的表 ----------
+
+        [Fact]
+        public void SalaryGrantConfirm_FinishedCountsTheDetailItJustConfirmed()
+        {
+            Db.Add("HR_Salary_GrantConfirm_Process", new { TaskID, GrantConfirmDetailID = 1 });
+            Db.Add("HR_Salary_GrantConfirm_Detail", new { ID = 1, GrantConfirmID = 7, TaskStatus = 0 });
+            Db.Add("HR_Salary_GrantConfirm_Detail", new { ID = 2, GrantConfirmID = 7, TaskStatus = 3 });
+            Db.Add("HR_Salary_GrantConfirm", new { ID = 7 });
+            // 发起时明细开始（TaskStatus=1），结束步骤确认它（TaskStatus=2）后按新的状态计数
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "薪资发放确认流程", TaskID, 0, Bpm.Form("HR_Salary_GrantConfirm_Process/GrantConfirmDetailID=1"), "Method=Post", "isSaved=0", "IsFinished=0"));
+            Db.Journaled("Write: UPDATE HR_Salary_GrantConfirm_Detail (1) | @TaskID=12; @TaskStatus=1");
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "薪资发放确认流程", TaskID, 3, Bpm.Form("HR_Salary_GrantConfirm_Process/StepFlag=1"), "Method=Process", "isSaved=0", "IsFinished=1"));
+            Db.Journaled("Write: UPDATE HR_Salary_GrantConfirm_Detail (1) | @TaskStatus=2");
+            Db.Journaled("Write: UPDATE HR_Salary_GrantConfirm (1) | @UnConfirmCount=0; @ConfirmCount=2");
+        }
+
+        private const string BankCard = "BPM_YJL_发薪银行卡审批表/DraftUserID=30/DraftAccount=zhang;BPM_YJL_发薪银行卡审批子表/员工姓名UserID={0}/员工姓名Account={1}/员工姓名={2}/账号=6222001";
+
+        [Fact]
+        public void AuditBankCard_RefusesOnlyEmployeesInAnotherRunningBankCardFlow()
+        {
+            Db.Add("System_Users", new { UserID = 30, Account = "zhang", UserName = "张三" });
+            Db.Add("System_Users", new { UserID = 31, Account = "lisi", UserName = "李四" });
+            // 任务 40 为李四的发薪银行卡审批，正在走
+            Db.Add("BPM_YJL_发薪银行卡审批子表", new { TaskID = 40, 员工姓名UserID = 31, 员工姓名Account = "lisi" });
+            Db.Add("BPMInstTasks", new { TaskID = 40, State = "Running" });
+
+            JObject r = Bpm.Fire("BeforeStepApproved", "发薪银行卡审批流程", TaskID, 3, Bpm.Form(string.Format(BankCard, 30, "zhang", "张三")), "Method=Post");
+            Bpm.Ok(r);
+            Assert.True((bool)r["result"]);
+            JObject refused = Bpm.Fire("BeforeStepApproved", "发薪银行卡审批流程", TaskID, 3, Bpm.Form(string.Format(BankCard, 31, "lisi", "李四")), "Method=Post");
+            Assert.False((bool)refused["ok"]);
+            Assert.Equal("员工李四已经存在正在走的发薪银行卡审批流程，不能发起流程！", (string)refused["message"]);
+        }
+
+        [Fact]
+        public void UserQingjia_RunningLeaveOfOtherDatesWithoutDetailRowsDoesNotRefuse()
+        {
+            Db.Add("System_Users", new { UserID = 30, Account = "zhang", UserName = "张三", Workdate = "2026-01-05", IsDifficulty = 1 });
+            // 张三的同类请假（任务 40）正在走，日期不重叠；明细表 BPM_请假单_明细 不在种子中
+            Db.Add("BPM_请假单", new { TaskID = 40, 请假人UserID = 30, 请假人Account = "zhang", 开始日期 = "2026-03-02", 结束日期 = "2026-03-03", 请休假类别ID = 2 });
+            Db.Add("BPMInstTasks", new { TaskID = 40, State = "Running", SerialNum = "QJ40" });
+
+            JObject r = Bpm.Fire("Approved", "请假单流程", TaskID, 3, string.Format(Leave, 30));
+            Bpm.Ok(r);
+            Assert.True("0000" == (string)r["RCode"], (string)r["RMsg"]);
+        }
+
+        [Fact]
+        public void LossStoreHouseBill_RejectReleasesEachDetailsFrozenAmount()
+        {
+            Db.Add("BPM_报损单审批流程", new { TaskID, RecordID = 9 });
+            Db.Add("SH_StoreHouseBill", new { ID = 9, IsCheck = 1 });
+            Db.Add("Sh_StoreHouseBillDetail", new { StoreHouseBillID = 9, MaterialID = 5, Amount = 2, StoreHouseID = 3, BatchNo = "P1" });
+            Db.Add("Sh_StoreHouseBillDetail", new { StoreHouseBillID = 9, MaterialID = 6, Amount = 4, StoreHouseID = 3, BatchNo = "P2" });
+            Db.Add("SH_MaterialBalance", new { MaterialID = 5, StoreHouseID = 3, BatchNo = "P1", FreezeAmount = 10 });
+            Db.Add("SH_MaterialBalance", new { MaterialID = 6, StoreHouseID = 3, BatchNo = "P2", FreezeAmount = 10 });
+            Bpm.Ok(Bpm.Fire("Reject", "报损单审批流程", TaskID, 3, Bpm.Form(), "fromBPM=true"));
+            Db.Journaled("Write: UPDATE SH_StoreHouseBill (1) | @IsCheck=3");
+            Db.Journaled("Write: UPDATE SH_MaterialBalance (1) | @FreezeAmount=8");
+            Db.Journaled("Write: UPDATE SH_MaterialBalance (1) | @FreezeAmount=6");
         }
     }
 }

@@ -44,16 +44,27 @@ namespace PrideNex.Tests
         }
 
         [Fact]
-        public void ShouldChargeDiscountNew_CopyRolledBackWhenThePartitionTableDiffers()
+        public void ShouldChargeDiscountKz_WithoutItsPartitionDeletesNothingFromTheMainDatabase()
+        {
+            // 分区 5 没有配置（System_ParamValue 90100585/5）：分区库的删除、同步不执行，主库的申请留着
+            Db.Add(Kz, new { TaskID, DBID = 5, HouseID = 501 });
+            Assert.Equal("0000", (string)Bpm.Fire("HumanStepEnded", "政策性小业主空置房费用减免申请", TaskID, 3, "{\"taskid\":12}")["RCode"]);
+            Assert.DoesNotContain("DELETE FROM " + Kz, Db.Journal());
+            Db.Journaled("Write: UPDATE " + Kz + " (1) | @IsSubmitCheck=1");
+        }
+
+        [Fact]
+        public void ShouldChargeDiscountNew_CopiesByTheColumnNamesOfThePartitionAndRollsBackWhenItsTableDiffers()
         {
             Db.Add("WF_Business2BPM", new { ID = 9202, BusinessCode = 1002, BPMName = "应收数减免申请(事件回调)", DllName = "PrideNex", FullClassName = "PrideNex.Process.ShouldChargeDiscountNew", Status = 0 });
-            Db.Add("Wygl_BPM_ShouldChargeDiscount", new { TaskID, DBID = 1 });
+            Db.Add("Wygl_BPM_ShouldChargeDiscount", new { ID = 7021, TaskID, Number = "JM-7021", DBID = 1 });
             Db.Add("Wygl_BPM_ShouldChargeDiscountInfo", new { TaskID, ChargeItemID = 3 });
-            // 分区库的表有主库表没有的列（主表只取列出的列，明细表取全部）
-            Db.Add("syscolumns", new { name = "TaskID" });
-            Db.Add("syscolumns", new { name = "RefundSum" });
+            // 分区库 1 的明细表有主库表没有的列（写入加上的列只在分区库中）
+            string part = COSystemLib.Base.PublicFuction.Decrypt(new COSystemLib.Ado.SystemParamValue().getParamValue("90100585", "1"));
+            Assert.Equal(100, COSystemLib.DataSource.Execute(new System.Data.SqlClient.SqlConnection(part), "update Wygl_BPM_ShouldChargeDiscountInfo set RefundSum=0 where TaskID=0", null).Code);
             Bpm.Ok(Bpm.Fire("HumanStepEnded", "应收数减免申请(事件回调)", TaskID, 3, "{\"taskid\":12}"));
-            Assert.Contains("Tran: begin\nBulk: Wygl_BPM_ShouldChargeDiscount | @TaskID=12\nTran: commit\n", Db.Journal());
+            // 主表按分区库表的列名（syscolumns）复制，不带 ID
+            Assert.Contains("Tran: begin\nBulk: Wygl_BPM_ShouldChargeDiscount | @TaskID=12; @Number=JM-7021; @DBID=1\nTran: commit\n", Db.Journal());
             Assert.Contains("Tran: begin\nTran: rollback\n", Db.Journal());
             Assert.DoesNotContain("Bulk: Wygl_BPM_ShouldChargeDiscountInfo", Db.Journal());
             Db.Journaled("INSERT INTO dbo.System_OperationLog*@Summary=*TaskID=12 异常[");

@@ -21,10 +21,11 @@ namespace PrideNex.Tests
         #region ESB（TS_WF_Business2BPM 按类名登记）
 
         /// <summary>
-        /// 发一个 ESB 请求（单据 B1，流程实例 5001），应答须为处理成功，返回本次写入的日志
+        /// 发一个 ESB 请求（单据 B1，流程实例 5001），各请求都对种子中的单据（同意、驳回、退回是各自的结果），应答须为处理成功，返回本次写入的日志
         /// </summary>
         private static string Esb(string action, string btid, string result = "", string eAction = "")
         {
+            Db.Rewind();
             string json = "{\"I_REQUEST\":{\"REQ_BASEINFO\":{\"REQ_TRACE_ID\":\"T1\",\"REQ_BSN_ID\":\"BSN1\",\"BIZTRANSACTIONID\":\"BIZ1\"},\"MESSAGE\":{\"REQ_ITEM\":{"
                 + "\"strBTID\":\"" + btid + "\",\"strBOID\":\"B1\",\"bSuccess\":\"1\",\"iProcInstID\":\"5001\",\"procURL\":\"http://127.0.0.1/bpm/task?pid=5001\",\"strMessage\":\"\","
                 + "\"strComment\":\"同意\",\"dtTime\":\"2026-12-10 10:00:00\",\"eProcessInstanceResult\":\"" + result + "\",\"strStepName\":\"审批\",\"strApproverId\":\"admin\",\"eAction\":\"" + eAction + "\"}}}}";
@@ -196,9 +197,10 @@ namespace PrideNex.Tests
             return new List<RKNCAndPriceE> { new RKNCAndPriceE { DetailID = 41, NCCode = "NC-1", Price = 12.5m } };
         }
 
-        /// <summary>调用一个成员，返回本次写入的日志</summary>
+        /// <summary>调用一个成员（对种子中的单据），返回本次写入的日志</summary>
         private static string Run(Func<bool> member)
         {
+            Db.Rewind();
             int from = Db.Journal().Length;
             Assert.True(member());
             return Db.Journal().Substring(from);
@@ -566,6 +568,7 @@ namespace PrideNex.Tests
         public void GeneralInformationProcessFinishedSetsAccount()
         {
             Db.Add("BPM_ELRALOR_通用信息服务申请子表", new { TaskID = 318, 申请人AD账号 = "zhangsan", 使用人工号 = "A001" });
+            Db.Add("BPM_ELRALOR_通用信息服务申请单", new { TaskID = 318, 申请服务类型 = 1 });
             Assert.Contains("@Account=zhangsan; @certificateName=A001", Fire("PrideNex.Process.GeneralInformationProcess", "DoCustomBusiness", 318, 0, "", "IsFinished=1"));
         }
 

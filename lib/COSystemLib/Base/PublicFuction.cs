@@ -115,7 +115,8 @@ namespace COSystemLib.Base
             ParameterList pl = new ParameterList();
             pl.addParameter("@TypeID", SqlDbType.VarChar, 50, typeID);
             DataTable dt = new DataTable();
-            DataSource.RunProc(conn, "System_RoleCode_Get", pl, dt);
+            if (conn == null) DataSource.RunProc("System_RoleCode_Get", pl, dt);
+            else DataSource.RunProc(conn, "System_RoleCode_Get", pl, dt);
             return dt.Rows.Count > 0 ? CNullToStr(dt.Rows[0][0]) : "";
         }
 

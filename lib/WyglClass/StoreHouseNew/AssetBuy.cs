@@ -18,12 +18,12 @@ namespace WyglClass.StoreHouseNew
             ParameterList pl = new ParameterList();
             pl.addParameter("@BuyBillID", SqlDbType.BigInt, 0, BuyBillID);
             DataTable dt = new DataTable();
-            DataSource.Query(WyglConn, "SELECT IsBidding FROM SH_AssetBuyBill WITH(NOLOCK) WHERE ID=@BuyBillID", pl, dt);
+            WyglDataSource.Query(WyglConn, "SELECT IsBidding FROM SH_AssetBuyBill WITH(NOLOCK) WHERE ID=@BuyBillID", pl, dt);
             if (dt.Rows.Count == 0 || PublicFuction.CNullToInt(dt.Rows[0]["IsBidding"]) != 1)
             {
                 return new ReturnCode { Code = 100 };
             }
-            return DataSource.RunProc(WyglConn, "SH_BiddingPurchase_Push", pl, new DataTable());
+            return WyglDataSource.RunProc(WyglConn, "SH_BiddingPurchase_Push", pl, new DataTable());
         }
     }
 }

@@ -18,7 +18,7 @@ namespace WyglClass.StoreHouseNew
             pl.addParameter("@CheckStatus", SqlDbType.Int, 0, CheckStatus);
             pl.addParameter("@TaskID", SqlDbType.VarChar, 50, TaskID);
             pl.addParameter("@ID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(CompensationID));
-            return DataSource.Execute(new Inventory().SubConn(DBID), "UPDATE SH_AssetCompensation SET CheckStatus=@CheckStatus,TaskID=@TaskID WHERE ID=@ID", pl);
+            return WyglDataSource.Execute(new Inventory().SubConn(DBID), "UPDATE SH_AssetCompensation SET CheckStatus=@CheckStatus,TaskID=@TaskID WHERE ID=@ID", pl);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace WyglClass.StoreHouseNew
                     pl.addParameter("@NCCode", SqlDbType.NVarChar, 100, e.NCCode);
                     pl.addParameter("@Price", SqlDbType.Decimal, 0, e.Price);
                     pl.addParameter("@ID", SqlDbType.BigInt, 0, e.DetailID);
-                    DataSource.Execute(WyglConn, "UPDATE SH_AssetInOutStockBillDetail SET NCCode=@NCCode,Price=@Price,TotalMoney=Amount*@Price WHERE ID=@ID", pl);
+                    WyglDataSource.Execute(WyglConn, "UPDATE SH_AssetInOutStockBillDetail SET NCCode=@NCCode,Price=@Price,TotalMoney=Amount*@Price WHERE ID=@ID", pl);
                 }
             }
             return BillCheck("LanLingBPMIncident", CheckStatus, BPMIncident, -1, "9601", WyglConn);
@@ -112,7 +112,7 @@ namespace WyglClass.StoreHouseNew
             {
                 sql += "\n" + StockSql("d.BillID=@ID", "m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount");
             }
-            return DataSource.Execute(new Inventory().SubConn(DBID), sql, pl);
+            return WyglDataSource.Execute(new Inventory().SubConn(DBID), sql, pl);
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace WyglClass.StoreHouseNew
             ParameterList pl = new ParameterList();
             pl.addParameter("@ID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(BillID));
             string sql = StockSql("d.BillID=@ID", "m.Amount=m.Amount-d.MinUnitAmount,m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount");
-            return DataSource.Execute(new Inventory().SubConn(DBID), sql, pl);
+            return WyglDataSource.Execute(new Inventory().SubConn(DBID), sql, pl);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace WyglClass.StoreHouseNew
         {
             BillNo = "CK" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
             string sql = AddBillSql(bill, list) + StockSql("d.BillID=@BillID", "m.Amount=m.Amount-d.MinUnitAmount,m.UpdateDate=GETDATE()");
-            return DataSource.Execute(WyglConn, sql, BillParams(bill, BillNo));
+            return WyglDataSource.Execute(WyglConn, sql, BillParams(bill, BillNo));
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace WyglClass.StoreHouseNew
 INSERT INTO SH_MaterialBalance(MaterialID,StoreHouseID,BatchNo,Amount,Price,Balance,UpdateDate,UpdateUserID,CreateDate,AssetCode,AssetStatus,RKDetailId,MaterialType,NCCode)
 SELECT d.MaterialID,@StoreHouseId,@BillNo,d.MinUnitAmount,d.StockPrice,d.TotalMoney,GETDATE(),@CreateUserID,GETDATE(),d.AssetCode,2,d.ID,d.AssetClass,d.NCCode FROM SH_AssetInOutStockBillDetail d WHERE d.BillID=@BillID
 UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=4 WHERE ID=@InventoryPlanDetailId";
-            return DataSource.Execute(WyglConn, sql, BillParams(bill, BillNo));
+            return WyglDataSource.Execute(WyglConn, sql, BillParams(bill, BillNo));
         }
 
         private string AddBillSql(AssetInOutStockBillE bill, List<AssetInOutStockBillDetailE> list)
@@ -257,7 +257,7 @@ SET @BillID=SCOPE_IDENTITY()
             pl.addParameter("@CheckStatus", SqlDbType.Int, 0, CheckStatus);
             pl.addParameter("@Incident", SqlDbType.VarChar, 50, BPMIncident);
             pl.addParameter("@AssetStatus", SqlDbType.Int, 0, AssetStatus);
-            return DataSource.Execute(WyglConn, sql, pl);
+            return WyglDataSource.Execute(WyglConn, sql, pl);
         }
 
         private ReturnCode MoveCheck(string IncidentColumn, int CheckStatus, string BPMIncident, SqlConnection WyglConn)
@@ -271,7 +271,7 @@ SET @BillID=SCOPE_IDENTITY()
             ParameterList pl = new ParameterList();
             pl.addParameter("@CheckStatus", SqlDbType.Int, 0, CheckStatus);
             pl.addParameter("@Incident", SqlDbType.VarChar, 50, BPMIncident);
-            return DataSource.Execute(WyglConn, sql, pl);
+            return WyglDataSource.Execute(WyglConn, sql, pl);
         }
 
         private static string StockSql(string where, string set)

@@ -21,7 +21,7 @@ namespace WyglClass.StoreHouseNew
             pl.addParameter("@TaskStatus", SqlDbType.Int, 0, TaskStatus);
             pl.addParameter("@TaskID", SqlDbType.VarChar, 50, TaskID);
             pl.addParameter("@ID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(PlanDetailID));
-            return DataSource.Execute(SubConn(DBID), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus,TaskID=@TaskID WHERE ID=@ID", pl);
+            return WyglDataSource.Execute(SubConn(DBID), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus,TaskID=@TaskID WHERE ID=@ID", pl);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace WyglClass.StoreHouseNew
             ParameterList pl = new ParameterList();
             pl.addParameter("@TaskStatus", SqlDbType.Int, 0, TaskStatus);
             pl.addParameter("@Incident", SqlDbType.VarChar, 50, BPMIncident);
-            return DataSource.Execute(WyglConn, "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident", pl);
+            return WyglDataSource.Execute(WyglConn, "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident", pl);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ INNER JOIN SH_AssetInventoryDetail d WITH(NOLOCK) ON d.BalanceID=m.ID WHERE d.Pl
             ParameterList pl = new ParameterList();
             pl.addParameter("@PlanDetailID", SqlDbType.BigInt, 0, PlanDetailID);
             DataTable dt = new DataTable();
-            DataSource.Query(WyglConn, sql, pl, dt);
+            WyglDataSource.Query(WyglConn, sql, pl, dt);
             return dt;
         }
     }

@@ -15,7 +15,7 @@ namespace WyglClass.StoreHouseNew
             ParameterList pl = new ParameterList();
             pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
             DataTable dt = new DataTable();
-            DataSource.Query(WyglConn, "SELECT * FROM SH_StoreHouse WITH(NOLOCK) WHERE ID=@ID", pl, dt);
+            WyglDataSource.Query(WyglConn, "SELECT * FROM SH_StoreHouse WITH(NOLOCK) WHERE ID=@ID", pl, dt);
             return dt;
         }
     }

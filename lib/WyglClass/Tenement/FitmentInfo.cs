@@ -41,7 +41,7 @@ namespace WyglClass.Tenement
             ParameterList pl = new ParameterList();
             pl.addParameter("@ID", SqlDbType.Int, 0, ID);
             pl.addParameter("@TaskID", SqlDbType.Int, 0, TaskID);
-            return DataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET TaskID=@TaskID WHERE ID=@ID", pl);
+            return WyglDataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET TaskID=@TaskID WHERE ID=@ID", pl);
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace WyglClass.Tenement
             pl.addParameter("@ProcessState", SqlDbType.Int, 0, PublicFuction.CNullToInt(ProcessState));
             pl.addParameter("@HouseID", SqlDbType.BigInt, 0, HouseID);
             pl.addParameter("@IsChecked", SqlDbType.Int, 0, IsChecked);
-            return DataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET IsChecked=@IsChecked,CheckDate=GETDATE() WHERE HouseID=@HouseID AND ProcessState=@ProcessState", pl);
+            return WyglDataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET IsChecked=@IsChecked,CheckDate=GETDATE() WHERE HouseID=@HouseID AND ProcessState=@ProcessState", pl);
         }
 
         /// <summary>
