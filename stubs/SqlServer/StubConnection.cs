@@ -24,24 +24,22 @@ namespace SqlServerStub
         /// <summary>数据文件（.xml）或目录的完整路径</summary>
         internal string DataPath { get { return getPath("AttachDbFilename"); } }
         /// <summary>所连的库（Initial Catalog），未给出为 ""</summary>
-        internal string Catalog
-        {
-            get
-            {
-                var sb = new DbConnectionStringBuilder { ConnectionString = connectionString };
-                object v;
-                return sb.TryGetValue("Initial Catalog", out v) || sb.TryGetValue("Database", out v) ? Convert.ToString(v) : "";
-            }
-        }
+        internal string Catalog { get { return getValue("Initial Catalog") ?? getValue("Database") ?? ""; } }
         /// <summary>日志文件的完整路径，未配置时为 null</summary>
         internal string JournalPath { get { return getPath("Workstation ID"); } }
 
-        private string getPath(string key)
+        /// <summary>连接串中 key 的值，没有或为空时为 null</summary>
+        private string getValue(string key)
         {
             var sb = new DbConnectionStringBuilder { ConnectionString = connectionString };
             object v;
-            if (!sb.TryGetValue(key, out v) || string.IsNullOrEmpty(Convert.ToString(v))) return null;
-            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Convert.ToString(v).Replace('\\', '/')));
+            return sb.TryGetValue(key, out v) && !string.IsNullOrEmpty(Convert.ToString(v)) ? Convert.ToString(v) : null;
+        }
+
+        private string getPath(string key)
+        {
+            string v = getValue(key);
+            return v == null ? null : Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, v.Replace('\\', '/')));
         }
 
         public override string Database { get { return "ERP"; } }
