@@ -240,8 +240,9 @@ namespace SqlServerStub
                 case "DB_NAME":
                     return "ERP";
                 case "SCOPE_IDENTITY":
+                    return engine.LastIdentity;
                 case "IDENT_CURRENT":
-                    return null;
+                    return engine.IdentCurrent(s0);
             }
             return null;
         }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SqlServerStub
 {
@@ -23,6 +24,10 @@ namespace SqlServerStub
         /// <summary>种子表：读进来的数据中的表（写入时写回）</summary>
         public DataTable Origin;
         public long NextIdentity = 1;
+        /// <summary>单表查询的结果：各行来自的基表行与各列来自的基表列（-1 为算出的列），UPDATE 派生表时写到基表</summary>
+        public Source Base;
+        public List<object[]> Origins;
+        public List<int> BaseColumns;
 
         public int IndexOf(string column)
         {
@@ -105,6 +110,8 @@ namespace SqlServerStub
         private int depth;
         private readonly Dictionary<string, Cursor> cursors = new Dictionary<string, Cursor>(StringComparer.OrdinalIgnoreCase);
         private int fetchStatus = -1;
+        /// <summary>本批最后给出的标识值（SCOPE_IDENTITY、@@IDENTITY），没有为 null</summary>
+        public object LastIdentity;
 
         /// <summary>游标：查询，OPEN 时取出的行（未打开为 null），下一次 FETCH 的位置</summary>
         private sealed class Cursor
@@ -569,10 +576,11 @@ namespace SqlServerStub
             Table target = WriteTarget(ins.Target, scope);
             if (target == null && !ins.Target.StartsWith("#") && !ins.Target.StartsWith("@"))
             {
-                // 种子中没有的表：按插入的列加上
+                // 种子中没有的表：按插入的列加上，没有标识列时加上 ID
                 DataTable dt = db.Tables.Add(ins.Target);
                 foreach (string c in ins.Columns ?? names ?? Enumerable.Range(1, rows.Count > 0 ? rows[0].Length : 0).Select(i => "Column" + i).ToList())
                     dt.Columns.Add(c, typeof(object));
+                if (IdentityColumn(dt) < 0) dt.Columns.Add("ID", typeof(object));
                 if (session.Undo != null) session.Undo[dt] = null;
                 target = Seed(dt);
             }
@@ -581,15 +589,23 @@ namespace SqlServerStub
             if (ins.Columns != null) map = ins.Columns.Select(c => AddColumn(target, c)).ToList();
             else map = Enumerable.Range(0, target.Columns.Count).Where(i => target.Identity == null || !target.Identity[i]).ToList();
             var written = new List<string>();
+            int idc = target.Identity == null ? -1 : target.Identity.IndexOf(true);
             foreach (object[] r in rows)
             {
                 var values = new object[target.Columns.Count];
-                for (int i = 0; i < target.Columns.Count; i++)
-                    if (target.Identity != null && target.Identity[i]) values[i] = target.NextIdentity++;
                 for (int i = 0; i < map.Count && i < r.Length; i++)
                     if (map[i] >= 0) values[map[i]] = Typed(target, map[i], r[i]);
-                target.Rows.Add(values);
                 List<int> cols = map.Take(r.Length).ToList();
+                decimal d;
+                if (idc >= 0 && !cols.Contains(idc))
+                {
+                    // 标识列：没有插入的行给下一个号
+                    LastIdentity = (decimal)target.NextIdentity;
+                    values[idc] = Typed(target, idc, target.NextIdentity++);
+                    cols.Add(idc);
+                }
+                else if (idc >= 0 && SqlValues.TryNumber(values[idc], out d) && d >= target.NextIdentity) target.NextIdentity = (long)d + 1;
+                target.Rows.Add(values);
                 written.Add(Written(cols.Select(i => target.Columns[i]).ToList(), cols.Select(i => values[i]).ToList()));
             }
             Store(ins.Target, target);
@@ -628,30 +644,45 @@ namespace SqlServerStub
             return rows;
         }
 
+        /// <summary>FROM 中别名为 target 的派生表</summary>
+        private static DerivedTable Derived(TableSource from, string target)
+        {
+            var d = from as DerivedTable;
+            if (d != null) return string.Equals(d.Alias, target, StringComparison.OrdinalIgnoreCase) ? d : null;
+            var j = from as JoinSource;
+            return j == null ? null : Derived(j.Left, target) ?? Derived(j.Right, target);
+        }
+
         private void Update(UpdateStmt upd, Scope scope)
         {
+            bool derived = Derived(upd.From, upd.Target) != null;
             string name = TargetName(upd.Target, upd.From);
-            Table table = WriteTarget(name, scope);
-            if (table == null) { Wrote("UPDATE", name, new List<string>(), 0); return; }
+            Table table = derived ? null : WriteTarget(name, scope);
+            if (table == null && !derived) { Wrote("UPDATE", name, new List<string>(), 0); return; }
             // SET 表没有的列：加上
-            if (upd.Sets.Any(kv => !kv.Key.Column.StartsWith("@") && table.IndexOf(kv.Key.Column) < 0))
+            if (!derived && upd.Sets.Any(kv => !kv.Key.Column.StartsWith("@") && table.IndexOf(kv.Key.Column) < 0))
             {
                 foreach (var kv in upd.Sets)
                     if (!kv.Key.Column.StartsWith("@")) AddColumn(table, kv.Key.Column);
                 Store(name, table);
             }
-            int ti;
-            Rows rows = WriteRows(upd.Target, name, upd.From, scope, out ti);
-            if (ti < 0) { Wrote("UPDATE", name, new List<string>(), 0); return; }
-            Table target = rows.Sources[ti].Table;
+            int ti = -1;
+            Rows rows = derived ? Build(upd.From, Top(scope)) : WriteRows(upd.Target, name, upd.From, scope, out ti);
+            if (derived) ti = rows.Sources.FindIndex(x => Matches(x, upd.Target));
+            // 派生表：SET 的列写到它的行所来自的基表行（只来自一张表时）
+            Table view = ti < 0 ? null : rows.Sources[ti].Table;
+            Table target = view != null && derived ? (view.Base == null ? null : view.Base.Table) : view;
+            if (derived && target != null) name = view.Base.Name;
+            if (target == null) { Wrote("UPDATE", name, new List<string>(), 0); return; }
             var done = new HashSet<object[]>();
             var written = new List<string>();
             foreach (object[][] r in rows.List)
             {
-                var ctx = new Ctx { Scope = scope, Sources = rows.Sources, Row = r };
+                var ctx = new Ctx { Scope = scope, Sources = rows.Sources, Row = r, MissingAsNull = true };
                 Truth t = upd.Where == null ? Truth.True : Test(upd.Where, ctx);
                 if (t != Truth.True && t != Truth.Skip) continue;
                 object[] row = r[ti];
+                if (derived && row != null) row = view.Origins[view.Rows.IndexOf(row)];
                 if (row == null || !done.Add(row)) continue;
                 var values = upd.Sets.Select(kv => Eval(kv.Value, ctx)).ToList();
                 var cols = new List<string>();
@@ -660,7 +691,9 @@ namespace SqlServerStub
                 {
                     string col = upd.Sets[i].Key.Column;
                     if (col.StartsWith("@")) { Assign(scope, col, "=", values[i]); continue; }
-                    int k = target.IndexOf(col);
+                    int k = view.IndexOf(col);
+                    if (derived) k = k < 0 ? -1 : view.BaseColumns[k];
+                    if (k < 0) continue;
                     row[k] = Typed(target, k, values[i]);
                     cols.Add(target.Columns[k]);
                     vals.Add(row[k]);
@@ -681,7 +714,7 @@ namespace SqlServerStub
             var gone = new HashSet<object[]>();
             foreach (object[][] r in rows.List)
             {
-                Truth t = del.Where == null ? Truth.True : Test(del.Where, new Ctx { Scope = scope, Sources = rows.Sources, Row = r });
+                Truth t = del.Where == null ? Truth.True : Test(del.Where, new Ctx { Scope = scope, Sources = rows.Sources, Row = r, MissingAsNull = true });
                 if ((t == Truth.True || t == Truth.Skip) && r[ti] != null) gone.Add(r[ti]);
             }
             target.Rows.RemoveAll(gone.Contains);
@@ -715,6 +748,7 @@ namespace SqlServerStub
             // 输出列
             var names = new List<string>();
             var getters = new List<Func<Ctx, object>>();
+            var baseColumns = new List<int>();
             List<Source> sources = list.Count > 0 ? list[0].Sources : FromSources(s, outer);
             foreach (SelectItem item in s.Items)
             {
@@ -729,6 +763,7 @@ namespace SqlServerStub
                         for (int c = 0; c < src.Table.Columns.Count; c++)
                         {
                             int col = c;
+                            baseColumns.Add(c);
                             names.Add(src.Table.Columns[c]);
                             getters.Add(ctx => ctx.Row == null || ctx.Row[sourceIndex] == null ? null : ctx.Row[sourceIndex][col]);
                         }
@@ -736,8 +771,10 @@ namespace SqlServerStub
                     continue;
                 }
                 Expr e = item.Expr;
-                names.Add(item.Alias ?? (e is ColumnRef ? ((ColumnRef)e).Column : ""));
+                var cr = e as ColumnRef;
+                names.Add(item.Alias ?? (cr != null ? cr.Column : ""));
                 getters.Add(ctx => Value(Eval(e, ctx)));
+                baseColumns.Add(cr != null && sources.Count == 1 && (cr.Qualifier == null || Matches(sources[0], cr.Qualifier)) ? sources[0].Table.IndexOf(cr.Column) : -1);
             }
             foreach (Ctx c in list)
             {
@@ -745,10 +782,17 @@ namespace SqlServerStub
                 c.OutValues = getters.Select(g => g(c)).ToArray();
             }
             if (s.OrderBy.Count > 0) list = Order(list, s.OrderBy);
-            IEnumerable<object[]> rows = list.Select(c => c.OutValues);
-            if (s.Distinct) rows = Distinct(rows.ToList());
-            if (s.Top != null) rows = rows.Take(TopCount(s.Top, outer));
-            var result = new Table { Columns = names, Rows = rows.ToList() };
+            List<object[]> rows = list.Select(c => c.OutValues).ToList();
+            if (s.Distinct) rows = Distinct(rows);
+            int top = s.Top != null ? TopCount(s.Top, outer) : int.MaxValue;
+            var result = new Table { Columns = names, Rows = rows.Take(top).ToList() };
+            if (s.From is NamedTable && !s.Distinct && list.All(c => c.Group == null))
+            {
+                // 单表查询：留下各行来自的基表行
+                result.Base = sources[0];
+                result.Origins = list.Take(top).Select(c => c.Row[0]).ToList();
+                result.BaseColumns = baseColumns;
+            }
             result.SourceTypes = new List<Type>();
             foreach (SelectItem item in s.Items)
             {
@@ -993,6 +1037,7 @@ namespace SqlServerStub
                 return scope != null && scope.Vars.TryGetValue(name, out v) && v.Table != null ? v.Table : new Table { Name = name, Exists = false };
             }
             if (name.Equals("syscolumns", StringComparison.OrdinalIgnoreCase)) return Catalog();
+            if (name.Equals("sysobjects", StringComparison.OrdinalIgnoreCase)) return Objects();
             if (db.Tables.Contains(name)) return Seed(db.Tables[name]);
             return new Table { Name = name, Exists = false };
         }
@@ -1009,8 +1054,33 @@ namespace SqlServerStub
             }
             foreach (DataRow r in dt.Rows)
                 t.Rows.Add(r.ItemArray.Select(v => v is DBNull ? null : v).ToArray());
+            int idc = IdentityColumn(dt);
+            if (idc >= 0)
+            {
+                // 标识列：下一个号为现有最大的号 + 1
+                t.Identity = t.Columns.Select((c, i) => i == idc).ToList();
+                decimal d;
+                t.NextIdentity = t.Rows.Select(r => SqlValues.TryNumber(r[idc], out d) ? (long)d : 0).DefaultIfEmpty(0).Max() + 1;
+            }
             seedCache[dt] = t;
             return t;
+        }
+
+        /// <summary>数据中表的标识列：ID；没有 ID 时为表名最后一个词（去掉词尾的 s）加 ID 的列（如 BPMInstProcSteps 的 StepID）；都没有为 -1</summary>
+        private static int IdentityColumn(DataTable dt)
+        {
+            string word = Regex.Match(dt.TableName, "[A-Z][a-z]*?(?=s?$)").Value;
+            foreach (string name in new[] { "ID", word + "ID" })
+                if (dt.Columns.Contains(name)) return dt.Columns[name].Ordinal;
+            return -1;
+        }
+
+        /// <summary>IDENT_CURRENT：数据中的表最后给出（最大）的标识值，没有时 NULL</summary>
+        public object IdentCurrent(string name)
+        {
+            string last = name == null ? "" : name.Split('.').Last().Trim('[', ']');
+            Table t = db.Tables.Contains(last) ? Seed(db.Tables[last]) : null;
+            return t == null || t.Identity == null || t.NextIdentity <= 1 ? null : (object)(decimal)(t.NextIdentity - 1);
         }
 
         /// <summary>临时表存于会话（DataTable，列的 SQL 类型在 ExtendedProperties 中）</summary>
@@ -1125,6 +1195,7 @@ namespace SqlServerStub
                 if (v.Name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) return rowCount;
                 if (v.Name.Equals("@@ERROR", StringComparison.OrdinalIgnoreCase) || v.Name.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase)) return 0;
                 if (v.Name.Equals("@@FETCH_STATUS", StringComparison.OrdinalIgnoreCase)) return fetchStatus;
+                if (v.Name.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) return LastIdentity;
                 if (v.Name.StartsWith("@@")) return null;
                 return Missing.Value;
             }
@@ -1357,6 +1428,14 @@ namespace SqlServerStub
             var tables = db.Tables.Cast<DataTable>().Select(dt => new KeyValuePair<string, DataTable>(dt.TableName, dt)).Concat(session.TempTables);
             foreach (var kv in tables)
                 foreach (DataColumn c in kv.Value.Columns) t.Rows.Add(new object[] { ObjectNumber(kv.Key), c.ColumnName, c.Ordinal + 1 });
+            return t;
+        }
+
+        /// <summary>sysobjects：数据中每张表：id（同 OBJECT_ID）、name、xtype U</summary>
+        private Table Objects()
+        {
+            var t = new Table { Name = "sysobjects", Columns = { "id", "name", "xtype" } };
+            foreach (DataTable dt in db.Tables) t.Rows.Add(new object[] { ObjectNumber(dt.TableName), dt.TableName, "U" });
             return t;
         }
 

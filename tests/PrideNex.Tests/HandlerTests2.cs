@@ -154,6 +154,37 @@ namespace PrideNex.Tests
         }
 
         [Theory]
+        [InlineData(1, 2)]
+        [InlineData(0, 1)]
+        public void MaterialBuyPay_ApprovedSetsTheBillsSettlement(int secondSettled, int expected)
+        {
+            // 明细都已结算：2；部分结算：1（没有待决算的明细，不调预算接口）
+            Db.Add("SH_StoreHouseBill", new { ID = 5, TaskID, IsPay = 0, IsSettlement = 0 });
+            Db.Add("SH_StoreHouseBillDetail", new { ID = 51, StoreHouseBillID = 5, IsSettlement = 1 });
+            Db.Add("SH_StoreHouseBillDetail", new { ID = 52, StoreHouseBillID = 5, IsSettlement = secondSettled });
+            Bpm.Ok(Bpm.Fire("Approved", "采购付款流程", TaskID, 3, ""));
+            Db.Journaled("Write: UPDATE SH_StoreHouseBill (1) | @IsSettlement=" + expected);
+        }
+
+        [Fact]
+        public void MaterialApplyBuyBill_FinishedSplitsTheBuyBillBySupplier()
+        {
+            Db.Add("System_ParamValue", new { ParamTypeID = 30502020, ParamValueID = 109, ParamValueName = "采购单按供应商拆单", ParamValue = 1 });
+            Db.Add("BPM_标准_物料申购审核", new { TaskID, Number = "SG-501", 备注 = "", 合计金额 = "28", RecordID = 501, 采购级别 = "办公用品" });
+            Db.Add("BPMInstTasks", new { TaskID, State = "Approved" });
+            Db.Add("SH_MaterialApplyBuyBill", new { ID = 501, DepartmentID = 2, StoreHouseID = 3, CreaterID = 8 });
+            Db.Add("SH_MaterialApplyBuyBillDetail", new { ID = 511, MaterialApplyBuyBillID = 501, MaterialID = 7, Price = 10, Mount = 2, TotalPrice = 20, PurveyID = "P1", Purvey = "甲" });
+            Db.Add("SH_MaterialApplyBuyBillDetail", new { ID = 512, MaterialApplyBuyBillID = 501, MaterialID = 8, Price = 5, Mount = 1, TotalPrice = 5, PurveyID = "P2", Purvey = "乙" });
+            Db.Add("SH_MaterialApplyBuyBillDetail", new { ID = 513, MaterialApplyBuyBillID = 501, MaterialID = 9, Price = 1, Mount = 3, TotalPrice = 3, PurveyID = "P1", Purvey = "甲" });
+            Db.Add("SH_MaterialBuyBill", new { ID = 40, BillNo = "CG1" });
+            Bpm.Ok(Custom("物料申请采购流程", 3, "BPM_标准_物料申购审核/RecordID=501"));
+            Db.Journaled("Write: INSERT SH_MaterialBuyBill (1) |*@BuyPrice=23; @BuyCount=5; @PurveyID=P1;*@ID=41");
+            Db.Journaled("Write: INSERT SH_MaterialBuyBillDetail (2) | @MaterialBuyBillID=41;*@MaterialApplyBuyBillDetailID=511;* / @MaterialBuyBillID=41;*@MaterialApplyBuyBillDetailID=513;");
+            Db.Journaled("Write: INSERT SH_MaterialBuyBill (1) |*@BuyPrice=5; @BuyCount=1; @PurveyID=P2;*@ID=42");
+            Db.Journaled("Write: INSERT SH_MaterialBuyBillDetail (1) | @MaterialBuyBillID=42;*@MaterialApplyBuyBillDetailID=512;");
+        }
+
+        [Theory]
         [InlineData(1, false)]
         [InlineData(0, true)]
         public void MaterialBuyPay_BeforeDeleteRefusesPaidBill(int isPay, bool expected)

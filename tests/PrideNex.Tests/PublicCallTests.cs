@@ -216,6 +216,17 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void AutoPostFindsTheTablesAndColumnsOfTheData()
+        {
+            Db.Add("BPM_请假单", new { TaskID = 1, 请假人UserID = 8 });
+            AutoPostTask task = new AutoPostTask();
+            Assert.Equal(1, task.IsExistTbName("BPM_请假单"));
+            Assert.Equal(0, task.IsExistTbName("BPM_没有的表"));
+            Assert.Equal(1, task.IsExistColName("BPM_请假单", "请假人UserID"));
+            Assert.Equal(0, task.IsExistColName("BPM_请假单", "没有的列"));
+        }
+
+        [Fact]
         public void DueAutoPostStartsTheProcessForEachReceiver()
         {
             new AutoPostTask().Execute();

@@ -158,10 +158,14 @@ namespace PrideNex.Tests
         [Fact]
         public void RCAssetsApplyBPM()
         {
-            Line(Create("RCAssetsApplyBPM"), "update SH_AssetsApplyUse set CheckStatus=6,ProcInstID=@ProcInstID,ProcInstUrl=@ProcInstUrl where ApplyUseNo=@BOID");
+            // 单据 B1 已由 createresult 记下流程实例 5001，另一张单据是别的流程实例
+            Db.Add("SH_AssetsApplyUse", new { ID = 91, ApplyUseNo = "B1", ProcInstID = "5001", CheckStatus = 6 });
+            Db.Add("SH_AssetsApplyUse", new { ID = 92, ApplyUseNo = "B2", ProcInstID = "5002", CheckStatus = 6 });
+            Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=6; @ProcInstID=5001", Create("RCAssetsApplyBPM"));
             Assert.Contains("@ProcInstID=5001", Line(Approve("RCAssetsApplyBPM"), "Proc: SH_AssetsApply_BPMSuccess"));
-            Assert.Contains("@CheckStatus=7", Line(Reject("RCAssetsApplyBPM"), "update SH_AssetsApplyUse set CheckStatus=@CheckStatus"));
+            Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=7;", Reject("RCAssetsApplyBPM"));
             Assert.Contains("@CheckStatus=2; @BpmBackStatus=2; @iProcInstID=5001", Line(SendBack("RCAssetsApplyBPM"), "update SH_AssetsApplyUse set CheckStatus=@CheckStatus"));
+            Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=2; @BpmBackStatus=2", SendBack("RCAssetsApplyBPM"));
         }
 
         [Fact]
@@ -360,6 +364,15 @@ namespace PrideNex.Tests
 
         /// <summary>同上</summary>
         [Fact]
+        public void UnBuyRKProcessChangesNoBillOfAnotherIncident()
+        {
+            // 种子的单据没有 BPMIncident 列（即为 NULL）：没有单据属于流程实例 5001
+            Db.Add("SH_AssetInOutStockBill", new { ID = 81, BusType = 9101, CheckStatus = 2 });
+            Db.Add("SH_AssetInOutStockBill", new { ID = 82, BusType = 9101, CheckStatus = 2 });
+            Assert.Contains("Write: UPDATE SH_AssetInOutStockBill (0)", Approve("UnBuyRKProcess"));
+        }
+
+        [Fact]
         public void ThirdUnBuyRKProcess()
         {
             var h = new ThirdUnBuyRKProcess { Incident = "5001" };
@@ -524,7 +537,11 @@ namespace PrideNex.Tests
             Db.Add("BPM_盘点审批流程", new { PlanDetailID = 71, DBID = 1, DraftAccount = "zs", DraftPerson = "张三", DepartmentID = 2, UserID = 8, TaskID = 313 });
             Db.Add("SH_AssetInventoryDetail", new { ID = 72, PlanDetailID = 71, StoreHouseID = 3, iMaterialID = 7, iMaterialCode = "M7", iMaterialType = 3, AdjustAmount = 1, AccountPrice = 100, NCCode = "NC7", AssetCode = "A7", Brand = "b", Spec = "s", Model = "m", MinUnitName = "个", Invoice = "", Warranty = "", WarrantyPeriod = "", ProductionDate = "", IRemark = "" });
             Db.Add("SH_StoreHouse", new { ID = 3, DepartmentID = 2, HouseId = 5 });
+            Db.Add("SH_AssetInOutStockBill", new { ID = 64, BillNo = "ZC1" });
             string j = Line(Fire("PrideNex.Process.StoreHouse.InventoryProcess", "Approved", 313, 0, ""), "INSERT INTO SH_AssetInOutStockBill(");
+            // 盘盈单的标识 65 写进明细，在库台账按明细（ID 1）加一行
+            Db.Journaled("Write: INSERT SH_AssetInOutStockBillDetail (1) | @BillID=65;*@ID=1");
+            Db.Journaled("Write: INSERT SH_MaterialBalance (1) | @MaterialID=7;*@RKDetailId=1;");
             Assert.Contains("VALUES(@BillID,7,N'M7',3,", j);
             Assert.Contains("UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=4 WHERE ID=@InventoryPlanDetailId", j);
             Assert.Contains("@BusType=9102; @CompanyId=2; @HouseId=5; @StoreHouseId=3; @HouseType=1", j);
@@ -546,6 +563,15 @@ namespace PrideNex.Tests
         {
             Assert.Contains("@TaskID=315; @ProcessState=4", Line(Fire("PrideNex.Process.FitmentApply", "Reject", 315, 0, "", "fromBPM=true"), "UPDATE Wygl_Tenement_FitmentMaster SET ProcessState=@ProcessState WHERE TaskID=@TaskID"));
             Assert.Contains("@TaskID=315; @ProcessState=0", Line(Fire("PrideNex.Process.FitmentApply", "TaskDelete", 315, 0, "", "fromBPM=true"), "UPDATE Wygl_Tenement_FitmentMaster SET ProcessState=@ProcessState,TaskID=0 WHERE TaskID=@TaskID"));
+        }
+
+        [Fact]
+        public void FitmentApplyFinishedMarksTheHouseChecked()
+        {
+            Db.Add("Wygl_Tenement_FitmentMaster", new { ID = 64, HouseID = 65, TaskID = 317, ProcessState = 1, IsChecked = 0 });
+            string j = Fire("PrideNex.Process.FitmentApply", "DoCustomBusiness", 317, 3, Bpm.Form("Wygl_Tenement_FitmentMaster", new { ID = 64, HouseID = 65, ProcessState = 1 }), "IsFinished=1");
+            Assert.Contains("Write: UPDATE Wygl_Tenement_FitmentMaster (1) | @ProcessState=5", j);
+            Assert.Contains("Write: UPDATE Wygl_Tenement_FitmentMaster (1) | @IsChecked=1;", j);
         }
 
         [Fact]

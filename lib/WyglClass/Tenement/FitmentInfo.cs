@@ -53,7 +53,7 @@ namespace WyglClass.Tenement
             pl.addParameter("@ProcessState", SqlDbType.Int, 0, PublicFuction.CNullToInt(ProcessState));
             pl.addParameter("@HouseID", SqlDbType.BigInt, 0, HouseID);
             pl.addParameter("@IsChecked", SqlDbType.Int, 0, IsChecked);
-            return WyglDataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET IsChecked=@IsChecked,CheckDate=GETDATE() WHERE HouseID=@HouseID AND ProcessState=@ProcessState", pl);
+            return WyglDataSource.Execute(Conn(connStr), "UPDATE Wygl_Tenement_FitmentMaster SET IsChecked=@IsChecked,CheckDate=GETDATE() WHERE HouseID=@HouseID", pl);
         }
 
         /// <summary>

@@ -448,7 +448,7 @@ namespace PrideNex.Process
                         pl.addParameter("@PurveyID" + rowIndex, SqlDbType.NVarChar, 0, PublicFuction.CNullToStr(dtrow["PurveyID"].ToString()));
                         pl.addParameter("@PurveyName" + rowIndex, SqlDbType.NVarChar, 0, PublicFuction.CNullToStr(dtrow["Purvey"].ToString()));
 						
-                        sql += "insert into SH_MaterialBuyBill(BillNo,DepartmentID,BuyDate,OperatorID,ContractNumber,ContractFileID,BuyPrice,BuyCount,PurveyID,PurveyName,PurveyUserName,"
+                        sql += " insert into SH_MaterialBuyBill(BillNo,DepartmentID,BuyDate,OperatorID,ContractNumber,ContractFileID,BuyPrice,BuyCount,PurveyID,PurveyName,PurveyUserName,"
 			                            +"\tPurveyPhone,PurveyAddress,PurveyFax,BillState,Remark,CreateDateTime,CreateUserID,UpdateDateTime,UpdateUserID,PurveyTerm "
 		                                + "  ,StoreHouseID,StoreHouseName,InvoiceName,InvoiceType,MaterialReceiveUserName,MaterialReceiveUserID,MaterialReceiveUserPhone,MaterialReceiveAddress,PaymentWay,DeliveryDate,CompanyAddress,IdentificationNumber,OpeningBank,OpeningBankAccount,CompanyLinkPhone,HaveFollowUp,IsOverProof,OperatorPhone)"
                                         + "select @BillNo" + rowIndex + ",sm.DepartmentID,getdate(),'" + SystemUsers.UserID.ToString() + "',null,null,'" + PublicFuction.CNullToDec(dtrow["BuyPrice"])

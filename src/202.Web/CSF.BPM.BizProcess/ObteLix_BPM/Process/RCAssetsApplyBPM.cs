@@ -148,7 +148,7 @@ namespace PrideNex.Process
                 parameter.addParameter("@BpmBackStatus", SqlDbType.NVarChar, 500, BpmBackStatus);
                 parameter.addParameter("@iProcInstID", SqlDbType.VarChar, 500, iProcInstID);
 
-                String sql = "update SH_AssetsApplyUse set CheckStatus=@CheckStatus,BpmBackStatus=@BpmBackStatus where iProcInstID=@iProcInstID";
+                String sql = "update SH_AssetsApplyUse set CheckStatus=@CheckStatus,BpmBackStatus=@BpmBackStatus where ProcInstID=@iProcInstID";
                 rc = DataSource.Execute(sql, parameter);
 
                 if (rc.Code != ErrorCode.Success)
