@@ -164,8 +164,9 @@ namespace PrideNex.Tests
             Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=6; @ProcInstID=5001", Create("RCAssetsApplyBPM"));
             Assert.Contains("@ProcInstID=5001", Line(Approve("RCAssetsApplyBPM"), "Proc: SH_AssetsApply_BPMSuccess"));
             Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=7;", Reject("RCAssetsApplyBPM"));
-            Assert.Contains("@CheckStatus=2; @BpmBackStatus=2; @iProcInstID=5001", Line(SendBack("RCAssetsApplyBPM"), "update SH_AssetsApplyUse set CheckStatus=@CheckStatus"));
-            Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=2; @BpmBackStatus=2", SendBack("RCAssetsApplyBPM"));
+            string back = SendBack("RCAssetsApplyBPM");
+            Assert.Contains("@CheckStatus=2; @BpmBackStatus=2; @iProcInstID=5001", Line(back, "update SH_AssetsApplyUse set CheckStatus=@CheckStatus"));
+            Assert.Contains("Write: UPDATE SH_AssetsApplyUse (1) | @CheckStatus=2; @BpmBackStatus=2", back);
         }
 
         [Fact]
