@@ -169,6 +169,8 @@ namespace PrideNex.Tests
         [Fact]
         public void MaterialApplyBuyBill_FinishedSplitsTheBuyBillBySupplier()
         {
+            // 结束时的预算解冻发往外部系统替身（System_ParamValue 9010050005/1）
+            Db.ResetOutside();
             Db.Add("System_ParamValue", new { ParamTypeID = 30502020, ParamValueID = 109, ParamValueName = "采购单按供应商拆单", ParamValue = 1 });
             Db.Add("BPM_标准_物料申购审核", new { TaskID, Number = "SG-501", 备注 = "", 合计金额 = "28", RecordID = 501, 采购级别 = "办公用品" });
             Db.Add("BPMInstTasks", new { TaskID, State = "Approved" });
