@@ -535,7 +535,8 @@ namespace PrideNex.Tests
         [Fact]
         public void InventoryProcessApprovedBooksSurplus()
         {
-            Db.Add("BPM_盘点审批流程", new { PlanDetailID = 71, DBID = 1, DraftAccount = "zs", DraftPerson = "张三", DepartmentID = 2, UserID = 8, TaskID = 313 });
+            Db.Add("BPM_盘点审批流程", new { PlanDetailID = 71, DBID = 1, DraftAccount = "zs", DraftPerson = "张三", DraftUserID = 8, TaskID = 313 });
+            Db.Add("System_Users", new { UserID = 8, Account = "zs", DepartmentID = 21 });
             Db.Add("SH_AssetInventoryDetail", new { ID = 72, PlanDetailID = 71, StoreHouseID = 3, iMaterialID = 7, iMaterialCode = "M7", iMaterialType = 3, AdjustAmount = 1, AccountPrice = 100, NCCode = "NC7", AssetCode = "A7", Brand = "b", Spec = "s", Model = "m", MinUnitName = "个", Invoice = "", Warranty = "", WarrantyPeriod = "", ProductionDate = "", IRemark = "" });
             Db.Add("SH_StoreHouse", new { ID = 3, DepartmentID = 2, HouseId = 5 });
             Db.Add("SH_AssetInOutStockBill", new { ID = 64, BillNo = "ZC1" });
@@ -546,7 +547,8 @@ namespace PrideNex.Tests
             Assert.Contains("VALUES(@BillID,7,N'M7',3,", j);
             Assert.Contains("UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=4 WHERE ID=@InventoryPlanDetailId", j);
             Assert.Contains("@BusType=9102; @CompanyId=2; @HouseId=5; @StoreHouseId=3; @HouseType=1", j);
-            Assert.Contains("@IsContainFixedAsset=1; @InventoryPlanDetailId=71; @ApplyUserAccount=zs", j);
+            // 申请部门是制单人（System_Users.UserID = DraftUserID）的部门
+            Assert.Contains("@IsContainFixedAsset=1; @InventoryPlanDetailId=71; @ApplyUserAccount=zs; @ApplyUserName=张三; @ApplyDeptId=21;", j);
         }
 
         [Fact]

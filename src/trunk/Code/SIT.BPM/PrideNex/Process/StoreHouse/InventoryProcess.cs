@@ -181,7 +181,7 @@ namespace PrideNex.Process.StoreHouse
 
             sbSql.Append("SELECT pd.PlanDetailID,pd.DBID,pd.DraftAccount,pd.DraftPerson,su.DepartmentID,su2.UserID  \r\n");
             sbSql.Append("FROM " + BPMDBSetting.DBName + "..BPM_盘点审批流程 pd WITH (NOLOCK) \r\n");
-            sbSql.Append("LEFT JOIN System_Users su WITH (NOLOCK) ON pd.DraftUserID = su.ID \r\n");
+            sbSql.Append("LEFT JOIN System_Users su WITH (NOLOCK) ON pd.DraftUserID = su.UserID \r\n");
             sbSql.Append("LEFT JOIN System_Users su2 WITH (NOLOCK) ON pd.DraftAccount = su2.Account \r\n");
             sbSql.Append("WHERE TaskID = @TaskID");
 
