@@ -526,10 +526,17 @@ namespace PrideNex.Tests
         [Fact]
         public void MaterialOutStockProcessFinished()
         {
-            Db.Add("SH_AssetInOutStockBill", new { ID = 64, BillNo = "ZC3", CheckStatus = 0 });
+            Db.Add("SH_AssetInOutStockBill", new { ID = 64, BillNo = "ZC3", CheckStatus = 0, BusType = 9201 });
+            Db.Add("SH_AssetInOutStockBillDetail", new { ID = 65, BillID = 64, FromDetailID = 31, MinUnitAmount = 1 });
+            Db.Add("SH_MaterialBalance", new { ID = 31, Amount = 5, FreezeAmount = 1, AssetStatus = 0 });
             string j = Fire("PrideNex.Process.StoreHouse.MaterialOutStockProcess", "DoCustomBusiness", 312, 0, Bpm.Form("BPM_资产领用管理流程", new { BillNo = "ZC3" }), "IsFinished=1");
             Line(j, "update SH_AssetInOutStockBill set BPMIncident=@BPMIncident,CheckStatus=2 where BillNo=@BillNo | @BPMIncident=312; @BillNo=ZC3");
             Assert.Contains("@CheckStatus=1; @Incident=312", Line(j, "b.BPMIncident=@Incident AND b.BusType IN (9201,9202,9203,9204,9205,9206,9207,9208)"));
+            Assert.Contains("Write: UPDATE SH_MaterialBalance (1)", j);
+            // 同一流程的完成回调再来一次，不再扣减库存
+            int from = Db.Journal().Length;
+            Bpm.Ok(Bpm.Fire("DoCustomBusiness", "Wygl.MaterialOutStockProcess", 312, 3, Bpm.Form("BPM_资产领用管理流程", new { BillNo = "ZC3" }), "IsFinished=1"));
+            Assert.Contains("Write: UPDATE SH_MaterialBalance (0)", Db.Journal().Substring(from));
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace WyglClass.StoreHouseNew
             string sql = "UPDATE SH_AssetInOutStockBill SET CheckStatus=@CheckStatus,BPMIncident=@TaskID WHERE ID=@ID";
             if (Status == 4 || Status == 5)
             {
-                sql += "\n" + StockSql("d.BillID=@ID", "m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount");
+                sql = StockSql("d.BillID=@ID AND b.CheckStatus<>@CheckStatus", "m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount") + sql;
             }
             return WyglDataSource.Execute(new Inventory().SubConn(DBID), sql, pl);
         }
@@ -138,7 +138,7 @@ namespace WyglClass.StoreHouseNew
                 d.MinUnitAmount = d.Amount * rate;
                 d.StockPrice = Math.Round(d.Price / rate, 4);
                 d.TotalMoney = d.Amount * d.Price;
-                if (d.AssetClass != 3 || d.MinUnitAmount <= 1)
+                if (d.AssetClass != 3 || d.MinUnitAmount < 1)
                 {
                     result.Add(d);
                     continue;
@@ -239,8 +239,8 @@ SET @BillID=SCOPE_IDENTITY()
 
         private ReturnCode BillCheck(string IncidentColumn, int CheckStatus, string BPMIncident, int AssetStatus, string BusTypes, SqlConnection WyglConn)
         {
-            string where = "b." + IncidentColumn + "=@Incident AND b.BusType IN (" + BusTypes + ")";
-            string sql = "UPDATE b SET b.CheckStatus=@CheckStatus,b.CheckDate=GETDATE() FROM SH_AssetInOutStockBill b WHERE " + where + "\n";
+            string where = "b." + IncidentColumn + "=@Incident AND b.BusType IN (" + BusTypes + ") AND b.CheckStatus<>@CheckStatus";
+            string sql = "";
             if (CheckStatus == 1 && AssetStatus >= 0)
             {
                 sql += StockSql(where, "m.AssetStatus=@AssetStatus,m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount,m.UpdateDate=GETDATE()");
@@ -253,6 +253,7 @@ SET @BillID=SCOPE_IDENTITY()
             {
                 sql += StockSql(where, "m.FreezeAmount=m.FreezeAmount-d.MinUnitAmount");
             }
+            sql += "UPDATE b SET b.CheckStatus=@CheckStatus,b.CheckDate=GETDATE() FROM SH_AssetInOutStockBill b WHERE " + where + "\n";
             ParameterList pl = new ParameterList();
             pl.addParameter("@CheckStatus", SqlDbType.Int, 0, CheckStatus);
             pl.addParameter("@Incident", SqlDbType.VarChar, 50, BPMIncident);
