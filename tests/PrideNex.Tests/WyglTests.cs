@@ -347,7 +347,7 @@ namespace PrideNex.Tests
         [Fact]
         public void ThirdInventoryProcess()
         {
-            Assert.Contains("@TaskStatus=1; @Incident=5001", Line(Approve("ThirdInventoryProcess"), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident"));
+            Assert.Contains("@TaskStatus=4; @Incident=5001", Line(Approve("ThirdInventoryProcess"), "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident"));
             Assert.Contains("@TaskStatus=5", SendBack("ThirdInventoryProcess"));
             Assert.Contains("@TaskStatus=6", Reject("ThirdInventoryProcess"));
         }

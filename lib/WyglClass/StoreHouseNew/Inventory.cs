@@ -30,7 +30,7 @@ namespace WyglClass.StoreHouseNew
         public ReturnCode ThirdInventoryBillCheck(int TaskStatus, string BPMIncident, SqlConnection WyglConn)
         {
             ParameterList pl = new ParameterList();
-            pl.addParameter("@TaskStatus", SqlDbType.Int, 0, TaskStatus);
+            pl.addParameter("@TaskStatus", SqlDbType.Int, 0, TaskStatus == 1 ? 4 : TaskStatus);
             pl.addParameter("@Incident", SqlDbType.VarChar, 50, BPMIncident);
             return WyglDataSource.Execute(WyglConn, "UPDATE SH_AssetInventoryPlanDetail SET TaskStatus=@TaskStatus WHERE LanLingBPMIncident=@Incident", pl);
         }
