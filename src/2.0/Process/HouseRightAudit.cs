@@ -51,6 +51,7 @@ namespace PrideNex.Process
             {
                 rt.Summary = new PublicFrame().GetReplacedMessage(EX.Message);
                 rt.Code = -999;
+                return rt.Summary;
             }
             return "";//返回空代表顺利转入下一步流程
         }
@@ -124,9 +125,9 @@ namespace PrideNex.Process
                 pm.addParameter("@UAccount", SqlDbType.VarChar, 50, AccountID);
                 pm.addParameter("@UserID", SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
                 //----- 审核
-                DataSource.RunProc("CRM_HouseRight_Audit", pm);
+                ReturnCode rtn = DataSource.RunProc("CRM_HouseRight_Audit", pm);
+                if (rtn.Code < 0) throw new Exception(rtn.Summary);
 
-                ReturnCode rtn = new ReturnCode();
                 int iRunCode = 0;
 
                 if (WebConfigurationManager.AppSettings["UsingDBAccess"] != null && WebConfigurationManager.AppSettings["UsingDBAccess"] == "1")
