@@ -79,7 +79,14 @@ namespace PrideNex.Process
         public override bool Approved(Hashtable ht)
         {
             string connStr = GetConnStr();
-            ApplyBPMSuccess(connStr, ht["iProcInstID"].ToString());
+            try
+            {
+                ApplyBPMSuccess(connStr, ht["iProcInstID"].ToString());
+            }
+            catch (Exception)
+            {
+                return false;
+            }
             return true;
 
         }
@@ -106,6 +113,10 @@ namespace PrideNex.Process
             pl.addParameter("@ProcInstID", SqlDbType.NVarChar, 500, iProcInstID);
 
             ReturnCode mycode = DataSource.RunProc("SH_AssetsManagementComplate_BPMSuccess", pl, new DataTable());
+            if (mycode.Code != ErrorCode.Success)
+            {
+                throw new Exception("SH_AssetsManagementComplate_BPMSuccess failed");
+            }
         }
 
         /// <summary>
