@@ -278,7 +278,7 @@ namespace PrideNex.Process
             }
             catch (System.Exception ex)
             {
-                if (null != trans)
+                if (null != trans && null != trans.Connection)
                 {
                     trans.Rollback();
                 }
@@ -351,9 +351,13 @@ namespace PrideNex.Process
                     AddLog(message);
                     AddLog(message2);
 
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeModify", mainConn, subConn);
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeModifyInfo", mainConn, subConn);
+                    COSystemLib.Base.ReturnCode rctMain = AddDataToSubServer("Wygl_BPM_ShouldChargeModify", mainConn, subConn);
+                    COSystemLib.Base.ReturnCode rctInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeModifyInfo", mainConn, subConn);
                     rct.Code = 100;
+                    if (rctMain.Code == -100)
+                        rct = rctMain;
+                    else if (rctInfo.Code == -100)
+                        rct = rctInfo;
 
                 }
 
@@ -467,8 +471,10 @@ namespace PrideNex.Process
                         AddLog(message2);
                         AddLog(message3);
 
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeModify", mainServer, mainConn);
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeModifyInfo", mainServer, mainConn);
+                        rct = AddDataToSubServer("Wygl_BPM_ShouldChargeModify", mainServer, mainConn);
+                        if (rct.Code == -100) return rct.Summary;
+                        rct = AddDataToSubServer("Wygl_BPM_ShouldChargeModifyInfo", mainServer, mainConn);
+                        if (rct.Code == -100) return rct.Summary;
                         sql = "UPDATE Wygl_BPM_ShouldChargeModify SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + @" WHERE TaskID = " + this.taskID;
                         string message4 = string.Format("更新分区编号sql={0} TaskID={1}", sql, this.taskID);
                         AddLog(message4);
@@ -478,7 +484,8 @@ namespace PrideNex.Process
 
                     if (StepID != "" && IsFinished == "0")
                     {
-                        CheckDataToSubServer(mainServer, mainConn);
+                        rct = CheckDataToSubServer(mainServer, mainConn);
+                        if (rct.Code != 100) return rct.Summary;
                         sql = @"UPDATE Wygl_BPM_ShouldChargeModify SET IsSubmitCheck = 1 WHERE TaskID = " + this.taskID;
                         COSystemLib.DataSource.Execute(sql, null);
                     }
@@ -521,7 +528,11 @@ namespace PrideNex.Process
                 string message2 = string.Format("应收数减免申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rct.Summary);
                 AddLog(message2);
             }
-            return string.Empty;
+            if (rct.Code == 100)
+            {
+                return string.Empty;
+            }
+            return rct.Summary;
         }
 
         /// <summary>
