@@ -230,9 +230,11 @@ namespace PrideNex.Process
 
                         AddLog(log_msg2);
 
-                        AddDataToSubServer("BPM_HD_房间收费确认", mainConnString, connStr); //数据同步
+                        rc = AddDataToSubServer("BPM_HD_房间收费确认", mainConnString, connStr); //数据同步
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
 
-                        AddDataToSubServer("BPM_HD_房间收费确认子表", mainConnString, connStr); //数据同步
+                        rc = AddDataToSubServer("BPM_HD_房间收费确认子表", mainConnString, connStr); //数据同步
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
 
                         //修改IsSubmitCheck状态值提交确认
                         strSql = @"UPDATE BPM_HD_房间收费确认 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
@@ -291,7 +293,7 @@ namespace PrideNex.Process
                 string log_msg = string.Format("房间收费导入确认流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rc.Summary);
                 AddLog(log_msg);
             }
-            return string.Empty;
+            return rc.Code < 0 ? rc.Summary : string.Empty;
         }
 
         private ReturnCode CheckDataToSubServer(string mainConn, string subConn)
