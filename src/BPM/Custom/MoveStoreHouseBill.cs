@@ -44,25 +44,25 @@ namespace PrideNex.Process
         {
             ReturnCode result = new ReturnCode();
             result.Code = UpdateRecord(Convert.ToInt32(TaskID), "Reject");
-            if (result.Code == 100) return ""; else return result.Message;
+            if (result.Code == 100) return ""; else return "驳回处理失败";
         }
         public override string TaskDelete(bool fromBPM)
         {
             ReturnCode result = new ReturnCode();
             result.Code = UpdateRecord(Convert.ToInt32(TaskID), "Delete");
-            if (result.Code == 100) return ""; else return result.Message;
+            if (result.Code == 100) return ""; else return "作废处理失败";
         }
         public override string RecedeRestart(bool fromBPM)
         {
             ReturnCode result = new ReturnCode();
             result.Code = UpdateRecord(Convert.ToInt32(TaskID), "RecedeRestart");
-            if (result.Code == 100) return ""; else return result.Message;
+            if (result.Code == 100) return ""; else return "返审处理失败";
         }
         #endregion
         //业务处理 add
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
         {
-            XmlNode recordIDNode = doc.SelectSingleNode("XForm/FormData/BPM_标准_物料申购审核/RecordID");
+            XmlNode recordIDNode = doc.SelectSingleNode("XForm/FormData/BPM_调拨单审批流程/RecordID");
             if (IsFinished.Equals("0") && recordIDNode != null && !recordIDNode.InnerText.Equals("") && !TaskID.Equals("") && !TaskID.Equals("-1"))
             {
                 int id = Convert.ToInt32(recordIDNode.InnerText);
@@ -142,7 +142,7 @@ namespace PrideNex.Process
                 id = PublicFuction.CNullToInt(dt.Rows[0][0]);
                 if (TypeName == "Delete" || TypeName == "Reject") return new WyglClass.StoreHouse.StoreHouseBill().RejectMove(id.ToString()); else if (TypeName == "RecedeRestart") return new WyglClass.StoreHouse.StoreHouseBill().MoveUnCheck(id.ToString()); else return 0;
             }
-            else return 0;
+            else return 100;
 
         }
         #endregion
