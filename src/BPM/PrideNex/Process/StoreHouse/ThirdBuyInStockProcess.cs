@@ -211,10 +211,13 @@ INNER JOIN @tempTable B ON A.ID = B.FromDetailID";
                         paramList.addParameter("@NCCode", rKNC.NCCode);
                         paramList.addParameter("@Price", rKNC.Price);
                         paramList.addParameter("@ID", rKNC.DetailID);
+                        ReturnCode detailCode;
                         if (WyglConn != null)
-                            DataSource.Execute(WyglConn, SQL, paramList);
+                            detailCode = DataSource.Execute(WyglConn, SQL, paramList);
                         else
-                            DataSource.Execute(SQL, paramList);
+                            detailCode = DataSource.Execute(SQL, paramList);
+                        if (detailCode.Code <= 0)
+                            return detailCode;
                     }
 
 
