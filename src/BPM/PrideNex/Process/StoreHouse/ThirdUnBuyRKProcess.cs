@@ -64,6 +64,7 @@ namespace PrideNex.Process.StoreHouse
         {
             string strSql = "update SH_AssetInOutStockBill set CheckStatus=@CheckStatus where LanLingBPMIncident=@Incident AND BusType in (9101,9102,9103,9104,9105,9106) \n";
             //重新生成验收明细单
+            Dictionary<long, string> ncCodes = new Dictionary<long, string>();
 
             if (!string.IsNullOrEmpty(XmlData))
             {
@@ -86,6 +87,7 @@ namespace PrideNex.Process.StoreHouse
                         }
                     }
                     strSql += "update SH_AssetInOutStockBillDetail set NCCode='" + NCCode.Replace("'", "''") + "' where ID=" + detailID + "\n";
+                    ncCodes[detailID] = NCCode;
                 }
             }
 
@@ -106,6 +108,12 @@ SELECT * FROM SH_AssetInOutStockBillDetail WITH (NOLOCK) WHERE BillID=@BillID";
 
 
                 long BillID = PublicFuction.CNullToInt64(dtResult.Rows[0]["BillID"]);
+                foreach (DataRow row in dtResult.Rows)
+                {
+                    long rowID = PublicFuction.CNullToInt64(row["ID"]);
+                    if (ncCodes.ContainsKey(rowID))
+                        row["NCCode"] = ncCodes[rowID];
+                }
                 //将出入库单明细数据转成实体列表
                 List<AssetInOutStockBillDetailE> lstInOutStock = JsonConvert.DeserializeObject<List<AssetInOutStockBillDetailE>>(JsonConvert.SerializeObject(dtResult));
 
