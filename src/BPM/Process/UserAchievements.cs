@@ -91,12 +91,14 @@ namespace PrideNex.Process
             ReturnCode reCode = new ReturnCode();
             try
             {
-                Business2BPM(TaskID, StepID, "");
+                reCode = Business2BPM(TaskID, StepID, "");
+                if (reCode.Code < 0) return reCode.Summary;
             }
             catch (Exception e)
             {
                 reCode.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(e.Message);
                 reCode.Code = -999;
+                return reCode.Summary;
             }
             return "";
         }
@@ -363,7 +365,7 @@ namespace PrideNex.Process
             {
                 throw new Exception("事业部总经理和项目经理数据不存在！");
             }
-            if (RoleTypePost == "1")
+            if (RoleTypePost == "2")
             {
                 if (dts1.Rows.Count > 0)
                 {
@@ -391,7 +393,7 @@ namespace PrideNex.Process
 
                 }
             }
-            else if (RoleTypePost == "2")
+            else if (RoleTypePost == "1")
             {
                 if (dts2.Rows.Count > 0)
                 {
@@ -429,7 +431,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 业务执行Business2BPM
         /// </summary>
-        public void Business2BPM(string TaskID, string StepID, string ActionName)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string ActionName)
         {
             ParameterList paras = new ParameterList();
             if (!string.IsNullOrEmpty(TaskID))
@@ -445,7 +447,7 @@ namespace PrideNex.Process
             paras.addParameter("@UserID", SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
 
             //调用存储过程 Business2BPM
-             COSystemLib.DataSource.RunProc("HR_BPM_Achievements", paras);
+             return COSystemLib.DataSource.RunProc("HR_BPM_Achievements", paras);
         }
         #endregion
     }
