@@ -298,7 +298,14 @@ namespace PrideNex.Process
                 result.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 result.Code = -999;
             }
-            return "";
+            if (result.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return result.Summary;
+            }
         }
         #endregion
 
@@ -334,7 +341,14 @@ namespace PrideNex.Process
                 result.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 result.Code = -999;
             }
-            return "";
+            if (result.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return result.Summary;
+            }
         }
         #endregion
 
