@@ -62,6 +62,7 @@ namespace PrideNex.Process
             {
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
+                throw new NSBPMException(rc.Summary);
             }
             return "";
         }
@@ -216,7 +217,8 @@ namespace PrideNex.Process
                 sqlParams.addParameter("@Status", SqlDbType.BigInt, 0, Status);
                 sqlParams.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
 
-                DataSource.RunProc("HR_BMP_BankAccount2BPM", sqlParams);
+                rc = DataSource.RunProc("HR_BMP_BankAccount2BPM", sqlParams);
+                if (rc.Code < 0) throw new Exception(rc.Summary);
             }
             #endregion
         }
