@@ -130,12 +130,14 @@ namespace PrideNex.Process
             try
             {
                 //业务同步BPM流程;将单据信息更新到BPM中
-                Business2BPM(TaskID,StepID,"");
+                rc = Business2BPM(TaskID,StepID,"");
+                if (rc.Code < 0) return rc.Summary;
             }
             catch (Exception ex)
             {
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
+                return rc.Summary;
             }
             return "";
         }
@@ -195,7 +197,7 @@ namespace PrideNex.Process
         /// <summary>
         /// Business2BPM
         /// </summary>
-        public void Business2BPM(string TaskID, string StepID, string ActionName)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string ActionName)
         {
            
             ParameterList sqlParams = new ParameterList();
@@ -210,7 +212,7 @@ namespace PrideNex.Process
             }
             sqlParams.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, SystemUsers.UserID.ToString());
 
-            DataSource.RunProc("HR_BPM_GoOutApproval", sqlParams);
+            return DataSource.RunProc("HR_BPM_GoOutApproval", sqlParams);
         }
         #endregion
     }
