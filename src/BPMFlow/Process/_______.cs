@@ -197,7 +197,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return string.Empty;
+            if (rc.Code == 100)
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
         #endregion
 
