@@ -89,7 +89,7 @@ namespace PrideNex.Process
                 result.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 result.Code = -999; //其他错误
             }
-            return "";
+            return result.Code > 0 ? "" : result.Summary;
         }
 
         public override bool BeforeDelete(bool fromBPM)
@@ -231,7 +231,7 @@ namespace PrideNex.Process
                 result.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 result.Code = -999; //其他错误
             }
-            return "";
+            return result.Code == 100 ? "" : result.Summary;
         }
 
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, System.Xml.XmlDocument doc, string isSaved)
@@ -263,7 +263,7 @@ namespace PrideNex.Process
                 result.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 result.Code = -999; //其他错误
             }
-            return "";
+            return result.Code == 100 ? "" : result.Summary;
         }
 
     }
