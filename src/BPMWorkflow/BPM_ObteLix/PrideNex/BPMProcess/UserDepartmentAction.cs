@@ -149,7 +149,10 @@ namespace PrideNex.Process
                 Hashtable ht = new Hashtable();
                 ht.Add("@TaskID", TaskID);
                 ht.Add("@Status", 1);
-                GOBPM(ht);
+                if (!GOBPM(ht))
+                {
+                    throw new NSBPMException("业务数据处理失败！");
+                }
             }
             return string.Empty;
         }
@@ -195,7 +198,10 @@ namespace PrideNex.Process
         //业务保存数据读取更新BPM实体
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            if (XML2Business(doc, TaskID, StepID, IsFinished) == bool.FalseString)
+            {
+                throw new NSBPMException("业务数据处理失败！");
+            }
               return "";
         }
 
