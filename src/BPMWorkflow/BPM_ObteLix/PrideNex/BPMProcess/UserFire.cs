@@ -50,11 +50,17 @@ namespace PrideNex.Process
             }
 
             //业务
-            Business2BPM(TaskID.ToString(), StepID, "1006", "1");
+            rc = Business2BPM(TaskID.ToString(), StepID, "1006", "1");
+            if (rc.Code < 0)
+            {
+                RCode = rc.Code.ToString();
+                RMsg = rc.Summary;
+                return;
+            }
             RCode = "0000";
         }
         //驳回
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject res = JObject.Parse(DataJson);
@@ -78,7 +84,7 @@ namespace PrideNex.Process
 
         }
         //退回起草人
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject res = JObject.Parse(DataJson);
@@ -102,7 +108,7 @@ namespace PrideNex.Process
 
         }
         //废弃
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject res = JObject.Parse(DataJson);
@@ -125,7 +131,7 @@ namespace PrideNex.Process
             }
         }
         //删除
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject res = JObject.Parse(DataJson);
@@ -475,7 +481,7 @@ namespace PrideNex.Process
         #endregion
         #region 人事BPM流程数据系统自动传入业务
 
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             //写入日志
             string str = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
@@ -488,7 +494,10 @@ namespace PrideNex.Process
             pl.addParameter("@Status", SqlDbType.BigInt, 0, Status);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
 
-            DataSource.RunProc("HR_BMP_Business2BPM", pl);
+            DataTable dt = new DataTable();
+            rc = DataSource.RunProc("HR_BMP_Business2BPM", pl, dt);
+            PublicFunction.Data2Code(dt, ref rc);
+            return rc;
         }
         public ReturnCode GOBPM(Hashtable ht)
         {
