@@ -205,7 +205,7 @@ namespace PrideNex.Process
                     else
                     {
                         //自动重试
-                        AddDataToSubServer("Wygl_Tenement_FitmentMaster", mainConn, subConn);
+                        rcode = AddDataToSubServer("Wygl_Tenement_FitmentMaster", mainConn, subConn);
                     }
                 }
                 else
@@ -364,18 +364,21 @@ namespace PrideNex.Process
                         }
                         if (StepID == "" && taskID != -1)
                         {
-                            AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            rcode = AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            if (rcode.Code == -100) return rcode.Summary;
                         }
                         //同步到从服务器
                         if (StepID != "" && IsFinished == "0")
                         {
                             //自定义方法业务
-                            AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            rcode = AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            if (rcode.Code == -100 && null != sConn) return rcode.Summary;
                         }
                         else if (StepID != "" && IsFinished == "1")
                         {
                             //自定义方法业务
-                            AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            rcode = AddDataToSubServer("Wygl_Tenement_FitmentMaster", strMain, strConn);
+                            if (rcode.Code == -100 && null != sConn) return rcode.Summary;
                         }
 
                         //更新子服务器台账表的TaskID
@@ -504,6 +507,7 @@ namespace PrideNex.Process
                 rcode.Code = -999;
                 string strInfo = string.Format("装修申请审批流程TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rcode.Summary);
                 AddLog(strInfo);
+                return rcode.Summary;
             }
             return string.Empty;
         }
