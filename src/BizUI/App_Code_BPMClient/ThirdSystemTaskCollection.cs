@@ -329,11 +329,11 @@ namespace PrideNex.Client
             string sqlstr = " INSERT INTO ThirdSystemTasks_Log(ThirdID,CreateUserID,CreateTime) \n " +
                             " SELECT A.ID,@UserID,GetDate() FROM ThirdSystemTasks A \n " +
                             " WHERE A.ID IN (SELECT F1*(-1) FROM f_splitstr(@IDs,',')) AND ISNULL(A.Status,0)<>1 \n " +
-                            " UPDATE A SET Status=1 FROM ThirdSystemTasks A \n " +
-                            " WHERE A.ID IN (SELECT F1*(-1) FROM f_splitstr(@IDs,',')) AND ISNULL(A.Status,0)<>1 \n" +
                             " DELETE FROM System_TimeMessage \n"+
                             " WHERE ID IN(SELECT MessageID FROM ThirdSystemTasks A WITH(NOLOCK) \n" +
-                            " WHERE A.ID IN (SELECT F1*(-1) FROM f_splitstr(@IDs,',')) AND ISNULL(A.Status,0)<>1) ";
+                            " WHERE A.ID IN (SELECT F1*(-1) FROM f_splitstr(@IDs,',')) AND ISNULL(A.Status,0)<>1) \n" +
+                            " UPDATE A SET Status=1 FROM ThirdSystemTasks A \n " +
+                            " WHERE A.ID IN (SELECT F1*(-1) FROM f_splitstr(@IDs,',')) AND ISNULL(A.Status,0)<>1 ";
             rs = DataSource.Execute(sqlstr, parms);
             return rs;
         }
