@@ -263,7 +263,7 @@ namespace PrideNex.Process
                 sb.Append("<");
                 sb.Append(key);
                 sb.Append(">");
-                sb.Append(FormatValue(row[key]));
+                sb.Append(System.Security.SecurityElement.Escape(FormatValue(row[key])));
                 sb.Append("</");
                 sb.Append(key);
                 sb.Append(">");
@@ -449,7 +449,7 @@ namespace PrideNex.Process
                     string resultCode = PublicFuction.CNullToStr(jo.SelectToken("resultCode"));
                     string resultMsg = PublicFuction.CNullToStr(jo.SelectToken("resultMsg"));
                     //记录日志
-                    if (resultCode == "200")
+                    if (resultCode == "200" || StateSync == 0)
                     {
                         WriteJavaEventLog(sysCode, api, en, PublicFuction.CNullToStr(TaskID), PublicFuction.CNullToStr(StepID), SystemUsers.UserID.ToString(),
                             resultMsg, requestBody, (resultCode == "200" || StateSync == 0) ? 0 : 1);
