@@ -210,7 +210,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 rc.Code = -999;
             }
-            return string.Empty;
+            if (rc.Code == 100)
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
         public override bool BeforeDelete(bool fromBPM)
         {
