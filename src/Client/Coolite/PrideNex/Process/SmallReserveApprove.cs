@@ -373,7 +373,10 @@ namespace PrideNex.Process
                 ret.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 ret.Code = -999;
             }
-            return "";
+            if (ret.Code == 100)
+                return "";
+            else
+                return ret.Summary;
         }
 
 
@@ -416,7 +419,10 @@ namespace PrideNex.Process
                 ret.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 ret.Code = -999;
             }
-            return "";
+            if (ret.Code == 100)
+                return "";
+            else
+                return ret.Summary;
         }
 
         public override bool BeforeRecedeBack(int fromStepID, int[] toStepIDs)
