@@ -75,7 +75,11 @@ namespace PrideNex
                     OssHelper.UploadPart(OSSKey, myFile.InputStream);
 
                     //数据库更新OSS标志
-                    UpdateOSSAttachment(fileID, OSSKey, FileSize);
+                    ReturnCode updRc = UpdateOSSAttachment(fileID, OSSKey, FileSize);
+                    if (updRc == null || updRc.Code != 100)
+                    {
+                        return updRc;
+                    }
                     rtn.Code = 100;
                     rtn.Summary = "oss-保存成功！";
                 }
