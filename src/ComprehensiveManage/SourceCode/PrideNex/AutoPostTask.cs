@@ -256,8 +256,8 @@ where ((PAP.DateUnit = 'Y' and PAP.FrequencyM = @NowM)
 or (PAP.DateUnit = 'M' and PAP.FrequencyD = @NowD)
 or (PAP.DateUnit = 'W' and PAP.FrequencyW = @NowW)
 or PAP.DateUnit = 'D')
-and SUBSTRING(DatePoint,0,CHARINDEX(':',DatePoint))=@NowDatePointH
-and SUBSTRING(DatePoint,CHARINDEX(':',DatePoint)+1,LEN(DatePoint)-CHARINDEX(':',DatePoint))<=@NowDatePointM
+and CAST(SUBSTRING(DatePoint,0,CHARINDEX(':',DatePoint)) AS INT)=CAST(@NowDatePointH AS INT)
+and CAST(SUBSTRING(DatePoint,CHARINDEX(':',DatePoint)+1,LEN(DatePoint)-CHARINDEX(':',DatePoint)) AS INT)<=CAST(@NowDatePointM AS INT)
 and (PAP.LastPostDate IS NULL OR DATEDIFF(D,PAP.LastPostDate,GETDATE())<>0)
 and PAP.IsEnable = '是'";
             ParameterList pl = new ParameterList();
