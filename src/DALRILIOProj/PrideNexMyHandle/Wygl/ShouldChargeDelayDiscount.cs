@@ -304,7 +304,7 @@ namespace PrideNex.Process
 
             catch (Exception e)
             {
-                if (null != sqlTran)
+                if (null != sqlTran && null != sqlTran.Connection)
                     sqlTran.Rollback();
                 rt.Code = -100;
                 rt.Summary = new PublicFrame().GetReplacedMessage(e.Message);
@@ -385,9 +385,13 @@ namespace PrideNex.Process
                         AddLog(strLog);
                         AddLog(strLog2);
 
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainConn, subConn); //需要复制的表名
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainConn, subConn); //需要复制的表名
+                        ReturnCode rtMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainConn, subConn); //需要复制的表名
+                        ReturnCode rtInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainConn, subConn); //需要复制的表名
                         rt.Code = 100;
+                        if (rtMain.Code == -100)
+                            rt = rtMain;
+                        else if (rtInfo.Code == -100)
+                            rt = rtInfo;
                     }
                     else
                     {
@@ -408,9 +412,13 @@ namespace PrideNex.Process
 
                     AddLog(strLog);
                     AddLog(strLog2);
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainConn, subConn); //需要复制的表名
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainConn, subConn); //需要复制的表名
+                    ReturnCode rtMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainConn, subConn); //需要复制的表名
+                    ReturnCode rtInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainConn, subConn); //需要复制的表名
                     rt.Code = 100;
+                    if (rtMain.Code == -100)
+                        rt = rtMain;
+                    else if (rtInfo.Code == -100)
+                        rt = rtInfo;
                 }
             }
             catch (Exception e)
@@ -523,8 +531,10 @@ namespace PrideNex.Process
                         string strLog2 = string.Format("违约金减免流程TaskID={0} SubConn={1}", this.taskID, HideSecret(connString));
                         AddLog(strLog);
                         AddLog(strLog2);
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainServer, connString); //需要复制的表名
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainServer, connString); //需要复制的表名
+                        rt = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscount", mainServer, connString); //需要复制的表名
+                        if (rt.Code == -100) return rt.Summary;
+                        rt = AddDataToSubServer("Wygl_BPM_ShouldChargeDelayDiscountInfo", mainServer, connString); //需要复制的表名
+                        if (rt.Code == -100) return rt.Summary;
 
                         //主服务器
                         sqlUpdate = "UPDATE Wygl_BPM_ShouldChargeDelayDiscount SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + this.taskID;
@@ -536,7 +546,8 @@ namespace PrideNex.Process
                     }
                     if (StepID != "" && IsFinished == "0")
                     {
-                        CheckDataToSubServer(mainServer, connString);
+                        rt = CheckDataToSubServer(mainServer, connString);
+                        if (rt.Code != 100) return rt.Summary;
 
                         sqlUpdate = "UPDATE Wygl_BPM_ShouldChargeDelayDiscount SET IsSubmitCheck = 1 WHERE TaskID = " + this.taskID;
                         DataSource.Execute(sqlUpdate, null);
@@ -581,7 +592,10 @@ namespace PrideNex.Process
                 string strLog = string.Format("违约金减免流程TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rt.Summary);
                 AddLog(strLog);
             }
-            return string.Empty;
+            if (rt.Code == 100)
+                return "";
+            else
+                return rt.Summary;
         }
 
         /// <summary>
