@@ -334,8 +334,12 @@ namespace PrideNex.Process
                         string msg3 = string.Format("地产支付导入确认流程TaskID={0} SubConn={1}", taskID, HidePassword(bllConnStr));
                         this.AddLog(msg2);
                         this.AddLog(msg3);
-                        this.AddDataToSubServer("BPM_HD_地产支付确认", mainConnectionString, bllConnStr);
-                        this.AddDataToSubServer("BPM_HD_地产支付确认子表", mainConnectionString, bllConnStr);
+                        ReturnCode subCode = this.AddDataToSubServer("BPM_HD_地产支付确认", mainConnectionString, bllConnStr);
+                        if (subCode.Code == -100)
+                            throw new NSBPMException(subCode.Summary);
+                        subCode = this.AddDataToSubServer("BPM_HD_地产支付确认子表", mainConnectionString, bllConnStr);
+                        if (subCode.Code == -100)
+                            throw new NSBPMException(subCode.Summary);
                         sql = @"UPDATE BPM_HD_地产支付确认 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
                         string msg4 = string.Format("更新分区编号sql={0} TaskID={1}", sql, taskID);
                         this.AddLog(msg4);
@@ -426,9 +430,10 @@ namespace PrideNex.Process
                 returnCode.Code = -999;
                 string msg2 = string.Format("地产支付导入确认流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, ex.Message);
                 this.AddLog(msg2);
+                return returnCode.Summary;
             }
 
-
+            if (returnCode.Code < 0) return returnCode.Summary;
             return string.Empty;
         }
 
