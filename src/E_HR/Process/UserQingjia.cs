@@ -74,7 +74,13 @@ namespace PrideNex.Process
             else
             {
                 //业务处理
-                Business2BPM(TaskID.ToString(), StepID, "1011", "1");
+                rc = Business2BPM(TaskID.ToString(), StepID, "1011", "1");
+                if (rc.Code < 0)
+                {
+                    RCode = rc.Code.ToString();
+                    RMsg = rc.Summary;
+                    return;
+                }
                 RCode = "0000";
             }
         }
@@ -82,7 +88,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 驳回
         /// </summary>
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode retCode = new ReturnCode();
             //Json数据解析
@@ -110,7 +116,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 撤回重走
         /// </summary>
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode retCode = new ReturnCode();
             //Json数据解析
@@ -137,7 +143,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 中止
         /// </summary>
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode retCode = new ReturnCode();
             //Json数据解析
@@ -164,7 +170,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 删除
         /// </summary>
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode retCode = new ReturnCode();
             //Json数据解析
@@ -582,7 +588,7 @@ namespace PrideNex.Process
                         }
                         else
                         {
-                            DetailSQL = @" AND U.Account in ("+PublicFuction.FormatStrIN(DetailUserAccount)+") AND A.CheckDate <'" + DetailEndDateMonth + "' AND A.CheckDate>='" + DetailBeginDateMonth + "' AND A.TaskID <>" + TaskID + "";
+                            DetailSQL = @" AND U.Account in ("+PublicFuction.FormatStrIN(DetailUserAccount)+") AND A.CheckDate <='" + DetailEndDateMonth + "' AND A.CheckDate>='" + DetailBeginDateMonth + "' AND A.TaskID <>" + TaskID + "";
                         }
                         
                         if (IsCheckJiaBan != "1")
@@ -714,7 +720,11 @@ namespace PrideNex.Process
 
             if (MasterUserID != "" || MasterUserAccount != "")
             {
-                CheckMoreUserIsExists(MasterUserID, MasterUserAccount);
+                rc = CheckMoreUserIsExists(MasterUserID, MasterUserAccount);
+                if (rc.Code < 0)
+                {
+                    return rc;
+                }
 
                 if (MasterBeginDate != "")
                 {
@@ -791,7 +801,7 @@ namespace PrideNex.Process
                         }
                         else
                         {
-                            HSQL = @" AND U.Account in (SELECT F1 FROM dbo.f_splitstr(@Accounts,',')) AND A.CheckDate <'" + MasterEndDate + "' AND A.CheckDate>='" + MasterBeginDate + "' AND A.TaskID <>" + TaskID + "";
+                            HSQL = @" AND U.Account in (SELECT F1 FROM dbo.f_splitstr(@Accounts,',')) AND A.CheckDate <='" + MasterEndDate + "' AND A.CheckDate>='" + MasterBeginDate + "' AND A.TaskID <>" + TaskID + "";
                         }
 
 
@@ -997,7 +1007,7 @@ namespace PrideNex.Process
                         }
                         else
                         {
-                            HSQL = @" AND U.Account in (" + PublicFuction.FormatStrIN(DetailuserAccount) + ") AND A.CheckDate <'" + DetailEndDateMonth + "' AND A.CheckDate>='" + DetailBeginDateMonth + "' AND A.TaskID <>" + TaskID + "";
+                            HSQL = @" AND U.Account in (" + PublicFuction.FormatStrIN(DetailuserAccount) + ") AND A.CheckDate <='" + DetailEndDateMonth + "' AND A.CheckDate>='" + DetailBeginDateMonth + "' AND A.TaskID <>" + TaskID + "";
                         }
                         if (IsCheckJiaBan != "1")
                         {
@@ -1552,7 +1562,7 @@ Insert Into  @Temp_Users(Users,Accounts,SerialNum)
         /// 2、状态值
         /// 3、任务编号
         /// </summary>
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string log = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             ReturnCode rc = new SystemOperationLog().add(log, "10400510");
@@ -1564,9 +1574,11 @@ Insert Into  @Temp_Users(Users,Accounts,SerialNum)
             pl.addParameter("@Status", System.Data.SqlDbType.BigInt, 0, Status);
             pl.addParameter("@UserID",System.Data.SqlDbType.BigInt,0,SystemUsers.UserID);
 
-            DataSource.RunProc("HR_BMP_Business2BPM", pl);
+            DataTable dt = new DataTable();
+            rc = DataSource.RunProc("HR_BMP_Business2BPM", pl, dt);
+            PublicFunction.Data2Code(dt, ref rc);
             Reset(TaskID);
-            
+            return rc;
         }
         public ReturnCode Reset(string TaskID)
         {
