@@ -69,7 +69,7 @@ namespace PrideNex.Process
                     return DoPostApproval("1");
                 }
 
-                if (StepID == "" && TaskID != " -1")
+                if (StepID == "" && TaskID != "-1")
                 {
                     return DoPostApproval("3");
                 }
@@ -80,6 +80,7 @@ namespace PrideNex.Process
                 rc.Code = -999;
                 string strLog = string.Format("应收数减免申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rc.Summary);
                 AddLog(strLog);
+                return rc.Summary;
             }
 
             return string.Empty;
