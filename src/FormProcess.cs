@@ -996,7 +996,7 @@ namespace PrideNex
             if (!string.IsNullOrEmpty(step.Comments))
             {
                 comments += "<span>&nbsp;<span class='StepcommentOption' id=\"imgstep_" + step.StepID + "\" title=\"显示意见\" onclick=\"showstepcomments('imgstep_" + step.StepID + "','stepcomments_" + step.StepID + "');\">&nbsp;</span></span>";
-                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\">" + step.Comments.Replace("\r\n", "<br/>") + "</div>";
+                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\">" + System.Web.HttpUtility.HtmlEncode(step.Comments).Replace("\r\n", "<br/>") + "</div>";
             }
 
             comments += "</div>";
@@ -1084,7 +1084,7 @@ namespace PrideNex
             if (!string.IsNullOrEmpty(step.Comments))
             {
                 comments += "<span>&nbsp;<span class='StepcommentOption' id=\"imgstep_" + step.StepID + "\" title=\"显示意见\" onclick=\"showstepcomments('imgstep_" + step.StepID + "','stepcomments_" + step.StepID + "');\">&nbsp;</span></span>";
-                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\">" + step.Comments.Replace("\r\n", "<br/>") + "</div>";
+                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\">" + System.Web.HttpUtility.HtmlEncode(step.Comments).Replace("\r\n", "<br/>") + "</div>";
             }
 
             comments += "</div>";
@@ -1379,7 +1379,7 @@ namespace PrideNex
                     colorStyle = "";
                 }
                 comments += "<span style='margin-left:10px;'><span class='StepcommentOption' id=\"imgstep_" + step.StepID + "\" title=\"显示意见\" onclick=\"showstepcomments('imgstep_" + step.StepID + "','stepcomments_" + step.StepID + "');\">&nbsp;</span></span>";
-                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\" " + colorStyle + ">" + step.Comments.Replace("\r\n", "<br/>") + "</div>";
+                comments += "<div id=\"stepcomments_" + step.StepID + "\" class=\"divHide\" " + colorStyle + ">" + System.Web.HttpUtility.HtmlEncode(step.Comments).Replace("\r\n", "<br/>") + "</div>";
             }
 
             try
