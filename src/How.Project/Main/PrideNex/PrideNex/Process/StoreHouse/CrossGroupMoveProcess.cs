@@ -33,12 +33,13 @@ namespace PrideNex.Process.StoreHouse
             {
                 rc = new WyglClass.StoreHouseNew.InOutStock().UpdateCrossGroupMoveStatus(2, TaskID, billId, DBID);
             }
-            if (IsFinished == "1")
+            if (IsFinished == "1" && rc.Code >= 0)
             {
                 //工作流审批完成时，将单据状态修改为审核
                 rc = new WyglClass.StoreHouseNew.InOutStock().UpdateCrossGroupMoveStatus(1, TaskID, billId, DBID);
                 //记录出库单
-                new WyglClass.StoreHouseNew.InOutStock().RecordCrossGroupOutBill(billId, DBID);
+                if (rc.Code >= 0)
+                    new WyglClass.StoreHouseNew.InOutStock().RecordCrossGroupOutBill(billId, DBID);
             }
 
             if (rc.Code < 0)
@@ -113,7 +114,8 @@ namespace PrideNex.Process.StoreHouse
             string DBID = strId[1];
             rc = new WyglClass.StoreHouseNew.InOutStock().UpdateCrossGroupMoveStatus(1, this.TaskID.ToString(), billId, DBID);
             //记录出库单
-            new WyglClass.StoreHouseNew.InOutStock().RecordCrossGroupOutBill(billId, DBID);
+            if (rc.Code >= 0)
+                new WyglClass.StoreHouseNew.InOutStock().RecordCrossGroupOutBill(billId, DBID);
             if (rc.Code < 0)
             {
                 return rc.Summary;
