@@ -124,7 +124,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -150,7 +150,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -176,7 +176,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -202,7 +202,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Delete(string DataJson, string RCode, ref string RMsg)
+        public void Delete(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
