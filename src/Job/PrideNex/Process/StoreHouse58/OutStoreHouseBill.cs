@@ -109,7 +109,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -135,7 +135,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -161,7 +161,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
@@ -187,7 +187,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson">业务数据json字符串</param>
         /// <param name="RCode">返回状态码</param>
         /// <param name="RMsg">返回消息</param>        
-        public void Delete(string DataJson, string RCode, ref string RMsg)
+        public void Delete(string DataJson, ref string RCode, ref string RMsg)
         {
             COSystemLib.Base.ReturnCode returnCode = new COSystemLib.Base.ReturnCode();
             JObject jsonObj = JObject.Parse(DataJson);
