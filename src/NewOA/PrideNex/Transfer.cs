@@ -73,7 +73,13 @@ namespace PrideNex.Process
             }
             else
             {
-                this.Business2BPM(taskid.ToString(), stepid, "1003", "1");
+                r = this.Business2BPM(taskid.ToString(), stepid, "1003", "1");
+                if (r.Code < 0)
+                {
+                    RCode = r.Code.ToString();
+                    RMsg = r.Summary;
+                    return;
+                }
                 RCode = "0000";
             }
             return;
@@ -82,7 +88,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 任务拒绝
         /// </summary>
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode enmRt = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -108,7 +114,7 @@ namespace PrideNex.Process
 
             return;
         }
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode enmRt = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -134,7 +140,7 @@ namespace PrideNex.Process
 
             return;
         }
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode enmRt = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -160,7 +166,7 @@ namespace PrideNex.Process
 
             return;
         }
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode enmRt = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -590,7 +596,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 执行BPM
         /// </summary>
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string _log = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             SystemOperationLog systemOperationLog = new SystemOperationLog();
@@ -608,9 +614,12 @@ namespace PrideNex.Process
             parameterList.addParameter("@Status", SqlDbType.BigInt, 0, Status);
             parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
 
-            DataSource.RunProc("HR_BMP_Business2BPM", parameterList);
+            DataTable dt = new DataTable();
+            returnCode = DataSource.RunProc("HR_BMP_Business2BPM", parameterList, dt);
+            COSystemLib.Base.PublicFunction.Data2Code(dt, ref returnCode);
  
 
+            return returnCode;
         }
 
         public ReturnCode GOBPM(Hashtable ht)
