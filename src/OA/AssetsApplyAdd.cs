@@ -311,6 +311,8 @@ namespace PrideNex.Process.OA
 
                             DataTable dtCode = new DataTable();
                             DataSource.RunProc("Asset_GetAssetsID", param, dtCode);
+                            if (dtCode == null || dtCode.Rows.Count == 0 || dtCode.Rows[0][0].ToString().Split(',').Length != 3)
+                                throw new Exception("资产编号生成失败，请检查编码规则设置！");
 
                             if (dtCode != null && dtCode.Rows.Count > 0)
                             {
