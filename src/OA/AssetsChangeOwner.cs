@@ -119,6 +119,9 @@ namespace PrideNex.Process.OA
                     throw new Exception("调入部门不能为空!");
                 }
                 DepartmentID = DepartmentID.Replace("ObtelixOU://", "").Split(new char[] { '-' })[0];
+                if (string.IsNullOrEmpty(ReceiveUserID)) ReceiveUserID = "NULL";
+                if (string.IsNullOrEmpty(StayUserID)) StayUserID = "NULL";
+                if (string.IsNullOrEmpty(StayUser)) StayUser = "NULL";
 
                 sql = "Begin Transaction \n";
                 sql += "update Assets_AssetsInfo set Place=@Place, ManagerUserID=" + ReceiveUserID + " ,DepartmentID=@DepartmentID where ID=" + AssetID + " \n";
