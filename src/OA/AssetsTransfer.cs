@@ -240,7 +240,10 @@ namespace PrideNex.Process.OA
                     {
                         ret = DoTransferBusiness(TaskID.ToString(), out msg);
                     }
-                    errorMsg = this.Approved();
+                    if (!ret)
+                        errorMsg = msg;
+                    else
+                        errorMsg = this.Approved();
                 }
             }
             return errorMsg;
