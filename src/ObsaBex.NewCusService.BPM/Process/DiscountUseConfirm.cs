@@ -266,7 +266,14 @@ namespace PrideNex.Process
                 rt.Summary = (new COSystemLib.PublicFrame()).GetReplacedMessage(ex.Message);
                 rt.Code = -999;
             }
-            return string.Empty;
+            if (rt.Code == 100)
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return rt.Summary;
+            }
         }
 
         /// <summary>
