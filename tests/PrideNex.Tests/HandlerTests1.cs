@@ -94,6 +94,18 @@ namespace PrideNex.Tests
             Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=" + businessCode + "; @Status=1; @UserID=8");
         }
 
+        [Theory]
+        [InlineData("离职流程")]
+        [InlineData("请假单流程")]
+        [InlineData("薪资调整流程")]
+        public void HRCallbackApprovedReportsProcRefusal(string process)
+        {
+            Db.Add("HR_BMP_Business2BPM", new { Result = "-1|人事档案已锁定" });
+            JObject r = Bpm.Fire("Approved", process, TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\"}");
+            Assert.Equal("-1", (string)r["RCode"]);
+            Assert.Equal("人事档案已锁定", (string)r["RMsg"]);
+        }
+
         [Fact]
         public void UserQingjia_BeforePostRefusesLeaveEndingBeforeItStarts()
         {

@@ -197,6 +197,10 @@ namespace PrideNex.Process
         }
         public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
+            RunBusiness2BPM(TaskID, StepID, BusinessCode, Status);
+        }
+        private ReturnCode RunBusiness2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        {
             string ActionString = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             ReturnCode rc = new SystemOperationLog().add(ActionString, "10400510"); ;
             ParameterList pl = new ParameterList();
@@ -207,7 +211,18 @@ namespace PrideNex.Process
             pl.addParameter("@BusinessCode", SqlDbType.BigInt, 0, BusinessCode);
             pl.addParameter("@Status", SqlDbType.BigInt, 0, Status);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-            COSystemLib.DataSource.RunProc("HR_BMP_Business2BPM", pl);
+            DataTable TD = new DataTable();
+            ReturnCode RC = COSystemLib.DataSource.RunProc("HR_BMP_Business2BPM", pl, TD);
+            if (TD != null && TD.Rows.Count > 0)
+            {
+                string ReturnStr = TD.Rows[0][0].ToString();
+                if (ReturnStr.IndexOf("|") > 0)
+                {
+                    RC.Code = PublicFuction.CNullToInt(ReturnStr.Split('|')[0]);
+                    RC.Summary = ReturnStr.Split('|')[1];
+                }
+            }
+            return RC;
         }
         public ReturnCode GOBPM(Hashtable ht)
         {
@@ -260,14 +275,20 @@ namespace PrideNex.Process
                 return;
             }
 
-            Business2BPM(TaskID.ToString(), StepID, "1005", "1");
+            rc = RunBusiness2BPM(TaskID.ToString(), StepID, "1005", "1");
+            if (rc.Code < 0)
+            {
+                RCode = rc.Code.ToString();
+                RMsg = rc.Summary;
+                return;
+            }
             RCode = "0000";
         }
 
         /// <summary>
         /// 流程审批不通过
         /// </summary>
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject Data = JObject.Parse(DataJson);
@@ -288,7 +309,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 流程撤消
         /// </summary>
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject Data = JObject.Parse(DataJson);
@@ -310,7 +331,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 流程终止
         /// </summary>
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
 
             ReturnCode rc = new ReturnCode();
@@ -334,7 +355,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 核心删除
         /// </summary>
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
             JObject Data = JObject.Parse(DataJson);
