@@ -277,7 +277,7 @@ namespace PrideNex.Process
                         rtn.Code = PublicFuction.CNullToInt(msg.Split('|')[0]);
                         rtn.Summary = msg.Split('|')[1];        
                         //工行调用接口
-                        DoGhSend(this.TaskID.ToString(), 2);
+                        if (rtn.Code == 100) { DoGhSend(this.TaskID.ToString(), 2); }
                     }
                 }
             }
@@ -287,7 +287,14 @@ namespace PrideNex.Process
                 rtn.Code = -999;
             }
 
-            return "";
+            if (rtn.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rtn.Summary;
+            }
         }
 
         /// <summary>
@@ -317,7 +324,7 @@ namespace PrideNex.Process
                     {
                         rtn.Code = PublicFuction.CNullToInt(msg.Split('|')[0]);
                         rtn.Summary = msg.Split('|')[1];
-                        if (IsFinished == "1") { DoGhSend(StepID, 1); }
+                        if (IsFinished == "1" && rtn.Code == 100) { DoGhSend(StepID, 1); }
                     }
                 }
             }
@@ -327,7 +334,14 @@ namespace PrideNex.Process
                 rtn.Code = -999;
             }
 
-            return "";
+            if (rtn.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rtn.Summary;
+            }
         }
         #endregion
 
