@@ -175,6 +175,17 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void QuitHouseWhoseApprovalFailsIsNotPushedToICBC()
+        {
+            Register("退房申请审批流程", "PrideNex.Process.HouseQuitApply");
+            Db.Add("Sales_Quit_BPM_Approved", new { R = "-1|房款未结清" });
+            Db.Add("Sales_Quit", new { TaskID = 13, ContractID = 62 });
+            Db.Add("Sales_Contract", new { ID = 62, IsGhMortgage = 1 });
+            Assert.Equal("房款未结清", (string)Bpm.Fire("Approved", "退房申请审批流程", 13, 4, "")["result"]);
+            Assert.Equal("", Db.Received());
+        }
+
+        [Fact]
         public void ExchangedAndQuitHousesWithBankMortgageArePushedToICBCWhenTheirLastStepFinishes()
         {
             // 结束时按步骤找任务（declare @intTaskID; select @intTaskID = TaskID from BPMInstProcSteps ...; select ... where a.TaskID = @intTaskID）

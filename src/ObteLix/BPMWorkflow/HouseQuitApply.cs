@@ -276,7 +276,7 @@ namespace PrideNex.Process
                     {
                         rtn.Code = PublicFuction.CNullToInt(msg.Split('|')[0]);
                         rtn.Summary = msg.Split('|')[1];
-                        DoGhSend(this.TaskID.ToString(), 2);
+                        if (rtn.Code == 100) { DoGhSend(this.TaskID.ToString(), 2); }
                     }
                 }
             }
@@ -286,7 +286,14 @@ namespace PrideNex.Process
                 rtn.Code = -999;
             }
 
-            return "";
+            if (rtn.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rtn.Summary;
+            }
         }
 
         /// <summary>
@@ -316,7 +323,7 @@ namespace PrideNex.Process
                     {
                         rtn.Code = PublicFuction.CNullToInt(msg.Split('|')[0]);
                         rtn.Summary = msg.Split('|')[1];
-                        if (IsFinished == "1") { DoGhSend(StepID, 1); }
+                        if (IsFinished == "1" && rtn.Code == 100) { DoGhSend(StepID, 1); }
                     }
                 }
             }
@@ -326,7 +333,14 @@ namespace PrideNex.Process
                 rtn.Code = -999;
             }
 
-            return "";
+            if (rtn.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rtn.Summary;
+            }
         }
         #endregion
 
