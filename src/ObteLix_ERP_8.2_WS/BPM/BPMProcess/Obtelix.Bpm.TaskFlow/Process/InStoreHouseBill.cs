@@ -263,9 +263,15 @@ namespace PrideNex.Process
             string sql = string.Format(@"select ID from SH_StoreHouseBill with (nolock) where TaskID={0}", TaskID);
             System.Data.DataTable dt = new System.Data.DataTable();
             ReturnCode rc = DataSource.Query(sql, dt);
-            if (dt.Rows.Count == 1)
+            if (dt.Rows.Count > 0)
             {
-                string outid = PublicFuction.CNullToStr(dt.Rows[0][0]);
+                string outid = "";
+                foreach (System.Data.DataRow dr in dt.Rows)
+                {
+                    string id = PublicFuction.CNullToStr(dr[0]);
+                    if (!string.IsNullOrEmpty(id))
+                        outid += (outid == "" ? "" : ",") + id;
+                }
                 if (!string.IsNullOrEmpty(outid))
                 {
                     int rc2 =  new WyglClass.StoreHouse.StoreHouseBill().InBillCheck(outid, COSystemLib.Ado.SystemUsers.UserID.ToString(), COSystemLib.Ado.SystemUsers.UserID.ToString());
