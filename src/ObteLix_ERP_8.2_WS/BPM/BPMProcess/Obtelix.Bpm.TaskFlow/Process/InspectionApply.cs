@@ -265,7 +265,9 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message); rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            { return ""; }
+            return rc.Summary;
         }
         #endregion
 
@@ -305,7 +307,9 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message); rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            { return ""; }
+            return rc.Summary;
         }
         #endregion
 
