@@ -265,7 +265,13 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message); rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            { return ""; }
+            else
+            {
+
+                return rc.Summary;
+            }
         }
         #endregion
 
@@ -305,7 +311,13 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message); rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            { return ""; }
+            else
+            {
+
+                return rc.Summary;
+            }
         }
         #endregion
 
