@@ -135,7 +135,8 @@ namespace PrideNex.Process
         /// </summary>
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, System.Xml.XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            if (XML2Business(doc, TaskID, StepID, IsFinished) == bool.FalseString)
+                return "业务处理失败，请检查后重试!";
             return "";
         }
         #endregion
