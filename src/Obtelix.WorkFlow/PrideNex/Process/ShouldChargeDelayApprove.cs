@@ -131,7 +131,7 @@ namespace PrideNex.Process
                 _Return.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 _Return.Code = -999;
             }
-            return "";
+            return _Return.Code == 100 ? "" : _Return.Summary;
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace PrideNex.Process
                 _Return.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 _Return.Code = -999;
             }
-            return "";
+            return _Return.Code == 100 ? "" : _Return.Summary;
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace PrideNex.Process
         /// <param name="StepID">步骤ID</param>
         /// <param name="Method">提交的方法，如Post,WebMethod</param>
         /// <param name="IsFinished">提交是否结束业务</param>
-        /// <returns>返回空字符串</returns>
+        /// <returns>校验通过时返回空字符串，否则返回错误信息</returns>
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
         {
             DataTable v_Dt = new DataTable();
@@ -373,7 +373,7 @@ namespace PrideNex.Process
                 _Return.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 _Return.Code = -999;
             }
-            return "";
+            return _Return.Code == 100 ? "" : _Return.Summary;
 
         }
 
