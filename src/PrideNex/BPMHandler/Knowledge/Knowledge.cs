@@ -39,7 +39,8 @@ namespace PrideNex.Process
             {
                 if (StepID != "" && IsFinished == "1")
                 {
-                    Business2BPM(TaskID, StepID);
+                    rc = Business2BPM(TaskID, StepID);
+                    if (rc.Code < 0) return rc.Summary;
                 }
                 
             }
@@ -47,6 +48,7 @@ namespace PrideNex.Process
             {
                 rc.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 rc.Code = (int)PubEnumBOFramework.CodeValue.Exception;
+                return rc.Summary;
             }
 
             return "";
@@ -63,13 +65,13 @@ namespace PrideNex.Process
             return string.Empty;
         }
 
-        public void Business2BPM(string TaskID, string StepID)
+        public ReturnCode Business2BPM(string TaskID, string StepID)
         {
             ParameterList paramList = new ParameterList();
             paramList.addParameter("@TaskID", SqlDbType.VarChar, 20, TaskID);
            
             paramList.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-            DataSource.RunProc("Office_BPM_Knowledge", paramList);
+            return DataSource.RunProc("Office_BPM_Knowledge", paramList);
         }
     }
 }
