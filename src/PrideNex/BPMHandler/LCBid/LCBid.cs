@@ -52,7 +52,7 @@ namespace PrideNex.Process
                  rc.Code = (int)PubEnumBOFramework.CodeValue.Exception;
              }
 
-             return string.Empty;
+             return rc.Code.Equals((int)PubEnumBOFramework.CodeValue.SUCCESS) ? "" : rc.Summary;
          }
 
 
@@ -79,7 +79,7 @@ namespace PrideNex.Process
                 rc.Code = (int)PubEnumBOFramework.CodeValue.Exception;
             } 
             
-            return string.Empty;
+            return rc.Code.Equals((int)PubEnumBOFramework.CodeValue.SUCCESS) ? "" : rc.Summary;
         }
 
         public override string Reject(bool fromBPM)
