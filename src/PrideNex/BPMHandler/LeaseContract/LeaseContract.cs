@@ -159,7 +159,14 @@ namespace PrideNex.Process
                 rc.Code = (int)PubEnumBOFramework.CodeValue.Exception;
             }
 
-            return string.Empty;
+            if (rc.Code.Equals((int)PubEnumBOFramework.CodeValue.SUCCESS))
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
 
