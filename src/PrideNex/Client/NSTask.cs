@@ -409,7 +409,7 @@ namespace PrideNex.Client
             return QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount,
             createDateBegin, createDateEnd, finishDateBegin, finishDateEnd,
             nodeName, opAccount, opUserID, isMyHistoryOnly,
-            "",
+            exceptAccount,
             BindType, orderByType, PageIndex, PageSize, "", false);
         }
 
@@ -445,7 +445,7 @@ namespace PrideNex.Client
             return QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount,
             createDateBegin, createDateEnd, finishDateBegin, finishDateEnd,
             nodeName, opAccount, opUserID, isMyHistoryOnly,
-            exceptAccount, 1,
+            exceptAccount, BindType,
             orderByType, PageIndex, PageSize, "", false, Conn, "", "", "");
         }
 
@@ -761,7 +761,10 @@ namespace PrideNex.Client
             Parms.addParameter("@CurrHandlerUserName", SqlDbType.NVarChar, 100, CurrHandlerUserName);
 
             DataSet ds = new DataSet();
-            DataSource.RunProc("BPM_TaskQuery_WaringTask", Parms, ds);
+            if (Conn != null)
+                DataSource.RunProc(Conn, "BPM_TaskQuery_WaringTask", Parms, ds);
+            else
+                DataSource.RunProc("BPM_TaskQuery_WaringTask", Parms, ds);
             if (ds.Tables.Count == 2)
             {
                 return new NSList<NSTaskEntity>(ds.Tables[0])
