@@ -2019,7 +2019,7 @@ namespace PrideNex.Process
             SystemUsers SU = new SystemUsers();
             StringBuilder retMsg=new StringBuilder();
             string businessCodeID = string.Empty;
-            DataTable dtuser = SU.Query(" AND A.UserID=" + userid);
+            DataTable dtuser = SU.Query(" AND A.UserID='" + SqlEscape(userid) + "'");
             DataTable sysVal = (new SystemParamValue()).queryParam(" and ParamTypeID='10400510'and ParamValue='1' ");
             string jobRightName;
             jobRightName = (new SystemParamValue()).getParamValue("1040051512","4");           
@@ -3307,7 +3307,7 @@ namespace PrideNex.Process
         public bool CheckChangeType(string ChangeTypeID, string BeginDate, string EndDate, string UserID, string Account)
         {
             DataTable tbType = new DataTable();
-            string SelectSql = "Select TOP 1 * From HR_WorkCheckType A WITH(NOLOCK) Where A.ID=" + ChangeTypeID;
+            string SelectSql = "Select TOP 1 * From HR_WorkCheckType A WITH(NOLOCK) Where A.ID='" + SqlEscape(ChangeTypeID) + "'";
             COSystemLib.DataSource.Query(SelectSql, null, tbType);
             if (tbType.Rows.Count == 0)
             {
@@ -3352,7 +3352,7 @@ namespace PrideNex.Process
         public bool CheckHoliday(string WorkCheckType, string BeginDate, string EndDate)
         {
             DataTable tbType = new DataTable();
-            string SelectSql = "Select TOP 1 1 From HR_WorkCheckType A WITH(NOLOCK) Where ISNULL(A.IsHoliday,0)=1 AND A.ID=" + WorkCheckType;
+            string SelectSql = "Select TOP 1 1 From HR_WorkCheckType A WITH(NOLOCK) Where ISNULL(A.IsHoliday,0)=1 AND A.ID='" + SqlEscape(WorkCheckType) + "'";
             COSystemLib.DataSource.Query(SelectSql, null, tbType);
             if (tbType.Rows.Count == 0)
             {
@@ -3744,8 +3744,8 @@ namespace PrideNex.Process
                 {
                     UserID1 = tbBPMOrder.Rows[ii]["请假人UserID"].ToString();
                     Account1 = tbBPMOrder.Rows[ii]["请假人Account"].ToString();
-                    WorkCheckTypeID1 = tbBPMOrder.Rows[0]["请休假类别ID"].ToString();
-                    QTypeID1 = tbBPMOrder.Rows[0]["异常考勤类型ID"].ToString();
+                    WorkCheckTypeID1 = tbBPMOrder.Rows[ii]["请休假类别ID"].ToString();
+                    QTypeID1 = tbBPMOrder.Rows[ii]["异常考勤类型ID"].ToString();
                     if (UserID1 == "" && Account1 == "" && UserID == "" && Account == "")
                     {
                         throw new Exception("流水号：" + SerialNum + ",员工不存在，不能提交！");
