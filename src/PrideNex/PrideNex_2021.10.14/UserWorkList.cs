@@ -115,7 +115,8 @@ namespace PrideNex.Process
         /// </summary>
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, System.Xml.XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            string result = XML2Business(doc, TaskID, StepID, IsFinished);
+            if (result == bool.FalseString) return "流程业务数据更新失败！";
             return "";
         }
 
