@@ -155,7 +155,10 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return string.Empty;
+            if (rc.Code == 100)
+                return string.Empty;
+            else
+                return rc.Summary;
         }
 
         /// <summary>
