@@ -245,7 +245,12 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
         }
 
         /// <summary>
@@ -289,7 +294,12 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+                return rc.Summary;
         }
         #endregion
     }
