@@ -226,7 +226,7 @@ namespace PrideNex.Process.HumanResources
         {
             string sql = @"
             declare @TrainingStudentID bigint
-            select @TrainingStudentID = TrainingStudentID from BPM_见习经理实岗见习备案流程表 where TaskID=@TaskID
+            select @TrainingStudentID = TrainingStudentID from " + BPMDBSetting.DBName + @"..BPM_见习经理实岗见习备案流程表 where TaskID=@TaskID
                 update HR_Training_Student set  MemoProcessTaskState='Approved' where ID=@TrainingStudentID
             ";
             ParameterList pl = new ParameterList();
@@ -409,8 +409,10 @@ namespace PrideNex.Process.HumanResources
             DataTable dt = new DataTable();
             string Sql = string.Format(@" 
             SELECT * FROM {0} A with(nolock) 
-            Where A.GUID={1} ", TableName, GUID);
-            DataSource.Query(Sql, null, dt);
+            Where A.GUID=@GUID ", TableName);
+            ParameterList pl = new ParameterList();
+            pl.addParameter("@GUID", GUID);
+            DataSource.Query(Sql, pl, dt);
             return dt;
         }
 
