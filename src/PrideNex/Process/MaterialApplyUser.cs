@@ -63,7 +63,14 @@ namespace PrideNex.Process
 				obj.Code = -999;
 
 			}
-			return string.Empty;
+			if (obj.Code == 100)
+			{
+				return "";
+			}
+			else
+			{
+				return obj.Summary;
+			}
 		}
 
 		/// <summary>
