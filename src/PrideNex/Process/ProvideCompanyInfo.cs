@@ -82,7 +82,7 @@ namespace PrideNex.Process
                 aRet.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 aRet.Code = -999;
             }
-            return "";
+            return aRet.Code < 0 ? aRet.Summary : "";
 
 
         }
