@@ -72,7 +72,8 @@ namespace PrideNex.Process
 
                 if (StepID != "" && IsFinished == "1")//已结束任务
                 {
-                    this.Business2BPM(TaskID, StepID, "");
+                    aRet = this.Business2BPM(TaskID, StepID, "");
+                    if (aRet.Code < 0) return aRet.Summary;
 
                 }
 
@@ -81,6 +82,7 @@ namespace PrideNex.Process
             {
                 aRet.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 aRet.Code = -999;
+                return aRet.Summary;
             }
             return "";
         }
@@ -232,7 +234,7 @@ namespace PrideNex.Process
         }
 
         //流程所有从BPM操作环节函数（流程结束，流程退回,流程删除等），执行指定的HR后台存储过程
-        public void Business2BPM(string TaskID, string StepID, string ActionName)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string ActionName)
         {
             ParameterList myParam = new ParameterList();
             #region 调用传参
@@ -243,8 +245,9 @@ namespace PrideNex.Process
             }
             myParam.addParameter("@UserID", SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "-1");
             #endregion
-            DataSource.RunProc("HR_BPM_PunchRetroactiveAdjustment", myParam);
+            ReturnCode rc = DataSource.RunProc("HR_BPM_PunchRetroactiveAdjustment", myParam);
             Reset(TaskID);
+            return rc;
         }
 
         public ReturnCode Reset(string TaskID)
