@@ -174,7 +174,10 @@ namespace PrideNex.Process
                 ht.Add("@StepID", dtBPMInfo.Rows[0]["StepID"].ToString());
                 ht.Add("@ActionName", "Approved");
                 ht.Add("@Status", "1");
-                GOBPM(ht);
+                if (!GOBPM(ht))
+                {
+                    throw new NSBPMException("不能进行审批操作！");
+                }
             }
             return string.Empty;
         }
@@ -208,7 +211,8 @@ namespace PrideNex.Process
         public override string DoCustomBusiness(string TaskID, string StepID, string Method,
                 string IsFinished, XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            if (XML2Business(doc, TaskID, StepID, IsFinished) == bool.FalseString)
+                return "不能进行审批操作！";
             return "";
         }
 
