@@ -63,7 +63,11 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            return rc.Summary;
         }
 
         public override string TaskDelete(bool fromBPM)
