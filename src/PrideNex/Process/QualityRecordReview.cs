@@ -69,7 +69,14 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         public override string TaskDelete(bool fromBPM)
