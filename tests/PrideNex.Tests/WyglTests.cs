@@ -138,7 +138,7 @@ namespace PrideNex.Tests
         {
             Line(Create("RCMaterialBuyBillChange"), "UPDATE SH_MaterialBuyBillChange SET ProcInstID=@ProcInstID,ProcInstUrl=@ProcInstUrl,TaskCheckStatus=2");
             string approve = Line(Approve("RCMaterialBuyBillChange"), "SET TaskCheckStatus=@TaskCheckStatus,CheckDate=@CheckDate,keylock=keylock+1");
-            Assert.Contains("UPDATE SH_MaterialBuyBill SET BuyPrice =b.BuyMount", approve);
+            Assert.Contains("UPDATE SH_MaterialBuyBill SET BuyPrice =b.BuyTotalMoney,BuyCount=b.BuyMount", approve);
             Assert.Contains("@TaskCheckStatus=1", approve);
             Assert.Contains("@TaskCheckStatus=0", Line(Reject("RCMaterialBuyBillChange"), "SET TaskCheckStatus=@TaskCheckStatus,CheckDate=@CheckDate,keylock=keylock+1"));
             Assert.Contains("@TaskCheckStatus=3", Line(SendBack("RCMaterialBuyBillChange"), "SET TaskCheckStatus=@TaskCheckStatus,keylock=keylock+1 WHERE"));

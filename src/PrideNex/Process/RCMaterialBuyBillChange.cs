@@ -235,7 +235,7 @@ namespace PrideNex.Process
                             ) changedetail ON smbb.ID = changedetail.MaterialBuyBillDetailID
                             LEFT JOIN SH_MaterialBuyBillChange b WITH(NOLOCK) ON changedetail.MaterialBuyBillChangeID = b.ID 
                             WHERE b.BillNo=@BOID AND changedetail.DetailType=1";
-                    sql += @" UPDATE SH_MaterialBuyBill SET BuyPrice =b.BuyMount,BuyCount=b.BuyTotalMoney
+                    sql += @" UPDATE SH_MaterialBuyBill SET BuyPrice =b.BuyTotalMoney,BuyCount=b.BuyMount
                     FROM SH_MaterialBuyBill a WITH(NOLOCK)
                     LEFT JOIN  (SELECT MaterialBuyBillID,SUM(BuyMount) AS BuyMount,SUM(BuyTotalMoney) AS BuyTotalMoney FROM SH_MaterialBuyBillDetail WITH(NOLOCK) GROUP BY  MaterialBuyBillID) b ON a.ID=b.MaterialBuyBillID
                     LEFT JOIN SH_MaterialBuyBillChange c WITH(NOLOCK) ON c.MaterialBuyBillID = a.ID
