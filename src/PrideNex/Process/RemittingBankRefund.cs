@@ -19,9 +19,9 @@ namespace PrideNex.Process
         private static String ConnectionString = PublicFuction.Decrypt(ConfigurationSettings.AppSettings["ConnectionString"].ToString());
         private static String bpmConnectionString = PublicFuction.Decrypt(ConfigurationSettings.AppSettings["ConnectionString_BPM"].ToString());
         //业务库连接
-        private static SqlConnection conn = new SqlConnection(ConnectionString);
+        private SqlConnection conn = new SqlConnection(ConnectionString);
         //审批库连接
-        private static SqlConnection bconn = new SqlConnection(bpmConnectionString);
+        private SqlConnection bconn = new SqlConnection(bpmConnectionString);
         
         public RemittingBankRefund()
         {
@@ -69,7 +69,8 @@ namespace PrideNex.Process
                         sql = @" update a set a.TaskID=0 from  Wygl_Charge_KftRemittingBankDetail a with(nolock)   inner join Wygl_Charge_KftRemittingBank b  with(nolock) on a.KftID=b.ID  where b.BatNo=@BatNo and a.Lstno=" + sn + "";
                         ParameterList pList = new ParameterList();
                         pList.addParameter("@BatNo", SqlDbType.VarChar, 100, batNo);
-                        DataSource.Execute(cn, sql, pList);
+                        returnCode = DataSource.Execute(cn, sql, pList);
+                        if (returnCode.Code != 100) throw new Exception(returnCode.Summary);
                     }
                 }
             }
@@ -79,6 +80,7 @@ namespace PrideNex.Process
                 returnCode.Code = -999;
                 msg = String.Format("通联退款审批流程TaskID={0} 拒绝异常[{1}]", TaskID, returnCode.Summary);
                 AddLog(msg);
+                return msg;
             }
 
             return String.Empty;
@@ -116,7 +118,8 @@ namespace PrideNex.Process
                             sql = @" update a set a.TaskID="+ taskID + " from  Wygl_Charge_KftRemittingBankDetail a with(nolock)   inner join Wygl_Charge_KftRemittingBank b  with(nolock) on a.KftID=b.ID  where b.BatNo=@BatNo and a.Lstno=" + sn + "";
                             ParameterList pList = new ParameterList();
                             pList.addParameter("@BatNo", SqlDbType.VarChar, 100, batNo);
-                            DataSource.Execute(cn, sql, pList);
+                            returnCode = DataSource.Execute(cn, sql, pList);
+                            if (returnCode.Code != 100) throw new Exception(returnCode.Summary);
                         }
                     }
                 }
@@ -127,6 +130,7 @@ namespace PrideNex.Process
                 returnCode.Code = -999;
                 msg = String.Format("通联退款审批流程TaskID={0} DoCustomBusiness异常[{1}]", TaskID, returnCode.Summary);
                 AddLog(msg);
+                return msg;
             }
 
             return String.Empty;
@@ -163,7 +167,8 @@ namespace PrideNex.Process
                         sql = @" update a set a.TaskID=0 from  Wygl_Charge_KftRemittingBankDetail a with(nolock)   inner join Wygl_Charge_KftRemittingBank b  with(nolock) on a.KftID=b.ID  where b.BatNo=@BatNo and a.Lstno=" + sn + "";
                         ParameterList pList = new ParameterList();
                         pList.addParameter("@BatNo", SqlDbType.VarChar, 100, batNo);
-                        DataSource.Execute(cn, sql, pList);
+                        returnCode = DataSource.Execute(cn, sql, pList);
+                        if (returnCode.Code != 100) throw new Exception(returnCode.Summary);
                     }
                 }
             }
@@ -173,6 +178,7 @@ namespace PrideNex.Process
                 returnCode.Code = -999;
                 msg = String.Format("通联退款审批流程TaskID={0} 删除异常[{1}]", TaskID, returnCode.Summary);
                 AddLog(msg);
+                return msg;
             }
 
             return String.Empty;
