@@ -218,8 +218,11 @@ namespace PrideNex.Process
                         AddLog(msg2);
            
                         //数据交换：退租单
-                        AddDataToSubServer("BPM_上房_出租管理", mainConnString, bllConnStr);
-                        AddDataToSubServer("BPM_上房_出租管理子表", mainConnString, bllConnStr);
+                        if (AddDataToSubServer("BPM_上房_出租管理", mainConnString, bllConnStr).Code == -100
+                            || AddDataToSubServer("BPM_上房_出租管理子表", mainConnString, bllConnStr).Code == -100)
+                        {
+                            throw new Exception("数据交换失败");
+                        }
                         sql2 = "UPDATE BPM_上房_出租管理 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
                         msg = string.Format("更新分区编号sql={0} TaskID={1}", sql2, taskID);
                         AddLog(msg);
@@ -267,7 +270,7 @@ namespace PrideNex.Process
                 msg = string.Format("退租流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, e3.Summary);
                 AddLog(msg);//日志
             }
-            return String.Empty;
+            return e3.Code < 0 ? e3.Summary : String.Empty;
         }
 
         /// <summary>
@@ -380,7 +383,7 @@ namespace PrideNex.Process
             }
             catch (Exception ex)
             {
-                if (null != sqlTransaction)
+                if (null != sqlTransaction && null != sqlTransaction.Connection)
                 {
                     sqlTransaction.Rollback();
                 }
@@ -419,7 +422,7 @@ namespace PrideNex.Process
         public DBAccess GetDBAccess(string mainConnString)
         {
             string sql = string.Concat(@"select * from System_ParamValue where ParamTypeID = 90100585 and ParamValueID = (
-	                            SELECT TOP 1 DBID FROM dbo.Wygl_BPM_ShouldChargeDiscount WHERE TaskID = ", this.taskID,
+	                            SELECT TOP 1 DBID FROM dbo.BPM_上房_出租管理 WHERE TaskID = ", this.taskID,
                                 @"
                             )");
             DataTable dtDBAccess = new DataTable();
