@@ -187,8 +187,13 @@ namespace PrideNex.Process
                         if (!string.IsNullOrEmpty(innertext))
                         {
                             //审核出库单
-                            int result = new StoreHouseBill().OutBillCheck(innertext, 
-                                COSystemLib.Ado.SystemUsers.UserID.ToString(), COSystemLib.Ado.SystemUsers.UserID.ToString());
+                            int result = 0;
+                            foreach (string billID in innertext.Split(','))
+                            {
+                                result = new StoreHouseBill().OutBillCheck(billID, 
+                                    COSystemLib.Ado.SystemUsers.UserID.ToString(), COSystemLib.Ado.SystemUsers.UserID.ToString());
+                                if (result <= 0) break;
+                            }
                             if (result > 0)
                             {
                                 msg = "";
@@ -230,9 +235,11 @@ namespace PrideNex.Process
             string sql = string.Format("select ID from SH_StoreHouseBill with (nolock) where TaskID={0}", base.TaskID);
             System.Data.DataTable dt = new System.Data.DataTable();
             ReturnCode rc = DataSource.Query(sql, null, dt);
-            if (dt.Rows.Count == 1)
+            if (dt.Rows.Count > 0)
             {
-                string billID = PublicFuction.CNullToStr(dt.Rows[0][0]);
+                foreach (System.Data.DataRow row in dt.Rows)
+                {
+                string billID = PublicFuction.CNullToStr(row[0]);
                 if (!string.IsNullOrEmpty(billID))
                 {
                     int result = new StoreHouseBill().OutBillCheck(billID,
@@ -241,6 +248,7 @@ namespace PrideNex.Process
                     {
                         throw new Exception("审核出库单出错,错误代码:" + result);
                     }
+                }
                 }
             }
             else
