@@ -191,7 +191,7 @@ namespace PrideNex.Process
                 e3.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 e3.Code = -999;
             }
-            return String.Empty;
+            return e3.Code == 100 ? String.Empty : e3.Summary;
         }
 
         public override bool BeforeDelete(bool fromBPM)
