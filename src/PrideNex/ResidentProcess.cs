@@ -173,8 +173,10 @@ namespace PrideNex.Process
                         this.AddLog(smsg);
                         this.AddLog(strmsg);
                         //将数据向分服务器同步
-                        this.AddDataToSubServer("BPM_上房_出租管理", mainConn, bllConnectionString);
-                        this.AddDataToSubServer("BPM_上房_出租管理子表", mainConn, bllConnectionString);
+                        ret = this.AddDataToSubServer("BPM_上房_出租管理", mainConn, bllConnectionString);
+                        if (ret.Code == -100) throw new NSBPMException(ret.Summary);
+                        ret = this.AddDataToSubServer("BPM_上房_出租管理子表", mainConn, bllConnectionString);
+                        if (ret.Code == -100) throw new NSBPMException(ret.Summary);
                         //告诉分库我已经提交审核了，你们可以删除表内容了 dbid请不要依赖taskid获取，因为不是一人办理，而是由多人连续办理
                         sql = "UPDATE BPM_上房_出租管理 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
                         //更新分库编号
@@ -219,7 +221,7 @@ namespace PrideNex.Process
                 string msg = string.Format("入住流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, ret.Summary);
                 this.AddLog(msg);
             }
-            return string.Empty;
+            return ret.Code < 0 ? ret.Summary : string.Empty;
         }
 
         private ReturnCode CheckDataToSubServer(string mainConn, string subConn)
@@ -344,7 +346,7 @@ namespace PrideNex.Process
         public DBAccess GetDBAccess(string mainConnString)
         {
             string sql = @"select * from System_ParamValue where ParamTypeID = 90100585 and ParamValueID = (
-	                            SELECT TOP 1 DBID FROM dbo.Wygl_BPM_ShouldChargeDiscount WHERE TaskID = " + taskID + @"
+	                            SELECT TOP 1 DBID FROM dbo.BPM_上房_出租管理 WHERE TaskID = " + taskID + @"
                             )";
             DataTable dt = new DataTable();
             DBAccess dbAccess = new DBAccess();
