@@ -78,7 +78,8 @@ namespace PrideNex.Process
 
                     pmsub.addParameter("@DraftUserID", System.Data.SqlDbType.BigInt, 64, lngDretUserIDsub);
                     string sql = "DELETE CRM_OperatorHouse WHERE OperatorCode = @DraftUserID";
-                    DataSource.Execute(connOld, sql, pmsub);
+                    rc = DataSource.Execute(connOld, sql, pmsub);
+                    if (rc.Code < 0) throw new Exception(rc.Summary);
                 }
                 Hashtable hashSubConn = QuerySubHouseConnStr(PublicFuction.CNullToStr(TaskID));
                 DataTable dtSub = new DataTable();
@@ -90,12 +91,13 @@ namespace PrideNex.Process
                     long lngDretUserIDsub = this.GetDraftUserID(PublicFuction.CNullToStr(TaskID));
                     pmsub.addParameter("@DraftUserID", System.Data.SqlDbType.BigInt, 64, lngDretUserIDsub);
                     pmsub.addParameter("@NewHouseIds", System.Data.SqlDbType.VarChar, 4096, hashSubConn[key].ToString());
-                    DataSource.RunProc(connNew, "Proc_EmployeeSelfService_SubDB", pmsub, dtSub);
+                    rc = DataSource.RunProc(connNew, "Proc_EmployeeSelfService_SubDB", pmsub, dtSub);
+                    if (rc.Code < 0) throw new Exception(rc.Summary);
                 }
             }
             catch (Exception ex)
             {
-
+                throw new NSBPMException(ex.Message);
             }
             #endregion
         }
