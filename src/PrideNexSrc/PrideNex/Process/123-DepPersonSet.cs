@@ -60,6 +60,7 @@ namespace PrideNex.Process
             {
                 re.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 re.Code = -999;
+                throw;
             }
             return "";
         }
