@@ -120,7 +120,7 @@ namespace PrideNex.Process
                 this.AddLog(strLog);
             }
 
-            return string.Empty;
+            return re.Code == 100 ? string.Empty : re.Summary;
         }
 
         public override string StepBtachApproved(bool isTaskFinish, int stepid)
@@ -164,7 +164,7 @@ namespace PrideNex.Process
                 this.AddLog(strLog);
             }
 
-            return string.Empty;
+            return re.Code == 100 ? string.Empty : re.Summary;
         }
 
         public override string Reject(bool fromBPM)
