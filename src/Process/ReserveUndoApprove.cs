@@ -356,7 +356,14 @@ namespace PrideNex.Process
                 innerRet.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 innerRet.Code = -999;
             }
-            return "";
+            if (innerRet.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return innerRet.Summary;
+            }
 
         }
         #endregion
@@ -402,7 +409,7 @@ namespace PrideNex.Process
                 innerRet.Code = -999;
             }
 
-            return "";
+            return innerRet.Code == 100 ? "" : innerRet.Summary;
 
         }
         #endregion
