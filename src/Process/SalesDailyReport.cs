@@ -264,7 +264,8 @@ namespace PrideNex.Process
                 code.Code = -999;
             }
 
-            return "";
+            if (code.Code == 100) return "";
+            else return code.Summary;
         }
 
         /// <summary>
@@ -308,7 +309,8 @@ namespace PrideNex.Process
                 code.Code = -999;
             }
 
-            return "";
+            if (code.Code == 100) return "";
+            else return code.Summary;
         }
 
        #endregion
