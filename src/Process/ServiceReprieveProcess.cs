@@ -133,7 +133,8 @@ namespace PrideNex.Process
                 code.Summary = new PublicFrame().GetReplacedMessage(exc.Message);
                 code.Code = -999;
             }
-            return string.Empty;
+            if (code.Code == 100) return "";
+            else return code.Summary;
         }
         /// <summary>
         /// 删除校验
