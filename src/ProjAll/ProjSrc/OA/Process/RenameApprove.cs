@@ -302,7 +302,10 @@ namespace PrideNex.Process
                     {
                         rc.Code = PublicFuction.CNullToInt(strdata.Split('|')[0]);
                         rc.Summary = strdata.Split('|')[1];
-                        DoGhSend(TaskID.ToString(), 2);
+                        if (rc.Code == 100)
+                        {
+                            DoGhSend(TaskID.ToString(), 2);
+                        }
                     }
                 }
 
@@ -313,7 +316,14 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
 
         }
 
@@ -341,7 +351,7 @@ namespace PrideNex.Process
                         rc.Code = PublicFuction.CNullToInt(strdata.Split('|')[0]);
                         rc.Summary = strdata.Split('|')[1];
 
-                        if (IsFinished == "1")
+                        if (IsFinished == "1" && rc.Code == 100)
                         {
                             DoGhSend(StepID, 1);
                         }
@@ -356,7 +366,14 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
 
         }
 
