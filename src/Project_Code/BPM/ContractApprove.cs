@@ -368,7 +368,10 @@ namespace PrideNex.Process
                         returnCode_ContractApprove.Code = PublicFuction.CNullToInt(strTmp.Split('|')[0]);
                         returnCode_ContractApprove.Summary = strTmp.Split('|')[1];
 
-                        DoGhSend(TaskID.ToString(),2);
+                        if (returnCode_ContractApprove.Code == 100)
+                        {
+                            DoGhSend(TaskID.ToString(),2);
+                        }
                     }
                 }
             }
@@ -378,7 +381,14 @@ namespace PrideNex.Process
                 returnCode_ContractApprove.Code = -999;
             }
 
-            return "";
+            if (returnCode_ContractApprove.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return returnCode_ContractApprove.Summary;
+            }
         }
 
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
@@ -405,7 +415,7 @@ namespace PrideNex.Process
                         returnCode_ContractApprove.Code = PublicFuction.CNullToInt(strTmp.Split('|')[0]);
                         returnCode_ContractApprove.Summary = strTmp.Split('|')[1];
 
-                        if (IsFinished == "1")
+                        if (IsFinished == "1" && returnCode_ContractApprove.Code == 100)
                         {
                             DoGhSend(StepID,1);
                         }
@@ -418,7 +428,14 @@ namespace PrideNex.Process
                 returnCode_ContractApprove.Code = -999;
             }
 
-            return "";
+            if (returnCode_ContractApprove.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return returnCode_ContractApprove.Summary;
+            }
 
         }
 
