@@ -56,7 +56,7 @@ namespace PrideNex.Process
                 returnCode.Code = -999;
             }
 
-            return "";
+            return returnCode.Code == 100 ? "" : returnCode.Summary;
         }
 
         /// <summary>
@@ -130,6 +130,7 @@ namespace PrideNex.Process
                 {
                     string strSql = @"update BPM_Decision_DataFillIn set ItemStatus=9 where TaskID = " + Convert.ToInt32(TaskID) + "";                    
                     returnCode = DataSource.Execute(strSql, null);
+                    message = returnCode.Code == 100 ? "" : returnCode.Summary;
                 }
             }
             return message;
