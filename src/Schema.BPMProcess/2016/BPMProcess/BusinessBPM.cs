@@ -203,7 +203,14 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return String.Empty;
+            if (rc.Code == 100)
+            {
+                return String.Empty;
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         /// <summary>
