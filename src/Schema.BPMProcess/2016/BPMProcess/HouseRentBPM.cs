@@ -207,8 +207,10 @@ namespace PrideNex.Process
                         string msg2 = string.Format("出租调整流程TaskID={0} SubConn={1}", taskID, GetServerName(connString));
                         AddLog(msg1);
                         AddLog(msg2);
-                        AddDataToSubServer("BPM_上房_出租管理", mainConn, connString);
-                        AddDataToSubServer("BPM_上房_出租管理子表", mainConn, connString);
+                        rc = AddDataToSubServer("BPM_上房_出租管理", mainConn, connString);
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
+                        rc = AddDataToSubServer("BPM_上房_出租管理子表", mainConn, connString);
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
                         strUpdate = "UPDATE BPM_上房_出租管理 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
                         string msg4 = string.Format("更新分区编号sql={0} TaskID={1}", strUpdate, taskID);
                         AddLog(msg4);
@@ -253,7 +255,7 @@ namespace PrideNex.Process
                 AddLog(printStrings);
 
             }
-            return string.Empty;
+            return rc.Code < 0 ? rc.Summary : string.Empty;
         }
 
         /// <summary>
@@ -351,7 +353,7 @@ namespace PrideNex.Process
             }
             catch (Exception e)
             {
-                if (null != tran)
+                if (null != tran && tran.Connection != null)
                 {
                     tran.Rollback();
                 }
@@ -400,7 +402,7 @@ namespace PrideNex.Process
         public DBAccess GetDBAccess(string mainConnString)
         {
             string sql = @"select * from System_ParamValue where ParamTypeID = 90100585 and ParamValueID = (
-	                            SELECT TOP 1 DBID FROM dbo.Wygl_BPM_ShouldChargeDiscount WHERE TaskID = " + taskID + @"
+	                            SELECT TOP 1 DBID FROM dbo.BPM_上房_出租管理 WHERE TaskID = " + taskID + @"
                             )";
             DataTable dt = new DataTable();
             DBAccess access = new DBAccess();
