@@ -179,8 +179,15 @@ namespace PrideNex.Process
             COSystemLib.DataSource.Execute(target, sql1, null);
 
             //插入数据到小区服务器
-            AddDataToSubServer("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请", mainConnString, connString, taskID);
-            AddDataToSubServer("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请子表", mainConnString, connString, taskID);
+            ReturnCode rtnMain = AddDataToSubServer("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请", mainConnString, connString, taskID);
+            ReturnCode rtnSub = AddDataToSubServer("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请子表", mainConnString, connString, taskID);
+            ReturnCode rtnFailed = rtnMain.Code == -100 ? rtnMain : (rtnSub.Code == -100 ? rtnSub : null);
+            if (rtnFailed != null && target != null)
+            {
+                RCode = rtnFailed.Code.ToString();
+                RMsg = "调用HumanStepEnded处理失败：" + rtnFailed.Summary;
+                return;
+            }
 
             string sql = string.Empty;
             sql = @"UPDATE BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请 SET IsSubmitCheck = 1 WHERE TaskID = " + taskID;
