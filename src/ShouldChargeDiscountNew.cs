@@ -193,8 +193,20 @@ namespace PrideNex.Process
             COSystemLib.DataSource.Execute(target, sql1, null);
 
             //插入数据到小区服务器
-            AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConnString, connString, taskID);
-            AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConnString, connString, taskID);
+            ReturnCode rtnMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConnString, connString, taskID);
+            if (target != null && rtnMain.Code == -100)
+            {
+                RCode = rtnMain.Code.ToString();
+                RMsg = rtnMain.Summary;
+                return;
+            }
+            ReturnCode rtnInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConnString, connString, taskID);
+            if (target != null && rtnInfo.Code == -100)
+            {
+                RCode = rtnInfo.Code.ToString();
+                RMsg = rtnInfo.Summary;
+                return;
+            }
 
 
             //在小区服务器上执行自定义业务存储过程
@@ -208,6 +220,12 @@ namespace PrideNex.Process
             parameterList.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
             string proceName = "Wygl_ShouldChargeDiscount_BPM_CustomBusiness";
             ReturnCode rtn1 = DataSource.RunProc(target, proceName, parameterList, tmpDatatable);
+            if (target != null && rtn1.Code < 0)
+            {
+                RCode = rtn1.Code.ToString();
+                RMsg = rtn1.Summary;
+                return;
+            }
 
             RCode = "0000";
             RMsg = "调用HumanStepEnded处理成功！";
