@@ -178,7 +178,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return string.Empty;
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         public override bool BeforeDelete(bool fromBPM)
