@@ -67,12 +67,18 @@ namespace PrideNex.Process
 
 
             //人事流程业务处理
-            this.Business2BPM(taskid.ToString(), stepid, "1002", "1");
+            rc = this.Business2BPM(taskid.ToString(), stepid, "1002", "1");
+            if (rc.Code < 0)
+            {
+                RCode = rc.Code.ToString();
+                RMsg = rc.Summary;
+                return;
+            }
 
             RCode = "0000";
         }
            
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -97,7 +103,7 @@ namespace PrideNex.Process
             RCode = "0000";
         }
            
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -122,7 +128,7 @@ namespace PrideNex.Process
             RCode = "0000";
         }
            
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -147,7 +153,7 @@ namespace PrideNex.Process
             RCode = "0000";
         }
            
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -520,7 +526,7 @@ namespace PrideNex.Process
         /// <param name="StepID"></param>
         /// <param name="BusinessCode"></param>
         /// <param name="Status"></param>
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string logInfo = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             ReturnCode rc = new SystemOperationLog().@add(logInfo, "10400510");
@@ -537,7 +543,10 @@ namespace PrideNex.Process
             pl.addParameter("@Status", SqlDbType.BigInt, 0, Status);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, UsersDL.UserID);
 
-            DataSource.RunProc("HR_BMP_Business2BPM", pl);
+            DataTable dt = new DataTable();
+            rc = DataSource.RunProc("HR_BMP_Business2BPM", pl, dt);
+            PublicFunction.Data2Code(dt, ref rc);
+            return rc;
         }
 
         /// <summary>
