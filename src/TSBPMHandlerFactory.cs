@@ -188,9 +188,9 @@ namespace PrideNex
                 {
                     RSP_STATUS_CODE = "E0M1";
                     RSP_STATUS_MSG = ex.Message;
-                    error = "处理失败";
-                    RESULT = "1";
                 }
+                error = "处理失败";
+                RESULT = "1";
             }
             finally
             {
@@ -198,16 +198,16 @@ namespace PrideNex
                 resSb.Append("  \"E_RESPONSE\": {");
                 resSb.Append("    \"RSP_BASEINFO\": {");
                 resSb.Append("      \"RSP_TRACE_ID\": \"" + System.Guid.NewGuid().ToString("N") + "\",");
-                resSb.Append("      \"RSP_REQ_TRACEID\": \"" + REQ_TRACE_ID + "\",");
+                resSb.Append("      \"RSP_REQ_TRACEID\": \"" + JsonEsc(REQ_TRACE_ID) + "\",");
                 resSb.Append("      \"RSP_SEND_TIME\": " + long.Parse(DateTime.Now.ToString("yyyyMMddHHmmss")) + ",");
                 resSb.Append("      \"RSP_SRC_SYS\": \"" + SRCSYS + "\",");
                 resSb.Append("      \"RSP_TAR_SYS\": \"" + TARSYS + "\",");
                 resSb.Append("      \"RSP_SERVER_NAME\": \"" + ServerName + "\",");
-                resSb.Append("      \"RSP_BSN_ID\": \"" + RSP_BSN_ID + "\",");
+                resSb.Append("      \"RSP_BSN_ID\": \"" + JsonEsc(RSP_BSN_ID) + "\",");
                 resSb.Append("      \"RSP_RETRY_TIMES\": 1,");
                 resSb.Append("      \"RSP_STATUS_CODE\": \"" + RSP_STATUS_CODE + "\",");
-                resSb.Append("      \"RSP_STATUS_MSG\": \"" + RSP_STATUS_MSG + "\",");
-                resSb.Append("      \"BIZTRANSACTIONID\": \"" + BIZTRANSACTIONID + "\",");
+                resSb.Append("      \"RSP_STATUS_MSG\": \"" + JsonEsc(RSP_STATUS_MSG) + "\",");
+                resSb.Append("      \"BIZTRANSACTIONID\": \"" + JsonEsc(BIZTRANSACTIONID) + "\",");
                 resSb.Append("      \"RESULT\": " + RESULT);
                 resSb.Append("    },");
                 resSb.Append("    \"MESSAGE\": {");
@@ -238,6 +238,12 @@ namespace PrideNex
             DataTable dataTable = new DataTable();
             DataSource.Query(str_sql, list, dataTable);
             return dataTable;
+        }
+
+        private static string JsonEsc(string s)
+        {
+            string q = JsonConvert.ToString(s ?? string.Empty);
+            return q.Substring(1, q.Length - 2);
         }
 
         public string ProcUrlConvert(string Url, string ProcInstID)
