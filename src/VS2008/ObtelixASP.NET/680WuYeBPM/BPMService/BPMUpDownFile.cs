@@ -484,7 +484,13 @@ namespace PrideNex
                     }
                 }
 
-                buffers.Add(Name, buffer);
+                string entryName = Name;
+                int dup = 1;
+                while (buffers.ContainsKey(entryName))
+                {
+                    entryName = System.IO.Path.GetFileNameWithoutExtension(Name) + "(" + dup++ + ")" + System.IO.Path.GetExtension(Name);
+                }
+                buffers.Add(entryName, buffer);
             }
                 
             //压缩传回来的流
