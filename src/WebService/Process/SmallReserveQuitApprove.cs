@@ -309,7 +309,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         /// <summary>
@@ -350,7 +357,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
 
