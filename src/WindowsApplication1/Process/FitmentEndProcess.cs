@@ -137,7 +137,7 @@ namespace PrideNex.Process
                 string strInfo = string.Format("装修结束流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rcode.Summary);
                 AddLog(strInfo);
             }
-            return string.Empty;
+            return rcode.Code < 0 ? rcode.Summary : string.Empty;
         }
 
         /// <summary>
