@@ -197,8 +197,10 @@ namespace PrideNex.Process
                         string msg2 = string.Format("房产转让调整流程TaskID={0} SubConn={1}", taskID, HideConnPassword(subConnStr));
                         AddLog(msg);
                         AddLog(msg2);
-                        AddDataToSubServer("BPM_上房_出租管理", mainConnString, subConnStr);
-                        AddDataToSubServer("BPM_上房_出租管理子表", mainConnString, subConnStr);
+                        ReturnCode syncCode = AddDataToSubServer("BPM_上房_出租管理", mainConnString, subConnStr);
+                        if (syncCode.Code < 0) throw new Exception(syncCode.Summary);
+                        syncCode = AddDataToSubServer("BPM_上房_出租管理子表", mainConnString, subConnStr);
+                        if (syncCode.Code < 0) throw new Exception(syncCode.Summary);
 
                         //保存分区ID
                         updateSql = "UPDATE BPM_上房_出租管理 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
@@ -243,7 +245,7 @@ namespace PrideNex.Process
                 msg = string.Format("房产转让流程申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, pReturnCode.Summary);
                 AddLog(msg);
             }
-            return string.Empty;
+            return pReturnCode.Code < 0 ? pReturnCode.Summary : string.Empty;
         }
 
         private ReturnCode CheckDataToSubServer(string mainConn,string subConn)
@@ -260,8 +262,10 @@ namespace PrideNex.Process
                 string msg2 = string.Format("房产转让调整流程TaskID={0} SubConn={1}", taskID, HideConnPassword(subConn));
                 AddLog(msg);
                 AddLog(msg2);
-                AddDataToSubServer("BPM_上房_出租管理", mainConn, subConn);
-                AddDataToSubServer("BPM_上房_出租管理子表", mainConn, subConn);
+                ReturnCode syncCode = AddDataToSubServer("BPM_上房_出租管理", mainConn, subConn);
+                if (syncCode.Code < 0) throw new Exception(syncCode.Summary);
+                syncCode = AddDataToSubServer("BPM_上房_出租管理子表", mainConn, subConn);
+                if (syncCode.Code < 0) throw new Exception(syncCode.Summary);
                 retCode.Code = 100;
             }
             catch (Exception ex)
@@ -372,7 +376,7 @@ namespace PrideNex.Process
         public DBAccess GetDBAccess(string mainConnString)
         {
             string sql = @"select * from System_ParamValue where ParamTypeID = 90100585 and ParamValueID = (
-	                            SELECT TOP 1 DBID FROM dbo.Wygl_BPM_ShouldChargeDiscount WHERE TaskID = " + taskID + @"
+	                            SELECT TOP 1 DBID FROM dbo.BPM_上房_出租管理 WHERE TaskID = " + taskID + @"
                             )";
             DataTable tmpDt = new DataTable();
             DBAccess dbAccess = new DBAccess();
