@@ -331,7 +331,7 @@ namespace PrideNex.Process
         }
 
         /// 审批通过事件
-        /// <returns>空字符串</returns>
+        /// <returns>成功则返回空字符串，失败则返回错误信息</returns>
         public override string Approved()
         {
             DataTable tmpTable = new DataTable();
@@ -359,7 +359,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
         #endregion
         #region 报表个性化
@@ -402,7 +409,14 @@ namespace PrideNex.Process
                 rc.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         #endregion
