@@ -162,7 +162,13 @@ namespace PrideNex.Process
                     if (!string.IsNullOrEmpty(refIDs))
                     {
                         MaterialReturned materialReturn = new MaterialReturned();
-                        int intRes = materialReturn.ReturnedBillCheck(PublicFuction.CNullToInt64(refIDs), 1).Code;
+                        int intRes = 0;
+                        foreach (string refID in refIDs.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            intRes = materialReturn.ReturnedBillCheck(PublicFuction.CNullToInt64(refID.Trim()), 1).Code;
+                            if (intRes <= 0)
+                                break;
+                        }
                         if (intRes > 0)
                         {
                             msg = "";
@@ -197,8 +203,10 @@ namespace PrideNex.Process
             string sql = string.Format("select ID from SH_Material_Returned with (nolock) where TaskID={0}",this.TaskID);
             DataTable dt = new DataTable();
             ReturnCode rc = DataSource.Query(sql, null, dt);
-            if (dt.Rows.Count == 1) {
-                string refIDs = PublicFuction.CNullToStr(dt.Rows[0][0]);
+            if (dt.Rows.Count >= 1) {
+                foreach (DataRow row in dt.Rows)
+                {
+                string refIDs = PublicFuction.CNullToStr(row[0]);
                 if (!string.IsNullOrEmpty(refIDs))
                 {
                     MaterialReturned materialReturn = new MaterialReturned();
@@ -207,6 +215,7 @@ namespace PrideNex.Process
                     {
                         throw new Exception("审核退货单出错,错误代码:" + intRes);
                     }
+                }
                 }
             }
             else
