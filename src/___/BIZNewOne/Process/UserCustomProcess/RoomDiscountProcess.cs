@@ -199,8 +199,10 @@ namespace PrideNex.Process
                         AddLog(log1);
                         AddLog(log2);
 
-                        AddDataToSubServer("BPM_NORVIVIA_空置房减免", mainConn, subConn);
-                        AddDataToSubServer("BPM_NORVIVIA_空置房减免子表", mainConn, subConn);
+                        rc = AddDataToSubServer("BPM_NORVIVIA_空置房减免", mainConn, subConn);
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
+                        rc = AddDataToSubServer("BPM_NORVIVIA_空置房减免子表", mainConn, subConn);
+                        if (rc.Code == -100) throw new NSBPMException(rc.Summary);
 
                         sql = "UPDATE BPM_NORVIVIA_空置房减免 SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + " WHERE TaskID = " + taskID;
                         string log3 = string.Format("更新分区编号sql={0} TaskID={1}", sql, taskID);
@@ -246,7 +248,7 @@ namespace PrideNex.Process
                 AddLog(log1);
             }
             
-            return string.Empty;
+            return rc.Code < 0 ? rc.Summary : string.Empty;
         }
 
         /// <summary>
@@ -306,7 +308,7 @@ namespace PrideNex.Process
             }
             catch(Exception ex)
             {
-                if(trans!=null)
+                if(trans!=null && trans.Connection!=null)
                 {
                     trans.Rollback();
                 }
