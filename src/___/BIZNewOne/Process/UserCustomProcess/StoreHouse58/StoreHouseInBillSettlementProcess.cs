@@ -102,7 +102,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson"></param>
         /// <param name="RCode"></param>
         /// <param name="RMsg"></param>
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rs = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -130,7 +130,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson"></param>
         /// <param name="RCode"></param>
         /// <param name="RMsg"></param>
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rs = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -158,7 +158,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson"></param>
         /// <param name="RCode"></param>
         /// <param name="RMsg"></param>
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rs = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
@@ -186,7 +186,7 @@ namespace PrideNex.Process.StoreHouse58
         /// <param name="DataJson"></param>
         /// <param name="RCode"></param>
         /// <param name="RMsg"></param>
-        public void Delete(string DataJson, string RCode, ref string RMsg)
+        public void Delete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rs = new ReturnCode();
             JObject obj = JObject.Parse(DataJson);
