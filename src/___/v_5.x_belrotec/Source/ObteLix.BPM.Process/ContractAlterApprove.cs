@@ -288,7 +288,7 @@ namespace PrideNex.Process
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
             }
-            return "";
+            return rc.Code == 100 ? "" : rc.Summary;
         }
 
 
@@ -327,7 +327,7 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return "";
+            return rc.Code == 100 ? "" : rc.Summary;
         }
 
 
