@@ -149,8 +149,10 @@ namespace PrideNex.Tests
         public void MaterialBuyPay_FinishedMarksStoreHouseBillPaid()
         {
             Db.Add("SH_StoreHouseBill", new { ID = 5, TaskID, IsPay = 0 });
-            Bpm.Ok(Custom("采购付款流程", 3, "BPM_MaterialBuyPay/BillIds=5"));
-            Db.Journaled("UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in(@ID)*| @ID=5; @UserID=8");
+            Db.Add("SH_StoreHouseBill", new { ID = 6, TaskID, IsPay = 0 });
+            Bpm.Ok(Custom("采购付款流程", 3, "BPM_MaterialBuyPay/BillIds=5,6"));
+            Db.Journaled("UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in(5,6)*| @ID=5,6; @UserID=8");
+            Db.Journaled("Write: UPDATE SH_StoreHouseBill (2) | @IsPay=1");
         }
 
         [Theory]

@@ -28,6 +28,10 @@ namespace PrideNex.Process
                         return "找不到对应的入库单！";
                     }
                     var rs = CheckPass(billID);
+                    if (rs.Code < 0)
+                    {
+                        return rs.Summary;
+                    }
                 }
                 if ((StepID == "" || base.StepName == "开始") && taskID != -1)
                 {
@@ -57,6 +61,8 @@ namespace PrideNex.Process
                             ParameterList pl = new ParameterList();
                             pl.addParameter("@BillNo", SqlDbType.VarChar, 100, BillID);
                             pl.addParameter("@TaskID", SqlDbType.BigInt, 0, TaskID);
+                            string billIdList = ToIdList(BillID);
+                            sql = sql.Replace("@BillNo", billIdList.Length > 0 ? billIdList : "NULL");
                             DataSource.Query(sql, pl, dt);
                             if (dt != null && dt.Rows.Count > 0)
                             {
@@ -101,6 +107,10 @@ namespace PrideNex.Process
                     return "找不到对应的入库单！";
                 }
                 var rs = CheckPass(billID);
+                if (rs.Code < 0)
+                {
+                    return rs.Summary;
+                }
             }
             catch (Exception ex)
             {
@@ -124,6 +134,10 @@ namespace PrideNex.Process
                     return "找不到对应的入库单！";
                 }
                 var rs = CheckReturn(billID);
+                if (rs.Code < 0)
+                {
+                    return rs.Summary;
+                }
             }
             catch (Exception ex)
             {
@@ -194,6 +208,8 @@ namespace PrideNex.Process
 	                                END";
             ParameterList pl = new ParameterList();
             pl.addParameter("@ids", SqlDbType.VarChar, 200, billID);
+            string idList = ToIdList(billID);
+            sql = sql.Replace("@ids", idList.Length > 0 ? idList : "NULL");
             DataTable dt = new DataTable();
             DataSource.Query(sql, pl, dt);
             if (dt != null && dt.Rows.Count > 0)
@@ -239,9 +255,9 @@ namespace PrideNex.Process
             string wherelsql = string.Format(@"SELECT ID FROM SH_StoreHouseBill WITH(NOLOCK) WHERE TaskID={0}", TaskID);
             DataTable data = new DataTable();
             DataSource.Query(wherelsql, null, data);
-            if (data.Rows.Count > 0)
+            foreach (DataRow row in data.Rows)
             {
-                billID += PublicFuction.CNullToInt64(data.Rows[0]["ID"]) + ",";
+                billID += PublicFuction.CNullToInt64(row["ID"]) + ",";
             }
             if (billID.Length > 0)
             {
@@ -279,12 +295,18 @@ namespace PrideNex.Process
             try
             {
                 //决算
-                Settlement(ID);
+                string settleMsg = Settlement(ID);
+                if (!string.IsNullOrEmpty(settleMsg))
+                {
+                    returnCode.Code = -100;
+                    returnCode.Summary = settleMsg;
+                    return returnCode;
+                }
 
                 ParameterList pl = new ParameterList();
                 pl.addParameter("@ID", SqlDbType.VarChar, 200, ID);
                 pl.addParameter("@UserID", SqlDbType.BigInt, 500, SystemUsers.UserID);
-                string sql = @"UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in(@ID)";
+                string sql = String.Format(@"UPDATE SH_StoreHouseBill set IsPay=1,CheckDate=GETDATE(),CheckUserID=@UserID where ID in({0})", ToIdList(ID));
                 sql = @"BEGIN TRANSACTION 
 " + sql + @" 
 COMMIT TRANSACTION";
