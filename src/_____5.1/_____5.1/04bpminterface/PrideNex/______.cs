@@ -166,7 +166,7 @@ namespace PrideNex.Process
                 AddLog(msg);
             }
 
-            return string.Empty;
+            return retCode.Code < 0 ? retCode.Summary : string.Empty;
         }
         #endregion
 
