@@ -112,6 +112,8 @@ namespace PrideNex.Process
                 rtn.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 rtn.Code = -999;
             }
+            if (rtn.Code == -999)
+            { return rtn.Summary; }
             return "";
         }
 
@@ -273,7 +275,9 @@ namespace PrideNex.Process
                 rtn.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 rtn.Code = -999;
             }
-            return "";
+            if (rtn.Code == 100)
+            { return ""; }
+            return rtn.Summary;
         }
         #endregion
 
@@ -317,7 +321,9 @@ namespace PrideNex.Process
                 rtn.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 rtn.Code = -999;
             }
-            return "";
+            if (rtn.Code == 100)
+            { return ""; }
+            return rtn.Summary;
         }
 
 
