@@ -88,7 +88,13 @@ namespace PrideNex.Process
             {
 
                 //业务BPM流程Business2BPM
-                Business2BPM(TaskID.ToString(), StepID, "1004", "1");
+                rm = Business2BPM(TaskID.ToString(), StepID, "1004", "1");
+                if (rm.Code < 0)
+                {
+                    RCode = rm.Code.ToString();
+                    RMsg = rm.Summary;
+                    return;
+                }
                 RCode = "0000";
             }
         }
@@ -99,7 +105,7 @@ namespace PrideNex.Process
         /// <param name="DataJson">表单数据，json字符串</param>
         /// <param name="RCode">任务成功的调用结果码</param>
         /// <param name="RMsg">调用结果情况描述</param>
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
 
             ReturnCode rm = new ReturnCode();
@@ -132,7 +138,7 @@ namespace PrideNex.Process
         /// <param name="DataJson">Method|IsFinished|Assess</param>
         /// <param name="RCode">任务成功的调用结果码</param>
         /// <param name="RMsg">调用结果情况描述</param>
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rm = new ReturnCode();
 
@@ -163,7 +169,7 @@ namespace PrideNex.Process
         /// <param name="DataJson">Method|IsFinished|Assess</param>
         /// <param name="RCode">任务成功的调用结果码</param>
         /// <param name="RMsg">调用结果情况描述</param>
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rm = new ReturnCode();
 
@@ -195,7 +201,7 @@ namespace PrideNex.Process
         /// <param name="DataJson">Method|IsFinished|Assess</param>
         /// <param name="RCode">任务成功的调用结果码</param>
         /// <param name="RMsg">调用结果情况描述</param>
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rm = new ReturnCode();
 
@@ -547,7 +553,7 @@ namespace PrideNex.Process
         /// <summary>
         /// 业务执行Business2BPM
         /// </summary>
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string logMsg = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode +",Status:"+Status;
             //记录自定义业务日志
@@ -563,7 +569,10 @@ namespace PrideNex.Process
             paras.addParameter("@UserID", SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
 
             //调用存储过程 Business2BPM
-             COSystemLib.DataSource.RunProc("HR_BMP_Business2BPM", paras);
+            DataTable dt = new DataTable();
+            rm = COSystemLib.DataSource.RunProc("HR_BMP_Business2BPM", paras, dt);
+            COSystemLib.Base.PublicFunction.Data2Code(dt, ref rm);
+            return rm;
         }
 
 
