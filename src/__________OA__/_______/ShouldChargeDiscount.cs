@@ -498,14 +498,18 @@ namespace PrideNex.Process
                         string deleteSql = @" DELETE FROM Wygl_BPM_ShouldChargeDiscount WHERE TaskID=" + taskID;
                         deleteSql += @" DELETE FROM Wygl_BPM_ShouldChargeDiscountInfo WHERE TaskID=" + taskID;
                         DataSource.Execute(conn, deleteSql, null);
-                        string msgStrM = string.Format("应收数减免申请TaskID={0} mainConn={1}", taskID, mainConn);
-                        string msgStr = string.Format("应收数减免申请TaskID={0} SubConn={1}", taskID, subConn);
+                        string msgStrM = string.Format("应收数减免申请TaskID={0} 主服务器同步开始", taskID);
+                        string msgStr = string.Format("应收数减免申请TaskID={0} 分服务器同步开始", taskID);
                         AddLog(msgStrM);
                         AddLog(msgStr);
                         //将数据拉取到分服务器
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConn, subConn);
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConn, subConn);
+                        ReturnCode rcMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConn, subConn);
+                        ReturnCode rcInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConn, subConn);
                         rc.Code = 100;
+                        if (rcMain.Code == -100)
+                            rc = rcMain;
+                        else if (rcInfo.Code == -100)
+                            rc = rcInfo;
                     }
                     else
                     {
@@ -519,13 +523,17 @@ namespace PrideNex.Process
                     mainDeleteSql += @" DELETE FROM Wygl_BPM_ShouldChargeDiscountInfo WHERE TaskID=" + taskID;
                     DataSource.Execute(conn, mainDeleteSql, null);
 
-                    string msgStrM = string.Format("应收数减免申请TaskID={0} mainConn={1}", taskID, mainConn);
-                    string msgStr = string.Format("应收数减免申请TaskID={0} SubConn={1}", taskID, subConn);
+                    string msgStrM = string.Format("应收数减免申请TaskID={0} 主服务器同步开始", taskID);
+                    string msgStr = string.Format("应收数减免申请TaskID={0} 分服务器同步开始", taskID);
                     AddLog(msgStrM);
                     AddLog(msgStr);
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConn, subConn);
-                    AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConn, subConn);
+                    ReturnCode rcMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConn, subConn);
+                    ReturnCode rcInfo = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainConn, subConn);
                     rc.Code = 100;
+                    if (rcMain.Code == -100)
+                        rc = rcMain;
+                    else if (rcInfo.Code == -100)
+                        rc = rcInfo;
                 }
             }
             catch (Exception ex)
@@ -641,13 +649,15 @@ namespace PrideNex.Process
                     if (StepID == "" && taskID != -1)
                     {
                         paramList.addParameter("@DBID", SqlDbType.Int, 0, dbAccess.DBAccessID);
-                        string msgStrM = string.Format("应收数减免申请TaskID={0} mainConn={1}", taskID, mainServer);
-                        string msgStr = string.Format("应收数减免申请TaskID={0} SubConn={1}", taskID, mainConn);
+                        string msgStrM = string.Format("应收数减免申请TaskID={0} 主服务器同步开始", taskID);
+                        string msgStr = string.Format("应收数减免申请TaskID={0} SubDBID={1}", taskID, dbAccess.DBAccessID);
                         AddLog(msgStrM);
                         AddLog(msgStr);
                         //将数据拉取到分服务器
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainServer, mainConn);
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainServer, mainConn);
+                        rc = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainServer, mainConn);
+                        if (rc.Code == -100) return rc.Summary;
+                        rc = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountInfo", mainServer, mainConn);
+                        if (rc.Code == -100) return rc.Summary;
 
                         //在主服务器中更新分区编号
                         sql = @"UPDATE Wygl_BPM_ShouldChargeDiscount SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + @" WHERE TaskID = " + taskID + @"";
@@ -660,7 +670,8 @@ namespace PrideNex.Process
                     if (StepID != "" && IsFinished == "0")
                     {
                         //在此校验主服务器与分服务器上的流程实例是否一致     存在不一致的问题主服务器流程实例为空  
-                        CheckDataToSubServer(mainConn, mainServer);
+                        rc = CheckDataToSubServer(mainConn, mainServer);
+                        if (rc.Code != 100) return rc.Summary;
 
                         //对应在主服务器上的代办流程中需要显示 流程需要在分区上操作
                         //此处用IsSubmitCheck 标志以区分是否提交 不能使用DBID区分，DBID在起草里面用来与分服务器的数据源的连接  
@@ -701,7 +712,7 @@ namespace PrideNex.Process
                 msg = string.Format("应收数减免申请TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rc.Summary);
                 AddLog(msg);
             }
-            return string.Empty;
+            return rc.Code < 0 ? rc.Summary : string.Empty;
         }
         /// <summary>
         /// 在步骤批复之前完成一些自定义业务处理
@@ -1401,11 +1412,11 @@ namespace PrideNex.Process
                     ProcessName = COSystemLib.Base.PublicFuction.CNullToStr(rw["ProcessName"]);
                     NodeName = PublicFuction.CNullToStr(rw["NodeName"]);
                     OwnerAccount = COSystemLib.Base.PublicFuction.CNullToStr(rw["OwnerAccount"]);
-                    Viewdate = DateTime.Now.ToString("yyyy-MM-dd hh:MM:ss");
+                    Viewdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     Title = PublicFuction.CNullToStr(rw["Title"]);
                     Username = COSystemLib.Base.PublicFuction.CNullToStr(rw["DraftPerson"]);
                     RequestId = COSystemLib.Base.PublicFuction.CNullToStr(rw["Number"]);
-                    senddate = DateTime.Now.ToString("yyyy-MM-dd hh:MM:ss");
+                    senddate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     hashStepEvent.Add("StepID", PublicFuction.CNullToStr(rw["StepID"]));
                     hashStepEvent.Add("RequestData", PublicFuction.CNullToStr(rw["StepID"]));
                     if (string.IsNullOrEmpty(StepID))
@@ -1551,9 +1562,9 @@ namespace PrideNex.Process
                 jsonBody.isremark = "2";
                 jsonBody.viewtype = "1";
                 jsonBody.creator = Username;
-                jsonBody.createdatetime = DateTime.Now.ToString("yyyy-MM-dd hh:MM:ss");
+                jsonBody.createdatetime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 jsonBody.receiver = OwnerAccount;
-                jsonBody.receivedatetime = DateTime.Now.ToString("yyyy-MM-dd hh:MM:ss");
+                jsonBody.receivedatetime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string jsondata = JsonConvert.SerializeObject(jsonBody);
                 msg = string.Format("应收数减免申请TaskID={0} 调用接口[{1}]", TaskID, jsondata);
                 AddLog(msg);
