@@ -236,7 +236,7 @@ namespace PrideNex.Process
             }
             catch (Exception e)
             {
-                DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "连接分区数据库服务器失败！", e);
+                DBAccessPageUrl.WriteLog("DataSyncError.txt", taskID, "连接分区数据库服务器失败！", e);
                 rc.Code = 0;
                 rc.Summary = e.Message;
                 return rc;
@@ -254,15 +254,15 @@ namespace PrideNex.Process
             {
                 if (conn.State == ConnectionState.Closed)
                     conn.Open();
-                int def = Dbcommand2.ExecuteNonQuery();
+                object def = Dbcommand2.ExecuteScalar();
                 //成功后写入本地log日志
-                DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", null);
-                rc.Code = 1;
+                DBAccessPageUrl.WriteLog("DataSyncOK.txt", taskID, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", null);
+                rc.Code = (def != null) ? 1 : 0;
                 return rc;
             }
             catch (Exception e)
             {
-                DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", e);
+                DBAccessPageUrl.WriteLog("DataSyncError.txt", taskID, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", e);
                 rc.Code = 0;
                 rc.Summary = e.Message;
                 return rc;
