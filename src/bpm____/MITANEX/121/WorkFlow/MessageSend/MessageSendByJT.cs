@@ -235,14 +235,14 @@ namespace PrideNex.Process
             }
             catch (Exception e)
             {
-                DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "连接分区数据库服务器失败！", e);
+                DBAccessPageUrl.WriteLog("DataSyncError.txt", taskID, "连接分区数据库服务器失败！", e);
                 rc.Code = 0;
                 rc.Summary = e.Message;
                 return rc;
             }
 
 
-            System.Data.SqlClient.SqlCommand Dbcommand2 = new System.Data.SqlClient.SqlCommand("SELECT * FROM BPM_集团级短信审批流程 where TaskID=@TaskID", conn);
+            System.Data.SqlClient.SqlCommand Dbcommand2 = new System.Data.SqlClient.SqlCommand("SELECT DBAccessID FROM BPM_集团级短信审批流程 where TaskID=@TaskID", conn);
            
             Dbcommand2.CommandType = CommandType.Text;
             
@@ -253,15 +253,22 @@ namespace PrideNex.Process
             {
                 if (conn.State == ConnectionState.Closed)
                     conn.Open();
-                int def = Dbcommand2.ExecuteNonQuery();
+                object def = Dbcommand2.ExecuteScalar();
+                if (def == null)
+                {
+                    rc.Code = 0;
+                    rc.Summary = "从bpm库中未找到数据";
+                    return rc;
+                }
                 //成功后写入本地log日志
-                DBAccessPageUrl.WriteLog("DataSyncOK.txt", connectStr, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", null);
+                DBAccessPageUrl.WriteLog("DataSyncOK.txt", taskID, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", null);
                 rc.Code = 1;
+                rc.Summary = def.ToString();
                 return rc;
             }
             catch (Exception e)
             {
-                DBAccessPageUrl.WriteLog("DataSyncError.txt", connectStr, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", e);
+                DBAccessPageUrl.WriteLog("DataSyncError.txt", taskID, "UPDATE CRM_MessageGroup SET FlowTaskID=@TaskID WHERE MessageGroupCode=@MessageCode ", e);
                 rc.Code = 0;
                 rc.Summary = e.Message;
                 return rc;
