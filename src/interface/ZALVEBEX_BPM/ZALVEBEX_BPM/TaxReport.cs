@@ -107,7 +107,7 @@ namespace PrideNex.Process
                 _ReturnCode.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 _ReturnCode.Code = -999;
             }
-            return "";
+            return _ReturnCode.Code > 0 ? "" : _ReturnCode.Summary;
             
         }
 
@@ -259,7 +259,7 @@ namespace PrideNex.Process
                 _ReturnCode.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 _ReturnCode.Code = -999;
             }
-            return "";
+            return _ReturnCode.Code == 100 ? "" : _ReturnCode.Summary;
         }
 
         //流程提交前执行的自定义代码
@@ -292,7 +292,7 @@ namespace PrideNex.Process
                 _ReturnCode.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 _ReturnCode.Code = -999;
             }
-            return "";
+            return _ReturnCode.Code == 100 ? "" : _ReturnCode.Summary;
         }
     }
 
@@ -418,7 +418,7 @@ namespace PrideNex.Process
                 _ReturnCode.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 _ReturnCode.Code = -999;
             }
-            return string.Empty;
+            return _ReturnCode.Code == 100 ? string.Empty : _ReturnCode.Summary;
         }
 
         //任务删除时执行的自定义代码
@@ -618,7 +618,7 @@ namespace PrideNex.Process
                 _ReturnCode.Summary = new PublicFrame().GetReplacedMessage(exp.Message);
                 _ReturnCode.Code = -999;
             }
-            return string.Empty;
+            return _ReturnCode.Code == 100 ? string.Empty : _ReturnCode.Summary;
         }
 
         //任务删除时执行的自定义代码
