@@ -192,7 +192,14 @@ namespace PrideNex.Process
                 RC.Code = -999;
             }
        
-            return string.Empty;
+            if (RC.Code == 100)
+            {
+                return string.Empty;
+            }
+            else
+            {
+                return RC.Summary;
+            }
         }      
 
         public override bool BeforeDelete(bool fromBPM)
