@@ -56,13 +56,15 @@ namespace PrideNex.Process
             {
                 if (StepID != "" && IsFinished == "1")        //如果是审核
                 {
-                    Business2BPM(TaskID, StepID);
+                    RC = Business2BPM(TaskID, StepID);
+                    if (RC.Code < 0) return RC.Summary;
                 }
             }
             catch (Exception e)
             {
                 RC.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 RC.Code = -999;
+                return RC.Summary;
             }
             return string.Empty;
         }
@@ -78,12 +80,12 @@ namespace PrideNex.Process
             return string.Empty;
         }
 
-        public void Business2BPM(string TaskID, string StepID)
+        public ReturnCode Business2BPM(string TaskID, string StepID)
         {
             ParameterList pl = new ParameterList();
             pl.addParameter("@TaskID", SqlDbType.VarChar, 20, TaskID);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-            DataSource.RunProc("Office_BPM_ArchivesRoll", pl);
+            return DataSource.RunProc("Office_BPM_ArchivesRoll", pl);
         }
     }
 }
