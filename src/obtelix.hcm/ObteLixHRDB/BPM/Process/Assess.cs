@@ -86,7 +86,8 @@ namespace PrideNex.Process
             Hashtable ht = new Hashtable();
             ht.Add("@TaskID", this.TaskID);
             ht.Add("@ActionName", "Abort");
-            GOBPM(ht);
+            if (!GOBPM(ht))
+                return "业务处理失败，不能进行本操作！";
             return string.Empty;
         }
 
@@ -104,7 +105,8 @@ namespace PrideNex.Process
             Hashtable ht = new Hashtable();
             ht.Add("@TaskID", this.TaskID);
             ht.Add("@ActionName", "PickBackRestart");
-            GOBPM(ht);
+            if (!GOBPM(ht))
+                return "业务处理失败，不能进行本操作！";
             return string.Empty;
         }
 
@@ -190,7 +192,8 @@ namespace PrideNex.Process
                 ht.Add("@StepID", dt.Rows[0]["StepID"].ToString());
                 ht.Add("@ActionName", "Approved");
                 ht.Add("@Status", "1");//默认通过审批
-                GOBPM(ht);
+                if (!GOBPM(ht))
+                    return "业务处理失败，不能进行批准！";
             }
             return string.Empty;
         }
@@ -216,7 +219,8 @@ namespace PrideNex.Process
 
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, System.Xml.XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            if (XML2Business(doc, TaskID, StepID, IsFinished) != true.ToString())
+                return "业务处理失败，不能进行本操作！";
             return "";
         }
 
