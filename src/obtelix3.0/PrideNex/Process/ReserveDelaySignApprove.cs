@@ -307,7 +307,7 @@ namespace PrideNex.Process
                 RC.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 RC.Code = -999;
             }
-            return "";
+            return RC.Code == 100 ? "" : RC.Summary;
         }
 
 
@@ -341,7 +341,7 @@ namespace PrideNex.Process
                 RC.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 RC.Code = -999;
             }
-            return "";
+            return RC.Code == 100 ? "" : RC.Summary;
         }
 
         public override bool BeforeRecedeBack(int fromStepID, int[] toStepIDs)
