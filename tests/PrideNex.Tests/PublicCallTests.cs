@@ -324,7 +324,7 @@ namespace PrideNex.Tests
             Assert.Equal("9:2 14:1", string.Join(" ", hours.Rows.Cast<DataRow>().Select(r => r["Hour"] + ":" + r["Num"])));
 
             OutsideServer.Refuse = true;
-            Assert.Equal(100, center.TotalSatisfyRate(begin, end, "WG1"));
+            Assert.ThrowsAny<Exception>(() => center.TotalSatisfyRate(begin, end, "WG1"));
             Assert.Equal(0, center.CallDuration(begin, end, "WG1"));
         }
     }

@@ -44,7 +44,7 @@ namespace PrideNex
             }
             catch
             {
-                return 100;
+                throw;
             }        
         }
 
