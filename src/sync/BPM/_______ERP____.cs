@@ -570,6 +570,10 @@ namespace PrideNex.Process.OA
                 if (new SystemParamValue().getParamValue("30502020", "5") == "1")
                 {
                     DataTable dt = getProcessData(TaskID.ToString());
+                    if (dt == null || dt.Rows.Count == 0)
+                    {
+                        return "";
+                    }
                     string strDetail = "[";
                     string strApplyTaskIDs = "";
                     for (int i = 0; i < dt.Rows.Count; i++)
@@ -722,7 +726,7 @@ namespace PrideNex.Process.OA
             string sql = @"SELECT a.结算报销流程 as ProcessName,h.TaskID AS ApplyTaskID,a.DraftPerson,a.DraftAccount,REPLACE(Substring(a.DepartmentFullName,0,charindex('-',a.DepartmentFullName)),'ObtelixOU://','') AS DraftDepID,a.Department AS DraftDepName, 
                             g.BudgetItemCode,g.BudgetItemName,g.BudgetPlanID,g.BudgetPlanName,SUM(i.Balance) AS Money
                             FROM " + BPMDBSetting.DBName + "..BPM_标准_物料申购审核 a " +
-                             @"LEFT JOIN SH_StoreHouseBill b ON a.StoreHouseBillIDs = CONVERT(varchar(20),b.ID)
+                             @"LEFT JOIN SH_StoreHouseBill b ON ',' + REPLACE(a.StoreHouseBillIDs,' ','') + ',' LIKE '%,' + CONVERT(varchar(20),b.ID) + ',%'
                             LEFT JOIN "+BPMDBSetting.DBName+@"..BPMInstTasks c ON a.TaskID=c.TaskID
                             LEFT JOIN SH_StoreHouseBill_BuyDetail d ON d.StoreHouseBillID = b.ID  
 							LEFT JOIN SH_MaterialBuyBillDetail f ON d.MaterialBuyDetailID = f.ID 
