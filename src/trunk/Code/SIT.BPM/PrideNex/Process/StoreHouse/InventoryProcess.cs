@@ -313,6 +313,7 @@ namespace PrideNex.Process.StoreHouse
                 //出库单主表内容
 
                 var ht = new WyglClass.StoreHouseNew.StoreHouse().QueryStoreHouseInfoById(PublicFuction.CNullToInt64(dt1.Rows[0]["StoreHouseID"]), WyglConn);
+                if (ht == null || ht.Rows.Count == 0) return "生成失败!";
                 DataRow row = ht.Rows[0];
 
                 outStock.CompanyId = PublicFuction.CNullToStr(row["DepartmentID"]);
