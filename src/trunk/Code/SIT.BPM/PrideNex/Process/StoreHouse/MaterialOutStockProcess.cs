@@ -63,6 +63,10 @@ namespace PrideNex.Process.StoreHouse
                 try
                 {
                     ReturnCode rc = new WyglClass.StoreHouseNew.InOutStock().OutBillCheck(1, TaskID, "9201,9202,9203,9204,9205,9206,9207,9208", null);
+                    if (rc.Code <= 0)
+                    {
+                        throw new NSBPMException(rc.Summary);
+                    }
                 }
                 catch (Exception ex)
                 {
