@@ -11,6 +11,7 @@ using System.Web;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
 using System.Net.Mail;
+using System.Security;
 
 namespace PrideNex.Process
 {
@@ -275,7 +276,14 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
@@ -322,7 +330,14 @@ namespace PrideNex.Process
                 rc.Code = -999;
             }
 
-            return "";
+            if (rc.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return rc.Summary;
+            }
         }
 
         /// <summary>
@@ -361,29 +376,29 @@ where a.TaskID = @TaskID
                     xml.Append("  </Header>");
                     xml.Append("  <FormData>");
                     xml.Append("    <Sales_BPM_DiscountUseConfirm>");
-                    xml.Append("      <ProjectName>" + dt.Rows[0]["PrecinctName"].ToString() + "</ProjectName>");
+                    xml.Append("      <ProjectName>" + SecurityElement.Escape(dt.Rows[0]["PrecinctName"].ToString()) + "</ProjectName>");
                     xml.Append("      <ProjectID>" + dt.Rows[0]["PrecinctID"].ToString() + "</ProjectID>");
-                    xml.Append("      <Title>折扣使用确认：" + dt.Rows[0]["HouseName"].ToString() + " " + dt.Rows[0]["CustomerName"].ToString() + "</Title>");
+                    xml.Append("      <Title>折扣使用确认：" + SecurityElement.Escape(dt.Rows[0]["HouseName"].ToString() + " " + dt.Rows[0]["CustomerName"].ToString()) + "</Title>");
                     xml.Append("      <TaskID></TaskID>");
                     xml.Append("      <IsCanceled>0</IsCanceled>");
                     xml.Append("      <IsSubmitCheck>0</IsSubmitCheck>");
                     xml.Append("      <OpDate>" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "</OpDate>");
-                    xml.Append("      <OpUserId>" + HttpContext.Current.Session["UserID"].ToString() + "</OpUserId>");
+                    xml.Append("      <OpUserId>" + ((HttpContext.Current.Session["UserID"] != null) ? HttpContext.Current.Session["UserID"].ToString() : "1") + "</OpUserId>");
                     xml.Append("      <ContractID>0</ContractID>");
                     xml.Append("      <DiscountApproveTaskID>" + TaskID.ToString() + "</DiscountApproveTaskID>");
                     xml.Append("      <ApplyRoleName>申请项目公司负责人</ApplyRoleName>");
                     xml.Append("      <ApplyFinanceRoleName>申请项目公司财务负责人</ApplyFinanceRoleName>");
                     xml.Append("      <ApplyDate>" + DateTime.Now.ToString("yyyy-MM-dd") + "</ApplyDate>");
-                    xml.Append("      <CustomerName>" + dt.Rows[0]["CustomerName"].ToString() + "</CustomerName>");
+                    xml.Append("      <CustomerName>" + SecurityElement.Escape(dt.Rows[0]["CustomerName"].ToString()) + "</CustomerName>");
                     xml.Append("      <CustomerID>" + dt.Rows[0]["CustomerID"].ToString() + "</CustomerID>");
-                    xml.Append("      <HouseName>" + dt.Rows[0]["HouseName"].ToString() + "</HouseName>");
+                    xml.Append("      <HouseName>" + SecurityElement.Escape(dt.Rows[0]["HouseName"].ToString()) + "</HouseName>");
                     xml.Append("      <HouseID>" + dt.Rows[0]["HouseID"].ToString() + "</HouseID>");
                     xml.Append("      <EmployeePerson></EmployeePerson>");
                     xml.Append("      <DiscountApplyAmount>" + dt.Rows[0]["DiscountSpecial"].ToString() + "</DiscountApplyAmount>");
                     xml.Append("      <ActualTotalAmount>0</ActualTotalAmount>");
                     xml.Append("      <TotalUsedAmount>0</TotalUsedAmount>");                    
-                    xml.Append("      <DraftPerson>" + dt.Rows[0]["DraftPerson"].ToString() + "</DraftPerson>");
-                    xml.Append("      <DraftAccount>" + dt.Rows[0]["DraftAccount"].ToString() + "</DraftAccount>");
+                    xml.Append("      <DraftPerson>" + SecurityElement.Escape(dt.Rows[0]["DraftPerson"].ToString()) + "</DraftPerson>");
+                    xml.Append("      <DraftAccount>" + SecurityElement.Escape(dt.Rows[0]["DraftAccount"].ToString()) + "</DraftAccount>");
                     xml.Append("      <CreateDate>" + DateTime.Now.ToString("yyyy-MM-dd") + "</CreateDate>");
                     xml.Append("      <IMWake>0</IMWake>");
                     xml.Append("      <EMailWake>0</EMailWake>");
@@ -436,31 +451,31 @@ where b.StepID = @StepID
                     xml.Append("  </Header>");
                     xml.Append("  <FormData>");
                     xml.Append("    <Sales_BPM_DiscountUseConfirm>");
-                    xml.Append("      <ProjectName>" + dt.Rows[0]["PrecinctName"].ToString() + "</ProjectName>");
+                    xml.Append("      <ProjectName>" + SecurityElement.Escape(dt.Rows[0]["PrecinctName"].ToString()) + "</ProjectName>");
                     xml.Append("      <ProjectID>" + dt.Rows[0]["PrecinctID"].ToString() + "</ProjectID>");
-                    xml.Append("      <Title>折扣使用确认：" + dt.Rows[0]["HouseName"].ToString() + " " + dt.Rows[0]["CustomerName"].ToString() + "</Title>");
+                    xml.Append("      <Title>折扣使用确认：" + SecurityElement.Escape(dt.Rows[0]["HouseName"].ToString() + " " + dt.Rows[0]["CustomerName"].ToString()) + "</Title>");
                     xml.Append("      <TaskID></TaskID>");
                     xml.Append("      <IsCanceled>0</IsCanceled>");
                     xml.Append("      <IsSubmitCheck>0</IsSubmitCheck>");
                     xml.Append("      <OpDate>" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "</OpDate>");
-                    xml.Append("      <OpUserId>" + HttpContext.Current.Session["UserID"].ToString() + "</OpUserId>");
+                    xml.Append("      <OpUserId>" + ((HttpContext.Current.Session["UserID"] != null) ? HttpContext.Current.Session["UserID"].ToString() : "1") + "</OpUserId>");
                     xml.Append("      <ContractID>0</ContractID>");
                     xml.Append("      <DiscountApproveTaskID>" + dt.Rows[0]["TaskID"].ToString() + "</DiscountApproveTaskID>");
                     xml.Append("      <ApplyRoleName>申请项目公司负责人</ApplyRoleName>");
                     xml.Append("      <ApplyFinanceRoleName>申请项目公司财务负责人</ApplyFinanceRoleName>");
                     xml.Append("      <ApplyDate>" + DateTime.Now.ToString("yyyy-MM-dd") + "</ApplyDate>");
-                    xml.Append("      <CustomerName>" + dt.Rows[0]["CustomerName"].ToString() + "</CustomerName>");
+                    xml.Append("      <CustomerName>" + SecurityElement.Escape(dt.Rows[0]["CustomerName"].ToString()) + "</CustomerName>");
                     xml.Append("      <CustomerID>" + dt.Rows[0]["CustomerID"].ToString() + "</CustomerID>");
-                    xml.Append("      <HouseName>" + dt.Rows[0]["HouseName"].ToString() + "</HouseName>");
+                    xml.Append("      <HouseName>" + SecurityElement.Escape(dt.Rows[0]["HouseName"].ToString()) + "</HouseName>");
                     xml.Append("      <HouseID>" + dt.Rows[0]["HouseID"].ToString() + "</HouseID>");
                     xml.Append("      <EmployeePerson></EmployeePerson>");
                     xml.Append("      <DiscountApplyAmount>" + dt.Rows[0]["DiscountSpecial"].ToString() + "</DiscountApplyAmount>");
                     xml.Append("      <ActualTotalAmount>0</ActualTotalAmount>");
                     xml.Append("      <TotalUsedAmount>0</TotalUsedAmount>");
-                    xml.Append("      <Department>" + PublicFuction.CNullToStr(dt.Rows[0]["Department"]) + "</Department>");
-                    xml.Append("      <DepartmentFullName>" + PublicFuction.CNullToStr(dt.Rows[0]["DepartmentFullName"]) + "</DepartmentFullName>");
-                    xml.Append("      <DraftPerson>" + dt.Rows[0]["DraftPerson"].ToString() + "</DraftPerson>");
-                    xml.Append("      <DraftAccount>" + dt.Rows[0]["DraftAccount"].ToString() + "</DraftAccount>");
+                    xml.Append("      <Department>" + SecurityElement.Escape(PublicFuction.CNullToStr(dt.Rows[0]["Department"])) + "</Department>");
+                    xml.Append("      <DepartmentFullName>" + SecurityElement.Escape(PublicFuction.CNullToStr(dt.Rows[0]["DepartmentFullName"])) + "</DepartmentFullName>");
+                    xml.Append("      <DraftPerson>" + SecurityElement.Escape(dt.Rows[0]["DraftPerson"].ToString()) + "</DraftPerson>");
+                    xml.Append("      <DraftAccount>" + SecurityElement.Escape(dt.Rows[0]["DraftAccount"].ToString()) + "</DraftAccount>");
                     xml.Append("      <CreateDate>" + DateTime.Now.ToString("yyyy-MM-dd") + "</CreateDate>");
                     xml.Append("      <IMWake>0</IMWake>");
                     xml.Append("      <EMailWake>0</EMailWake>");
