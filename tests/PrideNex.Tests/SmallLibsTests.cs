@@ -185,6 +185,7 @@ namespace PrideNex.Tests
             Db.Add("HR_BMP_Business2BPM", new { Result = "-1|录用人员已入职，不能驳回" });
             JObject answer = Bpm.Fire("Rejected", "录用流程", 661, 0, "{\"taskid\":661,\"StepID\":\"3\"}");
             Assert.Equal("录用人员已入职，不能驳回", (string)answer["RMsg"]);
+            Assert.Equal("-1", (string)answer["RCode"]);
             Assert.Contains("Proc: HR_BMP_Business2BPM", Db.Journal());
             Assert.Contains("@ActionName=Reject", Db.Journal());
         }

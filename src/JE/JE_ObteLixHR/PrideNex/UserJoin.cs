@@ -69,12 +69,18 @@ namespace PrideNex.Process
                 RMsg = rc.Summary;
                 return;
             }
-            Business2BPM(TaskID.ToString(), StepID, "1001", "1");
+            rc = Business2BPM(TaskID.ToString(), StepID, "1001", "1");
+            if (rc.Code < 0)
+            {
+                RCode = rc.Code.ToString();
+                RMsg = rc.Summary;
+                return;
+            }
             RCode = "0000";
         }
 
         //审批退回后
-        public void Rejected(string DataJson, string RCode, ref string RMsg)
+        public void Rejected(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -97,7 +103,7 @@ namespace PrideNex.Process
         }
 
         //恢复发起
-        public void RecedeRestart(string DataJson, string RCode, ref string RMsg)
+        public void RecedeRestart(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -120,7 +126,7 @@ namespace PrideNex.Process
         }
 
         //终止
-        public void Abort(string DataJson, string RCode, ref string RMsg)
+        public void Abort(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -143,7 +149,7 @@ namespace PrideNex.Process
         }
 
         //删除
-        public void TaskDelete(string DataJson, string RCode, ref string RMsg)
+        public void TaskDelete(string DataJson, ref string RCode, ref string RMsg)
         {
             ReturnCode rc = new ReturnCode();
 
@@ -1360,7 +1366,7 @@ namespace PrideNex.Process
         /// <param name="StepID">流程步骤ID</param>
         /// <param name="BusinessCode">流程编号</param>
         /// <param name="Status">业务执行状态(0,失败;1,成功)</param>
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string message = @"人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             SystemOperationLog Log = new SystemOperationLog();
@@ -1373,7 +1379,10 @@ namespace PrideNex.Process
             pl.addParameter("@BusinessCode", SqlDbType.BigInt, 0, BusinessCode);
             pl.addParameter("@Status", SqlDbType.BigInt, 0, Status);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-            DataSource.RunProc("HR_BMP_Business2BPM", pl);
+            DataTable dt = new DataTable();
+            ret_code = DataSource.RunProc("HR_BMP_Business2BPM", pl, dt);
+            PublicFunction.Data2Code(dt, ref ret_code);
+            return ret_code;
         }
 
         /// <summary>
