@@ -79,8 +79,7 @@ namespace PrideNex.Process
         public override bool Approved(Hashtable ht)
         {
             string connStr = GetConnStr();
-            ApplyBPMSuccess(connStr, ht["iProcInstID"].ToString());
-            return true;
+            return RunBPMSuccess(connStr, ht["iProcInstID"].ToString());
 
         }
         public string GetConnStr()
@@ -102,13 +101,19 @@ namespace PrideNex.Process
         #region 流程状态
         public void ApplyBPMSuccess(string connectStr, string iProcInstID)
         {
+            RunBPMSuccess(connectStr, iProcInstID);
+        }
+
+        private bool RunBPMSuccess(string connectStr, string iProcInstID)
+        {
             ParameterList pl = new ParameterList();
             pl.addParameter("@ProcInstID", SqlDbType.NVarChar, 500, iProcInstID);
             //更新领用表
-            DataSource.RunProc("SH_AssetsApply_BPMSuccess", pl, new DataTable());
+            ReturnCode applycode = DataSource.RunProc("SH_AssetsApply_BPMSuccess", pl, new DataTable());
 
             //修改资产登记表状态
             ReturnCode mycode = DataSource.RunProc("SH_AssetsAllocation_BPMSuccess", pl, new DataTable());
+            return applycode.Code == ErrorCode.Success && mycode.Code == ErrorCode.Success;
         }
 
         /// <summary>
