@@ -79,8 +79,7 @@ namespace PrideNex.Process
         public override bool Approved(Hashtable ht)
         {
             string connStr = GetConnStr();
-            ApplyBPMSuccess(connStr, ht["iProcInstID"].ToString());
-            return true;
+            return RunBPMSuccess(connStr, ht["iProcInstID"].ToString());
 
         }
         public string GetConnStr()
@@ -102,10 +101,16 @@ namespace PrideNex.Process
         #region 流程状态
         public void ApplyBPMSuccess(string connectStr, string iProcInstID)
         {
+            RunBPMSuccess(connectStr, iProcInstID);
+        }
+
+        private bool RunBPMSuccess(string connectStr, string iProcInstID)
+        {
             ParameterList pl = new ParameterList();
             pl.addParameter("@ProcInstID", SqlDbType.NVarChar, 500, iProcInstID);
             DataSource.RunProc("SH_AssetsApply_BPMSuccess", pl, new DataTable());
             ReturnCode mycode = DataSource.RunProc("SH_AssetsApply_BPMSuccess", pl, new DataTable());
+            return mycode.Code == ErrorCode.Success;
         }
 
         /// <summary>
