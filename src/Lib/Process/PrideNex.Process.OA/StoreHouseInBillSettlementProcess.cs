@@ -47,6 +47,10 @@ namespace PrideNex.Process.OA
                     if (new SystemParamValue().getParamValue("30502020", "5") == "1")
                     {
                         var dtProcess = getProcessData(TaskID.ToString());
+                        if (dtProcess == null || dtProcess.Rows.Count == 0)
+                        {
+                            return "";
+                        }
                         //实际执行项目预算项目信息json数据
                         String item = "[";
                         item += "{";
