@@ -55,6 +55,7 @@ namespace PrideNex.Process
             {
                 rc.Summary = new COSystemLib.PublicFrame().GetReplacedMessage(ex.Message);
                 rc.Code = -999;
+                return rc.Summary;
             }
             return string.Empty;
         }
