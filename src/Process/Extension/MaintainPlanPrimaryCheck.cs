@@ -82,6 +82,7 @@ namespace PrideNex.Process
 
 
                 res = DataSource.Execute(sb.ToString(), null);
+                if (sb.Length > 0 && res.Code != 100) return res.Summary;
             }
             catch (Exception ex)
             {
@@ -117,7 +118,7 @@ namespace PrideNex.Process
                 res.Code = -999;
 
             }
-            return "";
+            return res.Code == 100 ? "" : res.Summary;
         }
         /// <summary>
         /// 全局审批通过
@@ -143,7 +144,7 @@ namespace PrideNex.Process
                 res.Code = -999;
 
             }
-            return "";
+            return res.Code == 100 ? "" : res.Summary;
         }
 
 
@@ -189,7 +190,7 @@ namespace PrideNex.Process
                 res.Code = -999;
 
             }
-            return "";
+            return res.Code == 100 ? "" : res.Summary;
         }
 
 
@@ -238,7 +239,7 @@ namespace PrideNex.Process
                 res.Code = -999;
 
             }
-            return "";
+            return res.Code == 100 ? "" : res.Summary;
         }
 
 
