@@ -65,6 +65,7 @@ namespace PrideNex.Process
                     res.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                     res.Code = -999;
                 }
+                if (res.Code != 100) return res.Summary;
             }
             else if (Method.ToLower() == "process" && !string.IsNullOrEmpty(TaskID) && IsFinished == "0")
             {
@@ -82,6 +83,7 @@ namespace PrideNex.Process
                     res.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                     res.Code = -999;
                 }
+                if (res.Code != 100) return res.Summary;
             }
 
 
