@@ -204,7 +204,10 @@ namespace PrideNex.Process
                 ht.Add("@ActionName", "Approved");
                 ht.Add("@Status", "1");
 
-                GOBPM(ht);
+                if (!GOBPM(ht))
+                {
+                    throw new NSBPMException("不能进行审批操作！");
+                }
             }
             return string.Empty;
         }
@@ -248,7 +251,8 @@ namespace PrideNex.Process
         /// <returns></returns>
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
         {
-            XML2Business(doc, TaskID, StepID, IsFinished);
+            if (XML2Business(doc, TaskID, StepID, IsFinished) == bool.FalseString)
+                return "不能进行审批操作！";
             return "";
         }
         /// <summary>
