@@ -188,7 +188,14 @@ namespace PrideNex.Process
                 Rt.Summary = new PublicFrame().GetReplacedMessage(ex.Message);
                 Rt.Code = -999;
             }
-            return string.Empty;
+            if (Rt.Code == 100)
+            {
+                return "";
+            }
+            else
+            {
+                return Rt.Summary;
+            }
         }
 
         public override bool BeforeDelete(bool fromBPM)
