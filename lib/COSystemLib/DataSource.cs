@@ -150,7 +150,7 @@ namespace COSystemLib
                         }
                     }
                 }
-                rc.Code = 100;
+                rc.Code = ErrorCode.Success;
             }
             catch (Exception ex)
             {

@@ -90,7 +90,7 @@ namespace PrideNex.Tests
             Db.Add("BPMInstTasks", new { TaskID = 901, ProcessName = "请假流程" });
             var config = new Business2BPM();
 
-            Assert.Equal(100, config.AddBPMName(1001, "请假流程§销假流程").Code);
+            Assert.Equal(COSystemLib.ErrorCode.Success, config.AddBPMName(1001, "请假流程§销假流程").Code);
             string journal = Db.Journal();
             Assert.Contains("Insert Into WF_Business2BPM(BusinessCode,BPMName,DllName,FullClassName) Select BusinessCode,'请假流程',DllName,FullClassName From WF_Business Where BusinessCode=@BusinessCode", journal);
             Assert.Contains("Select BusinessCode,'销假流程',DllName,FullClassName From WF_Business Where BusinessCode=@BusinessCode | @BusinessCode=1001", journal);

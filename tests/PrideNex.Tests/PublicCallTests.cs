@@ -98,8 +98,8 @@ namespace PrideNex.Tests
             Db.Add("BPM_Sys_UserQuickWords", new { ID = 2, Content = "不同意", OrderID = 0, CreateUserID = 9, CreateDate = "2026-01-02" });
             UserQuickWords words = new UserQuickWords();
             Assert.Equal(new[] { "同意" }, words.Query(8).Select(w => w.Content));
-            Assert.Equal(100, words.Add("已阅", 8).Code);
-            Assert.Equal(100, words.UpdateContent(1, "同意。").Code);
+            Assert.Equal(COSystemLib.ErrorCode.Success, words.Add("已阅", 8).Code);
+            Assert.Equal(COSystemLib.ErrorCode.Success, words.UpdateContent(1, "同意。").Code);
             Assert.Contains("insert into BPMDB..BPM_Sys_UserQuickWords(Content,OrderID,CreateUserID)values(@Content,0,@CreateUserID) | @Content=已阅; @CreateUserID=8", Db.Journal());
             Assert.Contains("update BPMDB..BPM_Sys_UserQuickWords set Content=@Content where ID=@ID | @Content=同意。; @ID=1", Db.Journal());
         }
@@ -202,7 +202,7 @@ namespace PrideNex.Tests
         {
             AutoPostTask task = new AutoPostTask();
             Hashtable ht = new Hashtable { { "ProcessType", "请假申请,出差申请" }, { "IsEnable", "是" } };
-            Assert.Equal(100, task.Add(ht).Code);
+            Assert.Equal(COSystemLib.ErrorCode.Success, task.Add(ht).Code);
             Assert.Contains("@ProcessType_0=请假申请; @ProcessType_1=出差申请", Db.Journal());
 
             Db.Add("Proc_BPMProcessAutoPost_Query", new { Total = 1 });

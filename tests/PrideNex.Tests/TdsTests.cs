@@ -61,7 +61,7 @@ namespace PrideNex.Tests
             Db.Add("Wygl_BPM_ShouldChargeDiscountInfo", new { TaskID, ChargeItemID = 3 });
             // 分区库 1 的明细表有主库表没有的列（写入加上的列只在分区库中）
             string part = COSystemLib.Base.PublicFuction.Decrypt(new COSystemLib.Ado.SystemParamValue().getParamValue("90100585", "1"));
-            Assert.Equal(100, COSystemLib.DataSource.Execute(new System.Data.SqlClient.SqlConnection(part), "update Wygl_BPM_ShouldChargeDiscountInfo set RefundSum=0 where TaskID=0", null).Code);
+            Assert.Equal(COSystemLib.ErrorCode.Success, COSystemLib.DataSource.Execute(new System.Data.SqlClient.SqlConnection(part), "update Wygl_BPM_ShouldChargeDiscountInfo set RefundSum=0 where TaskID=0", null).Code);
             Bpm.Ok(Bpm.Fire("HumanStepEnded", "应收数减免申请(事件回调)", TaskID, 3, "{\"taskid\":12}"));
             // 主表按分区库表的列名（syscolumns）复制，不带 ID
             Assert.Contains("Tran: begin\nBulk: Wygl_BPM_ShouldChargeDiscount | @TaskID=12; @Number=JM-7021; @DBID=1\nTran: commit\n", Db.Journal());

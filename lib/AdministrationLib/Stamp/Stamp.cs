@@ -56,7 +56,7 @@ namespace AdministrationLib.Stamp
                 rc.Summary = "印章【" + names + "】已被预约或外借，请重新选择！";
                 return rc;
             }
-            rc.Code = 100;
+            rc.Code = ErrorCode.Success;
             return rc;
         }
 

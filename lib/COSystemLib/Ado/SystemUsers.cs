@@ -112,7 +112,7 @@ namespace COSystemLib.Ado
             pl.addParameter("@Account", SqlDbType.VarChar, 50, newAccount);
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, userID);
             ReturnCode rc = DataSource.Execute("UPDATE System_Users SET Account = @Account WHERE UserID = @UserID", pl);
-            if (rc.Code == 100 && oldAccount != "" && oldAccount != newAccount && UserChangeEvent != null)
+            if (rc.Code == ErrorCode.Success && oldAccount != "" && oldAccount != newAccount && UserChangeEvent != null)
                 UserChangeEvent(this, new UserChangeEventArgs { OldAccount = oldAccount, NewAccount = newAccount });
             return rc;
         }

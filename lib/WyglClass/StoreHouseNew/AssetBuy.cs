@@ -21,7 +21,7 @@ namespace WyglClass.StoreHouseNew
             WyglDataSource.Query(WyglConn, "SELECT IsBidding FROM SH_AssetBuyBill WITH(NOLOCK) WHERE ID=@BuyBillID", pl, dt);
             if (dt.Rows.Count == 0 || PublicFuction.CNullToInt(dt.Rows[0]["IsBidding"]) != 1)
             {
-                return new ReturnCode { Code = 100 };
+                return new ReturnCode { Code = ErrorCode.Success };
             }
             return WyglDataSource.RunProc(WyglConn, "SH_BiddingPurchase_Push", pl, new DataTable());
         }
