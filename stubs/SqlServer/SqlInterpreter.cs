@@ -252,7 +252,7 @@ namespace SqlServerStub
             var create = s as CreateTableStmt;
             if (create != null)
             {
-                if (create.Name.StartsWith("#")) session.TempTables[create.Name] = ToDataTableSchema(Table.Define(create.Name, create.Columns));
+                if (create.Name.StartsWith("#")) session.TempTables[create.Name] = ToDataTable(Table.Define(create.Name, create.Columns));
                 return Flow.Normal;
             }
             var drop = s as DropTableStmt;
@@ -1097,12 +1097,6 @@ namespace SqlServerStub
             object next = dt.ExtendedProperties["NextIdentity"];
             if (next is long) t.NextIdentity = (long)next;
             return t;
-        }
-
-        private static DataTable ToDataTableSchema(Table t)
-        {
-            DataTable dt = ToDataTable(t);
-            return dt;
         }
 
         /// <summary>结果集：同名列依次加 1、2 ...（同 DataAdapter），无名列为 Column1 ...</summary>
