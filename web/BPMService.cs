@@ -91,11 +91,11 @@ namespace PrideNex.Web
                 }
 
                 // DataJson 方式：回传 RCode/RMsg
-                int code = Array.FindIndex(ps, p => p.Name == "RCode");
-                if (code >= 0)
+                int codeIndex = Array.FindIndex(ps, p => p.Name == "RCode");
+                if (codeIndex >= 0)
                 {
-                    int msg = Array.FindIndex(ps, p => p.Name == "RMsg");
-                    return JsonConvert.SerializeObject(new { ok = true, RCode = values[code], RMsg = msg >= 0 ? values[msg] : null });
+                    int msgIndex = Array.FindIndex(ps, p => p.Name == "RMsg");
+                    return JsonConvert.SerializeObject(new { ok = true, RCode = values[codeIndex], RMsg = msgIndex >= 0 ? values[msgIndex] : null });
                 }
                 return JsonConvert.SerializeObject(new { ok = true, result = ret });
             }
