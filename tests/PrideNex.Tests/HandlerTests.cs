@@ -7,13 +7,13 @@ namespace PrideNex.Tests
     /// <summary>
     /// 流程处理类（按路径排序的前一半，及其余几个结束时的节点自定义方法）：经 BPM 服务触发主事件，查数据库替身日志或应答
     /// </summary>
-    public class HandlerTests1
+    public partial class HandlerTests
     {
         private const int TaskID = 12;
         /// <summary>存储过程模板的参数（任务 12 在步骤 3 结束，会话用户 8）</summary>
         private const string SP = " | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8";
 
-        public HandlerTests1()
+        public HandlerTests()
         {
             Db.Reset();
         }

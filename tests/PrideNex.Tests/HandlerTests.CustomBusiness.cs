@@ -6,16 +6,10 @@ namespace PrideNex.Tests
     /// <summary>
     /// 流程处理类：经 BPM 服务触发主事件，查数据库替身日志或应答
     /// </summary>
-    public class HandlerTests2
+    public partial class HandlerTests
     {
-        private const int TaskID = 12;
         /// <summary>分区库 2（与主库同一替身，连接串不同）：Data Source=127.0.0.1,1433;AttachDbFilename=App_Data;Workstation ID=App_Data/erp.journal;Initial Catalog=ERP2（已加密）</summary>
         private const string SubConn2 = "9cAx2iqZS+NFu0o/y0yC3VUecDpmTwE3SN0HoigHoAEsSmzsXj3VTP6xN2A+6JFAvvGk+UpCESWq+YYfEluAB5XxTEjKJQfrzHvWTxInpTbHkFoHG4mbnrS8mY8PktANM+KeF4eDga4WxMuWrBy2Yg==";
-
-        public HandlerTests2()
-        {
-            Db.Reset();
-        }
 
         /// <summary>节点自定义方法：stepId 0 为发起（未完成），否则为流程结束的步骤</summary>
         private static JObject Custom(string process, int stepId, string form)

@@ -10,17 +10,8 @@ namespace PrideNex.Tests
     /// <summary>
     /// 其余测试未触发的流程处理类：经 BPM 服务触发主事件，查数据库替身日志、外部系统替身日志或应答
     /// </summary>
-    public class HandlerTests3
+    public partial class HandlerTests
     {
-        private const int TaskID = 12;
-        /// <summary>存储过程模板的参数（任务 12 在步骤 3 结束，会话用户 8）</summary>
-        private const string SP = " | @TaskID=12; @StepID=3; @IsSaved=0; @IsFinished=1; @UserID=8";
-
-        public HandlerTests3()
-        {
-            Db.Reset();
-        }
-
         [Fact]
         public void WorkContact_SaveFinishesTheCopyStep()
         {
