@@ -31,7 +31,7 @@ namespace PrideNex.Tests
         }
 
         /// <summary>日志中有一行含 pattern 以 "*" 分开的全部片段（Hashtable 传参时参数次序不定）</summary>
-        private static void Journaled(string pattern)
+        private static void JournaledInAnyOrder(string pattern)
         {
             string journal = Db.Journal();
             string[] parts = pattern.Split('*');
@@ -79,7 +79,7 @@ namespace PrideNex.Tests
         public void FinishedTaskRunsItsBusiness(string process, string form, string expected)
         {
             Bpm.Ok(Finish(process, form));
-            Journaled(expected);
+            JournaledInAnyOrder(expected);
         }
 
         [Theory]
@@ -91,7 +91,7 @@ namespace PrideNex.Tests
             JObject r = Bpm.Fire("Approved", process, TaskID, 3, "{\"taskid\":12,\"stepid\":\"3\"}");
             Bpm.Ok(r);
             Assert.Equal("0000", (string)r["RCode"]);
-            Journaled("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=" + businessCode + "; @Status=1; @UserID=8");
+            JournaledInAnyOrder("Proc: HR_BMP_Business2BPM | @TaskID=12; @StepID=3; @BusinessCode=" + businessCode + "; @Status=1; @UserID=8");
         }
 
         [Theory]
@@ -174,8 +174,8 @@ namespace PrideNex.Tests
         {
             Db.Add("HR_WorkCheck_Reset", new { ID = 1, TaskID, UserID = 30, CheckMonth = 202605, BeginDate = "2026-05-01", EndDate = "2026-05-31" });
             Bpm.Ok(Finish("打卡补签调整流程", ""));
-            Journaled("Proc: HR_BPM_PunchRetroactiveAdjustment | @TaskID=12; @UserID=8");
-            Journaled("EXEC HR_WorkCheck_Express*| @UserID=30; @Month=2026-5; @LoadBegin=2026-05-01; @LoadEnd=2026-05-31; @CreateUserID=8; @ID=1");
+            JournaledInAnyOrder("Proc: HR_BPM_PunchRetroactiveAdjustment | @TaskID=12; @UserID=8");
+            JournaledInAnyOrder("EXEC HR_WorkCheck_Express*| @UserID=30; @Month=2026-5; @LoadBegin=2026-05-01; @LoadEnd=2026-05-31; @CreateUserID=8; @ID=1");
         }
 
         [Fact]
@@ -183,7 +183,7 @@ namespace PrideNex.Tests
         {
             Db.Add("BPM_物品领用单的流程", new { TaskID, storeHouseBillID = 77 });
             Bpm.Ok(Finish("物品领用单的流程", ""));
-            Journaled("UPDATE SH_StoreHouseBill SET TaskCheckStatus=2,TaskID='12',IsCheck=1,CheckUserID='8',CheckDate=GETDATE() WHERE ID=77");
+            JournaledInAnyOrder("UPDATE SH_StoreHouseBill SET TaskCheckStatus=2,TaskID='12',IsCheck=1,CheckUserID='8',CheckDate=GETDATE() WHERE ID=77");
         }
 
         [Fact]
@@ -196,7 +196,7 @@ namespace PrideNex.Tests
                 净残值率 = 5, 预计使用期间数 = 36, UserID = 8, DepartmentID = 4, NumRemark = "", 请示内容 = ""
             });
             Bpm.Ok(Finish("固定资产审批单", ""));
-            Journaled("insert into Assets_AssetsInfo(AssetsID,AssetsName*@r0_AssetsName=笔记本电脑;*@r0_AssetsID0=ZC-001; @r0_AssetsID1=ZC-001-1");
+            JournaledInAnyOrder("insert into Assets_AssetsInfo(AssetsID,AssetsName*@r0_AssetsName=笔记本电脑;*@r0_AssetsID0=ZC-001; @r0_AssetsID1=ZC-001-1");
         }
 
         [Fact]
@@ -204,7 +204,7 @@ namespace PrideNex.Tests
         {
             Db.Add("BPM_固定资产转移审批流程", new { TaskID, 调出部门 = "工程部", 调入部门 = "客服部", 调入部门_ID = "ObtelixOU://5-客服部", 变动流水 = 9, 当前净值 = 800 });
             Bpm.Ok(Finish("固定资产转移申请流程", ""));
-            Journaled("update Assets_AssetsInfo set ManageDepartmentID=5,DepreciateSum=800 where ID=9*values(9,6012,1,getdate(),8,getdate(),8,'工程部 转移到 客服部','12')");
+            JournaledInAnyOrder("update Assets_AssetsInfo set ManageDepartmentID=5,DepreciateSum=800 where ID=9*values(9,6012,1,getdate(),8,getdate(),8,'工程部 转移到 客服部','12')");
         }
 
         [Fact]
@@ -218,7 +218,7 @@ namespace PrideNex.Tests
             Db.Add("System_Users", new { UserID = 33, Account = "bg33" });
             JObject r = Bpm.Fire("BeforeStepApproved", "资产调拨审批单", TaskID, 3, Bpm.Form(""), "Method=Process");
             Bpm.Ok(r);
-            Journaled("update Assets_AssetsInfo set Place=@Place, ManagerUserID=31 ,DepartmentID=@DepartmentID where ID=9*values(@OrgDepartmentID,32,@DepartmentID,31,33,9,6003*@Place=3号楼; @DepartmentID=5; @OrgDepartmentID=4");
+            JournaledInAnyOrder("update Assets_AssetsInfo set Place=@Place, ManagerUserID=31 ,DepartmentID=@DepartmentID where ID=9*values(@OrgDepartmentID,32,@DepartmentID,31,33,9,6003*@Place=3号楼; @DepartmentID=5; @OrgDepartmentID=4");
         }
 
         [Fact]
