@@ -1890,8 +1890,8 @@ namespace PrideNex.Process
                 else
                 {
                     CheckBlack(UserID1, UserDraftAccount);
-                    string bowan = new SystemParamValue().getParamValue("1040051220", "1");
-                    if (bowan.Equals("1"))
+                    string checkBeginDate = new SystemParamValue().getParamValue("1040051220", "1");
+                    if (checkBeginDate.Equals("1"))
                     {
                         CheckBeginDate(UserID1, UserDraftAccount, JoinDate, ForceDate);
                     }
@@ -2183,12 +2183,12 @@ namespace PrideNex.Process
             }
             this.CheckUserIsExists(UserID, Account);
             this.IsExistsRunningBPM(UserID, Account, TaskID);
-            string isnroNapo = "";
+            string isProbationPost = "";
             if (NodeIsprobationPost != null)
             {
-                isnroNapo = NodeIsprobationPost.InnerText;
+                isProbationPost = NodeIsprobationPost.InnerText;
             }
-            if (isnroNapo == "1")
+            if (isProbationPost == "1")
             {
                 return true;
             }
@@ -2748,13 +2748,13 @@ namespace PrideNex.Process
             XmlNode NodeChangeDate = doc.SelectSingleNode("XForm/FormData/BPM_薪资调整/ForceDate");
             XmlNode NodeUserID = doc.SelectSingleNode("XForm/FormData/BPM_薪资调整/UserID");
             XmlNode NodeAccount = doc.SelectSingleNode("XForm/FormData/BPM_薪资调整/Account");
-            XmlNode NodeAccountade = doc.SelectSingleNode("XForm/FormData/BPM_薪资调整/NewSalaryLevel");
+            XmlNode NodeNewSalaryLevel = doc.SelectSingleNode("XForm/FormData/BPM_薪资调整/NewSalaryLevel");
             string UserID = "";
             string Account = "";
             string ChangeDate = "";
             string strWhere = "";
             DateTime? checkDate = null;
-            string NodeAccountadeop = "";
+            string NewSalaryLevel = "";
             if (NodeUserID != null)
             {
                 UserID = NodeUserID.InnerText;
@@ -2767,9 +2767,9 @@ namespace PrideNex.Process
             {
                 ChangeDate = NodeChangeDate.InnerText;
             }
-            if (NodeAccountade != null)
+            if (NodeNewSalaryLevel != null)
             {
-                NodeAccountadeop = NodeAccountade.InnerText;
+                NewSalaryLevel = NodeNewSalaryLevel.InnerText;
             }
             this.CheckUserIsExists(UserID, Account);
             this.IsExistsRunningBPM(UserID, Account, TaskID);
@@ -2794,7 +2794,7 @@ namespace PrideNex.Process
             {
                 throw new Exception("调薪时间格式不正确！");
             }
-            if ( NodeAccountadeop == "")
+            if ( NewSalaryLevel == "")
             {
                 throw new Exception("调整薪酬档级不能为空！");
             }
@@ -2896,7 +2896,7 @@ namespace PrideNex.Process
         public bool CheckUser(string UserID, string Account, string BeginDate, string EndDate, string SerialNum)
         {
             DataTable tbUser = new DataTable();
-            string strWherenwer = string.Empty;
+            string strWhereNew = string.Empty;
             string strWhere = string.Empty;
 
             if (BeginDate != "")
@@ -2916,8 +2916,8 @@ namespace PrideNex.Process
                         strWhere += " AND A.Account ='" + SqlEscape(Account) + "' ";
                     }
                 }
-                strWherenwer = string.Format("{0} AND A.Workdate >'{1}'", strWhere, SqlEscape(BeginDate));
-                tbUser = new SystemUsers().QuerySmartAdv(strWherenwer);
+                strWhereNew = string.Format("{0} AND A.Workdate >'{1}'", strWhere, SqlEscape(BeginDate));
+                tbUser = new SystemUsers().QuerySmartAdv(strWhereNew);
 
                 if (tbUser.Rows.Count > 0)
                 {
@@ -2926,8 +2926,8 @@ namespace PrideNex.Process
 
                 if (EndDate != "")
                 {
-                    strWherenwer = string.Format("{0} And A.IsDifficulty=3 AND DateAdd(day,1,A.Children) <='{1}'", strWhere, SqlEscape(EndDate));
-                    DataTable tbUser1 = new SystemUsers().QuerySmartAdv(strWherenwer);
+                    strWhereNew = string.Format("{0} And A.IsDifficulty=3 AND DateAdd(day,1,A.Children) <='{1}'", strWhere, SqlEscape(EndDate));
+                    DataTable tbUser1 = new SystemUsers().QuerySmartAdv(strWhereNew);
                     if (tbUser1.Rows.Count > 0)
                     {
                         throw new Exception(string.Format("{0}员工已经离职，并且结束时间小于员工的离职时间，不能发起流程！", SerialNum));
@@ -3524,9 +3524,9 @@ namespace PrideNex.Process
                 {
                     SelectSql += " AND A.TaskID <> '" + SqlEscape(TaskID) + "'";
                 }
-                DataTable tborkCheckBack = new DataTable();
-                DataSource.Query(SelectSql, null, tborkCheckBack);
-                if (tborkCheckBack.Rows.Count > 0)
+                DataTable dtCheckBack = new DataTable();
+                DataSource.Query(SelectSql, null, dtCheckBack);
+                if (dtCheckBack.Rows.Count > 0)
                 {
                     throw new Exception(@"对应的请假或加班或外勤记录已经存在正在走的销假或者销加班或者销外勤流程,不能重复发起！");
                 }
@@ -4115,10 +4115,10 @@ namespace PrideNex.Process
                 {
                     XmlNode NodePost = NodeHRChange.Item(ii).SelectSingleNode("新岗位");
                     XmlNode NodePosition = NodeHRChange.Item(ii).SelectSingleNode("新职位");
-                    XmlNode NodependingulLevel = NodeHRChange.Item(ii).SelectSingleNode("新薪资等级");
+                    XmlNode NodeSalaryLevel = NodeHRChange.Item(ii).SelectSingleNode("新薪资等级");
                     XmlNode NodeUserID = NodeHRChange.Item(ii).SelectSingleNode("UserID");
                     XmlNode NodeUserName = NodeHRChange.Item(ii).SelectSingleNode("UserName");
-                    XmlNode Nodereassignment = NodeHRChange.Item(ii).SelectSingleNode("变动类型");
+                    XmlNode NodeChangeType = NodeHRChange.Item(ii).SelectSingleNode("变动类型");
                     XmlNode NodeDepartment = NodeHRChange.Item(ii).SelectSingleNode("新部门ID");
                     XmlNode NodeForceDate = NodeHRChange.Item(ii).SelectSingleNode("生效日期");
                     string UserID = "";
@@ -4148,13 +4148,13 @@ namespace PrideNex.Process
                     {
                         Position = NodePosition.InnerText;
                     }
-                    if (NodependingulLevel != null)
+                    if (NodeSalaryLevel != null)
                     {
-                        Salary = NodependingulLevel.InnerText;
+                        Salary = NodeSalaryLevel.InnerText;
                     }
-                    if (Nodereassignment != null)
+                    if (NodeChangeType != null)
                     {
-                        Type = Nodereassignment.InnerText;
+                        Type = NodeChangeType.InnerText;
                     }
                     if (NodeDepartment != null)
                     {
@@ -4168,14 +4168,14 @@ namespace PrideNex.Process
                     this.IsExistsRunningBPM(UserID, Account, TaskID);
 
                     strWhere = " AND IsNull(A.IsRun,0)=0 ";
-                    string driftserve = this.CheckUserChangDetails(UserID, Account, strWhere);
-                    if (driftserve == "-200")
+                    string checkResult = this.CheckUserChangDetails(UserID, Account, strWhere);
+                    if (checkResult == "-200")
                     {
                         throw new Exception("员工" + UserName + "存在一条未生效的变动，不能进行新的变动！");
                     }
                     strWhere = " AND  A.TypeId in(4,6) ";
-                    driftserve = this.CheckUserChangDetails(UserID, Account, strWhere);
-                    if (driftserve == "-200")
+                    checkResult = this.CheckUserChangDetails(UserID, Account, strWhere);
+                    if (checkResult == "-200")
                     {
                         throw new Exception("员工" + UserName + "最后的变动为离职或离职申请，不能进行新的变动！");
                     }
@@ -4227,8 +4227,8 @@ namespace PrideNex.Process
 
                     if (ChangeDate != "")
                     {
-                        driftserve = CheckUserDate(UserID, Account, ChangeDate);
-                        if (driftserve == "-200")
+                        checkResult = CheckUserDate(UserID, Account, ChangeDate);
+                        if (checkResult == "-200")
                         {
                             throw new Exception("员工" + UserName + "的变动时间小于最后一次变动时间，不能进行变动！");
                         }
@@ -4297,15 +4297,15 @@ namespace PrideNex.Process
                     this.IsExistsRunningBPM(UserID, Account, TaskID);
 
                     strWhere = " AND IsNull(A.IsRun,0)=0 ";
-                    string driftserve = this.CheckUserChangDetails(UserID, Account, strWhere);
-                    if (driftserve == "-200")
+                    string checkResult = this.CheckUserChangDetails(UserID, Account, strWhere);
+                    if (checkResult == "-200")
                     {
                         throw new Exception("员工" + UserName + "存在一条未生效的变动，不能进行新的变动！");
                     }
 
                     strWhere = " AND  A.TypeId in(4,6) ";
-                    driftserve = this.CheckUserChangDetails(UserID, Account, strWhere);
-                    if (driftserve == "-200")
+                    checkResult = this.CheckUserChangDetails(UserID, Account, strWhere);
+                    if (checkResult == "-200")
                     {
                         throw new Exception("员工" + UserName + "最后的变动为离职或离职申请，不能进行新的变动！");
                     }
@@ -4353,8 +4353,8 @@ namespace PrideNex.Process
 
                     if (ChangeDate != "")
                     {
-                        driftserve = CheckUserDate(UserID, Account, ChangeDate);
-                        if (driftserve == "-200")
+                        checkResult = CheckUserDate(UserID, Account, ChangeDate);
+                        if (checkResult == "-200")
                         {
                             throw new Exception("流水号：" + SerialNum + ",员工" + UserName + "的变动时间小于最后一次变动时间，不能进行变动！");
                         }

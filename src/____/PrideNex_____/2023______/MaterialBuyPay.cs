@@ -386,10 +386,10 @@ COMMIT TRANSACTION";
             DataSource.Query(sql, pl, dt);
             NSList<DataLists> list = new NSList<DataLists>(dt);
             //针对领用单去重
-            var lingyon = list.Select(q => new { q.TaskID, q.BillNo }).Distinct();
+            var requisitionBills = list.Select(q => new { q.TaskID, q.BillNo }).Distinct();
             //时间戳
             var timeStamp = (DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0));
-            foreach (var item in lingyon)
+            foreach (var item in requisitionBills)
             {
                 if (string.IsNullOrWhiteSpace(item.TaskID))
                 {

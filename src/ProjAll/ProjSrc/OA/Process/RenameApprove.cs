@@ -411,9 +411,9 @@ namespace PrideNex.Process
                     oldid = _data.Rows[0]["OldBusinessID"].ToString();
                     newid = _data.Rows[0]["NewBusinessID"].ToString();
 
-                    string ishasdy = _data.Rows[0]["IsGhMortgage"].ToString();
+                    string isGhMortgage = _data.Rows[0]["IsGhMortgage"].ToString();
 
-                    if (ishasdy == "1")
+                    if (isGhMortgage == "1")
                     {
                         ICBCInterface g = new ICBCInterface();
                         g.PostContract(oldid);

@@ -51,11 +51,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dtOut);
                 if (dtOut != null && dtOut.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn1 = dtOut.Rows[0][0].ToString();
-                    if (rrnn1.IndexOf("|") > 0)
+                    string procValue1 = dtOut.Rows[0][0].ToString();
+                    if (procValue1.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn1.Split('|')[0]);
-                        rtn.Summary = rrnn1.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue1.Split('|')[0]);
+                        rtn.Summary = procValue1.Split('|')[1];
                     }
 
                 }
@@ -136,11 +136,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dt);
                 if (dt != null && dt.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn = dt.Rows[0][0].ToString();
-                    if (rrnn.IndexOf("|") > 0)
+                    string procValue = dt.Rows[0][0].ToString();
+                    if (procValue.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn.Split('|')[0]);
-                        rtn.Summary = rrnn.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue.Split('|')[0]);
+                        rtn.Summary = procValue.Split('|')[1];
                     }
                 }
             }
@@ -174,11 +174,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dt);
                 if (dt != null && dt.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn = dt.Rows[0][0].ToString();
-                    if (rrnn.IndexOf("|") > 0)
+                    string procValue = dt.Rows[0][0].ToString();
+                    if (procValue.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn.Split('|')[0]);
-                        rtn.Summary = rrnn.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue.Split('|')[0]);
+                        rtn.Summary = procValue.Split('|')[1];
                     }
                 }
             }
@@ -212,11 +212,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dt);
                 if (dt != null && dt.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn = dt.Rows[0][0].ToString();
-                    if (rrnn.IndexOf("|") > 0)
+                    string procValue = dt.Rows[0][0].ToString();
+                    if (procValue.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn.Split('|')[0]);
-                        rtn.Summary = rrnn.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue.Split('|')[0]);
+                        rtn.Summary = procValue.Split('|')[1];
                     }
                 }
             }
@@ -261,11 +261,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dtOut);
                 if (dtOut != null && dtOut.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn = dtOut.Rows[0][0].ToString();
-                    if (rrnn.IndexOf("|") > 0)
+                    string procValue = dtOut.Rows[0][0].ToString();
+                    if (procValue.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn.Split('|')[0]);
-                        rtn.Summary = rrnn.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue.Split('|')[0]);
+                        rtn.Summary = procValue.Split('|')[1];
                     }
 
                 }
@@ -308,11 +308,11 @@ namespace PrideNex.Process
                 rtn = DataSource.RunProc(procName, plist, dt);
                 if (dt != null && dt.Rows.Count > 0)  //处理错误信息
                 {
-                    string rrnn = dt.Rows[0][0].ToString();
-                    if (rrnn.IndexOf("|") > 0)
+                    string procValue = dt.Rows[0][0].ToString();
+                    if (procValue.IndexOf("|") > 0)
                     {
-                        rtn.Code = PublicFuction.CNullToInt(rrnn.Split('|')[0]);
-                        rtn.Summary = rrnn.Split('|')[1];
+                        rtn.Code = PublicFuction.CNullToInt(procValue.Split('|')[0]);
+                        rtn.Summary = procValue.Split('|')[1];
                     }
                 }
             }
