@@ -38,14 +38,7 @@ namespace PrideNex
         /// <param name="EndDate"></param>
         public double TotalSatisfyRate(DateTime BeginDate, DateTime EndDate, string strWGId)
         {
-            try
-            {
-                return Attach.TotalSatisfyRate(BeginDate, EndDate, strWGId) * 100;
-            }
-            catch
-            {
-                throw;
-            }        
+            return Attach.TotalSatisfyRate(BeginDate, EndDate, strWGId) * 100;
         }
 
         /// <summary>
