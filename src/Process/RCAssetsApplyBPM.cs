@@ -79,7 +79,7 @@ namespace PrideNex.Process
         public override bool Approved(Hashtable ht)
         {
             string connStr = GetConnStr();
-            return RunBPMSuccess(connStr, ht["iProcInstID"].ToString());
+            return ApplyBPMSuccess(connStr, ht["iProcInstID"].ToString());
 
         }
         public string GetConnStr()
@@ -99,12 +99,7 @@ namespace PrideNex.Process
 
 
         #region 流程状态
-        public void ApplyBPMSuccess(string connectStr, string iProcInstID)
-        {
-            RunBPMSuccess(connectStr, iProcInstID);
-        }
-
-        private bool RunBPMSuccess(string connectStr, string iProcInstID)
+        public bool ApplyBPMSuccess(string connectStr, string iProcInstID)
         {
             ParameterList pl = new ParameterList();
             pl.addParameter("@ProcInstID", SqlDbType.NVarChar, 500, iProcInstID);
