@@ -195,11 +195,7 @@ namespace PrideNex.Process
             if (TD.Rows.Count > 0) return "-200";
             return "100";
         }
-        public void Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
-        {
-            RunBusiness2BPM(TaskID, StepID, BusinessCode, Status);
-        }
-        private ReturnCode RunBusiness2BPM(string TaskID, string StepID, string BusinessCode, string Status)
+        public ReturnCode Business2BPM(string TaskID, string StepID, string BusinessCode, string Status)
         {
             string ActionString = "人事流程业务执行,TaskID：" + TaskID + ",StepID:" + StepID + ",BusinessCode:" + BusinessCode + ",Status:" + Status;
             ReturnCode rc = new SystemOperationLog().add(ActionString, "10400510"); ;
@@ -275,7 +271,7 @@ namespace PrideNex.Process
                 return;
             }
 
-            rc = RunBusiness2BPM(TaskID.ToString(), StepID, "1005", "1");
+            rc = Business2BPM(TaskID.ToString(), StepID, "1005", "1");
             if (rc.Code < 0)
             {
                 RCode = rc.Code.ToString();
