@@ -76,7 +76,7 @@ namespace PrideNex
 
                     //数据库更新OSS标志
                     ReturnCode updRc = UpdateOSSAttachment(fileID, OSSKey, FileSize);
-                    if (updRc == null || updRc.Code != 100)
+                    if (updRc.Code != 100)
                     {
                         return updRc;
                     }
