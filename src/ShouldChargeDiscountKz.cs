@@ -69,6 +69,8 @@ namespace PrideNex.Process
                     if (scon.State == ConnectionState.Closed) { scon.Open(); }
                     using (objTransaction = scon.BeginTransaction())
                     {
+                        //先删除小区服务器上的数据，与插入同在一个事务中，插入失败时回滚
+                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + taskID, scon, objTransaction).ExecuteNonQuery();
                         using (SqlBulkCopy sbc = new SqlBulkCopy(scon, SqlBulkCopyOptions.KeepIdentity, objTransaction))
                         {
                             if (htb != null)
@@ -95,6 +97,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
+                    COSystemLib.DataSource.Execute(scon, "DELETE FROM " + tableName + " WHERE TaskID=" + taskID, null);//--先删除小区服务器上的数据
                     string msg = string.Format("空置房减免申请TaskID={0} 主服务器表[{1}]无数据", taskID, tableName);
                     AddLog(msg);
                 }
@@ -174,9 +177,6 @@ namespace PrideNex.Process
             string connString = string.Empty;
             string mainConnString = dburl.GetMainServer();
             SqlConnection target = GetBllServer(mainConnString, out connString, taskID);
-            string sql1 = @" DELETE FROM BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请 WHERE TaskID=" + taskID;
-            sql1 += @" DELETE FROM BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请子表 WHERE TaskID=" + taskID;
-            COSystemLib.DataSource.Execute(target, sql1, null);
 
             //插入数据到小区服务器
             ReturnCode rtnMain = AddDataToSubServer("BPM_ELRALOR_NORVIVIA_政策性小业主空置房费用减免申请", mainConnString, connString, taskID);

@@ -82,6 +82,8 @@ namespace PrideNex.Process
                     if (scon.State == ConnectionState.Closed) { scon.Open(); }
                     using (objTransaction = scon.BeginTransaction())
                     {
+                        //先删除小区服务器上的数据，与插入同在一个事务中，插入失败时回滚
+                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + taskID, scon, objTransaction).ExecuteNonQuery();
                         using (SqlBulkCopy sbc = new SqlBulkCopy(scon, SqlBulkCopyOptions.KeepIdentity, objTransaction))
                         {
                             if (htb != null)
@@ -108,6 +110,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
+                    COSystemLib.DataSource.Execute(scon, "DELETE FROM " + tableName + " WHERE TaskID=" + taskID, null);//--先删除小区服务器上的数据
                     string msg = string.Format("应收数减免申请TaskID={0} 主服务器表[{1}]无数据", taskID, tableName);
                     AddLog(msg);
                 }
@@ -187,10 +190,6 @@ namespace PrideNex.Process
             string connString = string.Empty;
             string mainConnString = dburl.GetMainServer();            
             SqlConnection target = GetBllServer(mainConnString, out connString, taskID);
-
-            string sql1 = @" DELETE FROM Wygl_BPM_ShouldChargeDiscount WHERE TaskID=" + taskID;//--先删除小区服务器上的数据
-            sql1 += @" DELETE FROM Wygl_BPM_ShouldChargeDiscountInfo WHERE TaskID=" + taskID;//--先删除小区服务器上的数据
-            COSystemLib.DataSource.Execute(target, sql1, null);
 
             //插入数据到小区服务器
             ReturnCode rtnMain = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscount", mainConnString, connString, taskID);

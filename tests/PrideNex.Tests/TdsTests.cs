@@ -39,8 +39,9 @@ namespace PrideNex.Tests
             Db.Add(Kz + "子表", new { TaskID, ChargeItemID = 3, Amount = "60" });
             Assert.Equal("0000", (string)Bpm.Fire("HumanStepEnded", "政策性小业主空置房费用减免申请", TaskID, 3, "{\"taskid\":12}")["RCode"]);
             string journal = Db.Journal();
-            Assert.Contains("Tran: begin\nBulk: " + Kz + " | @TaskID=12; @DBID=1; @HouseID=501; @DiscountSum=120.5\nTran: commit\n", journal);
-            Assert.Contains("Tran: begin\nBulk: " + Kz + "子表 | @TaskID=12; @ChargeItemID=3; @Amount=60\nTran: commit\n", journal);
+            // 分区库先删后插，同在一个事务中
+            Assert.Contains("Tran: begin\nText: DELETE FROM " + Kz + " WHERE TaskID=12\nWrite: DELETE " + Kz + " (1)\nBulk: " + Kz + " | @TaskID=12; @DBID=1; @HouseID=501; @DiscountSum=120.5\nTran: commit\n", journal);
+            Assert.Contains("Tran: begin\nText: DELETE FROM " + Kz + "子表 WHERE TaskID=12\nWrite: DELETE " + Kz + "子表 (1)\nBulk: " + Kz + "子表 | @TaskID=12; @ChargeItemID=3; @Amount=60\nTran: commit\n", journal);
         }
 
         [Fact]
@@ -64,9 +65,13 @@ namespace PrideNex.Tests
             Assert.Equal(COSystemLib.ErrorCode.Success, COSystemLib.DataSource.Execute(new System.Data.SqlClient.SqlConnection(part), "update Wygl_BPM_ShouldChargeDiscountInfo set RefundSum=0 where TaskID=0", null).Code);
             Bpm.Ok(Bpm.Fire("HumanStepEnded", "应收数减免申请(事件回调)", TaskID, 3, "{\"taskid\":12}"));
             // 主表按分区库表的列名（syscolumns）复制，不带 ID
-            Assert.Contains("Tran: begin\nBulk: Wygl_BPM_ShouldChargeDiscount | @TaskID=12; @Number=JM-7021; @DBID=1\nTran: commit\n", Db.Journal());
-            Assert.Contains("Tran: begin\nTran: rollback\n", Db.Journal());
+            Assert.Contains("Write: DELETE Wygl_BPM_ShouldChargeDiscount (1)\nBulk: Wygl_BPM_ShouldChargeDiscount | @TaskID=12; @Number=JM-7021; @DBID=1\nTran: commit\n", Db.Journal());
+            Assert.Contains("Write: DELETE Wygl_BPM_ShouldChargeDiscountInfo (1)\nTran: rollback\n", Db.Journal());
             Assert.DoesNotContain("Bulk: Wygl_BPM_ShouldChargeDiscountInfo", Db.Journal());
+            // 明细复制失败，分区库原有的明细随删除一起回滚，还在
+            var left = new System.Data.DataTable();
+            COSystemLib.DataSource.Query(new System.Data.SqlClient.SqlConnection(part), "select ChargeItemID from Wygl_BPM_ShouldChargeDiscountInfo where TaskID=12", null, left);
+            Assert.Equal(1, left.Rows.Count);
             Db.Journaled("INSERT INTO dbo.System_OperationLog*@Summary=*TaskID=12 异常[");
         }
     }
