@@ -57,6 +57,9 @@ namespace PrideNex.Process.OA
                         Obtelix.Interface.V9DataInterface v9dt = new Obtelix.Interface.V9DataInterface();
                         Hashtable ht = this.GetParams(dr);
                         string re = v9dt.Submit("OA_generateDocumentRelateUser", ht);
+                        if (re == "") {//平台返回错误
+                            return "生成接收信息失败。";
+                        }
                     }
                 }
 

@@ -280,6 +280,10 @@ namespace PrideNex.Tests
             Assert.Contains("\"NWCode\":\"OA_generateDocumentRelateUser\"", Db.Received());
             Assert.Contains("\"docID\":31", Db.Received());
             Assert.Contains("\"mainDeliveryIDs\":\"1,2\"", Db.Received());
+            // V9 平台拒绝：送签失败，接收信息没有生成
+            OutsideServer.Refuse = true;
+            r = Bpm.Fire("DoCustomBusiness", "项目呈批表(发)", 12, 3, Bpm.Form("Office_InnerDocument", new { StepFlag = 2 }), "Method=Process", "IsFinished=0");
+            Assert.Equal("生成接收信息失败。", (string)r["result"]);
         }
 
         [Fact]
