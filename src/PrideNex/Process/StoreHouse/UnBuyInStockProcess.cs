@@ -53,7 +53,11 @@ namespace PrideNex.Process.StoreHouse
                     ParameterList paramList = new ParameterList();
                     paramList.addParameter("@BPMIncident", System.Data.SqlDbType.BigInt, 64, TaskID);
                     paramList.addParameter("@BillNo", BillNo);
-                    DataSource.Execute(SQL, paramList);
+                    ReturnCode rc = DataSource.Execute(SQL, paramList);
+                    if (rc.Code < 0)
+                    {
+                        throw new NSBPMException("流程发起失败:" + rc.Summary);
+                    }
                 }
                 else
                 {
@@ -64,7 +68,11 @@ namespace PrideNex.Process.StoreHouse
             {
                 try
                 {
-                    UpdateCheckStatus(1);
+                    ReturnCode rtnCode = UpdateCheckStatus(1);
+                    if (rtnCode.Code < 0)
+                    {
+                        throw new Exception(rtnCode.Summary);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -99,7 +107,7 @@ namespace PrideNex.Process.StoreHouse
         public override bool BeforeReject(bool fromBPM)
         {
             ReturnCode rtnCode = UpdateCheckStatus(4);
-            return true;
+            return rtnCode.Code > 0;
         }
         public ReturnCode UpdateCheckStatus(int CheckStatus)
         {
