@@ -101,6 +101,11 @@ namespace PrideNex.Process
             DataTable tb = new DataTable();
             ReturnCode rc = new ReturnCode();
             rc = DataSource.RunProc("HR_BPM_OAReset", pl, tb);
+            PublicFunction.Data2Code(tb, ref rc);
+            if (rc.Code < 0)
+            {
+                throw new NSBPMException(rc.Summary);
+            }
             return true;
         }
 

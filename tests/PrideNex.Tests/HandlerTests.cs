@@ -107,6 +107,13 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void OAReset_FinishedReportsProcRefusal()
+        {
+            Db.Add("HR_BPM_OAReset", new { Result = "-1|OA账号不存在" });
+            Refused(Finish("OA账号重置流程", ""), "OA账号不存在");
+        }
+
+        [Fact]
         public void UserQingjia_BeforePostRefusesLeaveEndingBeforeItStarts()
         {
             Db.Add("System_Users", new { UserID = 30, Account = "zhang" });
