@@ -437,6 +437,14 @@ namespace PrideNex.Tests
         }
 
         [Fact]
+        public void MoveStoreHouseBillFinishWithoutItsBillFails()
+        {
+            // 表单的 RecordID 找不到调拨单：审核没有做，不能当作完成
+            var r = Bpm.Fire("DoCustomBusiness", "调拨单审批流程", 303, 5, Bpm.Form("BPM_调拨单审批流程", new { RecordID = 53 }), "IsFinished=1");
+            Assert.Equal("审核处理失败", (string)r["result"]);
+        }
+
+        [Fact]
         public void StoreHouse58LossStoreHouseBillApproved()
         {
             Db.Add("SH_StoreHouseBill", new { ID = 54, IsCheck = 0 });
