@@ -249,7 +249,8 @@ namespace PrideNex.Process
             {
                 try
                 {
-                    new WyglClass.Charge.ChargeDepositSingle().Cancel(PublicFuction.CNullToStr(dt.Rows[0][0]), "1", HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+                    ReturnCode rc = new WyglClass.Charge.ChargeDepositSingle().Cancel(PublicFuction.CNullToStr(dt.Rows[0][0]), "1", HttpContext.Current.Session["UserID"] != null ? HttpContext.Current.Session["UserID"].ToString() : "1");
+                    if (rc.Code < 0) errMsg = rc.Summary;
                 }
                 catch (Exception e)
                 {
@@ -257,7 +258,7 @@ namespace PrideNex.Process
                 }
             }
 
-            return "";
+            return errMsg;
         }
     }
 }
