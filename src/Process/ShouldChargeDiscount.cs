@@ -378,6 +378,8 @@ namespace PrideNex.Process
                         conn.Open();
                     }
                     tran = conn.BeginTransaction();
+                    //先删除目标服务器上的数据，与插入同在一个事务中，插入失败时回滚
+                    new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + taskID, conn, tran).ExecuteNonQuery();
                     using (SqlBulkCopy sbc = new SqlBulkCopy(conn, SqlBulkCopyOptions.KeepIdentity, tran))
                     {
                         if (colHt != null)
@@ -403,6 +405,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
+                    DataSource.Execute(conn, "DELETE FROM " + tableName + " WHERE TaskID=" + taskID, null);
                     string msgStr = string.Format("应收数减免申请TaskID={0} 主服务器表[{1}]无数据", taskID, tableName);
                     AddLog(msgStr);
                 }
@@ -495,9 +498,6 @@ namespace PrideNex.Process
                     }
                     if (mainDefGuid != subDefGuid || mainIsPay != subIsPay)
                     {
-                        string deleteSql = @" DELETE FROM Wygl_BPM_ShouldChargeDiscount WHERE TaskID=" + taskID;
-                        deleteSql += @" DELETE FROM Wygl_BPM_ShouldChargeDiscountInfo WHERE TaskID=" + taskID;
-                        DataSource.Execute(conn, deleteSql, null);
                         string msgStrM = string.Format("应收数减免申请TaskID={0} 主服务器同步开始", taskID);
                         string msgStr = string.Format("应收数减免申请TaskID={0} 分服务器同步开始", taskID);
                         AddLog(msgStrM);
@@ -518,11 +518,6 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    //分服务器删除
-                    string mainDeleteSql = @" DELETE FROM Wygl_BPM_ShouldChargeDiscount WHERE TaskID=" + taskID;
-                    mainDeleteSql += @" DELETE FROM Wygl_BPM_ShouldChargeDiscountInfo WHERE TaskID=" + taskID;
-                    DataSource.Execute(conn, mainDeleteSql, null);
-
                     string msgStrM = string.Format("应收数减免申请TaskID={0} 主服务器同步开始", taskID);
                     string msgStr = string.Format("应收数减免申请TaskID={0} 分服务器同步开始", taskID);
                     AddLog(msgStrM);

@@ -247,6 +247,8 @@ namespace PrideNex.Process
                     }
                     using (SqlTransaction transaction = trans = sqlConn.BeginTransaction())
                     {
+                        //先删除分区服务器上的数据，与插入同在一个事务中，插入失败时回滚
+                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, sqlConn, trans).ExecuteNonQuery();
                         using (SqlBulkCopy sbc = new SqlBulkCopy(sqlConn, SqlBulkCopyOptions.KeepIdentity, trans))
                         {
                             if (columnHt != null)
@@ -271,6 +273,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
+                    COSystemLib.DataSource.Execute(sqlConn, "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, null);
                     string message = string.Format("应收款调整流程TaskID={0} " + "主服务器表[{1}]无数据", taskID, tableName);
                     //日志
                     AddLog(message);
@@ -341,10 +344,6 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    string delSql = " DELETE FROM Wygl_BPM_ShouldChargeModify WHERE TaskID=" + this.taskID;
-                    delSql += " DELETE FROM Wygl_BPM_ShouldChargeModifyInfo WHERE TaskID=" + this.taskID;
-                    COSystemLib.DataSource.Execute(sqlConn, delSql, null);
-
                     string message = string.Format("应收款调整流程TaskID={0} mainConn={1}", this.taskID, HidePassword(mainConn));
                     string message2 = string.Format("应收款调整流程TaskID={0} SubConn={1}", this.taskID, HidePassword(subConn));
                     //日志

@@ -272,6 +272,8 @@ namespace PrideNex.Process
                     }
                     using ( sqlTran = sub_conn.BeginTransaction())
                     {
+                        //先删除分区服务器上的数据，与插入同在一个事务中，插入失败时回滚
+                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, sub_conn, sqlTran).ExecuteNonQuery();
                         using (SqlBulkCopy bulk = new SqlBulkCopy(sub_conn, SqlBulkCopyOptions.KeepIdentity, sqlTran))
                         {
                             if (htColumns != null)
@@ -297,6 +299,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
+                    DataSource.Execute(sub_conn, "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, null);
                     string strLog = string.Format("违约金减免流程TaskID={0} 主服务器表[{1}]无数据", taskID,tableName);
                     AddLog(strLog);
                 }
@@ -374,11 +377,6 @@ namespace PrideNex.Process
                     }
                     if (guidMain != guidSub)
                     {
-                        string sqlDelete = string.Empty;
-                        //不相同做数据同步处理
-                        sqlDelete = " DELETE FROM Wygl_BPM_ShouldChargeDelayDiscount WHERE TaskID=" + taskID;
-                        sqlDelete += " DELETE FROM Wygl_BPM_ShouldChargeDelayDiscountInfo WHERE TaskID=" + taskID;
-                        DataSource.Execute(sub_Conn, sqlDelete, null);
                         string strLog = string.Format("违约金减免流程TaskID={0} mainConn={1}", taskID, HideSecret(mainConn));
                         string strLog2 = string.Format("违约金减免流程TaskID={0} SubConn={1}", taskID, HideSecret(subConn));
 
@@ -401,12 +399,6 @@ namespace PrideNex.Process
                 }
                 else
                 {
-
-                    string sqlDelete = string.Empty;
-
-                    sqlDelete = " DELETE FROM Wygl_BPM_ShouldChargeDelayDiscount WHERE TaskID=" + taskID;
-                    sqlDelete += " DELETE FROM Wygl_BPM_ShouldChargeDelayDiscountInfo WHERE TaskID=" + taskID;
-                    DataSource.Execute(sub_Conn, sqlDelete, null);
                     string strLog = string.Format("违约金减免流程TaskID={0} mainConn={1}", taskID, HideSecret(mainConn));
                     string strLog2 = string.Format("违约金减免流程TaskID={0} SubConn={1}", taskID, HideSecret(subConn));
 
