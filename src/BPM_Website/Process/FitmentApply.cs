@@ -164,7 +164,6 @@ namespace PrideNex.Process
                 {
                     sql = @"Delete From " + tableName
                                            + " WHERE TaskID = '" + taskID + "'";
-                    COSystemLib.DataSource.Execute(sConn, sql, null);
                     Hashtable subColumns = GetColumnName(subConn, tableName);
 
                     if (sConn.State == ConnectionState.Closed)
@@ -172,6 +171,7 @@ namespace PrideNex.Process
                         sConn.Open();
                     }
                     tran = sConn.BeginTransaction();
+                    new SqlCommand(sql, sConn, tran).ExecuteNonQuery();//删除与插入同在一个事务中，插入失败时回滚
                     using (SqlBulkCopy sbcopy = new SqlBulkCopy(sConn, SqlBulkCopyOptions.KeepIdentity, tran))
                     {
                         //添加字段映射
