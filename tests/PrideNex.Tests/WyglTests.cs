@@ -442,6 +442,8 @@ namespace PrideNex.Tests
             // 表单的 RecordID 找不到调拨单：审核没有做，不能当作完成
             var r = Bpm.Fire("DoCustomBusiness", "调拨单审批流程", 303, 5, Bpm.Form("BPM_调拨单审批流程", new { RecordID = 53 }), "IsFinished=1");
             Assert.Equal("审核处理失败", (string)r["result"]);
+            Db.Add("BPM_调拨单审批流程", new { TaskID = 303, Title = "调拨", RecordID = 53 });
+            Assert.Equal("审核处理失败", (string)Bpm.Fire("Approved", "调拨单审批流程", 303, 5, "")["result"]);
         }
 
         [Fact]

@@ -162,7 +162,7 @@ namespace PrideNex.Process
 
                 ReturnCode result = new ReturnCode();
                 result.Code = UpdateRecord(id, 1, "", "", 1);
-                if (result.Code != 100) return result.Message;
+                if (result.Code != 100) return "审核处理失败";
             }
             return "";
         }
