@@ -60,6 +60,8 @@ namespace PrideNex.Process
             
             try
             {
+                //先删除小区服务器上的数据，有数据时与插入同在一个事务中，插入失败时回滚
+                string sqlDelete = "DELETE FROM " + tableName + " WHERE TaskID=" + taskID;
                 string sqlCmd = "SELECT * FROM " + tableName + " WHERE TaskID = " + taskID;
                 DataTable dt = GetDataFromMain(sqlCmd, mainConn);
 
@@ -69,8 +71,7 @@ namespace PrideNex.Process
                     if (scon.State == ConnectionState.Closed) { scon.Open(); }
                     using (objTransaction = scon.BeginTransaction())
                     {
-                        //先删除小区服务器上的数据，与插入同在一个事务中，插入失败时回滚
-                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + taskID, scon, objTransaction).ExecuteNonQuery();
+                        new SqlCommand(sqlDelete, scon, objTransaction).ExecuteNonQuery();
                         using (SqlBulkCopy sbc = new SqlBulkCopy(scon, SqlBulkCopyOptions.KeepIdentity, objTransaction))
                         {
                             if (htb != null)
@@ -97,7 +98,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    COSystemLib.DataSource.Execute(scon, "DELETE FROM " + tableName + " WHERE TaskID=" + taskID, null);//--先删除小区服务器上的数据
+                    COSystemLib.DataSource.Execute(scon, sqlDelete, null);
                     string msg = string.Format("空置房减免申请TaskID={0} 主服务器表[{1}]无数据", taskID, tableName);
                     AddLog(msg);
                 }

@@ -366,6 +366,8 @@ namespace PrideNex.Process
             SqlConnection conn = new SqlConnection(subConn);
             try
             {
+                //先删除目标服务器上的数据，有数据时与插入同在一个事务中，插入失败时回滚
+                string sqlDelete = "DELETE FROM " + tableName + " WHERE TaskID=" + taskID;
                 string sql = "SELECT * FROM " + tableName + " WHERE TaskID = " + taskID;
                 DataTable dt = GetDataFromMain(sql, mainConn);
                 if (dt != null && dt.Rows.Count > 0)
@@ -378,8 +380,7 @@ namespace PrideNex.Process
                         conn.Open();
                     }
                     tran = conn.BeginTransaction();
-                    //先删除目标服务器上的数据，与插入同在一个事务中，插入失败时回滚
-                    new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + taskID, conn, tran).ExecuteNonQuery();
+                    new SqlCommand(sqlDelete, conn, tran).ExecuteNonQuery();
                     using (SqlBulkCopy sbc = new SqlBulkCopy(conn, SqlBulkCopyOptions.KeepIdentity, tran))
                     {
                         if (colHt != null)
@@ -405,7 +406,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    DataSource.Execute(conn, "DELETE FROM " + tableName + " WHERE TaskID=" + taskID, null);
+                    DataSource.Execute(conn, sqlDelete, null);
                     string msgStr = string.Format("应收数减免申请TaskID={0} 主服务器表[{1}]无数据", taskID, tableName);
                     AddLog(msgStr);
                 }
@@ -440,7 +441,6 @@ namespace PrideNex.Process
         private ReturnCode CheckDataToSubServer(string mainConn, string subConn)
         {
             ReturnCode rc = new ReturnCode();
-            SqlConnection conn = new SqlConnection(subConn);
             try
             {
                 //主服务器

@@ -236,6 +236,8 @@ namespace PrideNex.Process
             SqlConnection sqlConn = new SqlConnection(subConn);
             try
             {
+                //先删除分区服务器上的数据，有数据时与插入同在一个事务中，插入失败时回滚
+                string sqlDelete = "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID;
                 string sql = "SELECT * FROM " + tableName + " WHERE TaskID = " + this.taskID;
                 DataTable dtMain = GetDataFromMain(sql, mainConn);
                 if (dtMain != null && dtMain.Rows.Count > 0)
@@ -247,8 +249,7 @@ namespace PrideNex.Process
                     }
                     using (SqlTransaction transaction = trans = sqlConn.BeginTransaction())
                     {
-                        //先删除分区服务器上的数据，与插入同在一个事务中，插入失败时回滚
-                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, sqlConn, trans).ExecuteNonQuery();
+                        new SqlCommand(sqlDelete, sqlConn, trans).ExecuteNonQuery();
                         using (SqlBulkCopy sbc = new SqlBulkCopy(sqlConn, SqlBulkCopyOptions.KeepIdentity, trans))
                         {
                             if (columnHt != null)
@@ -273,7 +274,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    COSystemLib.DataSource.Execute(sqlConn, "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, null);
+                    COSystemLib.DataSource.Execute(sqlConn, sqlDelete, null);
                     string message = string.Format("应收款调整流程TaskID={0} " + "主服务器表[{1}]无数据", taskID, tableName);
                     //日志
                     AddLog(message);
@@ -306,7 +307,6 @@ namespace PrideNex.Process
         private COSystemLib.Base.ReturnCode CheckDataToSubServer(string mainConn, string subConn)
         {
             COSystemLib.Base.ReturnCode rct = new COSystemLib.Base.ReturnCode();
-            SqlConnection sqlConn = new SqlConnection(subConn);
             try
             {
                 string sql = "SELECT TotalBeforeAmount,TotalModifyAmount,TotalAfterAmount FROM Wygl_BPM_ShouldChargeModify WHERE TaskID = " + this.taskID;

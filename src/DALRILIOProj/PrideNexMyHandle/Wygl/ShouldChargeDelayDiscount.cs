@@ -259,6 +259,8 @@ namespace PrideNex.Process
             SqlConnection sub_conn = new SqlConnection(subConn);
             try
             {
+                //先删除分区服务器上的数据，有数据时与插入同在一个事务中，插入失败时回滚
+                string sqlDelete = "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID;
                 string sqlMain = "SELECT * FROM " + tableName + " WHERE TaskID = " + this.taskID;
                 DataTable dt = GetDataFromMain(sqlMain, mainConn);
 
@@ -272,8 +274,7 @@ namespace PrideNex.Process
                     }
                     using ( sqlTran = sub_conn.BeginTransaction())
                     {
-                        //先删除分区服务器上的数据，与插入同在一个事务中，插入失败时回滚
-                        new SqlCommand("DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, sub_conn, sqlTran).ExecuteNonQuery();
+                        new SqlCommand(sqlDelete, sub_conn, sqlTran).ExecuteNonQuery();
                         using (SqlBulkCopy bulk = new SqlBulkCopy(sub_conn, SqlBulkCopyOptions.KeepIdentity, sqlTran))
                         {
                             if (htColumns != null)
@@ -299,7 +300,7 @@ namespace PrideNex.Process
                 }
                 else
                 {
-                    DataSource.Execute(sub_conn, "DELETE FROM " + tableName + " WHERE TaskID=" + this.taskID, null);
+                    DataSource.Execute(sub_conn, sqlDelete, null);
                     string strLog = string.Format("违约金减免流程TaskID={0} 主服务器表[{1}]无数据", taskID,tableName);
                     AddLog(strLog);
                 }
@@ -329,7 +330,6 @@ namespace PrideNex.Process
         private ReturnCode CheckDataToSubServer(string mainConn, string subConn)
         {
             ReturnCode rt = new ReturnCode();
-            SqlConnection sub_Conn = new SqlConnection(subConn);
             try
             {
                 string sqlMain = "SELECT TotalBeforeAmount,TotalModifyAmount,TotalAfterAmount FROM Wygl_BPM_ShouldChargeDelayDiscount WHERE TaskID = " + taskID;
